@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace DBModel
+{
+    public class TBonus
+    {
+        public long Id { get; set; }
+        public long ItemId { get; set; }
+        public string Name { get; set; }
+        public string Var { get; set; }
+        public string Value { get; set; }
+
+        public virtual TItem Item { get; set; }
+    }
+}
