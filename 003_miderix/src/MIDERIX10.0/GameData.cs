@@ -463,6 +463,18 @@ namespace miderix
         }
 
         /// <summary>
+        /// импорт предмета (с вставленными в него) из файла .d2i в БД
+        /// </summary>
+        public void AddItems(string fileName, bool flag)
+        {
+            var d2i = new D2Data.CD2IFile(fileName);
+            d2i.read();
+            var item = new Item();
+            item.ParseFromD2Stash(d2i.Item);
+            _dbHelper.AddItem(CreateDBItemFromSSItem(item));
+        }
+
+        /// <summary>
         /// создает dbItemы из ssItemov
         /// </summary>
         /// <param name="item"></param>

@@ -49,7 +49,6 @@ namespace miderix
     {
     #region DELEGATES
         public delegate void DelegateMentorRefreshCharacterPagesFunc(int questIndex);
-        public delegate void DelegateUpdateCountLabel(string mtag, int num);
     #endregion DELEGATES
         private string[] _D2DifficultySuffix = new[] { "", "(N)", "(H)" };
         private PlayerCollection currentCharacter = null;

@@ -17,13 +17,8 @@ namespace miderix
 {
     public partial class MainWindow : Window
     {
-        private class PrintDBThread
+        private partial class PrintDBThread
         {
-            private TextBox tb;
-            private ProgressBar pb;
-            private GameData gamedata;
-            private CTranslation _translation;
-            private Button _doneAndSaveButton;
 
             private void PrintGameBlueVioletItemCollections(XDocument xdoc)
             {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace miderix
+{
+    public partial class App : Application
+    {
+    }
+}
