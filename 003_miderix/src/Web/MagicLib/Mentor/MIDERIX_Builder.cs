@@ -15,8 +15,7 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using NLog;
 using TQVaultData;
-using TQVaultData.Database;
-using static TQVaultData.Database.DB;
+using static TQVaultData.Database;
 using Path = System.IO.Path;
 
 namespace miderix
@@ -139,13 +138,13 @@ namespace miderix
 			var _tutPgLookup = gdc.TutorialPagesList.TutorialPages.ToDictionary(x => x.ToString(), x => 0);
 			var _mytuts = new Dictionary<string, string>();
 
-			for (var i = 0; i < ArzFileCollection.GetKeyList("TUTORIALPAGES").Count; i++)
+			for (var i = 0; i < DB.ArzFileCollection.GetKeyList("TUTORIALPAGES").Count; i++)
 			{
-				var arecKeyName = ArzFileCollection.GetKeyList("TUTORIALPAGES")[i];
-				var rec = GetRecordFromFile(arecKeyName, true);
+				var arecKeyName = DB.ArzFileCollection.GetKeyList("TUTORIALPAGES")[i];
+				var rec = DB.GetRecordFromFile(arecKeyName, true);
 				if (rec.GetString("NuggetArray", 0) != string.Empty)
-					rec = GetRecordFromFile(rec.GetString("NuggetArray", 0), true);
-				var FName = GetFriendlyName(rec.GetString("TextTag", 0), "[ms]");
+					rec = DB.GetRecordFromFile(rec.GetString("NuggetArray", 0), true);
+				var FName = DB.GetFriendlyName(rec.GetString("TextTag", 0), "[ms]");
 				if (string.IsNullOrEmpty(FName)) FName = arecKeyName;
 				_mytuts.Add(FName, arecKeyName);
 			}
@@ -225,14 +224,14 @@ namespace miderix
 			spBuilder_LoreNotes21.Children.Clear();
 
 			var all = new Dictionary<string, Dictionary<string, string>>();
-			for (var i = 0; i < ArzFileCollection.GetKeyList("LORENOTES").Count; i++)
+			for (var i = 0; i < DB.ArzFileCollection.GetKeyList("LORENOTES").Count; i++)
 			{
-				var arecKeyName = ArzFileCollection.GetKeyList("LORENOTES")[i].Replace("\\", "/");
-				var rec = GetRecordFromFile(arecKeyName, true);
+				var arecKeyName = DB.ArzFileCollection.GetKeyList("LORENOTES")[i].Replace("\\", "/");
+				var rec = DB.GetRecordFromFile(arecKeyName, true);
 
-				var sh = GetFriendlyName(rec.GetString("subHeading", 0), "[ms]");
+				var sh = DB.GetFriendlyName(rec.GetString("subHeading", 0), "[ms]");
 				if (!all.ContainsKey(sh)) all[sh] = new Dictionary<string, string>();
-				all[sh][GetFriendlyName(rec.GetString("description", 0), "[ms]")] = arecKeyName.Replace("\\", "/");
+				all[sh][DB.GetFriendlyName(rec.GetString("description", 0), "[ms]")] = arecKeyName.Replace("\\", "/");
 			}
 
 			var dict = gdc.LoreNotesList.LoreNotes.ToDictionary(x => x.ToString(), x => 0);
@@ -255,7 +254,7 @@ namespace miderix
 					cb.SetValue(Control.ForegroundProperty, FindResource("BlockArchiveBG"));
 					cb.Height = 34;
 					cb.VerticalAlignment = VerticalAlignment.Center;
-					var recunused = GetRecordFromFile(val, true);
+					var recunused = DB.GetRecordFromFile(val, true);
 					cb.Content = (++nline).ToString().PadLeft(3, ' ') + ". " + innerkey;
 					cb.ToolTip = val;
 					if (gdc.LoreNotesList.LoreNotes.Contains(val))
