@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using System.Windows;
 using Newtonsoft.Json.Linq;
 using System.Text;
-using CASCLib;
 using System.Diagnostics;
 using System.Windows.Documents;
 using Path = System.IO.Path;

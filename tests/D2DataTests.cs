@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using D2Data;
+using Xunit;
+
+namespace miderix.Tests
+{
+    // A classic game folder of loose files, built once: D2Database and its caches are static.
+    public class D2Game
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public D2Game()
+        {
+            Directory.CreateDirectory(Dir);
+            D2Database.GamePath = Path.Combine(Dir, "d2");
+            D2Database.IsD2R = false;
+            Put(@"data\local\use", new byte[] { 0 });
+            Put(@"data\local\lng\ENG\string.tbl", D2DataTests.Tbl("ModStr1a", "to Strength", "Hiquality", "High Quality"));
+            Put(@"data\local\lng\ENG\expansionstring.tbl", D2DataTests.Tbl("GemXp3", "[ms]Weapons[fs]Armes"));
+            Put(@"data\local\lng\ENG\patchstring.tbl", D2DataTests.Tbl("Hiquality", "Superior"));
+            Put(@"data\global\excel\storepage.bin", Bin(4, R(0, "armo"), R(0, "weap"), R(0, "misc")));
+            // item types: 0 none, 1 tors (armor page), 2 swor (weapon page), 3 rune (misc page)
+            Put(@"data\global\excel\ItemTypes.bin", Bin(228, R(0, "none", 34, (byte)255), R(0, "tors", 34, (byte)0),
+                R(0, "swor", 34, (byte)1), R(0, "rune", 34, (byte)2)));
+            Put(@"data\global\excel\Armor.bin", Bin(428, R(128, "qui", 204, 8, 208, 11, 286, (ushort)1)));
+            Put(@"data\global\excel\Weapons.bin", Bin(428, R(128, "ssd", 254, (byte)2, 255, (byte)7, 286, (ushort)2)));
+            Put(@"data\global\excel\Misc.bin", Bin(428, R(128, "r01", 286, (ushort)3)));
+            // stats: 0 strength (8 bits, +32), 31 defense (11 bits, +10), 72/73 durability (8 bits)
+            Put(@"data\global\excel\ItemStatCost.bin", Bin(324,
+                R(0, (ushort)0, 25, (byte)8, 26, (byte)8, 28, 32, 32, 32, 52, (ushort)67, 54, (byte)1, 55, (byte)1, 56, (ushort)0),
+                R(0, (ushort)31, 25, (byte)11, 26, (byte)10, 28, 10, 32, 10),
+                R(0, (ushort)72, 25, (byte)8, 26, (byte)8), R(0, (ushort)73, 25, (byte)8, 26, (byte)8)));
+            Put(@"data\global\excel\CharStats.bin", Bin(196, R(32, "Amazon")));
+            var inv = Enumerable.Range(0, 25).Select(i => R(16, (byte)10, 17, (byte)4)).ToArray();
+            inv[23] = R(16, (byte)3, 17, (byte)4);
+            inv[24] = R(16, (byte)6, 17, (byte)8);
+            Put(@"data\global\excel\inventory.bin", Bin(18, inv));
+            // the constructor only stores its arguments; its WPF parameter type cannot be loaded on .NET 10
+            D2Database.DB = (D2Database)RuntimeHelpers.GetUninitializedObject(typeof(D2Database));
+            D2Database.DB.LoadDBFiles();
+            foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY" })
+                D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
+        }
+
+        // LoadFile looks for GamePath + "\" + name (on Linux one file name with backslashes)
+        public static void Put(string name, byte[] data)
+        {
+            string path = D2Database.GamePath + "\\" + name;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, data);
+        }
+
+        static object[] R(params object[] fields) => fields;
+
+        // int32 count, then fixed-size records; fields given as offset, value pairs
+        static byte[] Bin(int size, params object[][] records)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(records.Length);
+            foreach (var f in records)
+            {
+                var rec = new byte[size];
+                for (int i = 0; i < f.Length; i += 2)
+                {
+                    byte[] b = f[i + 1] is string s ? Encoding.ASCII.GetBytes(s) : f[i + 1] is byte v ? new[] { v }
+                        : f[i + 1] is ushort u ? BitConverter.GetBytes(u) : BitConverter.GetBytes((int)f[i + 1]);
+                    b.CopyTo(rec, (int)f[i]);
+                }
+                w.Write(rec);
+            }
+            return ms.ToArray();
+        }
+    }
+
+    public class D2DataTests : IClassFixture<D2Game>
+    {
+        readonly D2Game game;
+
+        public D2DataTests(D2Game game)
+        {
+            this.game = game;
+        }
+
+        // LSB-first bit writer, the order BitStream reads
+        class Bits
+        {
+            readonly List<bool> bits = new List<bool>();
+            public Bits Add(long v, int n) { for (int i = 0; i < n; i++) bits.Add(((v >> i) & 1) != 0); return this; }
+            public Bits Chars(string s, int n = 8) { foreach (char c in s) Add(c, n); return this; }
+            public Bits Huffman(string s) { foreach (char c in s) foreach (char b in HuffmanCodes[c]) Add(b - '0', 1); return this; }
+            public Bits Pad() { while (bits.Count % 8 != 0) bits.Add(false); return this; }
+            public byte[] Bytes()
+            {
+                Pad();
+                var r = new byte[bits.Count / 8];
+                for (int i = 0; i < bits.Count; i++) if (bits[i]) r[i / 8] |= (byte)(1 << (i % 8));
+                return r;
+            }
+        }
+
+        // D2R item-code codes (d2s format documentation), in reading order
+        static readonly Dictionary<char, string> HuffmanCodes = new Dictionary<char, string>
+        {
+            [' '] = "10", ['r'] = "11100", ['0'] = "11111011", ['1'] = "1111100", ['s'] = "0010", ['d'] = "110001",
+            ['h'] = "00011", ['p'] = "11001",
+        };
+
+        // One item as D2Item.read expects it (classic: "JM", 8-bit version; D2R: 3-bit version, Huffman code)
+        static byte[] Item(bool d2r, string code, int location, int storage, int x = 0, int y = 0, int body = 0,
+            int socketsFilled = -1, int sockets = 0, int quality = 2, int defense = 0, int strength = 0)
+        {
+            bool simple = socketsFilled < 0;
+            var b = new Bits();
+            if (!d2r) b.Chars("JM");
+            b.Add(1 << 4 | (sockets > 0 ? 1 << 11 : 0) | (simple ? 1 << 21 : 0), 32);
+            if (d2r) b.Add(5, 3); else b.Add(101, 8).Add(0, 2);
+            b.Add(location, 3).Add(body, 4).Add(x, 4).Add(y, 4).Add(storage, 3);
+            if (d2r) b.Huffman(code + " "); else b.Chars(code + " ");
+            if (simple)
+                return (d2r ? b.Add(0, 1) : b).Bytes();
+            b.Add(socketsFilled, 3).Add(0x12345678, 32).Add(30, 7).Add(quality, 4).Add(0, 2);
+            if (quality == 4) b.Add(5, 11).Add(7, 11);
+            b.Add(0, 1);
+            if (defense > 0) b.Add(defense + 10, 11);
+            b.Add(20, 8).Add(15, 8);
+            if (sockets > 0) b.Add(sockets, 4);
+            if (strength != 0) b.Add(0, 9).Add(strength + 32, 8);
+            return b.Add(0x1FF, 9).Bytes();
+        }
+
+        static byte[] Cat(params object[] parts)
+        {
+            var ms = new MemoryStream();
+            foreach (var p in parts)
+                if (p is string s) ms.Write(Encoding.ASCII.GetBytes(s));
+                else if (p is byte[] a) ms.Write(a);
+                else if (p is ushort u) ms.Write(BitConverter.GetBytes(u));
+                else if (p is byte v) ms.WriteByte(v);
+                else ms.Write(BitConverter.GetBytes(Convert.ToUInt32(p)));
+            return ms.ToArray();
+        }
+
+        // classic string table: key, value pairs; string i gets index i
+        public static byte[] Tbl(params string[] kv)
+        {
+            int n = kv.Length / 2, start = 21 + 2 * n + 17 * n;
+            var data = new MemoryStream();
+            var entries = new MemoryStream();
+            var w = new BinaryWriter(entries);
+            for (int i = 0; i < n; i++)
+            {
+                byte[] key = Encoding.ASCII.GetBytes(kv[2 * i] + "\0"), val = Encoding.ASCII.GetBytes(kv[2 * i + 1] + "\0");
+                w.Write((byte)1); w.Write((ushort)i); w.Write(0);
+                w.Write((uint)(start + data.Length)); w.Write((uint)(start + data.Length + key.Length)); w.Write((ushort)val.Length);
+                data.Write(key); data.Write(val);
+            }
+            var ms = new MemoryStream();
+            var h = new BinaryWriter(ms);
+            h.Write((ushort)0); h.Write((ushort)n); h.Write((uint)n); h.Write((byte)0);
+            h.Write((uint)start); h.Write(0u); h.Write((uint)(start + data.Length));
+            for (int i = 0; i < n; i++) h.Write((ushort)i);
+            h.Write(entries.ToArray()); h.Write(data.ToArray());
+            return ms.ToArray();
+        }
+
+        string Temp(byte[] data)
+        {
+            string f = Path.Combine(game.Dir, Path.GetRandomFileName());
+            File.WriteAllBytes(f, data);
+            return f;
+        }
+
+        [Fact]
+        public void DatabaseAnswersRowsListsAndDescribesProperties()
+        {
+            var db = D2Database.DB;
+            Assert.Equal("8", db.GetRow("AMW", "qui")["minac"]);
+            Assert.Equal("swor", db.ItemType("ssd"));
+            Assert.Equal(new[] { "qui", "ssd", "r01" }, db.GetList("AMW"));
+            Assert.Equal(new[] { "r01" }, db.GetList("AMW", r => r.Value["type"] == "rune"));
+            Assert.True(db.IsType("qui", "Armor"));
+            Assert.Equal("Weapon", db.ItemStorePageName("ssd"));
+            Assert.Equal("6", db.GetRow("INVENTORY", 24)["gridX"]);
+            Assert.Equal("+10 to Strength", new D2_ItemStatInfo { id = 0, Min = 10, Max = 10 }.ToString(false, false));
+            Assert.Equal("+3-7 to Strength", new D2_ItemStatInfo { id = 0, Min = 3, Max = 7 }.ToString(false, false));
+        }
+
+        [Fact]
+        public void MissingTableFileThrows()
+        {
+            Assert.Throws<FileNotFoundException>(() => D2Database.DB.GetRow("SKILLS", "0"));
+        }
+
+        [Fact]
+        public void ClassicStringTablesMergeAndPatchWins()
+        {
+            var db = D2Database.DB;
+            Assert.Equal("to Strength", db.GetFriendlyName(0));
+            Assert.Equal("Superior", db.GetFriendlyName("Hiquality")); // patchstring.tbl is looked at first
+            Assert.Equal("Armes", db.GetFriendlyName("GemXp3", "[fs]"));
+            Assert.Equal("Weapons", db.GemTargetDesc(0));
+        }
+
+        [Fact]
+        public void D2RJsonStringsUseTheGameLanguage()
+        {
+            // CD2StringsReader's constructor takes a WPF UIElement (not loadable here): its D2R json reader is called directly
+            var strings = (CD2StringsReader)RuntimeHelpers.GetUninitializedObject(typeof(CD2StringsReader));
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(CD2StringsReader).GetField("strings", flags).SetValue(strings, new Dictionary<string, string>());
+            var json = Encoding.UTF8.GetBytes("\uFEFF[{\"id\": 2103, \"Key\": \"r01\", \"enUS\": \"El Rune\", \"deDE\": \"El-Rune\"}]");
+            string lang = D2Database.Language;
+            try
+            {
+                D2Database.IsD2R = true;
+                D2Database.Language = "deDE";
+                typeof(CD2StringsReader).GetMethod("ReadD2RString", flags).Invoke(strings, new object[] { new BinaryReader(new MemoryStream(json)), "item-runes.json" });
+                Assert.Equal("El-Rune", strings.GetValueByName("r01"));
+                Assert.Equal("El-Rune", strings.GetString(2103).Value);
+            }
+            finally
+            {
+                D2Database.IsD2R = false;
+                D2Database.Language = lang;
+            }
+        }
+
+        [Fact]
+        public void D2RHuffmanDecodesItemCodes()
+        {
+            var bs = new BitStream(new Bits().Huffman("hp1 ").Add(1, 1).Bytes());
+            Assert.Equal("hp1 ", D2RHuffman.DecodeFromBitStream(bs, 4));
+            Assert.Equal(1u, bs.ReadReversed(1));
+        }
+
+        [Fact]
+        public void ReadsCharacterWithItems()
+        {
+            var header = new byte[767];
+            Cat(0xAA55AA55u, 96u).CopyTo(header, 0);
+            Encoding.ASCII.GetBytes("Zon").CopyTo(header, 20);
+            header[36] = 0x20; // expansion
+            header[43] = 42;
+            Encoding.ASCII.GetBytes("gf").CopyTo(header, 765);
+            var stats = new Bits().Add(0, 9).Add(75, 10).Add(7, 9).Add(300 * 256, 21).Add(13, 9).Add(123456, 32)
+                .Add(15, 9).Add(5000, 25).Add(511, 9).Bytes();
+            var d2s = Cat(header, stats, "if", new byte[30], "JM", (ushort)4,
+                Item(false, "r01", 0, 1, 2, 3), Item(false, "r01", 0, 4), Item(false, "r01", 0, 5, 5, 7),
+                Item(false, "qui", 1, 0, body: 3, socketsFilled: 0, quality: 4, defense: 12, strength: 10),
+                "JM", (ushort)0, "jf", "kf", (byte)0);
+
+            var c = new CD2SFile(Temp(d2s));
+            c.Read(0);
+
+            Assert.Equal(("Zon", "Amazon", 42, true, false), (c.Name, c.ClassID, c.Level, c.IsExpansion, c.IsHardcore));
+            Assert.Equal((75, 300, 123456u, 5000), (c.Strength, c.MaxHP, c.Experience, c.StashedGold));
+            Assert.Equal((10u, 4u), (c.Inventory.width, c.Inventory.height));
+            Assert.Equal((2f, 3f), (c.Inventory.items.Single().xOffset, c.Inventory.items.Single().yOffset));
+            Assert.Equal("r01", c.Cube.items.Single().itemCode);
+            Assert.Equal((5f, 7f), (c.PersonalStash.items.Single().xOffset, c.PersonalStash.items.Single().yOffset));
+            var armor = c.Equipment.items[2];
+            Assert.Equal(("qui", D2_ItemQuality.Magic, (ushort?)12, (ushort?)15), (armor.itemCode, armor.rarity, armor.Defense, armor.Durability));
+            Assert.Equal(10, armor.MagicItemStats.Single().Min);
+            Assert.Empty(c.Corpse.items);
+        }
+
+        // a socketed short sword with a rune in it, both in the stash
+        static byte[][] SocketedSword(bool d2r) => new[]
+        {
+            Item(d2r, "ssd", 0, 5, 1, 2, socketsFilled: 1, sockets: 2, strength: 5), Item(d2r, "r01", 6, 0),
+        };
+
+        [Fact]
+        public void ReadsSingleItemFile()
+        {
+            var f = new CD2IFile(Temp(Cat(SocketedSword(false))));
+            f.read();
+            Assert.Equal(("ssd", (byte)101, (byte)2, 5), (f.Item.itemCode, f.Item.Version, f.Item.SocketCount, f.Item.MagicItemStats.Single().Min));
+            Assert.Equal("r01", f.Item.InsertedItems.Single().itemCode);
+        }
+
+        [Fact]
+        public void PlugYStashReadsAndWritesBack()
+        {
+            var sword = SocketedSword(false);
+            var sss = Cat("SSS\0", "02", 777u, 2u, "ST", 0u, "P1\0", "JM", (ushort)1, sword[0], sword[1],
+                "ST", 0u, "\0", "JM", (ushort)1, Item(false, "r01", 0, 5, 9, 9));
+            var s = new CSSSFile(new MemoryStream(sss));
+            s.read();
+            Assert.Equal((777u, 2, "P1"), (s.sharedGold, s.sacks.Count, s.sacks[0].pageName));
+            Assert.Equal("r01", s.sacks[0].items.Single().InsertedItems.Single().itemCode);
+            Assert.Equal((9f, 9f), (s.sacks[1].items.Single().xOffset, s.sacks[1].items.Single().yOffset));
+
+            string file = Path.Combine(game.Dir, "out.sss");
+            s.write(file);
+            Assert.Equal(sss, File.ReadAllBytes(file));
+        }
+
+        static byte[] D2RPage(uint gold, params byte[][] items)
+        {
+            var body = Cat(items);
+            return Cat(0xAA55AA55u, 1u, 99u, gold, (uint)(68 + body.Length), new byte[44], "JM", (ushort)1, body);
+        }
+
+        [Fact]
+        public void D2RSharedStashReadsWritesAndReadsAgain()
+        {
+            var d2i = Cat(D2RPage(100, SocketedSword(true)), D2RPage(0, Item(true, "r01", 0, 5, 3, 4)));
+            try
+            {
+                D2Database.IsD2R = true;
+                var s = new CD2RIFile(new MemoryStream(d2i));
+                s.read();
+                string file = Path.Combine(game.Dir, "out.d2i");
+                s.write(file);
+                Assert.Equal(d2i, File.ReadAllBytes(file));
+
+                s = new CD2RIFile(file);
+                s.read();
+                Assert.Equal((2, 100u, 6u), (s.sacks.Count, s.sacks[0].gold, s.sacks[0].width));
+                var sword = s.sacks[0].items.Single();
+                Assert.Equal(("ssd", 5, "r01"), (sword.itemCode, sword.MagicItemStats.Single().Min, sword.InsertedItems.Single().itemCode));
+                Assert.Equal((3f, 4f), (s.sacks[1].items.Single().xOffset, s.sacks[1].items.Single().yOffset));
+
+                Assert.Throws<BadImageFormatException>(() => new CD2RIFile(new MemoryStream(new byte[80])).read());
+            }
+            finally
+            {
+                D2Database.IsD2R = false;
+            }
+        }
+    }
+}
