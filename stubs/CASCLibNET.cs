@@ -8,6 +8,7 @@ namespace CASCLibNET
     public class CASCStorage : IDisposable
     {
         public CASCStorage(string path) { }
+        public string[] Files { get; } = new string[0];
         public Stream OpenFile(string fileName) { throw new FileNotFoundException(fileName); }
         public void Dispose() { }
     }

@@ -263,7 +263,7 @@ namespace miderix
 				else
 				{
 					var param = System.Linq.Expressions.Expression.Parameter(typeof(DBModel.TItem), "item");
-					var exbody = System.Linq.Dynamic.DynamicExpression.ParseLambda(new[] { param }, null, expression);
+					var exbody = System.Linq.Dynamic.Core.DynamicExpressionParser.ParseLambda(new[] { param }, null, expression);
 					var predicateEx = exbody.ToExpressionNode();
 					Func<DBModel.TItem, bool> predicate = predicateEx.ToExpression<Func<DBModel.TItem, bool>>().Compile();
 					items = _DB.TItems.Where(predicate);
@@ -1393,7 +1393,7 @@ namespace miderix
 		{
 			try
 			{
-				Uri httpUrl = new Uri(@"http://localhost:47987/NTQV2DB/" + _gameName);
+				Uri httpUrl = new Uri(@"http://localhost:" + Properties.Settings.Default.SharedDBPort + "/NTQV2DB/" + _gameName);
 				DBHelperHost = new WebServiceHost(new DBHService.DBHelperService(this, _window), new Uri[] { httpUrl });
 				//Step 2 of the hosting procedure: Enable metadata publishing.
 				ServiceMetadataBehavior smb = new ServiceMetadataBehavior();

@@ -1,12 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using System.ServiceModel.Description;
-using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
-using System.Xml;
 using DBModel;
 using Serialize.Linq.Nodes;
 using TQVaultData;
@@ -17,7 +12,6 @@ namespace miderix
     /// Контракт общей БД (SharedDB): одно имя и пространство имён для службы и клиента
     /// </summary>
     [ServiceContract(Name = "IDBHelperService", Namespace = "http://miderix/NTQV2DB")]
-    [PreserveReferences]
     public interface IDBHelperService
     {
         [OperationContract]
@@ -37,38 +31,6 @@ namespace miderix
         [OperationContract, WebInvoke(BodyStyle = WebMessageBodyStyle.Wrapped)]
         List<TItem> FilterItems(string itemName, Dictionary<string, string> filterBonuses, List<string> filterBonusesMinus,
             NTQVIRequirements reqs, string setName, string types, string rarities);
-    }
-
-    /// <summary>
-    /// TItem.Bonuses <-> TBonus.Item: граф с циклами, сериализуем со ссылками
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Interface)]
-    public class PreserveReferencesAttribute : Attribute, IContractBehavior
-    {
-        class RefSerializerBehavior : DataContractSerializerOperationBehavior
-        {
-            public RefSerializerBehavior(OperationDescription op) : base(op) { }
-            public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
-            {
-                return new DataContractSerializer(type, name, ns, knownTypes, int.MaxValue, false, true, null);
-            }
-            public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes)
-            {
-                return new DataContractSerializer(type, name, ns, knownTypes, int.MaxValue, false, true, null);
-            }
-        }
-        static void Apply(ContractDescription contract)
-        {
-            foreach (var op in contract.Operations)
-            {
-                op.Behaviors.Remove<DataContractSerializerOperationBehavior>();
-                op.Behaviors.Add(new RefSerializerBehavior(op));
-            }
-        }
-        public void AddBindingParameters(ContractDescription c, ServiceEndpoint e, BindingParameterCollection p) { }
-        public void ApplyClientBehavior(ContractDescription c, ServiceEndpoint e, ClientRuntime r) { Apply(c); }
-        public void ApplyDispatchBehavior(ContractDescription c, ServiceEndpoint e, DispatchRuntime r) { Apply(c); }
-        public void Validate(ContractDescription c, ServiceEndpoint e) { }
     }
 
     public class DBHelperServiceClient : ClientBase<IDBHelperService>, IDBHelperService

@@ -11,7 +11,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.AccessControl;
 using System.Data.SQLite;
-using ILCalc;
 using Newtonsoft.Json;
 using System.Threading;
 using System.Xml.Serialization;
@@ -19,17 +18,11 @@ using System.Windows.Threading;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using System.ServiceModel;
-using CefSharp;
-using CefSharp.OffScreen;
-using HtmlAgilityPack;
 using System.Web;
-using mshtml;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Remoting.Lifetime;
 using System.Net.Http;
 using NLog;
-using System.Linq.Dynamic;
-using CloudflareSolverRe;
 using D2Data;
 
 namespace miderix

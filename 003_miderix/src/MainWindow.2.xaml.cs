@@ -183,7 +183,7 @@ namespace miderix
             bool? dialogResult = ScanServersWindow.ShowDialog();
             if (dialogResult == true)
             {
-                tbPath2GDDB.Text = "http://" + ScanServersWindow.HostsList.SelectedItem.ToString() + ":47987/ntqv2db/" + NTQVGameData.GameName;
+                tbPath2GDDB.Text = "http://" + ScanServersWindow.HostsList.SelectedItem.ToString() + ":" + config.SharedDBPort + "/ntqv2db/" + NTQVGameData.GameName;
                 CheckGamesInitialization(true);
             }
         }
@@ -457,7 +457,7 @@ namespace miderix
             bool? dialogResult = ScanServersWindow.ShowDialog();
             if (dialogResult == true)
             {
-                tbPath2D2DB.Text = "http://" + ScanServersWindow.HostsList.SelectedItem.ToString() + ":47987/ntqv2db/" + NTQVGameData.GameName;
+                tbPath2D2DB.Text = "http://" + ScanServersWindow.HostsList.SelectedItem.ToString() + ":" + config.SharedDBPort + "/ntqv2db/" + NTQVGameData.GameName;
                 CheckGamesInitialization(true);
             }
         }

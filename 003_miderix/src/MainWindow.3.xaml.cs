@@ -12,7 +12,6 @@ using System.Xml.Linq;
 using Microsoft.CSharp;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using System.Linq.Dynamic;
 using System.Text;
 using System.Diagnostics;
 

@@ -70,6 +70,12 @@ namespace miderix
         }
         #endregion
 
+        // сетка-квадрат size x size
+        private void SetStashGridsProperties(Grid grid, int size)
+        {
+            SetStashGridsProperties(grid, size, size);
+        }
+
         #region Runewords
         private void RefreshAbleRuneWords()
         {

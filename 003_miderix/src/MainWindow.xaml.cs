@@ -1,9 +1,4 @@
-using CefSharp;
-using ILCalc;
-using ILCalc.ContextBindables;
 using NLog;
-using Serialize.Linq.Nodes;
-using Serialize.Linq.Serializers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
@@ -20,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Window = System.Windows.Window;
 using Clipboard = System.Windows.Clipboard;
-using System.Threading.Tasks.Dataflow;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Dynamic;
 using System.Data.SQLite;

@@ -221,7 +221,7 @@ namespace miderix
 
             DialogResult resl = dlg.ShowDialog();
 
-            if (resl == DialogResult.OK)
+            if (resl == System.Windows.Forms.DialogResult.OK)
             {
                 tbPath2TQGame.Text = dlg.SelectedPath;
                 CheckSelectedPath2TQGame();
@@ -236,7 +236,7 @@ namespace miderix
 
             DialogResult resl = dlg.ShowDialog();
 
-            if (resl == DialogResult.OK)
+            if (resl == System.Windows.Forms.DialogResult.OK)
             {
                 tbPath2TQSave.Text = dlg.SelectedPath;
                 CheckSelectedPath2TQSave();

@@ -10,6 +10,7 @@ namespace DBModel
         public string Var { get; set; }
         public string Value { get; set; }
 
+        [System.Runtime.Serialization.IgnoreDataMember]
         public virtual TItem Item { get; set; }
     }
 }

@@ -1,21 +1,15 @@
-using CefSharp;
-using CefSharp.OffScreen;
 using miderix.Properties;
 using DBModel;
-using HtmlAgilityPack;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Serialize.Linq.Factories;
-using Serialize.Linq.Serializers;
 using System;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Linq.Dynamic;
 using System.Media;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
@@ -138,7 +132,7 @@ namespace miderix {
                 wSrv.tbGameName.Text = NTQVGameData.GameName;
 
                 if (wSrv.ShowDialog() == true) {
-                    this.tbPath2TQDB.Text = $@"http://{wSrv.HostsList.SelectedItem.ToString()}:47987/ntqv2db/{NTQVGameData.GameName}";
+                    this.tbPath2TQDB.Text = $@"http://{wSrv.HostsList.SelectedItem.ToString()}:{config.SharedDBPort}/ntqv2db/{NTQVGameData.GameName}";
                     CheckGamesInitialization(true);
                 }
             }

@@ -1,18 +1,12 @@
-using CefSharp;
-using CefSharp.DevTools.DOM;
 using D2Data;
 using DBModel;
-using HtmlAgilityPack;
-using ILCalc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NLog;
-using Serialize.Linq.Extensions;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -35,7 +29,6 @@ using System.Xml.XPath;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using CASCLibNET;
-using Clearscript = Microsoft.ClearScript;
 using TQVaultData;
 
 namespace miderix {

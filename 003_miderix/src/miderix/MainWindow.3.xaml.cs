@@ -13,20 +13,17 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml.Linq;
-using HtmlAgilityPack;
 using System.Threading;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
 using System.Runtime.Serialization.Formatters.Binary;
-using Serialize.Linq.Serializers;
 using Newtonsoft.Json.Linq;
 using System.IO.Compression;
 
 using System.Windows.Media.TextFormatting;
 using Newtonsoft.Json;
-using ILCalc;
 using System.Drawing;
 using System.Windows.Forms;
 using static TQVaultData.D2DBMPQ;
@@ -241,7 +238,7 @@ namespace miderix {
 				if (xSet.Attribute("Rarity").Value.ToUpperInvariant() == "EPIC")
 					vR = TQVaultData.Item.GetColor(ItemStyle.Epic, false);
 				if (xSet.Attribute("Rarity").Value.ToUpperInvariant() == "SETITEM")
-					vR = TQVaultData.Item.GetColor(D2Data.D2_ItemQuality.Set, false, false);
+					vR = TQVaultData.Item.GetColor(D2Data.D2_ItemQuality.SetItem, false, false);
 				NTQVGameData.SetNames.Add(
 					xSet.Attribute("Index").Value,
 					new TTQSetDesc(CurrentGame, xSet.Attribute("NameTag").Value, i++, "", xSet.Attribute("Rarity").Value,

@@ -1,10 +1,8 @@
 using DBModel;
-using ILCalc;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
-using Serialize.Linq.Nodes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

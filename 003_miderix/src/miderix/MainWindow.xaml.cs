@@ -399,7 +399,7 @@ namespace miderix
                     var cph = (ContentPresenter)VisualTreeHelper.GetParent(grid);
                     cph.Height = 0;
                 }
-                catch (System.Data.Entity.Infrastructure.DbUpdateException ex) { rtbDesc.NavigateToString(ex.InnerException.ToString()); }
+                catch (Microsoft.EntityFrameworkCore.DbUpdateException ex) { rtbDesc.NavigateToString(ex.InnerException.ToString()); }
             }
             RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStash.Sack[(int)ActiveTransferStashGrid.Tag]);
         }

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TQVaultData;
 using System.Collections.ObjectModel;
-using HtmlAgilityPack;
 using System.ServiceModel;
 using System.ServiceModel.Discovery;
 using System.ServiceModel.Channels;
@@ -40,7 +39,7 @@ namespace miderix
                 ListBoxItem li = new ListBoxItem();
                 String s = m.Address.ToString();
                 s = s.Remove(0, ("http://").Length);
-                s = s.Remove(s.Length - (":47987/NTQV2DB/" + tbGameName.Text).Length);
+                s = s.Remove(s.Length - (":" + Properties.Settings.Default.SharedDBPort + "/NTQV2DB/" + tbGameName.Text).Length);
                 li.Content = s;
                 HostsList.Items.Add(s);
             }
@@ -57,7 +56,7 @@ namespace miderix
             /// Trying to connect manually
             try
             {
-                String client_endpoint = "http://" + tbcustomServerName.Text + ":47987/NTQV2DB/" + tbGameName.Text;
+                String client_endpoint = "http://" + tbcustomServerName.Text + ":" + Properties.Settings.Default.SharedDBPort + "/NTQV2DB/" + tbGameName.Text;
                 BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
                 client = new DBHelperServiceClient(basicHttpBinding, new System.ServiceModel.EndpointAddress(client_endpoint));
                 client.HeartBeat();

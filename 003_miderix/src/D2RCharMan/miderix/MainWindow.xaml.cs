@@ -1,9 +1,7 @@
-using CefSharp;
 using Newtonsoft.Json;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using Serialize.Linq.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -276,7 +274,7 @@ namespace miderix {
 
                     var i = TQVaultData.Item.MakeDummyFromGameDB(item);
                     string SearchIndex = item;
-                    if(i.D2_ItemStyle == D2Data.D2_ItemQuality.Set) SearchIndex = "SI_" + item;
+                    if(i.D2_ItemStyle == D2Data.D2_ItemQuality.SetItem) SearchIndex = "SI_" + item;
                     if(i.D2_ItemStyle == D2Data.D2_ItemQuality.Unique) SearchIndex = "UI_" + item;
                     if(!_itemUICountLabels.ContainsKey(SearchIndex) || _itemUICountLabels[SearchIndex] == null)
                         _itemUICountLabels[SearchIndex] = new List<UIElement>();

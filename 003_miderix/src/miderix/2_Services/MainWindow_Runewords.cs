@@ -10,10 +10,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Drawing;
 using System.Text.RegularExpressions;
-using ILCalc;
 using TQVaultData;
 using miderix;
-using miderix.Controls;
 using NLog;
 using static miderix.MainWindow;
 

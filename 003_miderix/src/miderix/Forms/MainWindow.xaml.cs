@@ -1,4 +1,3 @@
-using HtmlAgilityPack;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -6,7 +5,6 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.Dynamic;
 using System.Linq;
-using System.Linq.Dynamic;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;

@@ -150,7 +150,7 @@ namespace miderix
                 {
                     if (TQData.IsDiablo2)
                     {
-                        iPaginName = D2Data.D2Database.DB.ItemStorePageName(itemid, D2Data.D2_ItemQuality.SET) + "-SetItem";
+                        iPaginName = D2Data.D2Database.DB.ItemStorePageName(itemid, D2Data.D2_ItemQuality.SetItem) + "-SetItem";
                     }
                     
                     CollectionItemPath icp = new CollectionItemPath(itemid, NTQVGameData.GameName, iPaginName);
@@ -163,7 +163,7 @@ namespace miderix
                 {
                     if (TQData.IsDiablo2)
                     {
-                        iPaginName = D2Data.D2Database.DB.ItemStorePageName(itemid, D2Data.D2_ItemQuality.SET) + "-SetItem";
+                        iPaginName = D2Data.D2Database.DB.ItemStorePageName(itemid, D2Data.D2_ItemQuality.SetItem) + "-SetItem";
                     }
 
                     var item = DrawItemBorder(itemid, iPaginName);
@@ -217,7 +217,7 @@ namespace miderix
                     var name = new Label();
 
                     System.Drawing.Color inColor = Item.GetColor(ItemStyle.RARE, false);
-                    if (pageinfo[1].ToUpperInvariant() == "UNIQUE") inColor = Item.GetColor(D2Data.D2_ItemQuality.UNIQUE, false, false);
+                    if (pageinfo[1].ToUpperInvariant() == "UNIQUE") inColor = Item.GetColor(D2Data.D2_ItemQuality.Unique, false, false);
                     if (pageinfo[1].ToUpperInvariant() == "EPIC") inColor = Item.GetColor(ItemStyle.EPIC, false);
                     if (pageinfo[1].ToUpperInvariant() == "LEGENDARY") inColor = Item.GetColor(ItemStyle.LEGENDARY, false);
 
@@ -422,8 +422,8 @@ namespace miderix
 
             var curItem = Item.MakeDummyFromGameDB(index, true, string.Empty, string.Empty, pageTag);
             var blockIndex = index + "";
-            if (curItem.D2_ItemStyle == D2Data.D2_ItemQuality.SET) blockIndex = "SI_" + index;
-            if (curItem.D2_ItemStyle == D2Data.D2_ItemQuality.UNIQUE) blockIndex = "UI_" + index;
+            if (curItem.D2_ItemStyle == D2Data.D2_ItemQuality.SetItem) blockIndex = "SI_" + index;
+            if (curItem.D2_ItemStyle == D2Data.D2_ItemQuality.Unique) blockIndex = "UI_" + index;
             if (!_itemUICountLabels.ContainsKey(blockIndex) || _itemUICountLabels[blockIndex] == null)
                 _itemUICountLabels[blockIndex] = new List<UIElement>();
             _itemUICountLabels[blockIndex].Add(outlinebd);
