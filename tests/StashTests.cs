@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Compression;
@@ -11,19 +12,22 @@ namespace miderix.Tests
 {
     public class StashTests
     {
+        // an empty game database: items have no records in it
         private static string NewDir()
         {
+            if (Database.DB == null)
+                Database.DB = new Database();
             string dir = Path.Combine(Path.GetTempPath(), "stash_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
 
-        private static string Positions(SackCollection sack)
+        internal static string Positions(SackCollection sack)
         {
             return string.Join(";", sack.Select(i => $"{i.BaseItemId}@{i.PositionX},{i.PositionY}x{i.StackSize}"));
         }
 
-        // ключ/значение TQ: int32 длина + байты
+        // TQ key/value stream: int32 length + bytes
         private static void Key(BinaryWriter w, string s)
         {
             w.Write(s.Length);
@@ -89,13 +93,14 @@ namespace miderix.Tests
             Assert.True(stash.LoadFile());
             Assert.Equal(@"records\a.dbr@3,4x1", Positions(stash.Sack[0]));
 
-            stash.Sack[0].AddItem(new Item { BaseItemId = @"records\b.dbr", PositionX = 5, PositionY = 6, StackSize = 3 });
+            stash.Sack[0].AddItem(new Item { BaseItemId = @"records\b.dbr", PositionX = 5, PositionY = 6, StackSize = 3, Relic2ID = @"records\r2.dbr" });
             stash.Save(stash.StashFile);
 
             var again = new Stash("TransferStash", file);
             Assert.True(again.LoadFile());
             Assert.Equal(18, again.Width);
             Assert.Equal(@"records\a.dbr@3,4x1;records\b.dbr@5,6x3", Positions(again.Sack[0]));
+            Assert.Equal(@"records\r2.dbr", again.Sack[0].GetItem(1).Relic2ID);
             Assert.True(new Stash("TransferStash", Path.ChangeExtension(file, ".dxb")).LoadFile());
         }
 
@@ -161,7 +166,7 @@ namespace miderix.Tests
             Assert.Equal("", player.EquipmentSack.GetItem(1).BaseItemId);
         }
 
-        // transfer.gst: ключ; 2; блок 18 { версия 5, 0, mod, 3, вкладки }
+        // transfer.gst: key; 2; block 18 { version 5, 0, mod, 3, tabs }
         private static byte[] GDStashBytes(uint signature)
         {
             var ms = new MemoryStream();
@@ -217,6 +222,100 @@ namespace miderix.Tests
             string file = Path.Combine(NewDir(), "transfer.gst");
             File.WriteAllBytes(file, GDStashBytes(3));
             Assert.Throws<ArgumentException>(() => new Stash("TransferStash", file).LoadFile());
+        }
+    }
+
+    // D2Database is static: these run in D2DataTests' collection (xunit names a class's own collection so), not beside it
+    [Collection("Test collection for miderix.Tests.D2DataTests")]
+    public class StashD2Tests : IClassFixture<D2Game>
+    {
+        readonly D2Game game;
+
+        public StashD2Tests(D2Game game)
+        {
+            this.game = game;
+        }
+
+        // a simple classic D2 item (rune r01), bits LSB first
+        private static byte[] Rune(int storage, int x, int y)
+        {
+            var bits = new List<bool>();
+            void Add(long v, int n) { for (int i = 0; i < n; i++) bits.Add(((v >> i) & 1) != 0); }
+            foreach (char c in "JM") Add(c, 8);
+            Add(1 << 4 | 1 << 21, 32);
+            Add(101, 8);
+            Add(0, 2 + 3 + 4);
+            Add(x, 4);
+            Add(y, 4);
+            Add(storage, 3);
+            foreach (char c in "r01 ") Add(c, 8);
+            var bytes = new byte[(bits.Count + 7) / 8];
+            for (int i = 0; i < bits.Count; i++)
+                if (bits[i]) bytes[i / 8] |= (byte)(1 << (i % 8));
+            return bytes;
+        }
+
+        private static byte[] Cat(params object[] parts)
+        {
+            var ms = new MemoryStream();
+            foreach (var p in parts)
+                ms.Write(p is string s ? Encoding.ASCII.GetBytes(s) : p is byte[] a ? a : p is ushort u ? BitConverter.GetBytes(u) : BitConverter.GetBytes((uint)p));
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void D2PlugYStash_SavedAndLoaded_KeepsPagesAndPositions()
+        {
+            string file = Path.Combine(game.Dir, "_LOD_SharedStashSave.sss");
+            File.WriteAllBytes(file, Cat("SSS\0", "02", 5u, 2u, "ST", 0u, "P1\0", "JM", (ushort)1, Rune(5, 1, 2), "ST", 0u, "\0", "JM", (ushort)1, Rune(5, 3, 4)));
+            var stash = new Stash("TransferStash", file);
+            Assert.True(stash.LoadFile());
+
+            var item = stash.Sack[0].GetItem(0);
+            stash.Sack[0].RemoveItem(item);
+            item.PositionX = 6;
+            item.PositionY = 7;
+            stash.Sack[1].AddItem(item);
+            stash.Save(file);
+
+            var again = new Stash("TransferStash", file);
+            Assert.True(again.LoadFile());
+            Assert.Equal(("P1", 0), (again.Sack[0].pageName, again.Sack[0].Count));
+            Assert.Equal("r01@3,4x1;r01@6,7x1", StashTests.Positions(again.Sack[1]));
+        }
+
+        [Fact]
+        public void D2Character_FromBackupZip_LoadsAsPlayerCollection()
+        {
+            var header = new byte[767];
+            Cat(0xAA55AA55u, 96u).CopyTo(header, 0);
+            Encoding.ASCII.GetBytes("Zon").CopyTo(header, 20);
+            Encoding.ASCII.GetBytes("gf").CopyTo(header, 765);
+            string dir = Path.Combine(game.Dir, Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "Zon.d2s"), Cat(header, new byte[] { 0xFF, 0x01 }, "if", new byte[30], "JM", (ushort)1, Rune(1, 2, 3), "JM", (ushort)0));
+            ZipFile.CreateFromDirectory(dir, dir + ".zip");
+
+            var player = new PlayerCollection("Zon", dir + ".zip");
+            player.LoadFile(new ObservableCollection<CharacterDescInfo>(), 0, true);
+
+            Assert.Equal(("Inventory", 10, "r01@2,3x1"), (player.Sacks[0].pageName, player.Sacks[0].Width, StashTests.Positions(player.Sacks[0])));
+            Assert.Equal(12, player.EquipmentSack.Count);
+            Assert.All(player.EquipmentSack, i => Assert.Equal("", i.BaseItemId));
+        }
+
+        [Fact]
+        public void D2Character_WrongSignature_LoadsNothing()
+        {
+            string dir = Path.Combine(game.Dir, Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "Zon.d2s"), Cat(0x55AA55AAu, 96u, new byte[800]));
+            ZipFile.CreateFromDirectory(dir, dir + ".zip");
+
+            var player = new PlayerCollection("Zon", dir + ".zip");
+            player.LoadFile(new ObservableCollection<CharacterDescInfo>(), 0, true);
+
+            Assert.Equal(0, player.EquipmentSack.Count + player.Sacks.Sum(s => s.Count));
         }
     }
 }

@@ -15,16 +15,10 @@ namespace miderix.Tests
         // .arz/.arc bytes built from the layout the readers expect (tqvault.md §3.1-§3.3)
         static byte[] Pack(byte[] data, bool gd)
         {
-            if (gd) return LZ4Block(data);
             var ms = new MemoryStream();
+            if (gd) { var buf = new byte[LZ4Codec.MaximumOutputSize(data.Length)]; return buf.Take(LZ4Codec.Encode(data, buf)).ToArray(); }
             using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(data);
             return ms.ToArray();
-        }
-
-        static byte[] LZ4Block(byte[] data)
-        {
-            var buf = new byte[LZ4Codec.MaximumOutputSize(data.Length)];
-            return buf.Take(LZ4Codec.Encode(data, 0, data.Length, buf, 0, buf.Length)).ToArray();
         }
 
         static void Str(BinaryWriter w, string s) { w.Write(s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
@@ -128,6 +122,23 @@ namespace miderix.Tests
         }
 
         [Fact]
+        public void GameArchivesExtractToFiles()
+        {
+            string root = GameFolder(("x.arz", Arz(false, ("records\\a.dbr", "ItemRelic", new (short, string, object[])[] { (1, "scale", new object[] { 0.5f, 2f }) }))),
+                ("x.arc", Arc(false, ("dir/a.txt", Encoding.ASCII.GetBytes("abc")))));
+            var arz = new ArzFile(Path.Combine(root, "x.arz"), 0);
+            arz.Read();
+            arz.GetItem(arz.GetKeyTable()[0], false).Write(Path.Combine(root, "out"), "a.dbr");
+            var arc = new ArcFile(Path.Combine(root, "x.arc"));
+            arc.Read();
+
+            Assert.Equal("", arc.Write(Path.Combine(root, "out"), arc.GetKeyTable()[0], "b.txt"));
+            Assert.Equal("scale,0.5;2,", File.ReadAllText(Path.Combine(root, "out", "a.dbr")).Trim());
+            Assert.Equal("abc", File.ReadAllText(Path.Combine(root, "out", "b.txt")));
+            Assert.NotEqual("", arc.Write(root, "none.txt", "none.txt"));
+        }
+
+        [Fact]
         public void GDDatabaseReadsMainAndExpansionArz()
         {
             var db = GD();
@@ -161,15 +172,27 @@ namespace miderix.Tests
         }
 
         [Fact]
+        public void GDQuestsComeFromQuestArchive()
+        {
+            var qst = new byte[12].Concat(BitConverter.GetBytes(0xA1B2C3D4u)).Concat(Encoding.ASCII.GetBytes("\u0005enUS\0\u0007Act 1\0\u0003Necros\0")).ToArray();
+            GameFolder(("gdx1/resources/Quests.arc", Arc(true, ("quests/gdareac/sq_necros_01.qst", qst))));
+            var db = new Database();
+            db.ParseQuests2TextDB();
+
+            var q = db.Quests["A1B2C3D4"];
+            Assert.Equal(new[] { "GDAREAC", "SQ_NECROS_01", "Act 1", "Necros" }, new[] { q["dir"], q["file"], q["group"], q["name"] });
+        }
+
+        [Fact]
         public void TextureDecodesToPixels()
         {
-            byte[] pixels = { 1, 2, 3, 255, 10, 20, 30, 128, 0, 0, 255, 255, 40, 50, 60, 0 }; // BGRA 2x2
+            // "DDSR" header, 4x4 DXT1: colour 0 red, colour 1 blue; row 0 takes colour 0, row 1 colour 1
             var dds = new BinaryWriter(new MemoryStream());
             dds.Write(Encoding.ASCII.GetBytes("DDSR"));
-            foreach (int x in new[] { 124, 0x100F, 2, 2, 8, 0, 1 }) dds.Write(x);
+            foreach (int x in new[] { 124, 0x1007, 4, 4, 0, 0, 1 }) dds.Write(x);
             dds.Write(new byte[44]);
-            foreach (uint x in new uint[] { 32, 0x41, 0, 32, 0xFF0000, 0xFF00, 0xFF, 0xFF000000, 0x1000, 0, 0, 0, 0 }) dds.Write(x);
-            dds.Write(pixels);
+            foreach (uint x in new uint[] { 32, 4, 0x31545844, 0, 0, 0, 0, 0, 0x1000, 0, 0, 0, 0 }) dds.Write(x);
+            dds.Write(new byte[] { 0x00, 0xF8, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x00 });
             var ddsBytes = ((MemoryStream)dds.BaseStream).ToArray();
             var tex = Encoding.ASCII.GetBytes("TEX\x01").Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(ddsBytes.Length)).Concat(ddsBytes).ToArray();
             GameFolder(("gdx1/resources/Items.arc", Arc(true, ("misc/potion.tex", tex))));
@@ -177,8 +200,9 @@ namespace miderix.Tests
             db.LoadDBFile(3, "none.arc");
 
             var image = TexImage.Decode(db.LoadResource("Items/misc/potion.tex"));
-            Assert.Equal((2, 2), (image.Width, image.Height));
-            Assert.Equal(pixels, image.Bgra);
+            Assert.Equal((4, 4), (image.Width, image.Height));
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, image.Bgra.Take(4));
+            Assert.Equal(new byte[] { 255, 0, 0, 255 }, image.Bgra.Skip(16).Take(4));
         }
     }
 }

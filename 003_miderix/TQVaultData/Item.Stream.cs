@@ -9,8 +9,8 @@ namespace TQVaultData
     {
         internal enum TQContainer { Stash, PlayerSack, Equipment }
 
-        private const int BeginBlock = -1340212530; // 0xB01DFACE
-        private const int EndBlock = -559038242; // 0xDEADC0DE
+        internal const int BeginBlock = -1340212530; // 0xB01DFACE
+        internal const int EndBlock = -559038242; // 0xDEADC0DE
 
         private static readonly Encoding TQEncoding = Encoding.GetEncoding(28591);
 
@@ -112,7 +112,7 @@ namespace TQVaultData
             GetDBData();
         }
 
-        // предмет сундука (поля второй реликвии пишутся всегда, как в TQ: Anniversary Edition)
+        // предмет сундука; поля второй реликвии (Atlantis) - только если они есть, как при чтении
         internal void EncodeTQ(BinaryWriter writer)
         {
             WriteInt(writer, "stackCount", Math.Max(StackSize, 1) - 1);
@@ -124,9 +124,12 @@ namespace TQVaultData
             WriteString(writer, "relicBonus", RelicBonusId);
             WriteInt(writer, "seed", (int)Seed);
             WriteInt(writer, "var1", (int)Var1);
-            WriteString(writer, "relicName2", Relic2ID);
-            WriteString(writer, "relicBonus2", Relic2BonusId);
-            WriteInt(writer, "var2", (int)Var2);
+            if (Relic2ID != "" || Relic2BonusId != "" || Var2 != 0)
+            {
+                WriteString(writer, "relicName2", Relic2ID);
+                WriteString(writer, "relicBonus2", Relic2BonusId);
+                WriteInt(writer, "var2", (int)Var2);
+            }
             WriteInt(writer, "end_block", EndBlock);
             WriteCString(writer, "xOffset");
             writer.Write((float)PositionX);

@@ -67,7 +67,7 @@ namespace TQVaultData
         {
             get
             {
-                if (bitmap == null && TQData.IsDiablo2) LoadBitmapD2();
+                if (bitmap == null && TQData.IsDiablo2) bitmap = LoadBitmapD2();
                 else if (bitmap == null && bitmapId != "") bitmap = Database.DB.LoadBitmap(bitmapId);
                 return bitmap;
             }
@@ -113,11 +113,6 @@ namespace TQVaultData
                 item.GetDBData();
             return item;
         }
-
-        // D2-часть в Item.D2.cs
-        partial void MakeDummyD2(string pageTag);
-        partial void FromDBItemD2(DBModel.TItem dbItem);
-        partial void LoadBitmapD2();
 
         public static Item MakeFromDBItem(DBModel.TItem dbItem)
         {
@@ -322,13 +317,9 @@ namespace TQVaultData
             return new NTQVIRequirements { LevelMin = eval("Level"), STR = eval("Strength"), DEX = eval("Dexterity"), INT = eval("Intelligence") };
         }
 
+        // HTML требований (Requirements заполняются при чтении описания из базы)
         public string GetRequirements()
         {
-            if (!TQData.IsDiablo2)
-            {
-                DBRecordCollection record = GetRecord(BaseItemId);
-                if (record != null) GetRequirementsData(record);
-            }
             var sb = new StringBuilder();
             string color = Database.HtmlColor(GetColor(ItemStyle.Mundane));
             Action<string, int> line = (text, value) =>
@@ -366,14 +357,15 @@ namespace TQVaultData
             return baseText;
         }
 
-        public string PrefixString(bool withBaseName)
+        // withGender: в роде основы предмета, иначе в мужском роде
+        public string PrefixString(bool withGender)
         {
-            return withBaseName ? prefixText + " " + baseText : prefixText;
+            return withGender ? prefixText : AffixText(PrefixID, "[ms]");
         }
 
-        public string SuffixString(bool withBaseName)
+        public string SuffixString(bool withGender)
         {
-            return withBaseName ? baseText + " " + suffixText : suffixText;
+            return withGender ? suffixText : AffixText(SuffixID, "[ms]");
         }
 
         private static bool IsNonZero(string value)
@@ -418,6 +410,7 @@ namespace TQVaultData
         // HTML: имя набора и его предметы
         public string GetItemSetString()
         {
+            if (TQData.IsDiablo2) return ItemSetStringD2();
             DBRecordCollection set = GetRecord(SetName);
             if (set == null) return "";
             var sb = new StringBuilder();

@@ -49,10 +49,10 @@ namespace TQVaultData
             string ext = Path.GetExtension(file).ToLowerInvariant();
             if (ext == ".dxb" || ext == ".dxg")
             {
-                // игра держит две копии, .dxb и .dxg; в fName они различаются последней буквой
+                // игра держит две копии, .dxb и .dxg; имя файла в fName отличается последней буквой
                 foreach (char c in "bg")
                 {
-                    if (fName.Length > 0)
+                    if (fName.Length > 0 && (fName[fName.Length - 1] == 'b' || fName[fName.Length - 1] == 'g'))
                         fName[fName.Length - 1] = (byte)c;
                     File.WriteAllBytes(file.Substring(0, file.Length - 1) + c, EncodeTQ());
                 }
@@ -67,7 +67,7 @@ namespace TQVaultData
         public IDictionary<string, (int Total, List<Item> Items)> FindItems(List<string> itemCodes)
         {
             var result = new Dictionary<string, (int Total, List<Item> Items)>();
-            foreach (string code in itemCodes.Distinct())
+            foreach (string code in itemCodes)
             {
                 var items = Sack.SelectMany(s => s).Where(i => i.BaseItemId == code).ToList();
                 result[code] = (items.Sum(i => Math.Max(i.StackSize, 1)), items);
@@ -117,7 +117,7 @@ namespace TQVaultData
             using (var writer = new BinaryWriter(ms))
             {
                 writer.Write(0);
-                Item.WriteInt(writer, "begin_block", -1340212530);
+                Item.WriteInt(writer, "begin_block", Item.BeginBlock);
                 Item.WriteInt(writer, "stashVersion", stashVersion);
                 Item.WriteCString(writer, "fName");
                 writer.Write(fName.Length);
@@ -125,7 +125,7 @@ namespace TQVaultData
                 Item.WriteInt(writer, "sackWidth", Width);
                 Item.WriteInt(writer, "sackHeight", Height);
                 Sack[0].EncodeTQStash(writer);
-                Item.WriteInt(writer, "end_block", -559038242);
+                Item.WriteInt(writer, "end_block", Item.EndBlock);
             }
             byte[] data = ms.ToArray();
             BitConverter.GetBytes(TQChecksum(data)).CopyTo(data, 0);
