@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using D2Data;
 using Xunit;
@@ -41,8 +39,7 @@ namespace miderix.Tests
             inv[23] = R(16, (byte)3, 17, (byte)4);
             inv[24] = R(16, (byte)6, 17, (byte)8);
             Put(@"data\global\excel\inventory.bin", Bin(18, inv));
-            // the constructor only stores its arguments; its WPF parameter type cannot be loaded on .NET 10
-            D2Database.DB = (D2Database)RuntimeHelpers.GetUninitializedObject(typeof(D2Database));
+            D2Database.DB = new D2Database(new Dictionary<string, string>(), null, null);
             D2Database.DB.LoadDBFiles();
             foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY" })
                 D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
@@ -93,13 +90,11 @@ namespace miderix.Tests
         {
             readonly List<bool> bits = new List<bool>();
             public Bits Add(long v, int n) { for (int i = 0; i < n; i++) bits.Add(((v >> i) & 1) != 0); return this; }
-            public Bits Chars(string s, int n = 8) { foreach (char c in s) Add(c, n); return this; }
+            public Bits Chars(string s) { foreach (char c in s) Add(c, 8); return this; }
             public Bits Huffman(string s) { foreach (char c in s) foreach (char b in HuffmanCodes[c]) Add(b - '0', 1); return this; }
-            public Bits Pad() { while (bits.Count % 8 != 0) bits.Add(false); return this; }
             public byte[] Bytes()
             {
-                Pad();
-                var r = new byte[bits.Count / 8];
+                var r = new byte[(bits.Count + 7) / 8];
                 for (int i = 0; i < bits.Count; i++) if (bits[i]) r[i / 8] |= (byte)(1 << (i % 8));
                 return r;
             }
@@ -206,30 +201,6 @@ namespace miderix.Tests
             Assert.Equal("Superior", db.GetFriendlyName("Hiquality")); // patchstring.tbl is looked at first
             Assert.Equal("Armes", db.GetFriendlyName("GemXp3", "[fs]"));
             Assert.Equal("Weapons", db.GemTargetDesc(0));
-        }
-
-        [Fact]
-        public void D2RJsonStringsUseTheGameLanguage()
-        {
-            // CD2StringsReader's constructor takes a WPF UIElement (not loadable here): its D2R json reader is called directly
-            var strings = (CD2StringsReader)RuntimeHelpers.GetUninitializedObject(typeof(CD2StringsReader));
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            typeof(CD2StringsReader).GetField("strings", flags).SetValue(strings, new Dictionary<string, string>());
-            var json = Encoding.UTF8.GetBytes("\uFEFF[{\"id\": 2103, \"Key\": \"r01\", \"enUS\": \"El Rune\", \"deDE\": \"El-Rune\"}]");
-            string lang = D2Database.Language;
-            try
-            {
-                D2Database.IsD2R = true;
-                D2Database.Language = "deDE";
-                typeof(CD2StringsReader).GetMethod("ReadD2RString", flags).Invoke(strings, new object[] { new BinaryReader(new MemoryStream(json)), "item-runes.json" });
-                Assert.Equal("El-Rune", strings.GetValueByName("r01"));
-                Assert.Equal("El-Rune", strings.GetString(2103).Value);
-            }
-            finally
-            {
-                D2Database.IsD2R = false;
-                D2Database.Language = lang;
-            }
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace D2Data
                     byte[] itemData = new byte[itemLength];
                     Array.Copy(buf, itemStart + 2, itemData, 0, itemLength);
 
-                    BitStream bs = new BitStream(itemData);
+                    BitStream bs = new BitStream(D2Database.IsD2R ? itemData : item.DUMP); // classic item is read from its "JM"
                     item.read(bs);
                     if (ParentItem == null)
                     {
@@ -48,13 +48,14 @@ namespace D2Data
                             needToLink = item.SocketFilled;
                         }
                         this.Item = item;
-                        break;
+                        if (ParentItem == null)
+                            break;
                     }
                     else
                     {
                         ParentItem.InsertedItems.Add(item);
                         if (--needToLink == 0)
-                            ParentItem = null;
+                            break;
                     }
                     itemStart += itemLength + 2;
                 }

@@ -1,6 +1,0 @@
-namespace System.Windows
-{
-    public class UIElement
-    {
-    }
-}
