@@ -26,7 +26,7 @@ namespace TQVaultData
                 sssFile.read();
                 sacks = sssFile.sacks;
             }
-            Sack = sacks.Select(s => PlayerCollection.MakeD2Sack(s)).ToArray();
+            Sack = sacks.Select(PlayerCollection.MakeD2Sack).ToArray();
             if (Sack.Length > 0)
             {
                 Width = Sack[0].Width;
