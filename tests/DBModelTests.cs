@@ -7,6 +7,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Xunit;
 
+// Database.DB, D2Database.DB and TQData's flags are static: the test classes run one after another
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace miderix.Tests
 {
     public class DBModelTests

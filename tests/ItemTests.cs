@@ -11,11 +11,6 @@ using Xunit;
 
 namespace miderix.Tests
 {
-    // Database.DB, D2Database.DB and TQData.IsDiablo2 are static: these tests run alone
-    [CollectionDefinition("Item", DisableParallelization = true)]
-    public class ItemCollection { }
-
-    [Collection("Item")]
     public class ItemTests
     {
         static void Str(BinaryWriter w, string s) { w.Write(s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }

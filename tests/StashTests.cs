@@ -225,8 +225,6 @@ namespace miderix.Tests
         }
     }
 
-    // D2Database is static: these run in D2DataTests' collection (xunit names a class's own collection so), not beside it
-    [Collection("Test collection for miderix.Tests.D2DataTests")]
     public class StashD2Tests : IClassFixture<D2Game>
     {
         readonly D2Game game;
