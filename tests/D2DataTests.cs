@@ -130,7 +130,7 @@ namespace miderix.Tests
             return b.Add(0x1FF, 9).Bytes();
         }
 
-        static byte[] Cat(params object[] parts)
+        internal static byte[] Cat(params object[] parts)
         {
             var ms = new MemoryStream();
             foreach (var p in parts)
@@ -243,7 +243,7 @@ namespace miderix.Tests
         }
 
         // a socketed short sword with a rune in it, both in the stash
-        static byte[][] SocketedSword(bool d2r) => new[]
+        internal static byte[][] SocketedSword(bool d2r) => new[]
         {
             Item(d2r, "ssd", 0, 5, 1, 2, socketsFilled: 1, sockets: 2, strength: 5), Item(d2r, "r01", 6, 0),
         };

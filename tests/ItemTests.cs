@@ -78,7 +78,7 @@ namespace miderix.Tests
         }
 
         // a TQ game folder: a helm (2 bonuses, STR 20, level from records/game/itemcost.dbr), a prefix, texts and the helm's 64x96 bitmap
-        static void TQGame()
+        internal static void TQGame()
         {
             string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             void Put(string path, byte[] data)
@@ -110,28 +110,6 @@ namespace miderix.Tests
             Assert.Equal(("Stronger Helmet", "ArmorProtective_Head", ItemStyle.Rare), (item.Name, item.ItemClass, item.ItemStyle));
             Assert.Equal((2, 3), (item.Width, item.Height));
             Assert.Equal((20, 11), (item.Requirements.STR, item.Requirements.LevelMin)); // level: (10*2 + 2 attributes)/2
-        }
-
-        [Fact]
-        public void ItemFromDBItem_EqualsTheStoredItem()
-        {
-            TQGame();
-            var item = Item.MakeDummyFromGameDB("records/items/helm.dbr", prefixId: "records/affix/strong.dbr");
-            item.Seed = 12345;
-            item.Var1 = 2;
-            // as GameData.CreateDBItemFromSSItem stores it
-            var dbItem = new DBModel.TItem
-            {
-                Name = item.ToString(true, false), Rarity = item.ItemStyle.ToString(), Seed = item.Seed, SetName = item.SetName, Type = item.ItemClass,
-                BaseItemId = item.BaseItemId, PrefixId = item.PrefixID, SuffixId = item.SuffixID, RelicId = item.RelicID, RelicBonusId = item.RelicBonusId,
-                RelicSeed = item.RelicSeed, Var1 = item.Var1, Var2 = item.Var2, AugmentId = item.AugmentId, AugmentSeed = item.AugmentSeed,
-                ModifierId = item.ModifierId, TransmuteId = item.TransmuteId, Unknown = item.Unknown, StackSize = item.StackSize,
-            };
-
-            var again = Item.MakeFromDBItem(dbItem);
-
-            Assert.Equal((item.ToString(true, false), item.BaseItemId, item.PrefixID, item.Seed, item.Var1, item.ItemStyle, item.Width, item.Requirements.LevelMin),
-                (again.ToString(true, false), again.BaseItemId, again.PrefixID, again.Seed, again.Var1, again.ItemStyle, again.Width, again.Requirements.LevelMin));
         }
 
         [Fact]

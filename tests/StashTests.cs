@@ -53,7 +53,7 @@ namespace miderix.Tests
             KeyInt(w, "end_block", -559038242);
         }
 
-        private static byte[] TQStashBytes()
+        internal static byte[] TQStashBytes()
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);

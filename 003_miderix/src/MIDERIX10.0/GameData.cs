@@ -498,6 +498,8 @@ namespace miderix
             dbItem.RelicId = item.RelicID;
             dbItem.RelicBonusId = item.RelicBonusId;
             dbItem.RelicSeed = item.RelicSeed;
+            dbItem.Relic2Id = item.Relic2ID;
+            dbItem.Relic2BonusId = item.Relic2BonusId;
             dbItem.Var1 = item.Var1;
             dbItem.Var2 = item.Var2;
             dbItem.AugmentId = item.AugmentId;

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using DBModel;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using TQVaultData;
+using Xunit;
+
+namespace miderix.Tests
+{
+    // The app's logic under the window. DBHelper's constructor reads the window's controls, so DBHelper is made without it,
+    // with the one field the calls below need, and opens its database as the app does (ChangeDB).
+    public class AppTests
+    {
+        // the app's data files, in the source tree
+        static string AppFile(string name)
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "003_miderix", "src", name)))
+                dir = dir.Parent;
+            return Path.Combine(dir.FullName, "003_miderix", "src", name);
+        }
+
+        static object Field(object o, string name, object value = null)
+        {
+            var f = o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            if (value != null) f.SetValue(o, value);
+            return f.GetValue(o);
+        }
+
+        // a new item database, made from InitiateDB.sql as DB_Create makes it
+        internal static DBHelper NewDB(out string file)
+        {
+            file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db");
+            using (var conn = new SqliteConnection("Data Source=" + file))
+            using (var cmd = conn.CreateCommand())
+            {
+                conn.Open();
+                cmd.CommandText = File.ReadAllText(AppFile("InitiateDB.sql"));
+                cmd.ExecuteNonQuery();
+            }
+            var h = (DBHelper)RuntimeHelpers.GetUninitializedObject(typeof(DBHelper));
+            Field(h, "_queue", new Queue<NTQVQueueItem>());
+            h.ChangeDB(file);
+            return h;
+        }
+
+        internal static List<NTQVQueueItem> Queued(DBHelper h) => ((Queue<NTQVQueueItem>)Field(h, "_queue")).ToList();
+
+        [Fact]
+        public void ItemDB_FromInitiateDB_ItemsAddedFilteredAndDeleted()
+        {
+            var h = NewDB(out string file);
+            var options = new DbContextOptionsBuilder<NTQVContext>().UseSqlite("Data Source=" + file)
+                .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning)).Options;
+            // DBHelperFunc stores the queue this way (it logs to the window on every step, so it cannot run here)
+            using (var db = new NTQVContext(options))
+            {
+                Assert.Empty(db.Database.GetPendingMigrations());
+                var item = new TItem { Name = "Axe", SetName = "", BaseItemId = "records/axe.dbr", Seed = 7, Rarity = "Epic", Dump = new byte[] { 1, 2 },
+                    Relic2Id = "r2", Relic2BonusId = "b2", Var2 = 3, DLC = "gdx1" };
+                item.Bonuses.Add(new TBonus { Name = "offensiveFire", Var = "1", Value = "5" });
+                db.TItems.Add(item);
+                db.TItems.Add(new TItem { Name = "Cap", SetName = "", BaseItemId = "records/cap.dbr", Seed = 8, Rarity = "Common" });
+                db.TSuits.Add(new TSuit { Name = "suit", Items = "{}" });
+                db.SaveChanges();
+            }
+
+            Assert.Equal(2, h.ItemsCount());
+            var epic = h.Items(i => i.Rarity == "Epic").Single();
+            Assert.Equal(new byte[] { 1, 2 }, epic.Dump);
+            Assert.Equal(("gdx1", 3L), (epic.DLC, epic.Var2.Value));
+            Assert.Equal(1, h.ItemsCountExStr("item.Seed > 7"));
+            Assert.Equal("suit", h.Suits().Single().Name);
+            h.AddItem(epic);
+            h.DeleteItem(epic);
+            Assert.Equal(new[] { 1, -1 }, Queued(h).Select(q => q.action));
+
+            using (var db = new NTQVContext(options))
+            {
+                db.TItems.Remove(db.TItems.Include(i => i.Bonuses).Single(i => i.Seed == 7));
+                db.SaveChanges();
+                Assert.Equal(0, db.TBonuses.Count());
+            }
+            Assert.Equal("records/cap.dbr", h.Items().Single().BaseItemId);
+        }
+
+        [Fact]
+        public void VaultMove_StashItemToDBAndBack_KeepsTheItem()
+        {
+            ItemTests.TQGame();
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "winsys.dxg");
+            File.WriteAllBytes(file, StashTests.TQStashBytes());
+            var stash = new Stash("TransferStash", file);
+            stash.LoadFile();
+            var item = Item.MakeDummyFromGameDB("records/items/helm.dbr", prefixId: "records/affix/strong.dbr");
+            item.Seed = 12345;
+            item.Var1 = 2;
+            item.Relic2ID = "records/affix/strong.dbr";
+            var gameData = new GameData("TQ", NewDB(out _), "", "", "", null, null);
+
+            TItem dbItem = gameData.CreateDBItemFromSSItem(item);
+            var again = Item.MakeFromDBItem(dbItem);
+            stash.Sack[0].AddItem(again);
+            stash.Save(file);
+            var reloaded = new Stash("TransferStash", file);
+            reloaded.LoadFile();
+            again = reloaded.Sack[0].GetItem(1);
+
+            Assert.Equal(("Stronger Helmet", "Rare", 20), (dbItem.Name, dbItem.Rarity, dbItem.ReqStr));
+            Assert.Equal((item.ToString(true, false), item.BaseItemId, item.PrefixID, item.Relic2ID, item.Seed, item.Var1, item.ItemStyle, item.Width, item.Requirements.LevelMin),
+                (again.ToString(true, false), again.BaseItemId, again.PrefixID, again.Relic2ID, again.Seed, again.Var1, again.ItemStyle, again.Width, again.Requirements.LevelMin));
+        }
+
+        [Fact]
+        public void AutoGrabber_TakesOnlyItemsMatchingAStoreFilter()
+        {
+            string save = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(save, "Sys"));
+            Directory.CreateDirectory(Path.Combine(save, "MIDERIX"));
+            File.WriteAllText(Path.Combine(save, "MIDERIX", "GrabFilter.xml"), @"<GrabFilter><Filter Type=""STORE""><Item Key=""baseItemID"" Value=""RECORDS\B.DBR""/></Filter>
+                <Filter Type=""SKIP""><Item Key=""baseItemID"" Value=""records\a.dbr""/></Filter></GrabFilter>");
+            if (Database.DB == null)
+                Database.DB = new Database();
+            var gameData = new GameData("TQ", NewDB(out _), "", save, "", null, null);
+            File.WriteAllBytes(gameData.transferStashFile, StashTests.TQStashBytes());
+            gameData.LoadTransferStash();
+            gameData.transferStash.Sack[0].AddItem(new Item { BaseItemId = @"records\b.dbr" });
+            // the grabber's thread, its file check and its log need the window: its filter rule is run alone
+            var grabber = (ThreadGrabItemsFromFiles)RuntimeHelpers.GetUninitializedObject(typeof(ThreadGrabItemsFromFiles));
+            Field(grabber, "_gameData", gameData);
+            grabber.ReloadFilterXML();
+            var isGrabbed = typeof(ThreadGrabItemsFromFiles).GetMethod("IsGrabbed", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.Equal(new[] { false, true }, gameData.transferStash.Sack[0].Select(i => (bool)isGrabbed.Invoke(grabber, new object[] { i })));
+        }
+    }
+
+    [Collection("Test collection for miderix.Tests.D2DataTests")]
+    public class AppD2Tests : IClassFixture<D2Game>
+    {
+        public AppD2Tests(D2Game game) { }
+
+        [Fact]
+        public void D2iFile_ImportedByGameDataAddItems_GoesToTheDBWithItsRune()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sword.d2i");
+            byte[][] sword = D2DataTests.SocketedSword(false);
+            File.WriteAllBytes(file, D2DataTests.Cat(sword));
+            var h = AppTests.NewDB(out _);
+            try
+            {
+                TQData.IsDiablo2 = true;
+                new GameData("D2", h, "", "", "", null, null).AddItems(file, false);
+                var queued = AppTests.Queued(h).Single();
+                var back = Item.MakeFromDBItem(queued.item);
+
+                Assert.Equal((1, "ssd", 2L), (queued.action, queued.item.BaseItemId, queued.item.Var1.Value));
+                Assert.Equal(D2DataTests.Cat(new byte[] { 1, (byte)(2 + sword[0].Length) }, sword[0], sword[1]), queued.item.Dump);
+                Assert.Equal(("ssd", "r01"), (back.BaseItemId, back.D2_InsertedItems.Single().BaseItemId));
+            }
+            finally
+            {
+                TQData.IsDiablo2 = false;
+            }
+        }
+    }
+}
