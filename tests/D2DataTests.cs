@@ -108,7 +108,7 @@ namespace miderix.Tests
         };
 
         // One item as D2Item.read expects it (classic: "JM", 8-bit version; D2R: 3-bit version, Huffman code)
-        static byte[] Item(bool d2r, string code, int location, int storage, int x = 0, int y = 0, int body = 0,
+        internal static byte[] Item(bool d2r, string code, int location, int storage, int x = 0, int y = 0, int body = 0,
             int socketsFilled = -1, int sockets = 0, int quality = 2, int defense = 0, int strength = 0)
         {
             bool simple = socketsFilled < 0;
@@ -274,7 +274,7 @@ namespace miderix.Tests
             Assert.Equal(sss, File.ReadAllBytes(file));
         }
 
-        static byte[] D2RPage(uint gold, params byte[][] items)
+        internal static byte[] D2RPage(uint gold, params byte[][] items)
         {
             var body = Cat(items);
             return Cat(0xAA55AA55u, 1u, 99u, gold, (uint)(68 + body.Length), new byte[44], "JM", (ushort)1, body);

@@ -283,6 +283,37 @@ namespace miderix.Tests
         }
 
         [Fact]
+        public void D2RSharedStash_SavedAndLoaded_KeepsPagesAndPositions()
+        {
+            string file = Path.Combine(game.Dir, "SharedStashSoftCoreV2.d2i");
+            File.WriteAllBytes(file, D2DataTests.Cat(D2DataTests.D2RPage(100, D2DataTests.SocketedSword(true)),
+                D2DataTests.D2RPage(0, D2DataTests.Item(true, "r01", 0, 5, 3, 4))));
+            try
+            {
+                D2Data.D2Database.IsD2R = true;
+                var stash = new Stash("TransferStash", file);
+                Assert.True(stash.LoadFile());
+
+                var item = stash.Sack[0].GetItem(0);
+                stash.Sack[0].RemoveItem(item);
+                item.PositionX = 0;
+                item.PositionY = 5;
+                stash.Sack[1].AddItem(item);
+                stash.Save(file);
+
+                var again = new Stash("TransferStash", file);
+                Assert.True(again.LoadFile());
+                Assert.Equal((2, 0), (again.Sack.Length, again.Sack[0].Count));
+                Assert.Equal("r01@3,4x1;ssd@0,5x1", StashTests.Positions(again.Sack[1]));
+                Assert.Equal("r01", again.Sack[1].GetItem(1).D2_InsertedItems.Single().BaseItemId);
+            }
+            finally
+            {
+                D2Data.D2Database.IsD2R = false;
+            }
+        }
+
+        [Fact]
         public void D2Character_FromBackupZip_LoadsAsPlayerCollection()
         {
             var header = new byte[767];
