@@ -224,7 +224,11 @@ namespace D2Data
         }
         public string GetFriendlyName(string name, string genera = "[ms]")
         {
-            string val = stringsReader.GetValueByName(name);
+            return SelectGenera(stringsReader.GetValueByName(name), genera);
+        }
+        // текст в нужном роде из строки вида "[ms]...[fs]..."
+        public static string SelectGenera(string val, string genera)
+        {
             if (val.IndexOf("[") < 0)
                 return val;
             int posMS = val.IndexOf(genera);
