@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using DBModel;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -88,6 +89,60 @@ namespace miderix.Tests
                 Assert.Equal(0, db.TBonuses.Count());
             }
             Assert.Equal("records/cap.dbr", h.Items().Single().BaseItemId);
+        }
+
+        // DBHelper.FilterItems logs to the window through its dispatcher, which .NET 10's WindowsBase lacks: the app is loaded
+        // once more, beside a WindowsBase stand-in (tests/wpf/WindowsBase) whose dispatcher runs nothing
+        class WpfContext : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name) =>
+                name.Name == "WindowsBase" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "wpf", "WindowsBase.dll"))
+                : name.Name == "miderix" ? LoadFromAssemblyPath(typeof(DBHelper).Assembly.Location) : null;
+        }
+
+        static object WithDispatcher(string file)
+        {
+            var app = new WpfContext().LoadFromAssemblyName(new AssemblyName("miderix"));
+            var h = RuntimeHelpers.GetUninitializedObject(app.GetType("miderix.DBHelper"));
+            Field(h, "_window", RuntimeHelpers.GetUninitializedObject(app.GetType("miderix.MainWindow")));
+            Field(h, "_collectionCalcQueueSpeed", new System.Windows.Controls.Label());
+            Field(h, "_collectionWaitButton", new System.Windows.Controls.Button());
+            Field(h, "_threadRedrawCollectionWaitEvent", new System.Threading.ManualResetEvent(false));
+            Field(h, "_logger", NLog.LogManager.CreateNullLogger());
+            h.GetType().GetMethod("ChangeDB").Invoke(h, new object[] { file });
+            return h;
+        }
+
+        [Fact]
+        public void DBFilter_RequirementEqualToTheCharacters_AndDecimalBonus_UnderDotCulture()
+        {
+            NewDB(out string file);
+            using (var db = new NTQVContext(new DbContextOptionsBuilder<NTQVContext>().UseSqlite("Data Source=" + file).Options))
+            {
+                foreach (var (name, str, value) in new[] { ("Helm", 20L, "12.5"), ("Cap", 21L, "14"), ("Hood", 10L, "13.5") })
+                {
+                    var item = new TItem { Name = name, SetName = "", BaseItemId = name, Rarity = "Epic", Type = "Head", ReqStr = str };
+                    item.Bonuses.Add(new TBonus { Name = "characterStrength", Value = value });
+                    db.TItems.Add(item);
+                }
+                db.SaveChanges();
+            }
+            var h = WithDispatcher(file);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+            try
+            {
+                Func<string, IEnumerable<string>> filter = min => ((List<TItem>)h.GetType().GetMethod("FilterItems").Invoke(h, new object[] { "",
+                    new Dictionary<string, string> { { "characterStrength", min } }, null, 1,
+                    new NTQVIRequirements { LevelMax = 100, STR = 20 }, "", "", "" })).Select(i => i.Name);
+
+                Assert.Equal(new[] { "Helm", "Hood" }, filter("12.5"));
+                Assert.Equal(new[] { "Hood" }, filter("13"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

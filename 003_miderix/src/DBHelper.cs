@@ -322,7 +322,7 @@ namespace miderix
 						else if (attrFilterType == 1)   //Condition: Bonus EXISTS IN item.Bonuses list AND Bonus.Value >= filterBonuses[bonusname]
 						{
 							double valueAttr = 0;
-							double.TryParse(item.Value.Replace(".", ","), out valueAttr);
+							double.TryParse(item.Value.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out valueAttr);
 
 							double value2Check = 0;
 							if (first)
@@ -330,7 +330,7 @@ namespace miderix
 								if (valueAttr > 0)
 									bonuses = bonuses.Where(i =>
 										(i.Name.ToUpperInvariant() + (i.Var!=null ? i.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant()) &&
-										((Double.TryParse(i.Value.Replace(".", ","), out value2Check)?value2Check:99999) >= valueAttr)
+										((Double.TryParse(i.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2Check)?value2Check:99999) >= valueAttr)
                                         ).ToList();
 								else
 									bonuses = bonuses.Where(i =>
@@ -346,7 +346,7 @@ namespace miderix
 									itemsToReturn = itemsToReturn.Where(i =>
 									   i.Bonuses.Where(b =>
 										   (b.Name.ToUpperInvariant() + (b.Var != null ? b.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant() &&
-										   ((Double.TryParse(b.Value.Replace(".", ","), out value2Check)?value2Check:99999) >= valueAttr))
+										   ((Double.TryParse(b.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2Check)?value2Check:99999) >= valueAttr))
 									   ).Any()
                                    ).ToList();
 								else
@@ -382,7 +382,7 @@ namespace miderix
 				int istr = reqs.STR == 0 ? 9999 : reqs.STR;
 				int idex = reqs.DEX == 0 ? 9999 : reqs.DEX;
 				int iint = reqs.INT == 0 ? 9999 : reqs.INT;
-				itemsToReturn = itemsToReturn.Where(a => a.ReqLvl >= reqs.LevelMin && a.ReqLvl <= reqs.LevelMax && a.ReqStr < istr && a.ReqDex < idex && a.ReqInt < iint).ToList();
+				itemsToReturn = itemsToReturn.Where(a => a.ReqLvl >= reqs.LevelMin && a.ReqLvl <= reqs.LevelMax && a.ReqStr <= istr && a.ReqDex <= idex && a.ReqInt <= iint).ToList();
 				setName = setName.Replace("\\", "/");
 				foreach (var item in itemsToReturn)
 				{
@@ -1257,7 +1257,7 @@ namespace miderix
 			Thread.Sleep(0);
 			lock (_DB)
 			{
-				var dbis = _DB.TItems
+				var dbis = _DB.TItems.AsEnumerable()
 					.GroupBy(i => new { i.BaseItemId, i.Seed, i.PrefixId, i.SuffixId, i.ModifierId, i.Unknown, i.AugmentSeed })
 					.Select(group => group.First())
 					.ToList();

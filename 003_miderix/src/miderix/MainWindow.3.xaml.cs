@@ -509,12 +509,13 @@ namespace miderix {
 			if (result == System.Windows.Forms.DialogResult.OK) {
 				List<string> list = dialog.FileNames.ToList();
 				int total = dbHelper.Items().Count();
+				bool asTQ = cbImportFromD2I.SelectedIndex == 1 && CurrentGame == "TQ";
 
 				Thread thread = new Thread(delegate () {
 					int count = 1, lcount = list.Count;
 					foreach (string fname in list) {
 						fdImportFromD2ILog.Dispatcher.BeginInvoke(new Action(() => fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run(count.ToString() + "/" + lcount.ToString() + ": " + fname.Substring(fname.LastIndexOf('\\') + 2))))));
-						NTQVGameData.AddItems(fname, cbImportFromD2I.SelectedIndex == 1 && CurrentGame == "TQ");
+						NTQVGameData.AddItems(fname, asTQ);
 						count++;
 					}
 					fdImportFromD2ILog.Dispatcher.BeginInvoke(new Action(() => fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run("Импортировано " + (dbHelper.Items().Count() - total).ToString() + " предметов")))));

@@ -603,6 +603,59 @@ namespace miderix
             ClearSelection();
         }
 
+        // предметы суты: TSuit.Items = JSON { "X,Y": TItem }
+        private IEnumerable<Item> SuitItems(TSuit suit)
+        {
+            foreach (var p in JsonConvert.DeserializeObject<Dictionary<string, TItem>>(suit.Items))
+            {
+                Item item = Item.MakeFromDBItem(p.Value);
+                item.PositionX = int.Parse(p.Key.Split(',')[0]);
+                item.PositionY = int.Parse(p.Key.Split(',')[1]);
+                yield return item;
+            }
+        }
+
+        private void cbSuits_Changed(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            TSuit suit = cbSuits.SelectedItem as TSuit;
+            if (suit == null && (cbSuits.Text == "" || dpSuitsGrid.Visibility == Visibility.Visible)) return;
+            PrepareSuitGrid();
+            ActiveTransferStashGrid = SuitsGrid;
+            if (suit != null)
+                foreach (Item item in SuitItems(suit))
+                    CreateItemCanvas(item, SuitsGrid);
+            dpSuitsGrid.Visibility = Visibility.Visible;
+            ToggleItemActionBlocks();
+        }
+
+        private void butSuitSave_Click(object sender, RoutedEventArgs e)
+        {
+            if (dpSuitsGrid.Visibility != Visibility.Visible) return;
+            var items = SuitsGrid.Children.OfType<Canvas>().Select(c => GetLinkedNTQItem(c))
+                .ToDictionary(i => i.PositionX + "," + i.PositionY, i => NTQVGameData.CreateDBItemFromSSItem(i));
+            dbHelper.AddItem(new TSuit() { Name = cbSuits.Text, Items = JsonConvert.SerializeObject(items) });
+        }
+
+        private void lvDBSuitList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            e.Handled = true;
+            _selectedSuitDBID = lvDBSuitList.SelectedItem == null ? -1 : (lvDBSuitList.SelectedItem as TSuit).Id;
+            ToggleItemActionBlocks();
+        }
+
+        private void butCopySuit2Stash_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (Item item in SuitItems(lvDBSuitList.SelectedItem as TSuit))
+            {
+                CreateItemCanvas(item, ActiveTransferStashGrid);
+                NTQVGameData.transferStash.Sack[int.Parse(ActiveTransferStashGrid.Tag.ToString())].AddItem(item);
+            }
+            NTQVGameData.f_StashModified = true;
+            NTQVGameData.SaveAllModifiedStashes();
+            ToggleItemActionBlocks();
+        }
+
         private void cbBuilderLocalCharacters_DropDownOpened(object sender, EventArgs e)
         {
             NTQVGameData.CollectCharacterSaveFilesList(cbBuilderLocalCharacters, null);

@@ -9,4 +9,24 @@ namespace System.Windows.Controls
     public class Label
     {
     }
+
+    public class Button
+    {
+    }
+}
+
+// MainWindow's base and interface (AppTests.WithDispatcher makes a window for DBHelper)
+namespace System.Windows
+{
+    public class Window
+    {
+    }
+}
+
+namespace System.Windows.Markup
+{
+    public interface IStyleConnector
+    {
+        void Connect(int connectionId, object target);
+    }
 }
