@@ -77,7 +77,7 @@ namespace miderix.Tests
             return ms.ToArray();
         }
 
-        // a TQ game folder: a helm (2 bonuses, STR 20, level from records/game/itemcost.dbr), a prefix, texts and the helm's 64x96 bitmap
+        // a TQ game folder: a helm (4 bonuses, STR 20, level from records/game/itemcost.dbr), a prefix, texts and the helm's 64x96 bitmap
         internal static void TQGame()
         {
             string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -89,10 +89,12 @@ namespace miderix.Tests
             Put("Database/database.arz", Arz(
                 ("records/items/helm.dbr", "ArmorProtective_Head", new object[] { "Class", "ArmorProtective_Head", "description", "tagHelm",
                     "itemClassification", "Rare", "bitmap", "Items/helm.tex", "itemLevel", 10, "strengthRequirement", 20,
-                    "characterStrength", 5.0f, "defensiveProtection", 30 }),
+                    "characterStrength", 5.0f, "defensiveProtection", 30, "offensivePhysicalMin", 10, "defensiveFire", 15.5f }),
                 ("records/affix/strong.dbr", "LootRandomizer", new object[] { "lootRandomizerName", "tagStrong", "characterLife", 10 }),
                 ("records/game/itemcost.dbr", "ItemCost", new object[] { "headLevelEquation", "(itemLevel*2+totalAttCount)/2" })));
-            string text = "tagHelm=[fs]Helmet\r\ntagStrong=[ms]Strong[fs]Stronger\r\ncharacterStrength=Strength\r\ndefensiveProtection=Armor\r\n";
+            // bonus texts by the game's tags: defensiveProtection -> DefenseAbsorptionProtection, offensivePhysical -> DamageBasePhysical, defensiveFire -> DefenseFire
+            string text = "tagHelm=[fs]Helmet\r\ntagStrong=[ms]Strong[fs]Stronger\r\ncharacterStrength=Strength\r\nDefenseAbsorptionProtection=Armor\r\n" +
+                "DamageBasePhysical=Physical Damage\r\nDefenseFire=Fire Resistance\r\n";
             Put("Text/Text_EN.arc", Arc(("x.txt", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(text)).ToArray())));
             Put("Resources/Items.arc", Arc(("helm.tex", Tex(64, 96))));
             TQData.IsDiablo2 = false;
@@ -109,11 +111,11 @@ namespace miderix.Tests
 
             Assert.Equal(("Stronger Helmet", "ArmorProtective_Head", ItemStyle.Rare), (item.Name, item.ItemClass, item.ItemStyle));
             Assert.Equal((2, 3), (item.Width, item.Height));
-            Assert.Equal((20, 11), (item.Requirements.STR, item.Requirements.LevelMin)); // level: (10*2 + 2 attributes)/2
+            Assert.Equal((20, 12), (item.Requirements.STR, item.Requirements.LevelMin)); // level: (10*2 + 4 attributes)/2
         }
 
         [Fact]
-        public void Attributes_OfItemWithTwoBonuses_ListBoth()
+        public void Attributes_OfItemWithBonuses_ShowTheGameTexts()
         {
             TQGame();
             var item = Item.MakeDummyFromGameDB("records/items/helm.dbr");
@@ -122,7 +124,9 @@ namespace miderix.Tests
 
             Assert.Contains("Strength: 5", html);
             Assert.Contains("Armor: 30", html);
-            Assert.Equal(new[] { "characterStrength=5", "defensiveProtection=30" }, item.Bonuses.Select(b => b.Name + b.Var + "=" + b.Value).OrderBy(s => s));
+            Assert.Contains("Physical Damage Min: 10", html);
+            Assert.Contains("Fire Resistance: 15.5", html);
+            Assert.Equal(new[] { "characterStrength=5", "defensiveFire=15.5", "defensiveProtection=30", "offensivePhysicalMin=10" }, item.Bonuses.Select(b => b.Name + b.Var + "=" + b.Value).OrderBy(s => s));
         }
 
         [Fact]

@@ -94,8 +94,10 @@ namespace miderix.Tests
             var text = Encoding.UTF8.GetBytes("# items\ntagSword=[ms]Меч[fs]Сабля\ntagPlain=Plain\n");
             var root = GameFolder(
                 ("database/database.arz", Arz(true, ("records/items/sword.dbr", "WeaponMelee_Sword", new (short, string, object[])[] { (2, "itemNameTag", new object[] { "tagSword" }) }))),
-                ("gdx1/database/GDX1.arz", Arz(true, ("records/items/gdx1/ring.dbr", "ArmorJewelry_Ring", new (short, string, object[])[] { (0, "levelRequirement", new object[] { 50 }) }))),
-                ("resources/text_en.arc", Arc(true, ("tags_items.txt", text))));
+                ("gdx1/database/GDX1.arz", Arz(true, ("records/items/gdx1/ring.dbr", "ArmorJewelry_Ring", new (short, string, object[])[] {
+                    (0, "levelRequirement", new object[] { 50 }), (2, "itemNameTag", new object[] { "tagRing" }) }))),
+                ("resources/text_en.arc", Arc(true, ("tags_items.txt", text))),
+                ("gdx1/resources/text_en.arc", Arc(true, ("tagsgdx1_items.txt", Encoding.UTF8.GetBytes("tagRing=Ring of the Expansion\n")))));
             var db = new Database();
             db.LoadDBFile(3, Path.Combine(root, "resources/text_en.arc"));
             return db;
@@ -143,7 +145,9 @@ namespace miderix.Tests
         {
             var db = GD();
             Assert.Equal("tagSword", db.GetRecordFromFile("records/items/sword.dbr").GetString("itemNameTag", 0));
-            Assert.Equal(50, db.GetRecordFromFile("RECORDS\\ITEMS\\GDX1\\RING.DBR", cache: false).GetInt32("levelRequirement"));
+            var ring = db.GetRecordFromFile("RECORDS\\ITEMS\\GDX1\\RING.DBR", cache: false);
+            Assert.Equal(50, ring.GetInt32("levelRequirement"));
+            Assert.Equal("Ring of the Expansion", db.GetFriendlyName(ring.GetString("itemNameTag")));
             Assert.Equal(new[] { "RECORDS\\ITEMS\\SWORD.DBR", "RECORDS\\ITEMS\\GDX1\\RING.DBR" }, db.ArzFileCollection.GetKeyDict("ITEMS").Keys);
             Assert.Equal("GDX1", db.GetItemDLCTag("records/items/gdx1/ring.dbr"));
             Assert.Null(db.GetItemDLCTag("records/items/sword.dbr"));
