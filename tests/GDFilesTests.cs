@@ -108,6 +108,85 @@ namespace miderix.Tests
             Assert.Throws<ArgumentException>(() => new CGDFormulasFile(path).read());
         }
 
+        // шифрование по публичному описанию quests.gdd (decryptquests.cc с lost.org.uk, gd-edit gdd_reader.clj):
+        // в файле seed ^ 0x55555555; таблица k = rotr(k, 1) * 39916801; значение XOR ключ, затем ключ ^= table[байт файла];
+        // длина блока и 0 в конце блока - XOR ключ без смены ключа
+        class GddBytes
+        {
+            public List<byte> Bytes = new List<byte>();
+            uint key;
+            uint[] table = new uint[256];
+
+            public GddBytes(uint seed)
+            {
+                Bytes.AddRange(BitConverter.GetBytes(seed ^ 0x55555555));
+                key = seed;
+                for (int i = 0; i < 256; i++)
+                    table[i] = seed = ((seed >> 1) | (seed << 31)) * 39916801;
+            }
+
+            void Put(byte[] raw, bool keepKey = false)
+            {
+                Bytes.AddRange(raw);
+                if (!keepKey) foreach (byte b in raw) key ^= table[b];
+            }
+
+            public void Int(uint v, bool keepKey = false) { Put(BitConverter.GetBytes(v ^ key), keepKey); }
+
+            public void Byte(byte v) { Put(new[] { (byte)(v ^ key) }); }
+
+            public void Uid() { for (byte i = 0; i < 16; i++) Byte(i); }
+
+            public void Block(uint id, Action body)
+            {
+                Int(id);
+                int at = Bytes.Count;
+                uint lenKey = key;
+                Bytes.AddRange(new byte[4]);
+                body();
+                byte[] len = BitConverter.GetBytes((uint)(Bytes.Count - at - 4) ^ lenKey);
+                for (int i = 0; i < 4; i++) Bytes[at + i] = len[i];
+                Int(0, true);
+            }
+        }
+
+        [Fact]
+        public void Quests_MadeFile_ListsDoneQuests()
+        {
+            // квест 1A2B3C4D: обе задачи в состоянии 3; квест 0BADF00D: одна задача ещё в состоянии 2
+            var f = new GddBytes(0x2468ACE1);
+            f.Int(0x58545351);
+            f.Int(0);
+            f.Uid();
+            f.Block(10, () => { f.Int(2); f.Int(1); f.Int(3); foreach (char c in "tok") f.Byte((byte)c); });
+            f.Block(11, () =>
+            {
+                f.Int(3);
+                f.Int(2);
+                foreach (var quest in new[] { new uint[] { 0x1A2B3C4D, 3, 3 }, new uint[] { 0x0BADF00D, 3, 2 } })
+                {
+                    f.Int(quest[0]);
+                    f.Uid();
+                    f.Block(0, () =>
+                    {
+                        f.Int(2);
+                        for (int t = 1; t < 3; t++)
+                        {
+                            f.Int((uint)t);
+                            f.Uid();
+                            f.Block(0, () => { f.Int(quest[t]); f.Byte(1); f.Int(7); });
+                        }
+                    });
+                }
+            });
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, f.Bytes.ToArray());
+
+            var file = new CGDQuestFile(path);
+            file.Read();
+            Assert.Equal(new List<string> { "1A2B3C4D" }, file.DoneQuests);
+        }
+
         [Fact]
         public void Gds_TwoItems_RoundTrip()
         {

@@ -147,8 +147,16 @@ namespace miderix
         // квесты персонажа: счетчики выполненных по актам
         private void LoadCharacterQuests()
         {
+            // quests.gdd выбранной сложности из папки персонажа
+            string file = System.IO.Path.Combine(NTQVGameData.Path2Save, "main", "_" + (cbMentorSelectCharacter.SelectedItem as CharacterDescInfo).Name,
+                "levels_world001.map", (cbMentorSelectDifficulty.SelectedItem as ComboBoxItem).Content.ToString(), "quests.gdd");
+            questFile = new CGDQuestFile(file);
+            if (System.IO.File.Exists(file)) questFile.Read();
             foreach (TreeViewItem tviAct in tvQuests.Items)
             {
+                foreach (TreeViewItem tviQst in tviAct.Items)
+                    if (questFile.DoneQuests.Contains(tviQst.Tag.ToString().ToUpperInvariant()))
+                        ((tviQst.Header as DockPanel).Children.OfType<Label>().First().Content as Image).Source = imageCheckIn;
                 int done = tviAct.Items.OfType<TreeViewItem>()
                     .Count(q => ((q.Header as DockPanel).Children.OfType<Label>().First().Content as Image).Source == imageCheckIn);
                 (tviAct.Header as StackPanel).Children.OfType<Label>().ElementAt(1).Content = "(" + done + "/" + tviAct.Items.Count + ")";
