@@ -29,7 +29,7 @@ namespace miderix.Tests
 
         static object Field(object o, string name, object value = null)
         {
-            var f = o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            var f = o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (value != null) f.SetValue(o, value);
             return f.GetValue(o);
         }
@@ -142,6 +142,28 @@ namespace miderix.Tests
             finally
             {
                 System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        // the collection files shipped in Collections\ (the app's output): one group a collection tab, named by the tab's tag
+        [Fact]
+        public void Collections_ShippedFiles_GiveEveryTabItsGroup()
+        {
+            NewDB(out string file);
+            string[] tqgd = { "Weapon-Epic", "Weapon-Legendary", "Armor-Epic", "Armor-Legendary", "Jewelry-Epic", "Jewelry-Legendary", "Artifacts/Formulas/Components-Legendary" };
+            foreach (var (game, tags) in new[] { ("TQ", tqgd), ("GD", tqgd),
+                ("D2", new[] { "Weapon-Unique", "Weapon-SetItem", "Armor-Unique", "Armor-SetItem", "Misc-Unique", "Misc-SetItem" }) })
+            {
+                var h = WithDispatcher(file);
+                Field(h, "_gameName", game);
+                Field(h, "CollectionXML", System.Xml.Linq.XDocument.Parse("<Root/>"));
+                Field(h, "FormulasCollection1", new Dictionary<string, Dictionary<string, string>>());
+                var collection = (Dictionary<string, Dictionary<string, Dictionary<string, Dictionary<string, object>>>>)
+                    Field(h, "ItemCollection", new Dictionary<string, Dictionary<string, Dictionary<string, Dictionary<string, object>>>>());
+                h.GetType().GetMethod("PrepareCollections", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h, null);
+
+                Assert.Equal(tags.Concat(new[] { "SETS", "FORMULAS" }).OrderBy(t => t), collection.Keys.OrderBy(t => t));
+                Assert.Equal(0, collection[tags[0]][""][""]["Total"]);
             }
         }
 

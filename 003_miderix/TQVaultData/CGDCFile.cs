@@ -170,7 +170,7 @@ namespace TQVaultData
     public class GDCharacterInfo : GDPart
     {
         public byte isInMainQuest, hasBeenInGame, difficulty, greatestDifficulty;
-        public uint money;
+        public uint money { get; set; }
         public byte greatestSurvivalDifficulty;
         public uint currentTribute;
         public byte compassState, skillWindowShowHelp, weaponSwapActive, weaponSwapEnabled;
@@ -217,7 +217,12 @@ namespace TQVaultData
 
     public class GDCharacterBio : GDPart
     {
-        public uint level, experience, attributePointsUnspent, skillPointsUnspent, devotionPointsUnspent, totalDevotionUnlocked;
+        public uint level, totalDevotionUnlocked;
+        // свойства: их правит страница конструктора (привязки dpBuilderCharacterData)
+        public uint experience { get; set; }
+        public uint attributePointsUnspent { get; set; }
+        public uint skillPointsUnspent { get; set; }
+        public uint devotionPointsUnspent { get; set; }
         public float physique, cunning, spirit, health, energy;
 
         public GDCharacterBio() { id = 2; version = 8; }

@@ -37,6 +37,9 @@ namespace miderix
             string key = itemId != "" ? itemId : (group != "" ? group : type);
             if (itemId != "" && type.EndsWith("-SetItem")) key = "SI_" + itemId;
             if (itemId != "" && type.EndsWith("-Unique")) key = "UI_" + itemId;
+            if (key == type && !_itemUICountLabels.ContainsKey(key)) // TQ/GD: счетчик в заголовке вкладки с этим тегом
+                return CollectionTabControl.Items.OfType<TabItem>().Where(t => type.Equals(t.Tag))
+                    .Select(t => (UIElement)(t.Header as StackPanel).Children.OfType<Label>().Last()).ToList();
             return _itemUICountLabels.ContainsKey(key) ? _itemUICountLabels[key] : null;
         }
 

@@ -13,6 +13,17 @@ namespace miderix
 {
     public partial class MainWindow : Window
     {
+        // страница сборника строится при выборе вкладки, по её тегу (теги ставит tabControl_SelectionChanged, case 1)
+        private void CollectionTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            e.Handled = true;
+            var tab = CollectionTabControl.SelectedItem as TabItem;
+            if (!e.OriginalSource.Equals(CollectionTabControl) || tab == null || tab.Tag == null) return;
+            if (tab.Tag.ToString() == "SETS") CreateSetCollectionPan("SETS");
+            else if (tab.Tag.ToString() == "FORMULAS") CreateFormulasCollectionPan();
+            else CreateCollectionItemsPan(tab.Tag.ToString());
+        }
+
         private void CreateSetCollectionPan(string tabtag)
         {
             var tab = CollectionTabControl.Items.OfType<TabItem>().Where(ti => ti.Tag.ToString() == tabtag).First();
