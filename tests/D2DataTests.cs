@@ -2,12 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using D2Data;
 using Xunit;
 
 namespace miderix.Tests
 {
+    static class CodePages
+    {
+        // the game's .tbl text is Windows-1252: built into net48, on .NET 10 (where the tests run) served by this provider
+        [ModuleInitializer]
+        internal static void Register() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
+
     // A classic game folder of loose files, built once: D2Database and its caches are static.
     public class D2Game
     {
@@ -20,15 +28,16 @@ namespace miderix.Tests
             D2Database.IsD2R = false;
             Put(@"data\local\use", new byte[] { 0 });
             Put(@"data\local\lng\ENG\string.tbl", D2DataTests.Tbl("ModStr1a", "to Strength", "Hiquality", "High Quality"));
-            Put(@"data\local\lng\ENG\expansionstring.tbl", D2DataTests.Tbl("GemXp3", "[ms]Weapons[fs]Armes"));
-            Put(@"data\local\lng\ENG\patchstring.tbl", D2DataTests.Tbl("Hiquality", "Superior"));
+            Put(@"data\local\lng\ENG\expansionstring.tbl", D2DataTests.Tbl("GemXp3", "[ms]Weapons[fs]Armes d\u0092hast"));
+            Put(@"data\local\lng\ENG\patchstring.tbl", D2DataTests.Tbl("Hiquality", "\u00FFc4Superior"));
             Put(@"data\global\excel\storepage.bin", Bin(4, R(0, "armo"), R(0, "weap"), R(0, "misc")));
             // item types: 0 none, 1 tors (armor page), 2 swor (weapon page), 3 rune (misc page)
             Put(@"data\global\excel\ItemTypes.bin", Bin(228, R(0, "none", 34, (byte)255), R(0, "tors", 34, (byte)0),
                 R(0, "swor", 34, (byte)1), R(0, "rune", 34, (byte)2)));
-            Put(@"data\global\excel\Armor.bin", Bin(428, R(128, "qui", 204, 8, 208, 11, 286, (ushort)1)));
-            Put(@"data\global\excel\Weapons.bin", Bin(428, R(128, "ssd", 254, (byte)2, 255, (byte)7, 286, (ushort)2)));
-            Put(@"data\global\excel\Misc.bin", Bin(428, R(128, "r01", 286, (ushort)3)));
+            // classic item records are 424 bytes (0x1A8)
+            Put(@"data\global\excel\Armor.bin", Bin(424, R(128, "qui", 204, 8, 208, 11, 286, (ushort)1)));
+            Put(@"data\global\excel\Weapons.bin", Bin(424, R(128, "ssd", 254, (byte)2, 255, (byte)7, 286, (ushort)2)));
+            Put(@"data\global\excel\Misc.bin", Bin(424, R(128, "r01", 286, (ushort)3), R(128, "r02", 286, (ushort)3)));
             // stats: 0 strength (8 bits, +32), 31 defense (11 bits, +10), 72/73 durability (8 bits)
             Put(@"data\global\excel\ItemStatCost.bin", Bin(324,
                 R(0, (ushort)0, 25, (byte)8, 26, (byte)8, 28, 32, 32, 32, 52, (ushort)67, 54, (byte)1, 55, (byte)1, 56, (ushort)0),
@@ -40,9 +49,12 @@ namespace miderix.Tests
             inv[24] = R(16, (byte)6, 17, (byte)8);
             Put(@"data\global\excel\inventory.bin", Bin(18, inv));
             D2Database.DB = new D2Database(new Dictionary<string, string>(), null, null);
-            D2Database.DB.LoadDBFiles();
-            foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY" })
-                D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
+            for (int load = 0; load < 2; load++) // twice, as when the user switches D2 -> TQ -> D2
+            {
+                D2Database.DB.LoadDBFiles();
+                foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY" })
+                    D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
+            }
         }
 
         // LoadFile looks for GamePath + "\" + name (on Linux one file name with backslashes)
@@ -142,7 +154,7 @@ namespace miderix.Tests
             return ms.ToArray();
         }
 
-        // classic string table: key, value pairs; string i gets index i
+        // classic string table: key, value pairs; string i gets index i; a value is 8-bit text, one byte per char (below 256)
         public static byte[] Tbl(params string[] kv)
         {
             int n = kv.Length / 2, start = 21 + 2 * n + 17 * n;
@@ -151,7 +163,7 @@ namespace miderix.Tests
             var w = new BinaryWriter(entries);
             for (int i = 0; i < n; i++)
             {
-                byte[] key = Encoding.ASCII.GetBytes(kv[2 * i] + "\0"), val = Encoding.ASCII.GetBytes(kv[2 * i + 1] + "\0");
+                byte[] key = Encoding.ASCII.GetBytes(kv[2 * i] + "\0"), val = Encoding.Latin1.GetBytes(kv[2 * i + 1] + "\0");
                 w.Write((byte)1); w.Write((ushort)i); w.Write(0);
                 w.Write((uint)(start + data.Length)); w.Write((uint)(start + data.Length + key.Length)); w.Write((ushort)val.Length);
                 data.Write(key); data.Write(val);
@@ -178,8 +190,8 @@ namespace miderix.Tests
             var db = D2Database.DB;
             Assert.Equal("8", db.GetRow("AMW", "qui")["minac"]);
             Assert.Equal("swor", db.ItemType("ssd"));
-            Assert.Equal(new[] { "qui", "ssd", "r01" }, db.GetList("AMW"));
-            Assert.Equal(new[] { "r01" }, db.GetList("AMW", r => r.Value["type"] == "rune"));
+            Assert.Equal(new[] { "qui", "ssd", "r01", "r02" }, db.GetList("AMW"));
+            Assert.Equal(new[] { "r01", "r02" }, db.GetList("AMW", r => r.Value["type"] == "rune"));
             Assert.True(db.IsType("qui", "Armor"));
             Assert.Equal("Weapon", db.ItemStorePageName("ssd"));
             Assert.Equal("6", db.GetRow("INVENTORY", 24)["gridX"]);
@@ -198,8 +210,8 @@ namespace miderix.Tests
         {
             var db = D2Database.DB;
             Assert.Equal("to Strength", db.GetFriendlyName(0));
-            Assert.Equal("Superior", db.GetFriendlyName("Hiquality")); // patchstring.tbl is looked at first
-            Assert.Equal("Armes", db.GetFriendlyName("GemXp3", "[fs]"));
+            Assert.Equal("ÿc4Superior", db.GetFriendlyName("Hiquality")); // patchstring.tbl is looked at first; FF = ÿ
+            Assert.Equal("Armes d’hast", db.GetFriendlyName("GemXp3", "[fs]")); // Windows-1252: 92 = ’
             Assert.Equal("Weapons", db.GemTargetDesc(0));
         }
 
@@ -261,11 +273,12 @@ namespace miderix.Tests
         public void PlugYStashReadsAndWritesBack()
         {
             var sword = SocketedSword(false);
-            var sss = Cat("SSS\0", "02", 777u, 2u, "ST", 0u, "P1\0", "JM", (ushort)1, sword[0], sword[1],
-                "ST", 0u, "\0", "JM", (ushort)1, Item(false, "r01", 0, 5, 9, 9));
+            // shared stash pages: flags bit 0 shared, bit 1 index page
+            var sss = Cat("SSS\0", "02", 777u, 2u, "ST", 1u, "P1\0", "JM", (ushort)1, sword[0], sword[1],
+                "ST", 3u, "\0", "JM", (ushort)1, Item(false, "r01", 0, 5, 9, 9));
             var s = new CSSSFile(new MemoryStream(sss));
             s.read();
-            Assert.Equal((777u, 2, "P1"), (s.sharedGold, s.sacks.Count, s.sacks[0].pageName));
+            Assert.Equal((777u, 2, "P1", 1, 3), (s.sharedGold, s.sacks.Count, s.sacks[0].pageName, s.sacks[0].flags, s.sacks[1].flags));
             Assert.Equal("r01", s.sacks[0].items.Single().InsertedItems.Single().itemCode);
             Assert.Equal((9f, 9f), (s.sacks[1].items.Single().xOffset, s.sacks[1].items.Single().yOffset));
 

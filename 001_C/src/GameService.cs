@@ -649,9 +649,10 @@ namespace D2Data
                     int offset = 2;
 
                     long lastPos = reader.ms.Position;
-                    string flags = reader.read_str(4);
+                    reader.read_str0();
+                    signature = reader.read_str(2);
                     reader.ms.Position = lastPos;
-                    if (flags == "")
+                    if (signature != "JM")
                     {
                         pg.flags = (int)reader.read_DWORD();
                         offset += 4;

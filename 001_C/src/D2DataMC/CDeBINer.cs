@@ -253,8 +253,8 @@ namespace D2Data
                 _xlsData[xlsName][key]["hellupgrade"] = ParseString(reader.ReadChars(4));
                 _xlsData[xlsName][key]["permstoreitem"] = reader.ReadByte().ToString();
                 _xlsData[xlsName][key]["multibuy"] = reader.ReadByte().ToString();
-                string junkData = ParseString(reader.ReadChars(6));//should be junk at this point
-                Console.WriteLine("AMW[" + key + "]----" + _xlsData[xlsName][key]["code"] + junkData);
+                reader.BaseStream.Position = pos + rectSize;
+                Console.WriteLine("AMW[" + key + "]----" + _xlsData[xlsName][key]["code"]);
             }
         }
         void ParseSets(BinaryReader reader, string xlsName) {                                           /// SETS.TXT

@@ -58,7 +58,7 @@ namespace D2Data
             }
             else
             {
-                var br = LoadFile(@"data\local\use", cashIt: true);
+                var br = LoadFile(@"data\local\use", cashIt: false);
                 int lanID = br.ReadByte();
                 br.Close();
                 if (lanID == 1) return "ESP";
@@ -88,6 +88,7 @@ namespace D2Data
             string fullpath = GamePath + "\\" + fileName;
             if (_filesCache.ContainsKey(fullpath))
             {
+                _filesCache[fullpath].BaseStream.Position = 0;
                 return _filesCache[fullpath];
             }
             else if (File.Exists(fullpath))

@@ -103,7 +103,7 @@ namespace D2Data {
                 mreader.BaseStream.Seek((long)position, SeekOrigin.Begin);
                 string keyname = System.Text.Encoding.ASCII.GetString(mreader.ReadBytes((int)keynamelenght), 0, (int)keynamelenght);
                 byte[] sb = mreader.ReadBytes(entries[(int)tfi.fTBLStringIndicies[i]].valueLength);
-                string keyvalue = System.Text.Encoding.UTF8.GetString(sb, 0, entries[(int)tfi.fTBLStringIndicies[i]].valueLength);
+                string keyvalue = System.Text.Encoding.GetEncoding(1252).GetString(sb, 0, entries[(int)tfi.fTBLStringIndicies[i]].valueLength);
                 tfi.fList.Add(tfi.fStartIndex + i, new KeyValuePair<string, string>(keyname.Replace("\0", ""), keyvalue.Replace("\0", "")));
             }
             if (fFiles == null)
