@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using D2Data;
@@ -31,28 +32,51 @@ namespace miderix.Tests
             Put(@"data\local\lng\ENG\expansionstring.tbl", D2DataTests.Tbl("GemXp3", "[ms]Weapons[fs]Armes d\u0092hast"));
             Put(@"data\local\lng\ENG\patchstring.tbl", D2DataTests.Tbl("Hiquality", "\u00FFc4Superior"));
             Put(@"data\global\excel\storepage.bin", Bin(4, R(0, "armo"), R(0, "weap"), R(0, "misc")));
-            // item types: 0 none, 1 tors (armor page), 2 swor (weapon page), 3 rune (misc page)
+            // item types: 0 none, 1 tors (armor page), 2 swor (weapon page), 3 rune (misc page), 4 ring (misc, pictures @36 + 32 * n)
             Put(@"data\global\excel\ItemTypes.bin", Bin(228, R(0, "none", 34, (byte)255), R(0, "tors", 34, (byte)0),
-                R(0, "swor", 34, (byte)1), R(0, "rune", 34, (byte)2)));
+                R(0, "swor", 34, (byte)1), R(0, "rune", 34, (byte)2), R(0, "ring", 34, (byte)2, 68, "invrin2")));
             // classic item records are 424 bytes (0x1A8)
             Put(@"data\global\excel\Armor.bin", Bin(424, R(128, "qui", 204, 8, 208, 11, 286, (ushort)1)));
             Put(@"data\global\excel\Weapons.bin", Bin(424, R(128, "ssd", 254, (byte)2, 255, (byte)7, 286, (ushort)2)));
-            Put(@"data\global\excel\Misc.bin", Bin(424, R(128, "r01", 286, (ushort)3), R(128, "r02", 286, (ushort)3)));
+            Put(@"data\global\excel\Misc.bin", Bin(424, R(128, "r01", 286, (ushort)3), R(128, "r02", 286, (ushort)3), R(128, "rin", 286, (ushort)4)));
             // stats: 0 strength (8 bits, +32), 31 defense (11 bits, +10), 72/73 durability (8 bits)
             Put(@"data\global\excel\ItemStatCost.bin", Bin(324,
                 R(0, (ushort)0, 25, (byte)8, 26, (byte)8, 28, 32, 32, 32, 52, (ushort)67, 54, (byte)1, 55, (byte)1, 56, (ushort)0),
                 R(0, (ushort)31, 25, (byte)11, 26, (byte)10, 28, 10, 32, 10),
-                R(0, (ushort)72, 25, (byte)8, 26, (byte)8), R(0, (ushort)73, 25, (byte)8, 26, (byte)8)));
-            Put(@"data\global\excel\CharStats.bin", Bin(196, R(32, "Amazon")));
+                R(0, (ushort)72, 25, (byte)8, 26, (byte)8), R(0, (ushort)73, 25, (byte)8, 26, (byte)8),
+                R(0, (ushort)107, 54, (byte)27, 55, (byte)0))); // 107 item_singleskill
+            Put(@"data\global\excel\CharStats.bin", Bin(196, R(32, "Amazon", 0x5A, (ushort)4001))); // StrClassOnly
             var inv = Enumerable.Range(0, 25).Select(i => R(16, (byte)10, 17, (byte)4)).ToArray();
             inv[23] = R(16, (byte)3, 17, (byte)4);
             inv[24] = R(16, (byte)6, 17, (byte)8);
             Put(@"data\global\excel\inventory.bin", Bin(18, inv));
+            // skill 12 of class 0, its skilldesc 5 names it by string 4000
+            Put(@"data\global\excel\skills.bin", Bin(572, R(0, 12, 0x194, 5)));
+            Put(@"data\global\excel\skilldesc.bin", Bin(288, R(0, (ushort)5, 8, (ushort)4000)));
+            // property 17: func1 1, stat1 0 (strength)
+            Put(@"data\global\excel\properties.bin", Bin(46, R(0, (ushort)17, 0x18, (byte)1)));
+            // unique items (0x14C): id, name @2, code @0x28, flags @0x2C, rarity @0x30, lvl @0x34, lvl req @0x36, invfile @0x5A, props @0x8C
+            Put(@"data\global\excel\UniqueItems.bin", Bin(332,
+                R(0, (ushort)0, 2, "The Gnasher", 0x28, "lsd", 0x2C, 1, 0x30, (ushort)5, 0x34, (ushort)7, 0x36, (ushort)5,
+                    0x5A, "invgnasher", 0x8C, 17, 0x94, 60, 0x98, 70),
+                R(0, (ushort)1, 2, "Deathspade", 0x28, "axe", 0x2C, 1, 0x34, (ushort)12),
+                R(0, (ushort)2, 2, "Bloodfist", 0x28, "qui", 0x2C, 1, 0x34, (ushort)9),
+                R(0, (ushort)3, 2, "Nagelring", 0x28, "rin", 0x2C, 1)));
+            // gem (0xC0): code @0x28 = item index (r01), weapon mods @0x30 {prop, param, min, max}: +5 and +3 strength
+            Put(@"data\global\excel\gems.bin", Bin(192, R(0, "El Rune", 0x20, "El", 0x28, 2, 0x2E, (byte)2,
+                0x30, 17, 0x38, 5, 0x3C, 5, 0x40, 17, 0x48, 3, 0x4C, 3, 0x50, -1)));
+            // runewords (0x120): complete @0x80, itype @0x86, runes (item indexes) @0x98, properties @0xB0
+            Put(@"data\global\excel\runes.bin", Bin(288,
+                R(0, "Runeword1", 0x40, "Steel", 0x80, (byte)1, 0x86, (ushort)2, 0x98, 2, 0x9C, 3, 0xA0, -1, 0xA4, -1, 0xA8, -1, 0xAC, -1,
+                    0xB0, 17, 0xB8, 20, 0xBC, 20),
+                R(0, "Runeword2", 0x40, "Stealth", 0x80, (byte)1, 0x86, (ushort)1, 0x98, 3, 0x9C, 2, 0xA0, -1, 0xA4, -1, 0xA8, -1, 0xAC, -1,
+                    0xB0, 5, 0xB8, 10, 0xBC, 10)));
             D2Database.DB = new D2Database(new Dictionary<string, string>(), null, null);
             for (int load = 0; load < 2; load++) // twice, as when the user switches D2 -> TQ -> D2
             {
                 D2Database.DB.LoadDBFiles();
-                foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY" })
+                foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY", "SKILLS", "SKILLDESC",
+                    "PROPERTIES", "UNIQUEITEMS", "RUNES" })
                     D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
             }
         }
@@ -190,7 +214,7 @@ namespace miderix.Tests
             var db = D2Database.DB;
             Assert.Equal("8", db.GetRow("AMW", "qui")["minac"]);
             Assert.Equal("swor", db.ItemType("ssd"));
-            Assert.Equal(new[] { "qui", "ssd", "r01", "r02" }, db.GetList("AMW"));
+            Assert.Equal(new[] { "qui", "ssd", "r01", "r02", "rin" }, db.GetList("AMW"));
             Assert.Equal(new[] { "r01", "r02" }, db.GetList("AMW", r => r.Value["type"] == "rune"));
             Assert.True(db.IsType("qui", "Armor"));
             Assert.Equal("Weapon", db.ItemStorePageName("ssd"));
@@ -200,9 +224,56 @@ namespace miderix.Tests
         }
 
         [Fact]
+        public void UniqueItemsAndRunewords_ReadAtTheGameRecordPlaces()
+        {
+            var db = D2Database.DB;
+            var u = db.GetRow("UNIQUEITEMS", "0");
+            Assert.Equal(("The Gnasher", "lsd", "1", "5", "7", "5", "invgnasher", "17", "60", "70"),
+                (u["name"], u["code"], u["enabled"], u["rarity"], u["lvl"], u["lvl req"], u["invfile"], u["prop1"], u["min1"], u["max1"]));
+            Assert.Equal(new[] { "Deathspade axe 12", "Bloodfist qui 9" },
+                new[] { "1", "2" }.Select(i => db.GetRow("UNIQUEITEMS", i)).Select(r => r["name"] + " " + r["code"] + " " + r["lvl"]));
+            var rw = new[] { "0", "1" }.Select(i => db.GetRow("RUNES", i)).ToArray();
+            Assert.Equal(("1", "swor", "r01 + r02", "17", "20"), (rw[0]["complete"], rw[0]["itype1"], rw[0]["runenumslist"], rw[0]["t1code1"], rw[0]["t1max1"]));
+            Assert.Equal(("1", "tors", "r02 + r01", "5", "10"), (rw[1]["complete"], rw[1]["itype1"], rw[1]["runenumslist"], rw[1]["t1code1"], rw[1]["t1min1"]));
+            // the picture LoadBitmap asks for: a unique ring's picture index picks its type's picture (GDI+ itself does not run here)
+            var resId = typeof(D2Database).GetMethod("GetResID", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(@"data\global\items\invrin2.dc6", resId.Invoke(db, new object[] { "UNIQUE", "3", (byte?)1 }));
+        }
+
+        [Fact]
+        public void RunewordCalculatorList_MergesAStatOnce()
+        {
+            var stats = D2Database.CollectFlatMagicStats("r01", "GEMS", "weaponMod{0}Code", "weaponMod{0}Min", "weaponMod{0}Max",
+                "weaponMod{0}Param", new List<D2_ItemStatInfo>());
+            Assert.Equal(new[] { (0, 8) }, stats.Select(s => (s.id, s.Min)));
+        }
+
+        [Fact]
+        public void ClassSkillText_D2R_NamesTheClass()
+        {
+            // the D2R strings as CD2StringsReader.ReadD2RString keeps them from the json files (by id and by key);
+            // the reader itself does not run here: its error branch names WPF's Dispatcher
+            var reader = typeof(D2Database).GetField("stringsReader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(D2Database.DB);
+            var strings = (Dictionary<string, string>)reader.GetType().GetField("strings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reader);
+            strings["4000"] = "Multiple Shot";
+            strings["4001"] = "(Amazon Only)";
+            strings["ItemModifierClassSkill"] = "%+d to %s %s";
+            try
+            {
+                D2Database.IsD2R = true;
+                var stat = new D2_ItemStatInfo { id = 107, Min = 2, Max = 2, Values = { 12 } };
+                Assert.Equal("+2 to <font color =#00FFFF>Multiple Shot (Amazon Only)</font>", stat.ToString(false, false));
+            }
+            finally
+            {
+                D2Database.IsD2R = false;
+            }
+        }
+
+        [Fact]
         public void MissingTableFileThrows()
         {
-            Assert.Throws<FileNotFoundException>(() => D2Database.DB.GetRow("SKILLS", "0"));
+            Assert.Throws<FileNotFoundException>(() => D2Database.DB.GetRow("MONSTATS", "0"));
         }
 
         [Fact]

@@ -225,6 +225,7 @@ namespace miderix.Tests
         }
     }
 
+    [Collection("Test collection for miderix.Tests.D2DataTests")]
     public class StashD2Tests : IClassFixture<D2Game>
     {
         readonly D2Game game;

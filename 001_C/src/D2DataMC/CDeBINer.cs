@@ -496,18 +496,19 @@ namespace D2Data
             int count = reader.ReadInt32();
             int rectSize = (int)((reader.BaseStream.Length - 4) / count);
             for (int unique = 0; unique < count; unique++) {
+                long pos = reader.BaseStream.Position;
                 string index = unique.ToString();
                 Dictionary<string, string> _data = new Dictionary<string, string>(_comparer);
+                reader.ReadUInt16(); // id
                 _data["name"] = ParseString(reader.ReadChars(32));
-                reader.ReadUInt32(); //verifycode
-                _data["version"] = reader.ReadUInt32().ToString();
+                reader.ReadUInt16(); // tbl index
+                _data["version"] = reader.ReadUInt16().ToString();
+                reader.ReadUInt16(); // alignment
                 _data["code"] = ParseString(reader.ReadChars(4));
                 string enabled = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
                 _data["enabled"] = enabled.Substring(7, 1);
-                reader.ReadUInt16(); // items
-                reader.ReadUInt16(); // chrtransform + invtransform
-                reader.ReadUInt16(); // flippyfile
-                reader.ReadByte(); // char dword alignment
+                reader.ReadUInt16(); // rest of flags
+                reader.ReadByte(); // rest of flags
                 _data["rarity"] = reader.ReadUInt16().ToString(); //"HardWeightOverride"
                 reader.ReadUInt16(); // carry1
                 _data["lvl"] = reader.ReadUInt16().ToString();
@@ -531,6 +532,7 @@ namespace D2Data
                     _data["max" + (prop + 1).ToString()] = reader.ReadInt32().ToString();
                 }
                 if (D2Database.IsD2R) _data["unknown0"] = reader.ReadUInt32().ToString(); //"special stats count"
+                reader.BaseStream.Position = pos + rectSize;
                 if (_data["code"] != "")
                     _xlsData[xlsName][index] = _data;
                 Console.WriteLine(xlsName + "[" + index + "]---->>" + _data["name"]);
@@ -782,14 +784,16 @@ namespace D2Data
             var AMWs = GetXLS("AMW");
             var gems = GetXLS("GEMS");
             for (int rune = 0; rune < count; rune++) {
+                long pos = reader.BaseStream.Position;
                 Dictionary<string, string> data = new Dictionary<string, string>(_comparer);
 
                 data["name"] = ParseString(reader.ReadChars(64));
                 if (!D2Database.IsD2R) {
                     data["rune name"] = ParseString(reader.ReadChars(64));
+                } else {
+                    reader.ReadUInt16(); //uprunename and uprunename2
+                    reader.ReadUInt16(); //alignment
                 }
-                reader.ReadUInt16(); //uprunename and uprunename2
-                reader.ReadUInt16(); //alignment
                 data["complete"] = reader.ReadByte().ToString();
                 data["server"] = reader.ReadByte().ToString();
                 reader.ReadUInt32();
@@ -815,6 +819,7 @@ namespace D2Data
                     data["t1min" + i.ToString()] = reader.ReadInt32().ToString();
                     data["t1max" + i.ToString()] = reader.ReadInt32().ToString();
                 }
+                reader.BaseStream.Position = pos + rectSize;
                 _xlsData[xlsName][rune.ToString()] = data;
             }
         }

@@ -585,22 +585,22 @@ namespace D2Data
             }
             catch (KeyNotFoundException)
             {
-                var br = LoadFile(resId, cashIt: false);
+                var br = LoadPicture(resId);
                 if (br == null)
                 {
                     //Try without ".lowend"
-                    br = LoadFile(resId.Replace(".lowend", ""), cashIt: false);
+                    br = LoadPicture(resId.Replace(".lowend", ""));
                 }
                 if (br == null && (rarity == "UNIQUE" || rarity == "SET"))
                 {
                     //Try unique/set with NORMAL image name.
                     string icode = GetRow(rarity == "UNIQUE" ? "UNIQUEITEMS" : "SETITEMS", itCode)["code"];
                     resId = GetResID("NORMAL", icode, null);
-                    br = LoadFile(resId, cashIt: false);
+                    br = LoadPicture(resId);
                     if (br == null)
                     {
                         //Try without ".lowend"
-                        br = LoadFile(resId.Replace(".lowend", ""), cashIt: false);
+                        br = LoadPicture(resId.Replace(".lowend", ""));
                     }
                 }
                 if (br == null)
@@ -621,6 +621,13 @@ namespace D2Data
                 bitmaps[resId] = bitmap;
             }
             return bitmap;
+
+            // картинки нет ни в папке, ни в архивах (классическая ветка LoadFile бросает исключение): null, как в D2R
+            BinaryReader LoadPicture(string file)
+            {
+                try { return LoadFile(file, cashIt: false); }
+                catch (FileNotFoundException) { return null; }
+            }
         }
 
         private string GetImageFileName(string rarity, string itCode, byte? gfxIndex)
@@ -659,7 +666,7 @@ namespace D2Data
                 }
                 if (gfxIndex != null)
                 {
-                    string t = GetRow("UNIQUEITEMS", itCode)["typeIndex"];
+                    string t = GetRow("AMW", GetRow("UNIQUEITEMS", itCode)["code"])["typeIndex"];
                     string newInvfile = GetRow("ITEMTYPES", t)["invgfx" + (gfxIndex + 1)];
                     if (newInvfile != "") file = newInvfile;
                 }
@@ -809,7 +816,7 @@ namespace D2Data
             else if (style == 61)
             {
                 byte[] raw = new byte[w * h * 4];
-                Dxt.DxtDecoder.DecompressDXT5(sreader, w, h, raw);
+                Dxt.DxtDecoder.DecompressDXT5(sreader.Skip(40).ToArray(), w, h, raw);
                 for (int y = 0; y < h; ++y)
                     for (int x = 0; x < w; ++x)
                     {
@@ -1188,7 +1195,7 @@ namespace D2Data
                     if (v1 != null) info.Values.Add((int)v1);
                     if (v2 != null) info.Values.Add((int)v2);
                 }
-                list.Add(info);
+                if (!list.Contains(info)) list.Add(info);
             }
         }
 
@@ -1502,9 +1509,11 @@ namespace D2Data
             {
                 Console.WriteLine(int.Parse(SkillDesc["str name"]) + "GRRRRRRRRRRRRRR");
                 if (DB.GetFriendlyName(int.Parse(DB.GetRow("CHARSTATS", skill["charclass"])["StrClassOnly"])) == null)
+                {
                     if (printClass)
                         skillName += " ";
-                    else if (printClass)
+                }
+                else if (printClass)
                         skillName += " " + DB.GetFriendlyName(int.Parse(DB.GetRow("CHARSTATS", skill["charclass"])["StrClassOnly"]));
                 return string.Format(ReformattedStringFromTBL("ItemModifierClassSkill", false), amount, "<font color =#00FFFF>" + skillName + "</font>", skillClass);
             }
