@@ -94,7 +94,7 @@ namespace miderix.Tests
                 ("records/game/itemcost.dbr", "ItemCost", new object[] { "headLevelEquation", "(itemLevel*2+totalAttCount)/2" })));
             // bonus texts by the game's tags: defensiveProtection -> DefenseAbsorptionProtection, offensivePhysical -> DamageBasePhysical, defensiveFire -> DefenseFire
             string text = "tagHelm=[fs]Helmet\r\ntagStrong=[ms]Strong[fs]Stronger\r\ncharacterStrength=Strength\r\nDefenseAbsorptionProtection=Armor\r\n" +
-                "DamageBasePhysical=Physical Damage\r\nDefenseFire=Fire Resistance\r\n";
+                "DamageBasePhysical={^E}Physical Damage\r\nDefenseFire={%.0f0}% {^E}Fire Resistance\r\n";
             Put("Text/Text_EN.arc", Arc(("x.txt", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(text)).ToArray())));
             Put("Resources/Items.arc", Arc(("helm.tex", Tex(64, 96))));
             TQData.IsDiablo2 = false;
@@ -124,8 +124,8 @@ namespace miderix.Tests
 
             Assert.Contains("Strength: 5", html);
             Assert.Contains("Armor: 30", html);
-            Assert.Contains("Physical Damage Min: 10", html);
-            Assert.Contains("Fire Resistance: 15.5", html);
+            Assert.Contains(">Physical Damage Min: 10<", html);
+            Assert.Contains(">15.5% Fire Resistance<", html);
             Assert.Equal(new[] { "characterStrength=5", "defensiveFire=15.5", "defensiveProtection=30", "offensivePhysicalMin=10" }, item.Bonuses.Select(b => b.Name + b.Var + "=" + b.Value).OrderBy(s => s));
         }
 

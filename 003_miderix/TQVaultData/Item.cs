@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace TQVaultData
 {
@@ -395,8 +396,10 @@ namespace TQVaultData
                     ItemAttributesData data = ItemAttributes.GetAttributeData(key);
                     string value = record.GetString(key);
                     if (data == null || !IsNonZero(value)) continue;
-                    string text = Database.DB.GetItemAttributeFriendlyText(key, true) ?? key;
-                    sb.AppendFormat("<font color={0}>{1}: {2}</font><br>", color, Database.MakeSafeForHtml(text), Database.MakeSafeForHtml(value));
+                    string text = Database.CleanupItemName(Database.DB.GetItemAttributeFriendlyText(key, true) ?? key);
+                    // текст игры несёт место значения: "{%.0f0}% Fire Resistance"; без него "текст: значение"
+                    text = Regex.IsMatch(text, @"\{%[^}]*\}") ? Regex.Replace(text, @"\{%[^}]*\}", value) : text + ": " + value;
+                    sb.AppendFormat("<font color={0}>{1}</font><br>", color, Database.MakeSafeForHtml(text));
                     NTQVIBonus bonus = Bonuses.Find(b => b.Name == data.Effect && b.Var == data.Variable);
                     if (bonus == null)
                         Bonuses.Add(new NTQVIBonus { Name = data.Effect, Var = data.Variable, Value = value });
