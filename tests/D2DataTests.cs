@@ -65,6 +65,8 @@ namespace miderix.Tests
             // gem (0xC0): code @0x28 = item index (r01), weapon mods @0x30 {prop, param, min, max}: +5 and +3 strength
             Put(@"data\global\excel\gems.bin", Bin(192, R(0, "El Rune", 0x20, "El", 0x28, 2, 0x2E, (byte)2,
                 0x30, 17, 0x38, 5, 0x3C, 5, 0x40, 17, 0x48, 3, 0x4C, 3, 0x50, -1)));
+            // monsters (0x1A8): id, flags @0x0C (bit 0 isSpawn, bit 6 boss): 0 a boss, 1 a spawner
+            Put(@"data\global\excel\monstats.bin", Bin(424, R(0, (ushort)0, 0x0C, (byte)0x40), R(0, (ushort)1, 0x0C, (byte)0x01)));
             // runewords (0x120): complete @0x80, itype @0x86, runes (item indexes) @0x98, properties @0xB0
             Put(@"data\global\excel\runes.bin", Bin(288,
                 R(0, "Runeword1", 0x40, "Steel", 0x80, (byte)1, 0x86, (ushort)2, 0x98, 2, 0x9C, 3, 0xA0, -1, 0xA4, -1, 0xA8, -1, 0xAC, -1,
@@ -75,7 +77,8 @@ namespace miderix.Tests
             for (int load = 0; load < 2; load++) // twice, as when the user switches D2 -> TQ -> D2
             {
                 D2Database.DB.LoadDBFiles();
-                foreach (string t in new[] { "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY", "SKILLS", "SKILLDESC",
+                // gems first: a gem record names its item by its place in AMW, which is parsed then on demand
+                foreach (string t in new[] { "GEMS", "STOREPAGE", "ITEMTYPES", "AMW", "ITEMSTATCOST", "CHARSTATS", "INVENTORY", "SKILLS", "SKILLDESC",
                     "PROPERTIES", "UNIQUEITEMS", "RUNES" })
                     D2Database.DB.GetList(t); // parsed now, in classic layout, for the D2R tests too
             }
@@ -221,6 +224,9 @@ namespace miderix.Tests
             Assert.Equal("6", db.GetRow("INVENTORY", 24)["gridX"]);
             Assert.Equal("+10 to Strength", new D2_ItemStatInfo { id = 0, Min = 10, Max = 10 }.ToString(false, false));
             Assert.Equal("+3-7 to Strength", new D2_ItemStatInfo { id = 0, Min = 3, Max = 7 }.ToString(false, false));
+            Assert.Equal(new[] { "0" }, db.GetList("MONSTATS", m => m.Value["boss"] == "1"));
+            var spawner = db.GetRow("MONSTATS", "1");
+            Assert.Equal(("1", "0", "0"), (spawner["isSpawn"], spawner["boss"], spawner["primeevil"]));
         }
 
         [Fact]
@@ -273,7 +279,7 @@ namespace miderix.Tests
         [Fact]
         public void MissingTableFileThrows()
         {
-            Assert.Throws<FileNotFoundException>(() => D2Database.DB.GetRow("MONSTATS", "0"));
+            Assert.Throws<FileNotFoundException>(() => D2Database.DB.GetRow("LEVELS", "0"));
         }
 
         [Fact]
@@ -340,18 +346,26 @@ namespace miderix.Tests
             Assert.Equal("r01", f.Item.InsertedItems.Single().itemCode);
         }
 
+        // an ear (a simple item): class 3 bits, level 7 bits, the name in 7-bit chars ending in 0, then bits up to a whole byte
+        static byte[] Ear(string name)
+        {
+            var b = new Bits().Chars("JM").Add(1 << 4 | 1 << 16 | 1 << 21, 32).Add(101, 8).Add(0, 2).Add(0, 3 + 4 + 4 + 4).Add(5, 3).Add(1, 3).Add(42, 7);
+            foreach (char c in name + "\0") b.Add(c, 7);
+            return b.Bytes();
+        }
+
         [Fact]
         public void PlugYStashReadsAndWritesBack()
         {
             var sword = SocketedSword(false);
             // shared stash pages: flags bit 0 shared, bit 1 index page
             var sss = Cat("SSS\0", "02", 777u, 2u, "ST", 1u, "P1\0", "JM", (ushort)1, sword[0], sword[1],
-                "ST", 3u, "\0", "JM", (ushort)1, Item(false, "r01", 0, 5, 9, 9));
+                "ST", 3u, "\0", "JM", (ushort)2, Ear("Bob"), Item(false, "r01", 0, 5, 9, 9));
             var s = new CSSSFile(new MemoryStream(sss));
             s.read();
             Assert.Equal((777u, 2, "P1", 1, 3), (s.sharedGold, s.sacks.Count, s.sacks[0].pageName, s.sacks[0].flags, s.sacks[1].flags));
             Assert.Equal("r01", s.sacks[0].items.Single().InsertedItems.Single().itemCode);
-            Assert.Equal((9f, 9f), (s.sacks[1].items.Single().xOffset, s.sacks[1].items.Single().yOffset));
+            Assert.Equal((2, 9f, 9f), (s.sacks[1].items.Count, s.sacks[1].items[1].xOffset, s.sacks[1].items[1].yOffset));
 
             string file = Path.Combine(game.Dir, "out.sss");
             s.write(file);

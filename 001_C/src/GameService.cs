@@ -141,6 +141,8 @@ namespace D2Data
                     CharacterClass EarCharClass = (CharacterClass)(int)bs.ReadReversed(3);
                     byte EarLevel = Convert.ToByte(bs.ReadReversed(7));
                     string EarName = bs.ReadReversedString(7);
+                    if (bs.Position % 8 > 0)
+                        bs.ReadReversed(8 - bs.Position % 8);
                     return;
                 }
 

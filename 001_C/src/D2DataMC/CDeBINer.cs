@@ -560,7 +560,7 @@ namespace D2Data
                         _data[types[j] + "mod" + i.ToString() + "max"] = reader.ReadInt32().ToString();
                     }
                 }
-                key = _xlsData["AMW"].ElementAt((int)(code)).Key;
+                key = GetXLS("AMW").ElementAt((int)(code)).Key;
                 _xlsData[xlsName][key] = _data;
                 _xlsData[xlsName][key]["code"] = key;
             }
@@ -837,7 +837,7 @@ namespace D2Data
                 data["NameStr"] = reader.ReadUInt16().ToString();
                 data["DescStr"] = reader.ReadUInt16().ToString();
                 reader.ReadInt16();
-                string Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8);
+                string Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
                 data["isSpawn"] = Flag1[7].ToString();
                 data["isMelee"] = Flag1[6].ToString();
                 data["noRatio"] = Flag1[5].ToString();
@@ -846,7 +846,7 @@ namespace D2Data
                 data["BossXfer"] = Flag1[2].ToString();
                 data["boss"] = Flag1[1].ToString();
                 data["primeevil"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8);
+                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
                 data["npc"] = Flag1[7].ToString();
                 data["interact"] = Flag1[6].ToString();
                 data["inTown"] = Flag1[5].ToString();
@@ -855,7 +855,7 @@ namespace D2Data
                 data["demon"] = Flag1[2].ToString();
                 data["flying"] = Flag1[1].ToString();
                 data["killable"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8);
+                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
                 data["switchai"] = Flag1[7].ToString();
                 data["nomultishot"] = Flag1[6].ToString();
                 data["neverCount"] = Flag1[5].ToString();
@@ -864,7 +864,7 @@ namespace D2Data
                 data["genericSpawn"] = Flag1[2].ToString();
                 data["zoo"] = Flag1[1].ToString();
                 data["placespawn"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8);
+                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
                 data["inventory"] = Flag1[4].ToString();
                 data["enabled"] = Flag1[3].ToString();
                 data["NoShldBlock"] = Flag1[2].ToString();

@@ -577,6 +577,8 @@ namespace D2Data
         public System.Drawing.Bitmap LoadBitmap(string rarity, string itCode = null, byte? gfxIndex = null)
         {
             string resId = GetResID(rarity, itCode, gfxIndex);
+            if (resId == null)
+                return DefaultBitmap;
             System.Drawing.Bitmap bitmap = null;
             try
             {
