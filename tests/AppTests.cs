@@ -100,11 +100,28 @@ namespace miderix.Tests
                 : name.Name == "miderix" ? LoadFromAssemblyPath(typeof(DBHelper).Assembly.Location) : null;
         }
 
+        // the window (no control made) in a copy of the app of its own
+        internal static object NewWindow() =>
+            RuntimeHelpers.GetUninitializedObject(new WpfContext().LoadFromAssemblyName(new AssemblyName("miderix")).GetType("miderix.MainWindow"));
+
+        // a method as a delegate, and a field set by compiled code: reflection's Invoke and SetValue would first run the window's
+        // static fields, whose WPF property registration has no stand-in here
+        internal static T Method<T>(object o, string name) where T : Delegate =>
+            (T)o.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
+                typeof(T).GetMethod("Invoke").GetParameters().Select(p => p.ParameterType).ToArray(), null).CreateDelegate(typeof(T), o);
+
+        internal static void Set(object o, string name, object value)
+        {
+            var target = System.Linq.Expressions.Expression.Parameter(typeof(object));
+            var field = System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(target, o.GetType()), name);
+            System.Linq.Expressions.Expression.Lambda<Action<object>>(System.Linq.Expressions.Expression.Assign(field, System.Linq.Expressions.Expression.Constant(value)), target).Compile()(o);
+        }
+
         static object WithDispatcher(string file)
         {
-            var app = new WpfContext().LoadFromAssemblyName(new AssemblyName("miderix"));
-            var h = RuntimeHelpers.GetUninitializedObject(app.GetType("miderix.DBHelper"));
-            Field(h, "_window", RuntimeHelpers.GetUninitializedObject(app.GetType("miderix.MainWindow")));
+            var window = NewWindow();
+            var h = RuntimeHelpers.GetUninitializedObject(window.GetType().Assembly.GetType("miderix.DBHelper"));
+            Field(h, "_window", window);
             Field(h, "_collectionCalcQueueSpeed", new System.Windows.Controls.Label());
             Field(h, "_collectionWaitButton", new System.Windows.Controls.Button());
             Field(h, "_threadRedrawCollectionWaitEvent", new System.Threading.ManualResetEvent(false));
@@ -167,6 +184,52 @@ namespace miderix.Tests
             }
         }
 
+        // DBHelper's count thread (RedrawCollectionFunc) recounts a class each time an item of it comes or goes
+        [Fact]
+        public void Collections_ClassRecounted_AddsItsCountToTheTabOnce()
+        {
+            NewDB(out string file);
+            using (var db = new NTQVContext(new DbContextOptionsBuilder<NTQVContext>().UseSqlite("Data Source=" + file).Options))
+            {
+                db.TItems.Add(new TItem { Name = "Axe", SetName = "", BaseItemId = "records/axe.dbr", Type = "WeaponMelee_Axe", Rarity = "Epic" });
+                db.SaveChanges();
+            }
+            var h = WithDispatcher(file);
+            Field(h, "_collectionTabControl", new System.Windows.Controls.TabControl());
+            Field(h, "_calcQueue", new LinkedList<string[]>());
+            Dictionary<string, object> Counts(int count, int total) => new Dictionary<string, object> { ["Count"] = count, ["Total"] = total };
+            var tab = new Dictionary<string, Dictionary<string, Dictionary<string, object>>>
+            {
+                [""] = new Dictionary<string, Dictionary<string, object>> { [""] = Counts(0, 3) },
+                ["WeaponMelee_Axe"] = new Dictionary<string, Dictionary<string, object>> { [""] = Counts(-1, 3) },
+            };
+            Field(h, "ItemCollection", new Dictionary<string, Dictionary<string, Dictionary<string, Dictionary<string, object>>>> { ["Weapon-Epic"] = tab });
+            ((System.Threading.ManualResetEvent)Field(h, "_threadRedrawCollectionWaitEvent")).Set(); // not paused
+            Exception failed = null;
+            var thread = new System.Threading.Thread(() =>
+            {
+                try { Method<Action<object>>(h, "RedrawCollectionFunc")(new List<System.Windows.UIElement> { new System.Windows.Controls.Label(), new System.Windows.Controls.Label() }); }
+                catch (Exception e) { failed = e; }
+            });
+            thread.Start();
+            try
+            {
+                for (int recount = 0; recount < 2; recount++) // the second as when another axe is added and deleted again
+                {
+                    Method<Action<string, string, string>>(h, "PushCalcQueue")("Weapon-Epic", "WeaponMelee_Axe", "");
+                    for (int wait = 0; wait < 100 && (int)tab["WeaponMelee_Axe"][""]["Count"] < 0; wait++)
+                        System.Threading.Thread.Sleep(50);
+                    Assert.Equal((1, 1), ((int)tab["WeaponMelee_Axe"][""]["Count"], (int)tab[""][""]["Count"]));
+                }
+            }
+            finally
+            {
+                Field(h, "f_StopRequest", true);
+                thread.Join();
+                Assert.Null(failed);
+            }
+        }
+
         [Fact]
         public void VaultMove_StashItemToDBAndBack_KeepsTheItem()
         {
@@ -192,6 +255,34 @@ namespace miderix.Tests
             Assert.Equal(("Stronger Helmet", "Rare", 20), (dbItem.Name, dbItem.Rarity, dbItem.ReqStr));
             Assert.Equal((item.ToString(true, false), item.BaseItemId, item.PrefixID, item.Relic2ID, item.Seed, item.Var1, item.ItemStyle, item.Width, item.Requirements.LevelMin),
                 (again.ToString(true, false), again.BaseItemId, again.PrefixID, again.Relic2ID, again.Seed, again.Var1, again.ItemStyle, again.Width, again.Requirements.LevelMin));
+        }
+
+        // the loot table page prints a dynamic-weight table (ParseDynTableDBR) into the window's text box
+        [Fact]
+        public void LootTable_DynamicWeights_PrintEachLootsShare_AndRecordTypes()
+        {
+            ItemTests.TQGame();
+            var window = NewWindow();
+            var output = new System.Windows.Controls.TextBox();
+            Set(window, "rtbPrintLootTableTreeOutput", output);
+            var table = new DBRecordCollection("records/loot/dyn.dbr", "LootItemTable_DynWeight");
+            // the helm (item level 10) is at the target level; the cap (no record: level 0) is 10 levels off, where the bell slope gives no weight
+            foreach (var (name, type, values) in new (string, VariableDataType, object[])[] {
+                ("LOOTNAME1", VariableDataType.StringVar, new object[] { "records/items/helm.dbr" }), ("LOOTWEIGHT1", VariableDataType.Integer, new object[] { 100 }),
+                ("LOOTNAME2", VariableDataType.StringVar, new object[] { "records/items/cap.dbr" }), ("LOOTWEIGHT2", VariableDataType.Integer, new object[] { 100 }),
+                ("BELLSLOPE", VariableDataType.Float, new object[] { 1f, 0f }), ("MINITEMLEVELEQUATION", VariableDataType.StringVar, new object[] { "0" }),
+                ("MAXITEMLEVELEQUATION", VariableDataType.StringVar, new object[] { "20" }), ("TARGETLEVELEQUATION", VariableDataType.StringVar, new object[] { "10" }) })
+            {
+                var v = new Variable(name, type);
+                v.Values.AddRange(values);
+                table.variables[name] = v;
+            }
+            Method<Action<DBRecordCollection, float, Dictionary<string, object>, int>>(window, "ParseDynTableDBR")(table, 50f, null, 0);
+
+            Assert.Contains("[records/items/helm.dbr] (ilvl=10)\n    └─ 100% (total: 50%) to drop from monster of {1-250} levels", output.Text);
+            Assert.Contains("[records/items/cap.dbr] (ilvl=0)\n    └─ 0% (total: 0%) to drop from monster of {1-250} levels", output.Text);
+            Assert.Equal(new[] { "MT> ", "LT> ", "" }, new[] { "records/items/mt_weapons.dbr", "records/xpack_items/lt_axes.dbr", "records/items/axe.dbr" }
+                .Select(Method<Func<string, string>>(window, "DBRID_Prefix")));
         }
 
         [Fact]
@@ -222,6 +313,65 @@ namespace miderix.Tests
     public class AppD2Tests : IClassFixture<D2Game>
     {
         public AppD2Tests(D2Game game) { }
+
+        // the D2 loot calculator's color chances (ApplyMF) read the magic find box of the window
+        [Fact]
+        public void D2LootCalculator_EmptyMagicFindBox_IsNoMagicFind()
+        {
+            var window = AppTests.NewWindow();
+            var box = new System.Windows.Controls.TextBox();
+            AppTests.Set(window, "tbD2LootCalc_MF", box);
+            var applyMF = AppTests.Method<Action<string, int, Dictionary<string, double>, Dictionary<string, double>>>(window, "ApplyMF");
+            Func<string, double[]> chances = mf =>
+            {
+                box.Text = mf;
+                var colors = new[] { "unique", "set", "rare", "magic", "high", "norm", "low" }.ToDictionary(c => c, c => 0d);
+                applyMF("ssd", 50, colors, new[] { "unique", "set", "rare", "magic" }.ToDictionary(c => c, c => 0d));
+                return colors.Values.ToArray();
+            };
+
+            Assert.Equal(chances("0"), chances(""));
+            Assert.True(chances("300")[0] > chances("0")[0]);
+        }
+
+        // the vault archive: a backup of the PlugY shared stash, loaded back
+        [Fact]
+        public void D2VaultArchive_PlugYStashBackup_LoadsBack()
+        {
+            string save = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(save, "MIDERIX", "Backup"));
+            var gameData = new GameData("D2", AppTests.NewDB(out _), "", save, "", null, null);
+            File.WriteAllBytes(gameData.transferStashFile, D2DataTests.Cat("SSS\0", "02", 0u, 1u, "ST", 0u, "\0", "JM", (ushort)1, D2DataTests.Item(false, "r01", 0, 5, 3, 4)));
+            gameData.BackUpFiles(2);
+            gameData.LoadTransferStashBackup(Directory.GetFiles(Path.Combine(save, "MIDERIX", "Backup")).Single());
+
+            Assert.Equal("r01@3,4x1", StashTests.Positions(gameData.transferStashBackup.Sack[0]));
+        }
+
+        // the item's description: two like jewels in its sockets add up, the same each time it is shown
+        [Fact]
+        public void D2ItemDescription_TwoLikeSocketedPieces_AddUpOnEveryCall()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sword.d2i");
+            byte[] piece = D2DataTests.Item(false, "ssd", 6, 0, socketsFilled: 0, strength: 3);
+            File.WriteAllBytes(file, D2DataTests.Cat(D2DataTests.Item(false, "ssd", 0, 5, socketsFilled: 2, sockets: 2), piece, piece));
+            try
+            {
+                TQData.IsDiablo2 = true;
+                var d2i = new D2Data.CD2IFile(file);
+                d2i.read();
+                var item = new Item();
+                item.ParseFromD2Stash(d2i.Item);
+                string first = item.GetAttributes_D2(false);
+
+                Assert.Contains("+6 to Strength", first);
+                Assert.Equal(first, item.GetAttributes_D2(false));
+            }
+            finally
+            {
+                TQData.IsDiablo2 = false;
+            }
+        }
 
         [Fact]
         public void D2iFile_ImportedByGameDataAddItems_GoesToTheDBWithItsRune()

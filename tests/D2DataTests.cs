@@ -65,6 +65,10 @@ namespace miderix.Tests
             // gem (0xC0): code @0x28 = item index (r01), weapon mods @0x30 {prop, param, min, max}: +5 and +3 strength
             Put(@"data\global\excel\gems.bin", Bin(192, R(0, "El Rune", 0x20, "El", 0x28, 2, 0x2E, (byte)2,
                 0x30, 17, 0x38, 5, 0x3C, 5, 0x40, 17, 0x48, 3, 0x4C, 3, 0x50, -1)));
+            // item ratios (0x44): unique, rare, set and magic {ratio, divisor, min}, high quality and normal {ratio, divisor}, version,
+            // then the key: uber (exceptional/elite) and class specific, one record each way
+            Put(@"data\global\excel\itemratio.bin", Bin(68, new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.Select(k => R(0, 400, 4, 1, 8, 6400, 12, 100, 16, 1,
+                20, 3200, 24, 160, 28, 1, 32, 5600, 36, 34, 40, 3, 44, 192, 48, 12, 52, 8, 56, 2, 60, 2, 66, (byte)k.Item1, 67, (byte)k.Item2)).ToArray()));
             // monsters (0x1A8): id, flags @0x0C (bit 0 isSpawn, bit 6 boss): 0 a boss, 1 a spawner
             Put(@"data\global\excel\monstats.bin", Bin(424, R(0, (ushort)0, 0x0C, (byte)0x40), R(0, (ushort)1, 0x0C, (byte)0x01)));
             // runewords (0x120): complete @0x80, itype @0x86, runes (item indexes) @0x98, properties @0xB0

@@ -166,12 +166,13 @@ namespace TQVaultData
         // строки свойств (<li>) в output[0]; addedProps (свойства вставленных предметов) складываются с props; bonuses (если не null) получает свойства
         public static void D2_PrintProperties(List<string> output, List<D2_ItemStatInfo> props, string htmlColor, bool isGroup, List<NTQVIBonus> bonuses, List<D2_ItemStatInfo> addedProps)
         {
-            var merged = props.Select(p => new D2_ItemStatInfo { id = p.id, order = p.order, Min = p.Min, Max = p.Max, Values = p.Values }).ToList();
+            Func<D2_ItemStatInfo, D2_ItemStatInfo> copy = p => new D2_ItemStatInfo { id = p.id, order = p.order, Min = p.Min, Max = p.Max, Values = p.Values };
+            var merged = props.Select(copy).ToList();
             foreach (var added in addedProps)
             {
                 var same = merged.FirstOrDefault(p => p.id == added.id && p.Values.SequenceEqual(added.Values));
                 if (same == null)
-                    merged.Add(added);
+                    merged.Add(copy(added));
                 else
                 {
                     same.Min += added.Min;

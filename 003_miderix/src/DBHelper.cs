@@ -742,6 +742,8 @@ namespace miderix
 			{
 				try
 				{
+					if ((int)ItemCollection[itype][iclass][item]["Count"] >= 0)
+						ItemCollection[itype][iclass][item]["Counted"] = ItemCollection[itype][iclass][item]["Count"];
 					ItemCollection[itype][iclass][item]["Count"] = -1;
 				}
 				catch (Exception)
@@ -752,6 +754,11 @@ namespace miderix
 			{
 				_calcQueue.AddFirst(new [] { itype, iclass, item });
 			}
+		}
+		// число, посчитанное до сброса в PushCalcQueue (уже учтено в итоге группы); -1 - ещё не считали
+		private static int LastCount(Dictionary<string, object> entry)
+		{
+			return entry.ContainsKey("Counted") ? (int)entry["Counted"] : -1;
 		}
 		public void PushCalcQueue(DBModel.TItem item)
 		{
@@ -850,7 +857,8 @@ namespace miderix
 						}
 						if ((int)ItemCollection[itype][iclass][item]["Count"] <= 0)
 						{
-							bool wasFull = (int)ItemCollection[itype][iclass][item]["Count"] == (int)ItemCollection[itype][iclass][item]["Total"];
+							bool wasFull = LastCount(ItemCollection[itype][iclass][item]) == (int)ItemCollection[itype][iclass][item]["Total"];
+							lock (locker)
 							lock (ItemCollection)
 							{
 								lock (locker)
@@ -881,6 +889,7 @@ namespace miderix
 					{
 						if ((int)ItemCollection[itype][iclass][item]["Count"] <= 0)
 						{
+							lock (locker)
 							lock (ItemCollection)
 							{
 								lock (locker)
@@ -917,7 +926,7 @@ namespace miderix
 						}
 						if ((int)ItemCollection[itype][iclass][""]["Count"] <= 0)
 						{
-							int oldCount = (int)ItemCollection[itype][iclass][""]["Count"];
+							int oldCount = LastCount(ItemCollection[itype][iclass][""]);
 							if (oldCount < 0)
 								oldCount = 0;
 							lock (locker)
@@ -1255,7 +1264,7 @@ namespace miderix
 			int fileCount = 0;
 			pb.Dispatcher.BeginInvoke(new Action(() => pb.Value = 0));
 			Thread.Sleep(0);
-			lock (_DB)
+			lock (locker)
 			{
 				var dbis = _DB.TItems.AsEnumerable()
 					.GroupBy(i => new { i.BaseItemId, i.Seed, i.PrefixId, i.SuffixId, i.ModifierId, i.Unknown, i.AugmentSeed })
@@ -1356,10 +1365,12 @@ namespace miderix
 		{
 			get
 			{
-				if (_rdbclient == null || _rdbclient.State == CommunicationState.Closed)
+				if (_rdbclient == null || _rdbclient.State == CommunicationState.Closed || _rdbclient.State == CommunicationState.Faulted)
 				{
 					if (f_StopRequest)
 						return null;
+					if (_rdbclient != null)
+						_rdbclient.Abort();
 					var binding = new BasicHttpBinding();
 					binding.MaxReceivedMessageSize = 12000000;
 					binding.SendTimeout = new TimeSpan(0, 1, 0);

@@ -160,7 +160,7 @@ namespace miderix
             List<Canvas> list = new List<Canvas>();
             Item linkedNtqItem = this.GetLinkedNTQItem(this.SelectedItem);
             Rect rect1 = new Rect((double)c, (double)r, (double)(linkedNtqItem.Width - 1U), (double)(linkedNtqItem.Height - 1U));
-            Rect rect2 = new Rect(0.0, 0.0, (double)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0.0 ? (double)(this.NTQVGameData.transferStash.Width - 1U) : (double)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width, (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? this.NTQVGameData.transferStash.Height - 1 : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height));
+            Rect rect2 = new Rect(0.0, 0.0, (double)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0.0 ? (double)(this.NTQVGameData.transferStash.Width - 1U) : (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width - 1), (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? this.NTQVGameData.transferStash.Height - 1 : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height - 1));
             if (rect1.Left < rect2.Left || rect1.Right > rect2.Right || rect1.Top < rect2.Top || rect1.Bottom > rect2.Bottom) return (List<Canvas>)null;
             foreach (Item ntqi in this.ActiveTransferStashGrid.Children.OfType<Canvas>().Select<Canvas, Item>((Func<Canvas, Item>)(i => (Item)i.Resources["Item"])))
             {
@@ -223,7 +223,7 @@ namespace miderix
             string str3 = ntqi.GetRequirements();
             if (str3.Length < 1)
             {
-                str1 = attr + str1;
+                str1 = attr;
             }
             else if (str2.Length < 1)
             {
@@ -293,7 +293,8 @@ namespace miderix
                 }
             }
             for (int index = 0; (long)index < (long)num2; ++index)
-                numArray2[((long)index + 1L) * ((long)num1 + ((long)ntqi.Width - 1L)) - 1L] = (int)byte.MaxValue;
+                for (int pad = 1; (long)pad < (long)ntqi.Width; ++pad)
+                    numArray2[((long)index + 1L) * ((long)num1 + ((long)ntqi.Width - 1L)) - (long)pad] = (int)byte.MaxValue;
             bool flag = true;
             for (uint index1 = 0; (long)index1 < ((long)num1 + ((long)ntqi.Width - 1L)) * (long)num2 - (long)numArray1[numArray1.Length - 1]; ++index1)
             {

@@ -167,7 +167,7 @@ namespace miderix
         }
         private void butConnectGDRemoteDB_Click(object sender, RoutedEventArgs e)
         {
-            if (tbPath2GDDB.Text.StartsWith(@"\\"))
+            if (tbPath2GDDB.Text.StartsWith(@"\\") || tbPath2GDDB.Text.StartsWith("http://"))
             {
                 string roamingDB = System.IO.Path.Combine(tbPath2GDSave.Text, "MIDERIX", "miderixGD.db");
                 tbPath2GDDB.Text = roamingDB;
@@ -442,7 +442,7 @@ namespace miderix
         }
         private void butConnectD2RemoteDB_Click(object sender, RoutedEventArgs e)
         {
-            if (tbPath2D2DB.Text.StartsWith(@"\\"))
+            if (tbPath2D2DB.Text.StartsWith(@"\\") || tbPath2D2DB.Text.StartsWith("http://"))
             {
                 string roamingDB = System.IO.Path.Combine(tbPath2D2Save.Text, "MIDERIX", "miderixD2.db");
                 tbPath2D2DB.Text = roamingDB;
@@ -516,7 +516,7 @@ namespace miderix
             // Mainly to get mods for D2 saves
 
             string modPath = System.IO.Path.Combine(installLocation, "Mods");
-            string[] folderPaths = Directory.GetDirectories(modPath);
+            string[] folderPaths = Directory.Exists(modPath) ? Directory.GetDirectories(modPath) : new string[0];
             string addedPath = "";
             tbPath2D2Game.Items.Clear();
             AddPath2Combobox("Retail", installLocation, tbPath2D2Game);

@@ -336,7 +336,7 @@ namespace miderix
                 {
                     string f = "winsys.dxg";
                     if (GameName == "GD") f = "transfer.gst";
-                    if (GameName == "D2") f = "SharedStashSoftCoreV2.d2i";
+                    if (GameName == "D2") f = System.IO.Path.GetFileName(transferStashFile);
                     ZipArchiveEntry tsentry = archive.GetEntry(f);
                     backupFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), tsentry.Name);
                     tsentry.ExtractToFile(backupFile, true);

@@ -23,10 +23,27 @@ namespace miderix
         private Grid[] TransferStashGrids;
         private Grid RelicStashGrid;
 
+        // страница тайника для выбранной сетки; у сетки реликвий Tag = -1, её страница - relicStash.Sack[0]
+        private SackCollection StashSack(Stash stash)
+        {
+            return ActiveTransferStashGrid == RelicStashGrid ? NTQVGameData.relicStash.Sack[0] : stash.Sack[(int)ActiveTransferStashGrid.Tag];
+        }
+
         private Grid[] loadedPlayerInventoryGrids;
         private Grid[] loadedPlayerPersonalStashGrids;
 
         private DrawingBrush dbrush;
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
+        // картинка GDI для WPF; дескриптор из GetHbitmap освобождается сразу
+        private static BitmapSource ToBitmapSource(System.Drawing.Bitmap bitmap)
+        {
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try { return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()); }
+            finally { DeleteObject(hBitmap); }
+        }
 
         private Canvas CreatePicture(Item item, Panel container, double scale = 1)
         {
@@ -36,7 +53,7 @@ namespace miderix
                 c.Width = item.Width * cellSize * scale;
                 c.Height = item.Height * cellSize * scale;
 
-                var im = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(item.ItemBitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                var im = ToBitmapSource(item.ItemBitmap);
 
                 ImageBrush ib = new ImageBrush(im);
                 ib.Freeze();
@@ -56,7 +73,7 @@ namespace miderix
                     relic.Width = cellSize / 1.5 * scale;
                     relic.Height = cellSize / 1.5 * scale;
 
-                    var relicImage = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(relicBitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    var relicImage = ToBitmapSource(relicBitmap);
 
                     ImageBrush rib = new ImageBrush(relicImage);
                     rib.Freeze();
@@ -82,13 +99,13 @@ namespace miderix
                         var socketSocketBitmap = D2Database.DB.LoadBitmap("GEMSOCKET");
                         socketSocketBitmap.MakeTransparent(System.Drawing.Color.FromArgb(255, 0, 0, 0));
                         socketSocketBitmap.MakeTransparent(System.Drawing.Color.FromArgb(255, 8, 4, 4));
-                        im = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(socketSocketBitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        im = ToBitmapSource(socketSocketBitmap);
                     }
                     else
                     {
                         var bitmap = D2Database.DB.LoadBitmap("NORMAL", item.D2_InsertedItems[i].BaseItemId);
                         bitmap.MakeTransparent(System.Drawing.Color.FromArgb(255, 0, 0, 0));
-                        im = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        im = ToBitmapSource(bitmap);
                     }
 
                     ImageBrush ib = new ImageBrush(im);
@@ -389,7 +406,7 @@ namespace miderix
                 else RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStash.Sack[(int)ActiveTransferStashGrid.Tag]);
             }
             else
-                RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStashBackup.Sack[(int)ActiveTransferStashGrid.Tag]);
+                RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStashBackup));
 
             ToggleItemActionBlocks();
         }

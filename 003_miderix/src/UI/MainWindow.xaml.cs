@@ -119,8 +119,8 @@ namespace miderix {
 
 
         private void butConnectTQRemoteDB_Click(object sender, RoutedEventArgs e) {
-            if (this.tbPath2TQDB.Text.StartsWith(@"\\")) {
-                //remote file share, auto-search
+            if (this.tbPath2TQDB.Text.StartsWith(@"\\") || this.tbPath2TQDB.Text.StartsWith("http://")) {
+                //remote file share or shared DB: back to the local file, auto-search
                 string newPath2TQDB = System.IO.Path.Combine(this.tbPath2TQSave.Text, "MIDERIX", "ntqvTQ.db");
                 this.tbPath2TQDB.Text = newPath2TQDB;
                 CheckGamesInitialization(true);
@@ -141,7 +141,7 @@ namespace miderix {
         private void butToggleVaultArchiveModeOn_Click(object sender, RoutedEventArgs e) {
             ClearSelection();
             if (NTQVGameData.GetCurrentTransferStashBackupFile() == null) NTQVGameData.LoadTransferStashBackup(null, true);
-            RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStashBackup.Sack[(int)ActiveTransferStashGrid.Tag]);
+            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStashBackup));
             ToggleVaultBackupOn(true);
         }
 
@@ -165,7 +165,7 @@ namespace miderix {
             ClearSelection();
             if (this.ActiveTransferStashGrid != null) this.butReloadTransferStash_Click(sender, null);
             ToggleVaultArchiveOff();
-            RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStash.Sack[(int)ActiveTransferStashGrid.Tag]);
+            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStash));
             ToggleItemActionBlocks();
         }
 
@@ -182,13 +182,13 @@ namespace miderix {
         private void butNextVaultBackup_Click(object sender, RoutedEventArgs e) {
             NTQVGameData.LoadTransferStashBackup(null, false);
             this.lVaultArchiveDateTime.Content = NTQVGameData.GetCurrentTransferStashBackupFile();
-            RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStashBackup.Sack[(int)ActiveTransferStashGrid.Tag]);
+            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStashBackup));
         }
 
         private void butPrevVaultBackup_Click(object sender, RoutedEventArgs e) {
             NTQVGameData.LoadTransferStashBackup(null, true);
             this.lVaultArchiveDateTime.Content = NTQVGameData.GetCurrentTransferStashBackupFile();
-            RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStashBackup.Sack[(int)ActiveTransferStashGrid.Tag]);
+            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStashBackup));
         }
 
         

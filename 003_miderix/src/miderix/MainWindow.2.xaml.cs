@@ -342,7 +342,7 @@ namespace miderix
 			string tierflag = Versions + bitmask1;
 			double colorItemBaseChance = 1d;
 
-			var mfInput = Int32.Parse(tbD2LootCalc_MF.Text);
+			Int32.TryParse(tbD2LootCalc_MF.Text, out var mfInput); // пусто или не число: без MF
 			double mfLeveledUnique = mfInput;
 			double mfLeveledSet = mfInput;
 			double mfLeveledRare = mfInput;

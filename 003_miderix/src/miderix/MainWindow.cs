@@ -320,7 +320,7 @@ namespace miderix
                 var game = menuItem.Tag as string;
                 Resources.MergedDictionaries[0] = new ResourceDictionary()
                     {Source = new Uri("pack://application:,,,/themes/" + game + "/rd.xaml")};
-                Resources.MergedDictionaries[0].Add("2",
+                Resources.MergedDictionaries[0].MergedDictionaries.Add(
                     new ResourceDictionary {Source = new Uri("pack://application:,,,/rd_general.xaml")});
 
                 //Первоначальная настройка. Смена игры
@@ -550,7 +550,7 @@ namespace miderix
             if (sender.Equals(butReloadTransferStash)) NTQVGameData.BackUpFiles(2, "_beforeReloadStash");
             NTQVGameData.LoadTransferStash();
             ToggleVaultArchiveOff();
-            RefreshStashItems(ActiveTransferStashGrid, NTQVGameData.transferStash.Sack[(int) ActiveTransferStashGrid.Tag]);
+            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStash));
             butReloadTransferStash.IsEnabled = true;
         }
         #endregion

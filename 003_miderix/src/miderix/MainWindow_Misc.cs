@@ -107,7 +107,7 @@ namespace miderix
             var maxWLvl = new Dictionary<string, int>();
             foreach (var _loot in listLoot)
             {
-                maxW[_loot.Key] = 0;
+                maxW[_loot.Key] = -1;
                 maxWLvl[_loot.Key] = 0;
             }
 
@@ -384,7 +384,7 @@ namespace miderix
 
             var st = dbrId.LastIndexOf("/");
             if (st < 0) st = 0;
-            string recordType = dbrId.Substring(st + 1, dbrId.IndexOf("_") - st - 1).ToUpperInvariant();
+            string recordType = dbrId.Substring(st + 1).Split('_')[0].ToUpperInvariant();
             return (markers.IndexOf(recordType) >= 0) ? recordType + "> " : "";
         }
         private void cbMentorSelectCharacter_DropDownOpened(object sender, EventArgs e)
@@ -401,9 +401,9 @@ namespace miderix
             e.Handled = true;
             if (cbMentorSelectCharacter.SelectedIndex < 0)
                 return;
-            MentorLoadBuildsList();
             try
             {
+                MentorLoadBuildsList();
                 var item = (CharacterDescInfo) cbMentorSelectCharacter.SelectedItem;
                 butMentorLoadGT.IsEnabled = cbMentorSelectCharacter.SelectedIndex >= 0;
 

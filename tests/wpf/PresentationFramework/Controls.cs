@@ -6,12 +6,32 @@ namespace System.Windows.Controls
     {
     }
 
-    public class Label
+    // DBHelper's count thread gets its two labels as UIElements
+    public class Label : UIElement
     {
     }
 
     public class Button
     {
+    }
+
+    // the collections tab control: DBHelper's count thread posts its labels through its dispatcher
+    public class TabControl
+    {
+    }
+
+    // the window's text boxes: the loot table page prints into one, the D2 loot calculator reads its magic find from one
+    public class TextBox : Primitives.TextBoxBase
+    {
+        public string Text { get; set; } = "";
+    }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class TextBoxBase
+    {
+        public void AppendText(string textData) { ((TextBox)this).Text += textData; }
     }
 }
 

@@ -344,9 +344,7 @@ namespace miderix
                 bmp.MakeTransparent(System.Drawing.Color.FromArgb(0xFF, 0x00, 0x00, 0x00));
                 bmp.MakeTransparent(System.Drawing.Color.FromArgb(0xFF, 0x08, 0x04, 0x04));
 
-                System.Windows.Media.ImageSource iSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bmp.GetHbitmap(), IntPtr.Zero,
-                                                                       System.Windows.Int32Rect.Empty,
-                                                                       BitmapSizeOptions.FromEmptyOptions());
+                System.Windows.Media.ImageSource iSource = ToBitmapSource(bmp);
                 img2.Source = iSource;
 
                 img.Content = img2;

@@ -103,7 +103,7 @@ namespace miderix
                             Item item = ((Item as Border).Child as DockPanel).Children[0] is Grid itemGrid ? itemGrid.Children.OfType<Canvas>().First().Resources["Item"] as Item : null;
 
 
-                            String IsCrafted = null;
+                            String IsCrafted = this.dbHelper.CollectionItemStringData(TypeTitle, GrandTag, Item.Tag as string, "Blueprint");
 
                             if (cbCollectionFilterCrafted.SelectedIndex == 1)
                                 ItemVisibility = (IsCrafted == null);

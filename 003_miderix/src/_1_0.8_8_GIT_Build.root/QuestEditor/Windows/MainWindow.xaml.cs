@@ -294,7 +294,7 @@ namespace miderix
         {
             KeyValuePair<int, KeyValuePair< string, string>> selected = (KeyValuePair<int, KeyValuePair<string, string>>)lvMentorBuilds.SelectedItem;
             var dlg = Microsoft.VisualBasic.Interaction.InputBox("Enter description", "Edit BUILD description", selected.Value.Value);
-            if (dlg == null) dlg = "";
+            if (string.IsNullOrEmpty(dlg)) return; // Cancel: InputBox returns ""
             KeyValuePair<string, string> changed = new KeyValuePair<string, string>(selected.Value.Key, dlg);
 
             KeyValuePair<int, KeyValuePair<string, string>> edited = new KeyValuePair<int, KeyValuePair<string, string>>(selected.Key, changed);

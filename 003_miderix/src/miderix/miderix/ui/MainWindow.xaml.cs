@@ -23,6 +23,11 @@ namespace miderix
         private void GTLoaded(object sender, DownloadStringCompletedEventArgs e)
         {
             butMentorLoadingWaitButton.Visibility = Visibility.Collapsed;
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, null, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             tcMentorPages.SelectedIndex = 1;
             lbGTItems.Items.Clear();
 

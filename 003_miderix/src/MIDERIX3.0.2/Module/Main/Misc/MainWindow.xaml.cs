@@ -62,8 +62,9 @@ namespace miderix
                     tcMentorPages.SelectedIndex = 1;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, null, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
