@@ -49,9 +49,9 @@ namespace D2Data
                     string head = reader.read_str(2);
                     if (head != "JM")
                         throw new BadImageFormatException();
-                    ushort nItems = (ushort)reader.read_WORD();
+                    ushort nItems = reader.read_WORD();
 
-                    sack.items = new System.Collections.Generic.List<D2Item>(nItems);
+                    sack.items = new List<D2Item>(nItems);
                     if (stash_size < 68 || stash_size - 68 > reader.ms.Length - reader.ms.Position)
                         throw new BadImageFormatException();
                     byte[] buf = new byte[stash_size - 68];
@@ -62,31 +62,31 @@ namespace D2Data
                     int itemStart = 0;
                     for (int item = 0; item < nItems || ParentItem != null;)
                     {
-                        D2Item DB_item = new D2Item();
-                        DB_item.read(bs);
+                        D2Item d2Item = new D2Item();
+                        d2Item.read(bs);
 
-                        int itemLength = (int)(bs.Position - itemStart) / 8;
-                        DB_item.DUMP = new byte[itemLength];
-                        Array.Copy(buf, itemStart / 8, DB_item.DUMP, 0, itemLength);
+                        int itemLength = (bs.Position - itemStart) / 8;
+                        d2Item.DUMP = new byte[itemLength];
+                        Array.Copy(buf, itemStart / 8, d2Item.DUMP, 0, itemLength);
 
                         if (ParentItem == null)
                         {
-                            if (DB_item.SocketFilled > 0)
+                            if (d2Item.SocketFilled > 0)
                             {
-                                System.Console.WriteLine($"------------------------- item [{DB_item.itemCode}] has filled socket [{DB_item.SocketFilled}]");
-                                ParentItem = DB_item;
-                                needToLink = DB_item.SocketFilled;
+                                System.Console.WriteLine($"------------------------- item [{d2Item.itemCode}] has filled socket [{d2Item.SocketFilled}]");
+                                ParentItem = d2Item;
+                                needToLink = d2Item.SocketFilled;
                             }
-                            sack.items.Add(DB_item);
+                            sack.items.Add(d2Item);
                             ++item;
                         }
                         else
                         {
-                            ParentItem.InsertedItems.Add(DB_item);
+                            ParentItem.InsertedItems.Add(d2Item);
                             if (--needToLink == 0)
                                 ParentItem = null;
                         }
-                        itemStart = (int)bs.Position;
+                        itemStart = bs.Position;
                     }
                     sacks.Add(sack);
                     if (reader.ms.Position == reader.ms.Length)
@@ -113,7 +113,7 @@ namespace D2Data
                 writer.write_int(0xAA55AA55);
                 writer.write_int(0x01);
                 writer.write_int(99);
-                writer.write_int((uint)sack.gold);
+                writer.write_int(sack.gold);
                 int stash_size = 68;
                 foreach (D2Item item in sack.items)
                 {

@@ -116,10 +116,10 @@ namespace D2Data
 			string currentTitle = d2rdr.read_str(3);
 			int nExpStatus = (int)d2rdr.read_DWORD();
 			d2rdr.read_WORD();
-			int bStashLength = (int)d2rdr.read_WORD();
+			int bStashLength = d2rdr.read_WORD();
 			int nScreenX = (int)d2rdr.read_DWORD();
-			int nBaseMaxHP = (int)d2rdr.read_WORD();
-			int nBaseMaxStamina = (int)d2rdr.read_WORD();
+			int nBaseMaxHP = d2rdr.read_WORD();
+			int nBaseMaxStamina = d2rdr.read_WORD();
 			int unkByte = (int)d2rdr.read_DWORD();
 			d2rdr.read_str(144);
 			d2rdr.read_str(298);
@@ -131,11 +131,11 @@ namespace D2Data
 			int offset = (int)d2rdr.ms.Position;
 			byte[] bRemainingDataCheck = new byte[d2rdr.ms.Length - d2rdr.ms.Position];
 			d2rdr.ms.Read(bRemainingDataCheck, 0, (int)(d2rdr.ms.Length - d2rdr.ms.Position));
-			int nIfPos = (int)d2rdr.FindNextByteSign(bRemainingDataCheck, 0, "if");
-			byte[] bStatsBytesCount = new byte[nIfPos];
-			Array.Copy(bRemainingDataCheck, 0, bStatsBytesCount, 0, nIfPos);
+			int nIfPos = d2rdr.FindNextByteSign(bRemainingDataCheck, 0, "if");
+			byte[] bStatsBytes = new byte[nIfPos];
+			Array.Copy(bRemainingDataCheck, 0, bStatsBytes, 0, nIfPos);
 			offset = nIfPos;
-			BitStream b = new BitStream(bStatsBytesCount);
+			BitStream b = new BitStream(bStatsBytes);
 			bool doneWithStats = false;
 			while (!doneWithStats)
 			{
@@ -212,9 +212,9 @@ namespace D2Data
 			MercEquipment.width = 16;
 			MercEquipment.height = 16;
 			MercEquipment.pageName = "Mercenary";
-			nIfPos = (int)d2rdr.FindNextByteSign(bRemainingDataCheck, offset, "jfJM");
+			nIfPos = d2rdr.FindNextByteSign(bRemainingDataCheck, offset, "jfJM");
 			if (nIfPos == bRemainingDataCheck.Length - offset)
-				nIfPos = (int)d2rdr.FindNextByteSign(bRemainingDataCheck, offset, "jfkf");
+				nIfPos = d2rdr.FindNextByteSign(bRemainingDataCheck, offset, "jfkf");
 			byte[] bInventoryData = new byte[nIfPos];
 			Array.Copy(bRemainingDataCheck, offset, bInventoryData, 0, nIfPos);
 			offset += nIfPos;
@@ -222,11 +222,11 @@ namespace D2Data
 			D2Item[] bodyItems = new D2Item[12]; //NumBodyLocs
 			foreach (D2Item ci in d2rdr.ParseItems(bInventoryData, ref bytesRead))
 			{
-				if ((int)ci.Location == (int)ItemLocation.StoredInInventory && ci.StorageId == StorageType.Inventory)
+				if (ci.Location == ItemLocation.StoredInInventory && ci.StorageId == StorageType.Inventory)
 					Inventory.items.Add(ci);
-				if ((int)ci.Location == (int)ItemLocation.StoredInInventory && ci.StorageId == StorageType.Cube)
+				if (ci.Location == ItemLocation.StoredInInventory && ci.StorageId == StorageType.Cube)
 					Cube.items.Add(ci);
-				if ((int)ci.Location == (int)ItemLocation.StoredInInventory && ci.StorageId == StorageType.Stash)
+				if (ci.Location == ItemLocation.StoredInInventory && ci.StorageId == StorageType.Stash)
 					PersonalStash.items.Add(ci);
 				if (ci.Location == ItemLocation.Equipped)
 					bodyItems[(int)ci.PositionOnBody - 1] = ci;

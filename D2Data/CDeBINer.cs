@@ -560,7 +560,7 @@ namespace D2Data
                         _data[types[j] + "mod" + i.ToString() + "max"] = reader.ReadInt32().ToString();
                     }
                 }
-                key = GetXLS("AMW").ElementAt((int)(code)).Key;
+                key = GetXLS("AMW").ElementAt((int)code).Key;
                 _xlsData[xlsName][key] = _data;
                 _xlsData[xlsName][key]["code"] = key;
             }
@@ -596,7 +596,7 @@ namespace D2Data
                 data["staminapervitality"] = reader.ReadByte().ToString();
                 data["manapermagic"] = reader.ReadByte().ToString();
                 data["blockfactor"] = reader.ReadByte().ToString();
-                reader.ReadUInt16().ToString();
+                reader.ReadUInt16();
                 data["basewclass"] = ParseString(reader.ReadChars(4));
                 data["statperlevel"] = reader.ReadUInt16().ToString();
                 if (D2Database.IsD2R) reader.ReadUInt16();
@@ -609,12 +609,12 @@ namespace D2Data
                     data["item" + (itemN + 1).ToString()] = ParseString(reader.ReadChars(4));
                     data["item" + (itemN + 1).ToString() + "loc"] = reader.ReadByte().ToString();
                     data["item" + (itemN + 1).ToString() + "count"] = reader.ReadByte().ToString();
-                    reader.ReadUInt16().ToString();
+                    reader.ReadUInt16();
                 }
                 data["startskill"] = reader.ReadUInt16().ToString();
                 for (int skillN = 0; skillN < 10; skillN++)
                     data["skill " + (skillN + 1).ToString()] = reader.ReadUInt16().ToString();
-                reader.ReadUInt16().ToString();
+                reader.ReadUInt16();
                 if (D2Database.IsD2R) reader.ReadChars(10);
                 _xlsData[xlsName][item.ToString()] = data;
             }
@@ -629,15 +629,15 @@ namespace D2Data
                 _xlsData[xlsName][propIndex]["code"] = propIndex;
                 for (int i = 0; i < 7; i++) _xlsData[xlsName][propIndex]["set" + (i + 1).ToString()] = reader.ReadByte().ToString();
                 //7 bytes func set for properties
-                reader.ReadByte().ToString(); //dword alignment
+                reader.ReadByte(); //dword alignment
                 for (int i = 0; i < 7; i++) _xlsData[xlsName][propIndex]["val" + (i + 1).ToString()] = reader.ReadUInt16().ToString();
                 //14 bytes func val for properties
                 for (int i = 0; i < 7; i++) _xlsData[xlsName][propIndex]["func" + (i + 1).ToString()] = reader.ReadByte().ToString();
                 //7 bytes func functions for properties
-                reader.ReadByte().ToString(); //alignment
+                reader.ReadByte(); //alignment
                 for (int i = 0; i < 7; i++) _xlsData[xlsName][propIndex]["stat" + (i + 1).ToString()] = reader.ReadUInt16().ToString();
                 //14 bytes func stat1...stat7 for properties
-                Console.WriteLine(xlsName + "[" + propIndex + "]----" + _xlsData[xlsName][propIndex.ToString()]["code"]);
+                Console.WriteLine(xlsName + "[" + propIndex + "]----" + _xlsData[xlsName][propIndex]["code"]);
             }
         }
         void ParseSkills(BinaryReader reader, string xlsName) {
@@ -837,39 +837,39 @@ namespace D2Data
                 data["NameStr"] = reader.ReadUInt16().ToString();
                 data["DescStr"] = reader.ReadUInt16().ToString();
                 reader.ReadInt16();
-                string Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
-                data["isSpawn"] = Flag1[7].ToString();
-                data["isMelee"] = Flag1[6].ToString();
-                data["noRatio"] = Flag1[5].ToString();
-                data["opendoors"] = Flag1[4].ToString();
-                data["SetBoss"] = Flag1[3].ToString();
-                data["BossXfer"] = Flag1[2].ToString();
-                data["boss"] = Flag1[1].ToString();
-                data["primeevil"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
-                data["npc"] = Flag1[7].ToString();
-                data["interact"] = Flag1[6].ToString();
-                data["inTown"] = Flag1[5].ToString();
-                data["lUndead"] = Flag1[4].ToString();
-                data["hUndead"] = Flag1[3].ToString();
-                data["demon"] = Flag1[2].ToString();
-                data["flying"] = Flag1[1].ToString();
-                data["killable"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
-                data["switchai"] = Flag1[7].ToString();
-                data["nomultishot"] = Flag1[6].ToString();
-                data["neverCount"] = Flag1[5].ToString();
-                data["petIgnore"] = Flag1[4].ToString();
-                data["deathDmg"] = Flag1[3].ToString();
-                data["genericSpawn"] = Flag1[2].ToString();
-                data["zoo"] = Flag1[1].ToString();
-                data["placespawn"] = Flag1[0].ToString();
-                Flag1 = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
-                data["inventory"] = Flag1[4].ToString();
-                data["enabled"] = Flag1[3].ToString();
-                data["NoShldBlock"] = Flag1[2].ToString();
-                data["noAura"] = Flag1[1].ToString();
-                data["rangedtype"] = Flag1[0].ToString();
+                string flags = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
+                data["isSpawn"] = flags[7].ToString();
+                data["isMelee"] = flags[6].ToString();
+                data["noRatio"] = flags[5].ToString();
+                data["opendoors"] = flags[4].ToString();
+                data["SetBoss"] = flags[3].ToString();
+                data["BossXfer"] = flags[2].ToString();
+                data["boss"] = flags[1].ToString();
+                data["primeevil"] = flags[0].ToString();
+                flags = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
+                data["npc"] = flags[7].ToString();
+                data["interact"] = flags[6].ToString();
+                data["inTown"] = flags[5].ToString();
+                data["lUndead"] = flags[4].ToString();
+                data["hUndead"] = flags[3].ToString();
+                data["demon"] = flags[2].ToString();
+                data["flying"] = flags[1].ToString();
+                data["killable"] = flags[0].ToString();
+                flags = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
+                data["switchai"] = flags[7].ToString();
+                data["nomultishot"] = flags[6].ToString();
+                data["neverCount"] = flags[5].ToString();
+                data["petIgnore"] = flags[4].ToString();
+                data["deathDmg"] = flags[3].ToString();
+                data["genericSpawn"] = flags[2].ToString();
+                data["zoo"] = flags[1].ToString();
+                data["placespawn"] = flags[0].ToString();
+                flags = System.Convert.ToString(reader.ReadByte(), 2).PadLeft(8, '0');
+                data["inventory"] = flags[4].ToString();
+                data["enabled"] = flags[3].ToString();
+                data["NoShldBlock"] = flags[2].ToString();
+                data["noAura"] = flags[1].ToString();
+                data["rangedtype"] = flags[0].ToString();
                 data["Code"] = ParseString(reader.ReadChars(4));
                 data["MonSound"] = reader.ReadInt16().ToString();
                 data["UMonSound"] = reader.ReadInt16().ToString();
@@ -942,7 +942,7 @@ namespace D2Data
                 if (D2Database.IsD2R) reader.ReadBytes(rectSize - 176 - 48);
                 else reader.ReadBytes(rectSize - 176);
                 _xlsData[xlsName][dataIndex] = data;
-                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex.ToString()]["Id"]);
+                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex]["Id"]);
             }
         }
         void ParseSuperUniques(BinaryReader reader, string xlsName) {
@@ -978,7 +978,7 @@ namespace D2Data
                 data["level(N)"] = SuperUniquesLevels[item, 1];
                 data["level(H)"] = SuperUniquesLevels[item, 2];
                 _xlsData[xlsName][dataIndex] = data;
-                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex.ToString()]["name"]);
+                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex]["name"]);
             }
         }
         void ParseTreasureClassEx(BinaryReader reader, string xlsName) {
@@ -1002,7 +1002,7 @@ namespace D2Data
                 for (int i = 1; i < 11; i++) data["item" + i.ToString()] = ParseString(reader.ReadChars(64));
                 for (int i = 1; i < 11; i++) data["prob" + i.ToString()] = reader.ReadInt32().ToString();
                 _xlsData[xlsName][dataIndex] = data;
-                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex.ToString()]["treasure class"]);
+                Console.WriteLine(xlsName + "[" + dataIndex + "]----" + _xlsData[xlsName][dataIndex]["treasure class"]);
             }
             //Creating Base Weapons Treasure classes
             var TC_1_ItemTypes = D2Database.DB.GetList("ITEMTYPES", row => row.Value["TreasureClass"] == "1");
@@ -1135,7 +1135,7 @@ namespace D2Data
                 data["BlankScreen"] = reader.ReadInt32().ToString();
                 data["SoundEnv"] = reader.ReadInt32().ToString();
                 _xlsData[xlsName][ID] = data;
-                Console.WriteLine(xlsName + "[" + ID + "]----" + _xlsData[xlsName][ID.ToString()]["id"]);
+                Console.WriteLine(xlsName + "[" + ID + "]----" + _xlsData[xlsName][ID]["id"]);
             }
         }
         void ParseInventory(BinaryReader reader, string xlsName) {

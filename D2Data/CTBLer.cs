@@ -92,18 +92,17 @@ namespace D2Data {
                 entry.valueLength = br.ReadUInt16();
                 entries.Add(entry);
             }
-            byte[] b = new byte[(int)(hd.dataEnd - hd.dataStart)];
-            b = br.ReadBytes(b.Length);
+            byte[] b = br.ReadBytes((int)(hd.dataEnd - hd.dataStart));
             tfi.fList = new Dictionary<int, KeyValuePair<string, string>>();
             MemoryStream ms = new MemoryStream(b);
             BinaryReader mreader = new BinaryReader(ms);
             for(int i = 0; i < hd.stringCount; i++) {
-                uint position = entries[(int)tfi.fTBLStringIndicies[i]].offsetStringName - hd.dataStart;
-                uint keynamelenght = entries[(int)tfi.fTBLStringIndicies[i]].offsetStringValue - entries[(int)tfi.fTBLStringIndicies[i]].offsetStringName;
-                mreader.BaseStream.Seek((long)position, SeekOrigin.Begin);
+                uint position = entries[tfi.fTBLStringIndicies[i]].offsetStringName - hd.dataStart;
+                uint keynamelenght = entries[tfi.fTBLStringIndicies[i]].offsetStringValue - entries[tfi.fTBLStringIndicies[i]].offsetStringName;
+                mreader.BaseStream.Seek(position, SeekOrigin.Begin);
                 string keyname = System.Text.Encoding.ASCII.GetString(mreader.ReadBytes((int)keynamelenght), 0, (int)keynamelenght);
-                byte[] sb = mreader.ReadBytes(entries[(int)tfi.fTBLStringIndicies[i]].valueLength);
-                string keyvalue = System.Text.Encoding.GetEncoding(1252).GetString(sb, 0, entries[(int)tfi.fTBLStringIndicies[i]].valueLength);
+                byte[] sb = mreader.ReadBytes(entries[tfi.fTBLStringIndicies[i]].valueLength);
+                string keyvalue = System.Text.Encoding.GetEncoding(1252).GetString(sb, 0, entries[tfi.fTBLStringIndicies[i]].valueLength);
                 tfi.fList.Add(tfi.fStartIndex + i, new KeyValuePair<string, string>(keyname.Replace("\0", ""), keyvalue.Replace("\0", "")));
             }
             if (fFiles == null)

@@ -140,8 +140,7 @@ namespace D2Data
                 {
                     try
                     {
-                        MpqArchive mpq = null;
-                        mpq = new MpqArchive(Path.Combine(GamePath, _mpqs[mpqNum]), FileAccess.Read);
+                        MpqArchive mpq = new MpqArchive(Path.Combine(GamePath, _mpqs[mpqNum]), FileAccess.Read);
 
                         if (!mpq.HasFile(fileName))
                             return LoadFile(fileName, ++mpqNum, true);
@@ -703,11 +702,11 @@ namespace D2Data
                     LoadImageNames(br, "sets.json");
 
                 }
-                string count = GetRow("SETITEMS", itCode)["code"];
-                if (DB.IsType(count, "Weapon")) type = "weapon";
-                if (DB.IsType(count, "Armor")) type = "armor";
+                string code = GetRow("SETITEMS", itCode)["code"];
+                if (DB.IsType(code, "Weapon")) type = "weapon";
+                if (DB.IsType(code, "Armor")) type = "armor";
                 string tierStr = "normal";
-                int tier = GetTier(count);
+                int tier = GetTier(code);
                 if (tier == 2) tierStr = "uber";
                 if (tier == 3) tierStr = "ultra";
                 string setName = GetRow("SETITEMS", itCode)["name"].ToLowerInvariant().
@@ -723,21 +722,21 @@ namespace D2Data
                     LoadImageNames(br, "uniques.json");
 
                 }
-                string count = GetRow("UNIQUEITEMS", itCode)["code"];
-                if (DB.IsType(count, "Weapon")) type = "weapon";
-                if (DB.IsType(count, "Armor")) type = "armor";
+                string code = GetRow("UNIQUEITEMS", itCode)["code"];
+                if (DB.IsType(code, "Weapon")) type = "weapon";
+                if (DB.IsType(code, "Armor")) type = "armor";
 
                 string tierStr = "normal";
-                int tier = GetTier(count);
+                int tier = GetTier(code);
                 if (tier == 2) tierStr = "uber";
                 if (tier == 3) tierStr = "ultra";
-                if (_imageNamesCache.ContainsKey(count))
-                    retVal = @"data\hd\global\ui\items\" + type + "\\" + _imageNamesCacheUpper[count];
+                if (_imageNamesCache.ContainsKey(code))
+                    retVal = @"data\hd\global\ui\items\" + type + "\\" + _imageNamesCacheUpper[code];
 
-                string unkName = GetRow("UNIQUEITEMS", itCode)["name"].
+                string uniqueName = GetRow("UNIQUEITEMS", itCode)["name"].
                                         Replace(" ", "").Replace("-", "").Replace("'", "").Replace("_", "");
-                if (_imageNamesCache.ContainsKey(unkName + "##" + tierStr))
-                    retVal = @"data\hd\global\ui\items\" + type + "\\" + _imageNamesCache[unkName + "##" + tierStr];
+                if (_imageNamesCache.ContainsKey(uniqueName + "##" + tierStr))
+                    retVal = @"data\hd\global\ui\items\" + type + "\\" + _imageNamesCache[uniqueName + "##" + tierStr];
             }
             retVal += ".lowend.sprite";
             return retVal;
@@ -784,25 +783,25 @@ namespace D2Data
                 DB._palette = brPalette.ReadBytes((int)brPalette.BaseStream.Length);
                 brPalette.Close();
             }
-            var sreader = br.ReadBytes((int)br.BaseStream.Length);
+            var bytes = br.ReadBytes((int)br.BaseStream.Length);
             br.Close();
 
-            var dc6File = new DC6File(sreader, DB._palette, null, 0);
+            var dc6File = new DC6File(bytes, DB._palette, null, 0);
             var out_images = dc6File.Transform();
             return (Bitmap)out_images[0];
         }
 
         Bitmap LoadD2RSprite(BinaryReader br)
         {
-            var sreader = br.ReadBytes((int)br.BaseStream.Length);
+            var bytes = br.ReadBytes((int)br.BaseStream.Length);
             br.Close();
 
-            if (sreader == null) return null;
-            if (sreader.Length == 0) return null;
+            if (bytes == null) return null;
+            if (bytes.Length == 0) return null;
 
-            UInt16 style = BitConverter.ToUInt16(sreader, 4);
-            Int32 w = BitConverter.ToInt32(sreader, 8);
-            Int32 h = BitConverter.ToInt32(sreader, 12);
+            UInt16 style = BitConverter.ToUInt16(bytes, 4);
+            Int32 w = BitConverter.ToInt32(bytes, 8);
+            Int32 h = BitConverter.ToInt32(bytes, 12);
 
             Bitmap b = new Bitmap(w, h);
             if (style == 31)
@@ -811,14 +810,14 @@ namespace D2Data
                     for (int x = 0; x < w; ++x)
                     {
                         int offsetPixel = 40 + (y * 4 * w) + (x * 4);
-                        b.SetPixel(x, y, Color.FromArgb(sreader[offsetPixel + 3], sreader[offsetPixel + 0],
-                            sreader[offsetPixel + 1], sreader[offsetPixel + 2]));
+                        b.SetPixel(x, y, Color.FromArgb(bytes[offsetPixel + 3], bytes[offsetPixel + 0],
+                            bytes[offsetPixel + 1], bytes[offsetPixel + 2]));
                     }
             }
             else if (style == 61)
             {
                 byte[] raw = new byte[w * h * 4];
-                Dxt.DxtDecoder.DecompressDXT5(sreader.Skip(40).ToArray(), w, h, raw);
+                Dxt.DxtDecoder.DecompressDXT5(bytes.Skip(40).ToArray(), w, h, raw);
                 for (int y = 0; y < h; ++y)
                     for (int x = 0; x < w; ++x)
                     {
@@ -983,8 +982,8 @@ namespace D2Data
             {
                 string prop = string.Format(propT, i);
                 if (!row.ContainsKey(prop)) break;
-                string parj = row[prop];
-                if (parj != "4294967295")
+                string propCode = row[prop];
+                if (propCode != "4294967295")
                 {
                     string min = row[string.Format(minT, i)];
                     bool vmin = (min == "4294967295");
@@ -999,7 +998,7 @@ namespace D2Data
                     if (vpar)
                         par = "0";
 
-                    var prop_row = DB.GetRow("PROPERTIES", parj);
+                    var prop_row = DB.GetRow("PROPERTIES", propCode);
 
                     string dfuncPosibili = "0";
                     for (int function = 1; function < 8; function++)
@@ -1325,8 +1324,7 @@ namespace D2Data
                 if (func == -1)
                 {
                     string descWithArray = descTemplate.Replace("{}", "{0}" + (prop.Values[0] == prop.Values[1] ? "" : "-{1}"));
-                    var rres = prop.Values.Select((x) => x.ToString()).ToArray();
-                    retDecString = string.Format(descWithArray, rres);
+                    retDecString = string.Format(descWithArray, prop.Values.Select((x) => x.ToString()).ToArray());
                 }
                 if (func == 0)
                 {
@@ -1345,9 +1343,8 @@ namespace D2Data
                     retDecString = descTemplate + " " + prop.MinMax + "%";
                 if (func == 3 && val == 0)
                 {
-                    string DescTemplateWithout = descTemplate;
-                    int required = Regex.Matches(DescTemplateWithout, @"%d|%s|%\+d|%i|%\+i").Count;
-                    retDecString = ReformattedString(DescTemplateWithout);
+                    int required = Regex.Matches(descTemplate, @"%d|%s|%\+d|%i|%\+i").Count;
+                    retDecString = ReformattedString(descTemplate);
                     string emptyReplaceArr = "";
                     for (int rem = required; rem < prop.Values.Count + 1; rem++) emptyReplaceArr += "{" + rem + "}" + ", ";
                     if (emptyReplaceArr != "")
@@ -1356,8 +1353,7 @@ namespace D2Data
                     modProperties.Add(prop.MinMax);
                     modProperties.AddRange(prop.Values.Select((x) => x.ToString()).ToList());
                     retDecString = retDecString + (emptyReplaceArr.Length > 0 ? " [" + emptyReplaceArr + "]" : "");
-                    var ress = modProperties.Select((x) => x).ToArray();
-                    retDecString = string.Format(retDecString, ress);
+                    retDecString = string.Format(retDecString, modProperties.ToArray());
                 }
                 if (func == 3 && val == 2)
                     retDecString = descTemplate + " " + prop.MinMax;
@@ -1558,10 +1554,10 @@ namespace D2Data
             string currentName = null;
             try
             {
-                var sreader = reader.ReadBytes((int)reader.BaseStream.Length);
+                var bytes = reader.ReadBytes((int)reader.BaseStream.Length);
                 reader.Close();
 
-                dynamic json = Newtonsoft.Json.JsonConvert.DeserializeObject(Encoding.UTF8.GetString(sreader).Trim(new char[] { '\uFEFF', '\u200B' }));
+                dynamic json = Newtonsoft.Json.JsonConvert.DeserializeObject(Encoding.UTF8.GetString(bytes).Trim(new char[] { '\uFEFF', '\u200B' }));
                 foreach (var data in json)
                 {
                     foreach (var asset in data)

@@ -127,18 +127,18 @@ namespace D2Data
                 }
 
 
-                Location = (ItemLocation)(int)bs.ReadReversed(3);
-                PositionOnBody = (EquipmentLocation)(int)bs.ReadReversed(4);
+                Location = (ItemLocation)bs.ReadReversed(3);
+                PositionOnBody = (EquipmentLocation)bs.ReadReversed(4);
                 xOffset = Convert.ToByte(bs.ReadReversed(4));
                 yOffset = Convert.ToByte(bs.ReadReversed(4));
 
                 System.Console.WriteLine("yOffset=" + yOffset.ToString());
 
-                StorageId = (StorageType)(int)bs.ReadReversed(3);
+                StorageId = (StorageType)bs.ReadReversed(3);
 
                 if (IsEar)
                 {
-                    CharacterClass EarCharClass = (CharacterClass)(int)bs.ReadReversed(3);
+                    CharacterClass EarCharClass = (CharacterClass)bs.ReadReversed(3);
                     byte EarLevel = Convert.ToByte(bs.ReadReversed(7));
                     string EarName = bs.ReadReversedString(7);
                     if (bs.Position % 8 > 0)
@@ -190,7 +190,7 @@ namespace D2Data
 
                 if (IsSimpleItem)
                 {
-                    spaceOffset = (int)(bs.Position % 8);
+                    spaceOffset = bs.Position % 8;
                     if (spaceOffset > 0)
                         bs.ReadReversed(8 - spaceOffset);
                     return;
@@ -201,7 +201,7 @@ namespace D2Data
                 seed = Convert.ToUInt32(bs.ReadReversed(32));
                 ItemLevel = Convert.ToByte(bs.ReadReversed(7));
 
-                D2_ItemQuality quality = (D2_ItemQuality)(int)bs.ReadReversed(4);
+                D2_ItemQuality quality = (D2_ItemQuality)bs.ReadReversed(4);
                 rarity = quality;
 
                 bool keyExists = Convert.ToBoolean(bs.ReadReversed(1));
@@ -332,7 +332,7 @@ namespace D2Data
                     RunewordItemStats = ReadPropertyList(bs, "runeword");
                 
 
-                spaceOffset = (int)(bs.Position % 8);
+                spaceOffset = bs.Position % 8;
                 if (spaceOffset > 0)
                     bs.ReadReversed(8 - spaceOffset);
 
@@ -634,7 +634,7 @@ namespace D2Data
                 int start = (int)reader.ms.Position;
                 byte[] bytes = new byte[reader.ms.Length - reader.ms.Position];
                 reader.ms.Read(bytes, 0, (int)(reader.ms.Length - reader.ms.Position));
-                reader.ms.Position = (int)start;
+                reader.ms.Position = start;
                 start = 0;
 
             sacks = new List<D2Sack>(pagesCount);
@@ -672,7 +672,7 @@ namespace D2Data
                         // Read items
                         int mlen = reader.FindNextByteSign(bytes, start + offset, "ST");
                         byte[] mbytes = new byte[mlen];
-                        Array.Copy(bytes, start + (int)offset, mbytes, 0, mlen);
+                        Array.Copy(bytes, start + offset, mbytes, 0, mlen);
 
 
                         BitStream bs = new BitStream(mbytes);
@@ -691,7 +691,7 @@ namespace D2Data
 
 
 
-                            int bytesCount = (int)(bs.Position - prev) / 8;
+                            int bytesCount = (bs.Position - prev) / 8;
                             item.DUMP = new byte[bytesCount];
                             System.Array.Copy(mbytes, prev / 8, item.DUMP, 0, bytesCount);
 
@@ -713,12 +713,12 @@ namespace D2Data
                                     parentItem = null;
                             }
 
-                            prev = (int)bs.Position;
+                            prev = bs.Position;
                         }
 
                         sacks.Add(pg);
 
-                        start += mlen + (int)offset;
+                        start += mlen + offset;
                         reader.ms.Position += mlen;
 
                 }

@@ -17,10 +17,6 @@ namespace D2Data
 
     public delegate void DelegateAddLogRow(TextBlock tb, int status, string mformat, bool wrap = true, params object[] mparams);
 
-    public static class CommonUtils
-    {
-    }
-
     // Свойство предмета: id из ItemStatCost, значение и параметры
     public class D2_ItemStatInfo
     {

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
 using D2Data;
-using static D2Data.CommonUtils;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
