@@ -22,9 +22,9 @@ namespace miderix.Tests
         static string AppFile(string name)
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "003_miderix", "src", name)))
+            while (!File.Exists(Path.Combine(dir.FullName, "miderix", name)))
                 dir = dir.Parent;
-            return Path.Combine(dir.FullName, "003_miderix", "src", name);
+            return Path.Combine(dir.FullName, "miderix", name);
         }
 
         static object Field(object o, string name, object value = null)
