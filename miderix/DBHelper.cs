@@ -33,7 +33,7 @@ namespace miderix
 		private XDocument CollectionXML = XDocument.Parse(@"<?xml version=""1.0"" encoding=""utf-8""?><Root></Root>");
 		private LinkedList<string[]> _calcQueue = new LinkedList<string[]>();
 		private DelegateUpdateCountLabel _delegateUpdateCountLabel = null;
-		private D2Data.DelegateAddLogRow _delegateAddLogRow = null;
+		private DelegateAddLogRow _delegateAddLogRow = null;
 		private UIElement _waitingUIElement = null;
 		public bool ShowLog { get; set; } = true;
 
@@ -55,7 +55,7 @@ namespace miderix
 			_collectionCalcQueueCount = _window.lCollectionCalcQueueCount;
 			_collectionCalcQueueSpeed = _window.lCollectionCalcQueueSpeed;
 			_delegateUpdateCountLabel = _window.UpdateCountLabel;
-			_delegateAddLogRow = new D2Data.DelegateAddLogRow(_window.AddLogRowFunc);
+			_delegateAddLogRow = new DelegateAddLogRow(_window.AddLogRowFunc);
 			_clearEnhancements = _window.rbutClearEnhancementsOn.IsChecked == true ? true : false;
 			_autostartCollectionsCalc = _window.rbutCollectionsAutoCalcOn.IsChecked == true ? true : false;
 			try
@@ -98,7 +98,7 @@ namespace miderix
 			if (!IsRemoteDB)
 			{
 				_DBFile = _DBFile.Replace("'", "'");
-				var optionsBuilder = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<DBModel.NTQVContext>();
+				var optionsBuilder = new DbContextOptionsBuilder<DBModel.NTQVContext>();
 				optionsBuilder.UseSqlite("Data Source =" + _DBFile);
 				_DB = new DBModel.NTQVContext(optionsBuilder.Options);
 			}
@@ -194,7 +194,7 @@ namespace miderix
 				}
 				if (group)
 				{
-					if (!TQVaultData.TQData.IsDiablo2)
+					if (!TQData.IsDiablo2)
 						ret = items.GroupBy(i => i.BaseItemId).Distinct().Count();
 					else
 						ret = items.GroupBy(i => i.AugmentId).Distinct().Count();
@@ -219,7 +219,7 @@ namespace miderix
 					items = (predicateEx != null) ? _DB.TItems.Where(predicateEx) : _DB.TItems;
 					if (group)
 					{
-						if (!TQVaultData.TQData.IsDiablo2)
+						if (!TQData.IsDiablo2)
 							ret = items.GroupBy(i => i.BaseItemId).Distinct().Count();
 						else
 							ret = items.GroupBy(i => i.AugmentId).Distinct().Count();
@@ -297,14 +297,14 @@ namespace miderix
 				if (filterBonuses.Count > 0)
 				{
 					bool first = true;
-					foreach (var item in filterBonuses)
+					foreach (var filterBonus in filterBonuses)
 					{
 						if (attrFilterType == 0)  //Condition: Bonus EXISTS IN item.Bonuses list
 						{
 							if (first)
 							{
 								bonuses = bonuses.Where(i =>
-                                        (i.Name.ToUpperInvariant() == item.Key.ToUpperInvariant())
+                                        (i.Name.ToUpperInvariant() == filterBonus.Key.ToUpperInvariant())
                                     ).ToList();
 								first = false;
 								itemsToReturn = bonuses.Select(i => i.Item).Distinct().ToList();
@@ -314,7 +314,7 @@ namespace miderix
 							{
 								itemsToReturn = itemsToReturn.Where(i =>
 									i.Bonuses.Where(b =>
-										(b.Name.ToUpperInvariant() == item.Key.ToUpperInvariant())
+										(b.Name.ToUpperInvariant() == filterBonus.Key.ToUpperInvariant())
                                         ).Any()
                                 ).ToList();
 							}
@@ -322,19 +322,19 @@ namespace miderix
 						else if (attrFilterType == 1)   //Condition: Bonus EXISTS IN item.Bonuses list AND Bonus.Value >= filterBonuses[bonusname]
 						{
 							double valueAttr = 0;
-							double.TryParse(item.Value.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out valueAttr);
+							double.TryParse(filterBonus.Value.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out valueAttr);
 
 							double value2Check = 0;
 							if (first)
 							{
 								if (valueAttr > 0)
 									bonuses = bonuses.Where(i =>
-										(i.Name.ToUpperInvariant() + (i.Var!=null ? i.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant()) &&
+										(i.Name.ToUpperInvariant() + (i.Var!=null ? i.Var.ToUpperInvariant() : "") == filterBonus.Key.ToUpperInvariant()) &&
 										((Double.TryParse(i.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2Check)?value2Check:99999) >= valueAttr)
                                         ).ToList();
 								else
 									bonuses = bonuses.Where(i =>
-										(i.Name.ToUpperInvariant() + (i.Var != null ? i.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant())
+										(i.Name.ToUpperInvariant() + (i.Var != null ? i.Var.ToUpperInvariant() : "") == filterBonus.Key.ToUpperInvariant())
                                     ).ToList();
                                 first = false;
 								itemsToReturn = bonuses.Select(i => i.Item).Distinct().ToList();
@@ -345,14 +345,14 @@ namespace miderix
 								if (valueAttr > 0)
 									itemsToReturn = itemsToReturn.Where(i =>
 									   i.Bonuses.Where(b =>
-										   (b.Name.ToUpperInvariant() + (b.Var != null ? b.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant() &&
+										   (b.Name.ToUpperInvariant() + (b.Var != null ? b.Var.ToUpperInvariant() : "") == filterBonus.Key.ToUpperInvariant() &&
 										   ((Double.TryParse(b.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2Check)?value2Check:99999) >= valueAttr))
 									   ).Any()
                                    ).ToList();
 								else
 									itemsToReturn = itemsToReturn.Where(i =>
 										i.Bonuses.Where(b =>
-											(b.Name.ToUpperInvariant() + (b.Var != null ? b.Var.ToUpperInvariant() : "") == item.Key.ToUpperInvariant())
+											(b.Name.ToUpperInvariant() + (b.Var != null ? b.Var.ToUpperInvariant() : "") == filterBonus.Key.ToUpperInvariant())
                                         ).Any()
                                     ).ToList();
 							}
@@ -360,7 +360,7 @@ namespace miderix
 						else if (attrFilterType == 2) //Condition: Item HAS ANY bonus from filterBonuses list
 						{
 							bonuses2.AddRange(bonuses.Where(i =>
-								(i.Name.ToUpperInvariant() == item.Key.ToUpperInvariant())
+								(i.Name.ToUpperInvariant() == filterBonus.Key.ToUpperInvariant())
                             ).ToList());
 						}
                     }
@@ -424,8 +424,7 @@ namespace miderix
 			else
 			{
 				_logger.Debug("DBHelper->FilterItems() STARTED (REMOTE DB): itemName=" + itemName);
-				List<DBModel.TItem> items = new List<DBModel.TItem>();
-				items = RDBClient.FilterItems(itemName, filterBonuses, filterBonusesMinus, reqs, setName, types, rarities).ToList();
+				List<DBModel.TItem> items = RDBClient.FilterItems(itemName, filterBonuses, filterBonusesMinus, reqs, setName, types, rarities).ToList();
 				_window.Dispatcher.BeginInvoke(new Action(() =>
 					_delegateAddLogRow(_log, 0, "DBH:Remote: remote FilterItems response recieved.", true)));
 				_logger.Debug("DBHelper->FilterItems() FINISHED (REMOTE DB): itemName=" + itemName);
@@ -458,7 +457,7 @@ namespace miderix
 						{
 							_logger.Debug("DBHelper->DBHelperFunc() QUEUE.LENGTH=" + _queue.Count);
 
-							bool cDo = !_threadRedrawCollectionWaitEvent.WaitOne(1000);
+							bool redrawWasPaused = !_threadRedrawCollectionWaitEvent.WaitOne(1000);
 							
 							TogglePauseRedrawThread(true);
 
@@ -565,9 +564,7 @@ namespace miderix
 
 							foreach (var dbi in deldbitem1)
 							{
-								DBModel.TItem dbi2del = null;
-
-								dbi2del = _DB.TItems.Where(i =>
+								DBModel.TItem dbi2del = _DB.TItems.Where(i =>
 										(i.Seed == dbi.Seed &&
 											i.BaseItemId == dbi.BaseItemId
 											&& i.PrefixId == dbi.PrefixId
@@ -591,7 +588,7 @@ namespace miderix
 									{
 										_window.Dispatcher.BeginInvoke(new Action(() =>
 											_delegateAddLogRow(_log, -1, "DBH: [{0}{1}][{2}] DELETED from DB.", true,
-												TQVaultData.Item.GetColor2Rarity(dbi2del.Rarity, dbi2del.Var1 > 0),
+												Item.GetColor2Rarity(dbi2del.Rarity, dbi2del.Var1 > 0),
 													iName, iSeed))
 												);
 									}
@@ -607,7 +604,7 @@ namespace miderix
 									string iSeed = dbi.Seed.ToString();
 									_window.Dispatcher.BeginInvoke(new Action(() =>
 										_delegateAddLogRow(_log, -99, "DBH: DB HAS BEEN CHANGED: [{0}{1}][{2}] is not in the DB anymore.", true,
-											TQVaultData.Item.GetColor2Rarity(dbi.Rarity), iName, iSeed))
+											Item.GetColor2Rarity(dbi.Rarity), iName, iSeed))
 											);
 
 								}
@@ -668,7 +665,7 @@ namespace miderix
 									dbi.RelicId = string.Empty;
 									dbi.RelicSeed = 0;
 									dbi.RelicBonusId = string.Empty;
-									if (!TQVaultData.TQData.IsDiablo2)
+									if (!TQData.IsDiablo2)
 									{
 										dbi.AugmentId = string.Empty;
 										dbi.Var1 = 0;
@@ -678,14 +675,13 @@ namespace miderix
 								}
 								if (!found)
 								{
-									string dbiname = dbi.Name;
-									dbiname = TQVaultData.Database.CleanupItemName(dbiname);
+									string dbiname = Database.CleanupItemName(dbi.Name);
 									string iSeed = dbi.Seed.ToString();
 									if (ShowLog)
 									{
 										_window.Dispatcher.BeginInvoke(new Action(() =>
 											_delegateAddLogRow(_log, 1, "DBH: [{0}{1}][{2}] ADDED to DB. attr qty = {3}", true,
-												TQVaultData.Item.GetColor2Rarity(dbi.Rarity), dbiname, iSeed, dbi.Bonuses.Count.ToString()))
+												Item.GetColor2Rarity(dbi.Rarity), dbiname, iSeed, dbi.Bonuses.Count.ToString()))
 											);
 									}
 									_DB.TItems.Add(dbi);
@@ -722,7 +718,7 @@ namespace miderix
 							_tbCount.Dispatcher.BeginInvoke(new Action(() =>_tbCount.Text = total.ToString()));
 
 							_logger.Debug("DBHelper->DBHelperFunc() QUEUE LEFT");
-							if (!cDo)
+							if (!redrawWasPaused)
 								TogglePauseRedrawThread(false);
 							
 						}
@@ -894,7 +890,7 @@ namespace miderix
 							{
 								lock (locker)
 								{
-									if (!TQVaultData.TQData.IsDiablo2)
+									if (!TQData.IsDiablo2)
 										ItemCollection[itype][iclass][item]["Count"] = ItemsCount(false, (i1) => i1.BaseItemId.Replace("/", "\\").ToUpperInvariant() == item.ToUpperInvariant());
 									else
 									{
@@ -993,7 +989,7 @@ namespace miderix
 			CollectionXML.Root.Add(e1_set);
 			foreach (var cg in CollectionXML.Root.Elements())
 			{
-				string tgName = cg.Attribute("Name").Value.ToString();
+				string tgName = cg.Attribute("Name").Value;
 				string[] splited = tgName.Split(new char[] { '-' });
 				lock (ItemCollection)
 				{
@@ -1069,13 +1065,13 @@ namespace miderix
 			FormulasCollection1[bpId]["itemId"] = itemId;
 			FormulasCollection1[bpId]["Found"] = isFound;
 		}
-		internal void UpdateFormulas(List<string> dictionary, bool isFound, int totalBP)
+		internal void UpdateFormulas(List<string> bpIds, bool isFound, int totalBP)
 		{
 			
-			if (dictionary != null)
+			if (bpIds != null)
 			{
 				int count = 0;
-				foreach (var bpId in dictionary)
+				foreach (var bpId in bpIds)
 				{
 					count++;
 					string bpIdUC = bpId.Replace("/", "\\").ToUpperInvariant();
@@ -1089,14 +1085,14 @@ namespace miderix
 					}
 					else
 					{
-						TQVaultData.DBRecordCollection rc = TQVaultData.Database.DB.GetRecordFromFile(bpIdUC);
+						DBRecordCollection rc = Database.DB.GetRecordFromFile(bpIdUC);
 
 						string artifactName = rc.GetString("artifactName").Replace("/", "\\").ToUpperInvariant();
-						rc = TQVaultData.Database.DB.GetRecordFromFile(artifactName);
+						rc = Database.DB.GetRecordFromFile(artifactName);
 						if (rc.GetString("Class").StartsWith("LootItemTable", StringComparison.OrdinalIgnoreCase))
 						{
 							artifactName = rc.GetString("lootName1");
-							rc = TQVaultData.Database.DB.GetRecordFromFile(artifactName, true);
+							rc = Database.DB.GetRecordFromFile(artifactName, true);
 						}
 						string rarity = rc.GetString("itemClassification");
 						if (rc.GetString("quest") == "1")
@@ -1207,20 +1203,20 @@ namespace miderix
 				tb.Content = ""));
 			Thread.Sleep(0);
 
-			int fileCount = 0;
+			int doneCount = 0;
 			lock (locker)
 			{
 				_DB.TBonuses.RemoveRange(_DB.TBonuses.ToList());
 				var items = _DB.TItems.ToList();
 				foreach (var itm in items)
 				{
-					TQVaultData.Item item = TQVaultData.Item.MakeFromDBItem(itm);
-					itm.Rarity = TQVaultData.TQData.IsDiablo2 ? item.D2_ItemStyle.ToString() : item.ItemStyle.ToString();
-					itm.Name = TQVaultData.Database.CleanupItemName(item.Name);
+					Item item = Item.MakeFromDBItem(itm);
+					itm.Rarity = TQData.IsDiablo2 ? item.D2_ItemStyle.ToString() : item.ItemStyle.ToString();
+					itm.Name = Database.CleanupItemName(item.Name);
 					itm.SetName = item.SetName;
 					itm.DLC = item.DLC;
 					itm.AugmentId = item.D2_SetUniqueName != null ? item.D2_SetUniqueName : "";
-					if(TQVaultData.TQData.IsDiablo2)
+					if(TQData.IsDiablo2)
 						item.GetAttributes_D2(false);
 					else
 						item.GetAttributes(_appendAdditiveAttribs: true, _overrideExisting: false);
@@ -1233,10 +1229,10 @@ namespace miderix
 						itm.Bonuses.Add(m_Bonus);
 					}
 					pb.Dispatcher.BeginInvoke(new Action(() =>
-						pb.Value = 100.0 / (items.Count) * fileCount++));
+						pb.Value = 100.0 / (items.Count) * doneCount++));
 					tb.Dispatcher.BeginInvoke(new Action(() =>
-						tb.Content = fileCount.ToString() + "/" + (items.Count).ToString()));
-					if(fileCount % 3000 == 2999)
+						tb.Content = doneCount.ToString() + "/" + (items.Count).ToString()));
+					if(doneCount % 3000 == 2999)
 						_DB.SaveChanges();
 					Thread.Sleep(0);
 				}
@@ -1261,7 +1257,7 @@ namespace miderix
 			ProgressBar pb = (obj as List<UIElement>)[1] as ProgressBar;
 			Label tb = (obj as List<UIElement>)[0] as Label;
 			Grid modalDialog = (obj as List<UIElement>)[2] as Grid;
-			int fileCount = 0;
+			int doneCount = 0;
 			pb.Dispatcher.BeginInvoke(new Action(() => pb.Value = 0));
 			Thread.Sleep(0);
 			lock (locker)
@@ -1271,9 +1267,8 @@ namespace miderix
 					.Select(group => group.First())
 					.ToList();
 
-				var dbis1 = _DB.TItems.Select(c => c);
 				_DB.TBonuses.RemoveRange(_DB.TBonuses);
-				_DB.TItems.RemoveRange(dbis1);
+				_DB.TItems.RemoveRange(_DB.TItems);
 				_DB.SaveChanges();
 				foreach (var dbi in dbis)
 				{
@@ -1291,7 +1286,7 @@ namespace miderix
 					dbi.AugmentId = string.Empty;
 					dbi.TransmuteId = string.Empty;
 					dbi.Var1 = 0;
-					TQVaultData.Item item = TQVaultData.Item.MakeFromDBItem(dbi);
+					Item item = Item.MakeFromDBItem(dbi);
 					foreach (NTQVIBonus bonus in item.Bonuses)
 					{
 						DBModel.TBonus m_Bonus = new DBModel.TBonus();
@@ -1305,9 +1300,9 @@ namespace miderix
 						_DB.TItems.Add(dbi);
 					}
 					pb.Dispatcher.BeginInvoke(new Action(() =>
-						pb.Value = 100.0 / (dbis.Count) * fileCount++));
+						pb.Value = 100.0 / (dbis.Count) * doneCount++));
 					tb.Dispatcher.BeginInvoke(new Action(() =>
-						tb.Content = fileCount.ToString() + "/" + (dbis.Count).ToString()));
+						tb.Content = doneCount.ToString() + "/" + (dbis.Count).ToString()));
 					Thread.Sleep(0);
 				}
 				_DB.SaveChanges();

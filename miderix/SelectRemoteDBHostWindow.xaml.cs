@@ -58,7 +58,7 @@ namespace miderix
             {
                 String client_endpoint = "http://" + tbcustomServerName.Text + ":" + Properties.Settings.Default.SharedDBPort + "/NTQV2DB/" + tbGameName.Text;
                 BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
-                client = new DBHelperServiceClient(basicHttpBinding, new System.ServiceModel.EndpointAddress(client_endpoint));
+                client = new DBHelperServiceClient(basicHttpBinding, new EndpointAddress(client_endpoint));
                 client.HeartBeat();
                 HostsList.Items.Insert(0, tbcustomServerName.Text);
             }
