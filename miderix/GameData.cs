@@ -25,10 +25,9 @@ namespace miderix
                 {
                     if (_translationFile != null) return _translationFile;
 
-                    string a2 = FindGDGameLanguage();
-                    string tmp = System.IO.Path.GetTempPath();
-                    string tmpFile =  System.IO.Path.Combine(tmp, System.IO.Path.GetFileName(a2));
-                    System.IO.File.Copy(a2, tmpFile, true);
+                    string languageFile = FindGDGameLanguage();
+                    string tmpFile =  Path.Combine(Path.GetTempPath(), Path.GetFileName(languageFile));
+                    File.Copy(languageFile, tmpFile, true);
                     _translationFile = tmpFile;
                     return tmpFile;
                 }
@@ -83,21 +82,21 @@ namespace miderix
 
             if (gameName == "TQ")
             {
-                transferStashFile = System.IO.Path.Combine(Path2Save, "Sys", "winsys.dxg");
+                transferStashFile = Path.Combine(Path2Save, "Sys", "winsys.dxg");
             }
             if (gameName == "GD")
             {
-                transferStashFile = System.IO.Path.Combine(Path2Save, "transfer.gst");
+                transferStashFile = Path.Combine(Path2Save, "transfer.gst");
             }
 
             if (gameName == "D2")
             {
-                this.transferStashFile = System.IO.Path.Combine(Path2Save, "_LOD_SharedStashSave.sss");
+                this.transferStashFile = Path.Combine(Path2Save, "_LOD_SharedStashSave.sss");
                 if (D2Data.D2Database.IsD2R)
                     if (Properties.Settings.Default.SCHC)
-                        transferStashFile = System.IO.Path.Combine(Path2Save, "SharedStashSoftCoreV2.d2i");
+                        transferStashFile = Path.Combine(Path2Save, "SharedStashSoftCoreV2.d2i");
                     else
-                        transferStashFile = System.IO.Path.Combine(Path2Save, "SharedStashHardCoreV2.d2i");
+                        transferStashFile = Path.Combine(Path2Save, "SharedStashHardCoreV2.d2i");
 
             }
 
@@ -106,30 +105,29 @@ namespace miderix
 
         private string FindGDGameLanguage()
         {
-            string a0 = System.IO.Path.Combine(Path2Save, "Settings", "options.txt");
-            a0 = a0.Replace("save\\", string.Empty);
-            if (!System.IO.File.Exists(a0)) return null;
-            var a1 = new FileStream(a0, FileMode.Open);
-            string a2 = ip(a1, "language");
-            if (a2 == null) return System.IO.Path.Combine(Path2Game, "resources", "text_en.arc");
-            a2 = a2.Replace("\"", string.Empty);
-            if (a2 == "English (US)" || a2 == "English") return System.IO.Path.Combine(Path2Game, "resources", "text_en.arc");
+            string optionsFile = Path.Combine(Path2Save, "Settings", "options.txt");
+            optionsFile = optionsFile.Replace("save\\", string.Empty);
+            if (!File.Exists(optionsFile)) return null;
+            string language = FindIniValue(new FileStream(optionsFile, FileMode.Open), "language");
+            if (language == null) return Path.Combine(Path2Game, "resources", "text_en.arc");
+            language = language.Replace("\"", string.Empty);
+            if (language == "English (US)" || language == "English") return Path.Combine(Path2Game, "resources", "text_en.arc");
 
-            string rLocaleFolder = System.IO.Path.Combine(Path2Game, "localization");
-            if (!System.IO.Directory.Exists(rLocaleFolder)) return null;
-            var rLocalizations = System.IO.Directory.GetFiles(rLocaleFolder);
-            foreach (var l1 in rLocalizations)
+            string rLocaleFolder = Path.Combine(Path2Game, "localization");
+            if (!Directory.Exists(rLocaleFolder)) return null;
+            var rLocalizations = Directory.GetFiles(rLocaleFolder);
+            foreach (var localizationFile in rLocalizations)
             {
-                var zipFile = ZipFile.OpenRead(l1);
+                var zipFile = ZipFile.OpenRead(localizationFile);
                 var zipEntry = zipFile.GetEntry("language.def");
                 if(zipEntry!=null)
                 {
                     var zipEntryStream = zipEntry.Open();
-                    string a3 = ip(zipEntryStream, "language");
+                    string localizationLanguage = FindIniValue(zipEntryStream, "language");
                     zipEntryStream.Close();
-                    if (a2 == a3)
+                    if (language == localizationLanguage)
                     {
-                        return l1;
+                        return localizationFile;
                     }
                 }
             }
@@ -147,13 +145,13 @@ namespace miderix
 
                 if (GameName == "TQ") {
                     TQData.IsGrimDawn = false;
-                    TQVaultData.Database.DB.LoadDBFile(0, null);
+                    Database.DB.LoadDBFile(0, null);
                 }
                 if (GameName == "GD")
                 {
                     TQData.IsGrimDawn = true;
-                    TQVaultData.Database.DB.LoadDBFile(3, TranslationFile);
-                    TQVaultData.Database.DB.ParseQuests2TextDB();
+                    Database.DB.LoadDBFile(3, TranslationFile);
+                    Database.DB.ParseQuests2TextDB();
                     CollectBlueprintsList();
 
                     CGDFormulasFile formulasFile = new CGDFormulasFile(transferStashFile.Replace("transfer", "formulas"));
@@ -193,17 +191,17 @@ namespace miderix
             string newBackupFile = BackupCharacter(fileName, out string rFileDate);
             var rChar = new PlayerCollection(playerName, newBackupFile);//загрузить игрока из бэкапа
             rChar.LoadFile(CharacterDescs, modChoice, F_CASHDBR);
-            _statusLoadCharacter.Dispatcher.BeginInvoke(new Action(() => _statusLoadCharacter.Content = $"[{System.DateTime.Now.ToString("s")}] - {fileName} {rFileDate}"));
+            _statusLoadCharacter.Dispatcher.BeginInvoke(new Action(() => _statusLoadCharacter.Content = $"[{DateTime.Now.ToString("s")}] - {fileName} {rFileDate}"));
             return rChar;
         }
 
         public Stash LoadTransferStash4AG(string file)
         {
-            DateTime fileDT = System.IO.File.GetLastWriteTime(file);
+            DateTime fileDT = File.GetLastWriteTime(file);
             var stash = new Stash("Temp", file);
             stash.FilterItems = true;
             stash.LoadFile();
-            _statusLoadCharacter.Dispatcher.BeginInvoke(new Action(() => _statusLoadCharacter.Content = $"[{System.DateTime.Now.ToString("s")}] - {file} {fileDT}"));
+            _statusLoadCharacter.Dispatcher.BeginInvoke(new Action(() => _statusLoadCharacter.Content = $"[{DateTime.Now.ToString("s")}] - {file} {fileDT}"));
             return stash;
         }
         /// <summary>
@@ -227,8 +225,7 @@ namespace miderix
                 }
                 try
                 {
-                    var res = stash.LoadFile();
-                    f_LoadSuccessful = res;
+                    f_LoadSuccessful = stash.LoadFile();
                 }
                 catch (ArgumentException)
                 {
@@ -246,8 +243,7 @@ namespace miderix
                     try
                     {
                         stash = new Stash("RelicStash", transferStashFile.Replace("winsys", "miscsys"));
-                        var res = stash.LoadFile();
-                        if (res) relicStash = stash;
+                        if (stash.LoadFile()) relicStash = stash;
                     }
                     catch (ArgumentException) { ;}
             }
@@ -255,8 +251,7 @@ namespace miderix
         }
         public bool CheckTransferStashFileDateTimeChanged()
         {
-            bool f = !_loadedTransferStashDateTime.Equals(File.GetLastWriteTime(transferStashFile));
-            return f;
+            return !_loadedTransferStashDateTime.Equals(File.GetLastWriteTime(transferStashFile));
         }
 
         /// <summary>
@@ -267,7 +262,7 @@ namespace miderix
         public string GetCurrentTransferStashBackupFile()
         {
             if (transferStashBackupFile == null) return null;
-            return System.IO.Path.GetFileName(transferStashBackupFile);
+            return Path.GetFileName(transferStashBackupFile);
         }
         /// <summary>
         /// загрузить обменный бакап по имени,если имя null то загрузить предыдущий по отношению к текущему
@@ -283,16 +278,16 @@ namespace miderix
             else //try to load previous transferStashBackup to current
             {
 
-                DateTime curTSFileDateTime = System.IO.File.GetLastWriteTime(transferStashFile);
+                DateTime curTSFileDateTime = File.GetLastWriteTime(transferStashFile);
                 if (transferStashBackupFile != null)
-                    curTSFileDateTime = System.IO.File.GetLastWriteTime(transferStashBackupFile);
+                    curTSFileDateTime = File.GetLastWriteTime(transferStashBackupFile);
                 if (toPrev)//previous
                 {
                     DateTime prevTSFileDateTime = DateTime.MinValue;
-                    string[] files = Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_dbHelper.DBFileName), "Backup"));
+                    string[] files = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(_dbHelper.DBFileName), "Backup"));
                     foreach (string file in files)
                     {
-                        DateTime fileDT = System.IO.File.GetLastWriteTime(file);
+                        DateTime fileDT = File.GetLastWriteTime(file);
                         if (fileDT.CompareTo(prevTSFileDateTime) > 0 && fileDT.CompareTo(curTSFileDateTime) < 0)
                         {
                             prevTSFileDateTime = fileDT;
@@ -308,10 +303,10 @@ namespace miderix
                 else//next
                 {
                     DateTime nextTSFileDateTime = DateTime.MaxValue;
-                    string[] files = Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_dbHelper.DBFileName), "Backup"));
+                    string[] files = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(_dbHelper.DBFileName), "Backup"));
                     foreach (string file in files)
                     {
-                        DateTime fileDT = System.IO.File.GetLastWriteTime(file);
+                        DateTime fileDT = File.GetLastWriteTime(file);
                         if (fileDT.CompareTo(nextTSFileDateTime) < 0 && fileDT.CompareTo(curTSFileDateTime) > 0)
                         {
                             nextTSFileDateTime = fileDT;
@@ -328,7 +323,7 @@ namespace miderix
             }
 
             string backupFile = null;
-            if (System.IO.Path.GetExtension(transferStashBackupFile).Equals(".gst", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetExtension(transferStashBackupFile).Equals(".gst", StringComparison.OrdinalIgnoreCase))
                 backupFile = transferStashBackupFile;
             else
             {
@@ -336,9 +331,9 @@ namespace miderix
                 {
                     string f = "winsys.dxg";
                     if (GameName == "GD") f = "transfer.gst";
-                    if (GameName == "D2") f = System.IO.Path.GetFileName(transferStashFile);
+                    if (GameName == "D2") f = Path.GetFileName(transferStashFile);
                     ZipArchiveEntry tsentry = archive.GetEntry(f);
-                    backupFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), tsentry.Name);
+                    backupFile = Path.Combine(Path.GetTempPath(), tsentry.Name);
                     tsentry.ExtractToFile(backupFile, true);
                 }
             }
@@ -367,31 +362,31 @@ namespace miderix
             fileDate = fileDate.Replace(':', '-');
 
             //запсись бэкапа базы в директорию temp
-            string tmpDirName =  System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileDate);
-            System.IO.Directory.CreateDirectory(tmpDirName);
+            string tmpDirName =  Path.Combine(Path.GetTempPath(), fileDate);
+            Directory.CreateDirectory(tmpDirName);
 
             if (mode == 0||mode==1)
             {
                 if (!_dbHelper.IsRemoteDB)
-                    System.IO.File.Copy(_dbHelper.DBFileName,  System.IO.Path.Combine(tmpDirName, System.IO.Path.GetFileName(_dbHelper.DBFileName)));
+                    File.Copy(_dbHelper.DBFileName,  Path.Combine(tmpDirName, Path.GetFileName(_dbHelper.DBFileName)));
             }
             //записать бэкап панели передачи
-            string backupFile = System.IO.Path.Combine(tmpDirName,System.IO.Path.GetFileName(transferStashFile));
+            string backupFile = Path.Combine(tmpDirName,Path.GetFileName(transferStashFile));
             if (mode == 0 || mode == 2)
             {
-                System.IO.File.Copy(transferStashFile,backupFile , true);
+                File.Copy(transferStashFile,backupFile , true);
                 if (GameName == "GD")
-                    System.IO.File.Copy(transferStashFile.Replace("transfer", "formulas"), System.IO.Path.Combine(tmpDirName, System.IO.Path.GetFileName(transferStashFile.Replace("transfer", "formulas"))));
+                    File.Copy(transferStashFile.Replace("transfer", "formulas"), Path.Combine(tmpDirName, Path.GetFileName(transferStashFile.Replace("transfer", "formulas"))));
                 if (GameName == "TQ")
-                    System.IO.File.Copy(transferStashFile.Replace(".dxg", ".dxb"), System.IO.Path.Combine(tmpDirName, System.IO.Path.GetFileName(transferStashFile.Replace(".dxg", ".dxb"))));
+                    File.Copy(transferStashFile.Replace(".dxg", ".dxb"), Path.Combine(tmpDirName, Path.GetFileName(transferStashFile.Replace(".dxg", ".dxb"))));
             }
 
-            string backUpDir = System.IO.Path.Combine(Path2Save, "MIDERIX", "Backup");
-            string fileToCreate = System.IO.Path.Combine(backUpDir,  fileDate+comment+".zip");
+            string backUpDir = Path.Combine(Path2Save, "MIDERIX", "Backup");
+            string fileToCreate = Path.Combine(backUpDir,  fileDate+comment+".zip");
 
-            System.IO.File.Delete(fileToCreate);
-            System.IO.Compression.ZipFile.CreateFromDirectory(tmpDirName,fileToCreate);
-            System.IO.Directory.Delete(tmpDirName,true);
+            File.Delete(fileToCreate);
+            ZipFile.CreateFromDirectory(tmpDirName,fileToCreate);
+            Directory.Delete(tmpDirName,true);
             f_DBModified = false;
             f_StashModified = false;
         }
@@ -399,65 +394,65 @@ namespace miderix
         public  string BackupCharacter(string charSaveFile, out string fileDate)
         {
             //grab last char save file datetime into str
-            DateTime rDT = System.IO.File.GetLastWriteTime(charSaveFile);
+            DateTime rDT = File.GetLastWriteTime(charSaveFile);
             string date = rDT.ToString("s") + "-" + rDT.ToString("fff");
             date = date.Replace(':', '-');
             string charName = "";
             if (GameName != "D2")
             {
-                charName = System.IO.Path.GetDirectoryName(charSaveFile);
+                charName = Path.GetDirectoryName(charSaveFile);
                 var i2 = charName.LastIndexOf("\\");
                 charName = charName.Substring(i2);
                 charName = charName.Substring(2);
             }
-            else charName = System.IO.Path.GetFileNameWithoutExtension(charSaveFile);
+            else charName = Path.GetFileNameWithoutExtension(charSaveFile);
 
             //запсись бэкапа игрока1 в директорию temp
-            string tmpCharDirName =  System.IO.Path.Combine(System.IO.Path.GetTempPath(), charName, date );
-            System.IO.Directory.CreateDirectory(tmpCharDirName);
+            string tmpCharDirName =  Path.Combine(Path.GetTempPath(), charName, date );
+            Directory.CreateDirectory(tmpCharDirName);
 
-            string backupCharFile =  System.IO.Path.Combine(tmpCharDirName, System.IO.Path.GetFileName(charSaveFile));
-            fileDate = "[" + (System.IO.File.GetLastWriteTime(charSaveFile)).ToString("MM/dd/yyyy HH:mm:ss") + "]";
+            string backupCharFile =  Path.Combine(tmpCharDirName, Path.GetFileName(charSaveFile));
+            fileDate = "[" + (File.GetLastWriteTime(charSaveFile)).ToString("MM/dd/yyyy HH:mm:ss") + "]";
             //записываем бэкап гд-персонажа в TMP
-            System.IO.File.Copy(charSaveFile, backupCharFile,true);
+            File.Copy(charSaveFile, backupCharFile,true);
             if (GameName == "TQ")
             {
                 var backWinsys = charSaveFile.Replace("player.chr", "winsys.dxg");
-                if (System.IO.File.Exists(backWinsys))
-                    System.IO.File.Copy(backWinsys, backupCharFile.Replace("player.chr", "winsys.dxg"), true);
+                if (File.Exists(backWinsys))
+                    File.Copy(backWinsys, backupCharFile.Replace("player.chr", "winsys.dxg"), true);
             }
             if (GameName == "GD")
             {
                 var backQuests = charSaveFile.Replace("player.gdc", "levels_world001.map\\Normal\\quests.gdd");
-                if (System.IO.File.Exists(backQuests))
+                if (File.Exists(backQuests))
                 {
-                    System.IO.Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Normal"));
-                    System.IO.File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Normal\\quests.gdd"), true);
+                    Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Normal"));
+                    File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Normal\\quests.gdd"), true);
                 }
                 backQuests = charSaveFile.Replace("player.gdc", "levels_world001.map\\Elite\\quests.gdd");
-                if (System.IO.File.Exists(backQuests))
+                if (File.Exists(backQuests))
                 {
-                    System.IO.Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Elite"));
-                    System.IO.File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Elite\\quests.gdd"), true);
+                    Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Elite"));
+                    File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Elite\\quests.gdd"), true);
                 }
                 backQuests = charSaveFile.Replace("player.gdc", "levels_world001.map\\Ultimate\\quests.gdd");
-                if (System.IO.File.Exists(backQuests))
+                if (File.Exists(backQuests))
                 {
-                    System.IO.Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Ultimate"));
-                    System.IO.File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Ultimate\\quests.gdd"), true);
+                    Directory.CreateDirectory(backupCharFile.Replace("player.gdc", "levels_world001.map\\Ultimate"));
+                    File.Copy(backQuests, backupCharFile.Replace("player.gdc", "levels_world001.map\\Ultimate\\quests.gdd"), true);
                 }
             }
             if (GameName == "D2")
             {//записываем бэкап персонажа в TMP
               string d2xName = charSaveFile.Replace(".d2s", ".d2x");
-                if (System.IO.File.Exists(d2xName)) System.IO.File.Copy(d2xName, backupCharFile.Replace(".d2s", ".d2x"), true);
+                if (File.Exists(d2xName)) File.Copy(d2xName, backupCharFile.Replace(".d2s", ".d2x"), true);
             }
 
             //пакуем backup в zip и удаляем tmp
-            string fileToCreate = System.IO.Path.Combine(Path2Save, "MIDERIX", "Backup", "Characters", charName + "_" + date + ".zip");
-            System.IO.File.Delete(fileToCreate);
-            System.IO.Compression.ZipFile.CreateFromDirectory(tmpCharDirName , fileToCreate);
-            System.IO.Directory.Delete(tmpCharDirName,true);//удалить бэкап игрока из tmp
+            string fileToCreate = Path.Combine(Path2Save, "MIDERIX", "Backup", "Characters", charName + "_" + date + ".zip");
+            File.Delete(fileToCreate);
+            ZipFile.CreateFromDirectory(tmpCharDirName , fileToCreate);
+            Directory.Delete(tmpCharDirName,true);//удалить бэкап игрока из tmp
 
             return fileToCreate;
         }
@@ -479,7 +474,7 @@ namespace miderix
         /// </summary>
         /// <param name="item"></param>
         /// <returns></returns>
-        public DBModel.TItem CreateDBItemFromSSItem(TQVaultData.Item item)
+        public DBModel.TItem CreateDBItemFromSSItem(Item item)
         {
             var dbItem = new DBModel.TItem();
             dbItem.Name = item.ToString(true, false);
@@ -549,13 +544,13 @@ namespace miderix
             SetNames = new Dictionary<string, TTQSetDesc>();
             List<KeyValuePair<string, TTQSetDesc>> tmpList = new List<KeyValuePair<string, TTQSetDesc>>();
             if (GameName == "TQ" || GameName == "GD")
-                foreach (var key in TQVaultData.Database.DB.ArzFileCollection.GetKeyList("SETS"))
+                foreach (var key in Database.DB.ArzFileCollection.GetKeyList("SETS"))
                 {
                     string itemDifficulty = "";
                     int iLevmin = 250; int iLevmax = 0;
                     System.Drawing.Color iColor = Item.GetColor(ItemStyle.Epic, false);
                     string sEmpowered = "";
-                    var rDBSet = TQVaultData.Database.DB.GetRecordFromFile(key, true);
+                    var rDBSet = Database.DB.GetRecordFromFile(key, true);
 
                     var setMembers = rDBSet.GetAllStrings("setMembers");
 
@@ -564,7 +559,7 @@ namespace miderix
                     {
                         foreach (string setMember in setMembers)
                         {
-                            var setItem = TQVaultData.Database.DB.GetRecordFromFile(setMember, true);
+                            var setItem = Database.DB.GetRecordFromFile(setMember, true);
                             if (setItem == null) continue;
                             int itemLevelRequirement = setItem.GetInt32("levelRequirement", 0); //Уровень требований от базовых подзаписей см baseitems
                             if (itemLevelRequirement == 0)
@@ -584,16 +579,15 @@ namespace miderix
 
 
                         string setName = rDBSet.GetString("setName", 0);
-                        string itemRecordTagGender = TQVaultData.Database.DB.GetTagGender(setName);
-                        var sname = TQVaultData.Database.DB.GetFriendlyName(setName, itemRecordTagGender);
+                        string itemRecordTagGender = Database.DB.GetTagGender(setName);
+                        var sname = Database.DB.GetFriendlyName(setName, itemRecordTagGender);
                         if (sname == null) sname = key;
 
-                        var setMembersCount = iCount;
                         var tSetDesc = new TTQSetDesc(GameName, setName, 0, sEmpowered, itemDifficulty, new SolidColorBrush(System.Windows.Media.Color.FromArgb(iColor.A,
                                                                                                                                 iColor.R,
                                                                                                                                 iColor.G,
                                                                                                                                 iColor.B)),
-                                                                                            iLevmin, iLevmax, setMembersCount);
+                                                                                            iLevmin, iLevmax, iCount);
                         tmpList.Add(new KeyValuePair<string, TTQSetDesc>(key, tSetDesc));
                     }
                 }
@@ -634,35 +628,34 @@ namespace miderix
         internal void CollectBlueprintsList()
         {
 
-            foreach (var bkey in TQVaultData.Database.DB.ArzFileCollection.GetKeyList("BLUEPRINTS"))
+            foreach (var bkey in Database.DB.ArzFileCollection.GetKeyList("BLUEPRINTS"))
             {
                 if (bkey.ToUpperInvariant().IndexOf("TEST") >= 0) continue;
-                var bpRecord = TQVaultData.Database.DB.GetRecordFromFile(bkey, false);
-                var s0 = bpRecord.GetString("artifactName", 0).ToUpperInvariant().Replace("/", "\\");
-                bpRecord = TQVaultData.Database.DB.GetRecordFromFile(s0, false);
-                if (bpRecord == null) { System.Console.WriteLine("==== BUG ===" + s0 + " not exist!!!"); continue; }
+                var bpRecord = Database.DB.GetRecordFromFile(bkey, false);
+                var artifactId = bpRecord.GetString("artifactName", 0).ToUpperInvariant().Replace("/", "\\");
+                bpRecord = Database.DB.GetRecordFromFile(artifactId, false);
+                if (bpRecord == null) { Console.WriteLine("==== BUG ===" + artifactId + " not exist!!!"); continue; }
                 if (bpRecord.GetString("Class", 0).StartsWith("LootItemTable", StringComparison.OrdinalIgnoreCase))
-                    s0 = bpRecord.GetString("lootName1", 0).ToUpperInvariant().Replace("/", "\\");
-                if (Blueprints.ContainsKey(s0))
+                    artifactId = bpRecord.GetString("lootName1", 0).ToUpperInvariant().Replace("/", "\\");
+                if (Blueprints.ContainsKey(artifactId))
                 {
-                    var s1 = Blueprints[s0] + ";";
-                    if (s1.IndexOf(bkey + ";") < 0) Blueprints[s0] += ";" + bkey;
+                    if ((Blueprints[artifactId] + ";").IndexOf(bkey + ";") < 0) Blueprints[artifactId] += ";" + bkey;
                 }
-                else Blueprints.Add(s0, bkey);
+                else Blueprints.Add(artifactId, bkey);
             }
         }
 
         public void CollectCharacterSaveFilesList(UIElement toUIElement = null, RoutedEventHandler clickDelegate = null )
         {
             List<string> rChars;
-            if (GameName == "D2")         rChars = System.IO.Directory.GetFiles(Path2Save, "*.d2s").ToList();
-            else rChars = System.IO.Directory.GetDirectories(
-                        System.IO.Path.Combine(this.Path2Save, "main")).Where(f => !f.Contains(@"\/__")).ToList();
+            if (GameName == "D2")         rChars = Directory.GetFiles(Path2Save, "*.d2s").ToList();
+            else rChars = Directory.GetDirectories(
+                        Path.Combine(this.Path2Save, "main")).Where(f => !f.Contains(@"\/__")).ToList();
             foreach (var rCharName in rChars)
             {
                 string rCharFileName = rCharName;
-                string cname = System.IO.Path.GetFileName(rCharName).Replace("_", string.Empty).Replace(".d2s", string.Empty);
-                if (GameName != "D2") rCharFileName = System.IO.Path.Combine(rCharFileName, "player.gdc");
+                string cname = Path.GetFileName(rCharName).Replace("_", string.Empty).Replace(".d2s", string.Empty);
+                if (GameName != "D2") rCharFileName = Path.Combine(rCharFileName, "player.gdc");
                 var charDesc = new CharacterDescInfo(rCharFileName, cname);
                 if (!CharacterDescs.Any(x => x.Name == cname)) CharacterDescs.Add(charDesc);
                 if (toUIElement == null) continue;
@@ -690,10 +683,10 @@ namespace miderix
         /// <param name="iniFileStream"></param>
         /// <param name="key"></param>
         /// <returns></returns>
-        private string ip(System.IO.Stream iniFileStream, string key)
+        private string FindIniValue(Stream iniFileStream, string key)
         {
             string iniValue = null;
-            System.IO.StreamReader sr = new System.IO.StreamReader(iniFileStream);
+            StreamReader sr = new StreamReader(iniFileStream);
             string[] records = sr.ReadToEnd().Split('\n');
             sr.Close();
             foreach (string reccord in records)

@@ -57,7 +57,7 @@ namespace miderix
         private bool DB_Create(string dbFile)
         {
             Uri iUri = new Uri("pack://application:,,,/miderix;component/InitiateDB.sql", UriKind.Absolute);
-            var reader = new System.IO.StreamReader(Application.GetResourceStream(iUri).Stream);
+            var reader = new StreamReader(Application.GetResourceStream(iUri).Stream);
 
             string connectionString = "Data Source = " + dbFile;
             string queries = reader.ReadToEnd();
@@ -152,9 +152,9 @@ namespace miderix
             return false;
         }
 
-        private void ShowHideMenu(string Storyboard)
+        private void ShowHideMenu(string storyboardKey)
         {
-            Storyboard sb = this.Resources[Storyboard] as Storyboard;
+            Storyboard sb = this.Resources[storyboardKey] as Storyboard;
             sb.Begin();
         }
         private void SetEnablesButton1_OLD()
@@ -332,8 +332,7 @@ namespace miderix
         {
             string ActiveTransferStashGridName = ActiveTransferStashGrid == null ? "NULL" : ActiveTransferStashGrid.Name;
             string selectedItemName = SelectedItem == null ? "NULL" : SelectedItem.Name;
-            string s1 = "ToggleSuitItemActionBlocks: ItemsList=" + tcItemsListToggle.SelectedIndex.ToString() + ", ActiveTransferStashGrid=" + ActiveTransferStashGridName + ", SelectedItem=" + selectedItemName;
-            AddColorRow2TextBlock(lbLOG, 1, s1);
+            AddColorRow2TextBlock(lbLOG, 1, "ToggleSuitItemActionBlocks: ItemsList=" + tcItemsListToggle.SelectedIndex.ToString() + ", ActiveTransferStashGrid=" + ActiveTransferStashGridName + ", SelectedItem=" + selectedItemName);
         }
         private void butProcess1_Click(object sender, RoutedEventArgs e)
         {
@@ -424,8 +423,7 @@ namespace miderix
         }
         private void DeleteFromDB1(Item ntqi, object sender)
         {
-            var i = NTQVGameData.CreateDBItemFromSSItem(ntqi);
-            dbHelper.DeleteItem(i);
+            dbHelper.DeleteItem(NTQVGameData.CreateDBItemFromSSItem(ntqi));
         }
 
         private void butMove2DB1_Click(object sender, RoutedEventArgs e)
@@ -566,8 +564,7 @@ namespace miderix
                 foreach (var c in ActiveTransferStashGrid.Children.OfType<Canvas>())
                 {
                     Item ntqi = (Item)c.Resources["Item"];
-                    TItem da = NTQVGameData.CreateDBItemFromSSItem(ntqi);
-                    tmp.Add(da);
+                    tmp.Add(NTQVGameData.CreateDBItemFromSSItem(ntqi));
                 }
                 Export2GDStash(tmp, "TRANSFERPAGE");
             }

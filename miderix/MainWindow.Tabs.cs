@@ -57,8 +57,7 @@ namespace miderix
                                     .OfType<ScrollViewer>()
                                     .First();
                                 var panelattached = scrollattached.Content as StackPanel;
-                                var uielements = panelattached.Children;
-                                uielements.Clear();
+                                panelattached.Children.Clear();
                             }
 
                             ModalDialog.Visibility = Visibility.Visible;
@@ -163,10 +162,10 @@ namespace miderix
 
                         foreach (TabItem tabitem in CollectionTabControl.Items)
                         {
-                            var content = tabitem.Tag.ToString();
+                            var tabTag = tabitem.Tag.ToString();
                             var panel = tabitem.Header as StackPanel;
                             var labels = panel.Children.OfType<Label>();
-                            labels.First().Content = translation.CollectionTabTitle(content);
+                            labels.First().Content = translation.CollectionTabTitle(tabTag);
                             labels.ElementAt(1).Content = "0/∞";
                         }
 
@@ -436,7 +435,7 @@ namespace miderix
         {
         }
 
-        private void TransferStashGrid1_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+        private void TransferStashGrid1_LostMouseCapture(object sender, MouseEventArgs e)
         {
             ClearSelection();
         }
@@ -565,7 +564,7 @@ namespace miderix
             if (tbPath2GDSave.Text != "") CheckGDDBPath();
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             if (giffThread != null) giffThread.StopRequest();
             if (dbHelper != null) dbHelper.Stop();

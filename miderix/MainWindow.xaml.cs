@@ -52,15 +52,15 @@ namespace miderix
     #endregion DELEGATES
         private string[] _D2DifficultySuffix = new[] { "", "(N)", "(H)" };
         private PlayerCollection currentCharacter = null;
-        private System.Xml.Linq.XDocument mQuestXmlFile = null;
-        private System.Xml.Linq.XDocument sQuestXmlFile = null;
+        private XDocument mQuestXmlFile = null;
+        private XDocument sQuestXmlFile = null;
         private CGDQuestFile questFile = null;
         private Dictionary<string, string> oschLinks = null;
         private Dictionary<string, string> shrnLinks = null;
         private WebClient webClient = new WebClient();
         private int f_GTCheckListPageIsLoaded = 0;
         private bool f_MentorChangeCharacterFromEvent = true;
-        private Brush brushQuestName = (Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#FF6078E2");
+        private Brush brushQuestName = (Brush)new BrushConverter().ConvertFrom("#FF6078E2");
     #region RWCALC
         private SortedDictionary<string, int> _runeUsedInRWTotal = new SortedDictionary<string, int>();
         private Dictionary<string, UIElement> _runeCountTextBoxes = new Dictionary<string, UIElement>();
@@ -159,7 +159,7 @@ namespace miderix
             GeometryDrawing checkerBoardDrawing = new GeometryDrawing(Brushes.Black, new Pen(Brushes.DarkGray, 0.2),
                 new RectangleGeometry(new Rect(0, 0, cellSize - 1, cellSize - 1 )));
             dbrush = new DrawingBrush(checkerBoardDrawing);
-            dbrush.TileMode = System.Windows.Media.TileMode.Tile;
+            dbrush.TileMode = TileMode.Tile;
 
             imageSearch = new BitmapImage(new Uri("pack://application:,,,/miderix;component/Images/search.png", UriKind.RelativeOrAbsolute));
 
@@ -259,9 +259,9 @@ namespace miderix
             SetRegistryWebBrowserHack();
             HideTabItemHeaders(tabControl);
             string path = Environment.CurrentDirectory;
-            var fnames = Directory.GetFiles(path, "*.xyz")
+            var lastRunVersion = Directory.GetFiles(path, "*.xyz")
                 .FirstOrDefault()?.Replace(path+"\\","").Replace(".xyz", "");
-            if (fnames != MIDERIXVersion)
+            if (lastRunVersion != MIDERIXVersion)
             {
                 foreach (var file in Directory.GetFiles(path, "*.xyz").Where(item => item.EndsWith(".xyz")))
                 {
@@ -322,8 +322,8 @@ namespace miderix
             Database.DB = new Database();
             Database.DB.TQLanguage = "";
             TQData.MapName = "main";
-            D2Data.D2Database.IsD2R = true;
-            D2Data.D2Database.DB = new D2Data.D2Database(translation.CollectionPanTitles, lbLOGError, AddLogRow);
+            D2Database.IsD2R = true;
+            D2Database.DB = new D2Database(translation.CollectionPanTitles, lbLOGError, AddLogRow);
             DispatcherTimer timer = new DispatcherTimer();
             if (CheckGamesInitialization()) return;
             timer.Tick += StartAnimTimer_Tick;
@@ -370,8 +370,8 @@ namespace miderix
         private Point GetCursorCell()
         {
             Point pt = Mouse.GetPosition(ActiveTransferStashGrid);
-            int x = (int)System.Math.Round((pt.X - (cellSize / 2)) / cellSize);
-            int y = (int)System.Math.Round((pt.Y - (cellSize / 2)) / cellSize);
+            int x = (int)Math.Round((pt.X - (cellSize / 2)) / cellSize);
+            int y = (int)Math.Round((pt.Y - (cellSize / 2)) / cellSize);
             return new Point(x, y);
         }
         private void butSaveTransferStash_Click(object sender, RoutedEventArgs e)
@@ -416,15 +416,15 @@ namespace miderix
                 {
                     var grd = ((DockPanel)child).Children.OfType<Grid>().First();
                     var tTB = grd.Children.OfType<ToggleButton>().First();
-                    var db = ((DockPanel)child).Children.OfType<DockPanel>().First();
-                    var tTB1 = db.Children.OfType<System.Windows.Controls.TextBox>().First();
+                    var valuePanel = ((DockPanel)child).Children.OfType<DockPanel>().First();
+                    var valueTextBox = valuePanel.Children.OfType<System.Windows.Controls.TextBox>().First();
                     if ((string)tTB.Content != "выберите аттрибут")
                     {
-                        if (tTB1.Text == "")
-                            tTB1.Text = "0";
+                        if (valueTextBox.Text == "")
+                            valueTextBox.Text = "0";
                         var tsw = grd.Children.OfType<System.Windows.Controls.Button>().First().Content;
                         if (tsw.ToString() == "+")
-                            attributesToBeFiltered.Add(tTB.Tag.ToString(), tTB1.Text);
+                            attributesToBeFiltered.Add(tTB.Tag.ToString(), valueTextBox.Text);
                         else
                             attributesToBeFilteredOut.Add(tTB.Tag.ToString());
                     }
@@ -450,7 +450,7 @@ namespace miderix
             if (((CheckBox)tvRarityAll.Header).IsChecked != true)
                 RecurseTVItem(tvRarityAll.Items, 3, ref irarityfilter, false);
 
-            FilteredItems = new List<DBModel.TItem>();
+            FilteredItems = new List<TItem>();
             int isInGameMode = 0;// 2 - GDS only, 1 - InGame only, 0 - Simple
             if (rbutAttrFilterGDS.IsChecked == true)
                 isInGameMode = 2;
