@@ -94,8 +94,7 @@ namespace miderix
 				});
 				Thread.Sleep(10);
 				int i = 0;
-				string[] array = sMainGroup;
-				foreach (string curMainGroup in array)
+				foreach (string curMainGroup in sMainGroup)
 				{
 					XElement item = new XElement("Group", new XAttribute("Index", curMainGroup), new XAttribute("Name", curMainGroup));
 					xml_item.Add(item);
@@ -109,12 +108,7 @@ namespace miderix
 						item.Add(arg);
 						pb.Dispatcher.BeginInvoke((Action)delegate
 						{
-							ProgressBar progressBar = pb;
-							double num = 50.0;
-							int count = catalog_list.Count;
-							int num2 = i;
-							i = num2 + 1;
-							progressBar.Value = num + 50.0 * num2 / count;
+							pb.Value = 50.0 + 50.0 * i++ / catalog_list.Count;
 						});
 						Thread.Sleep(10);
 					}
@@ -152,8 +146,7 @@ namespace miderix
 						node.Add(new XAttribute("Level", itemLevel));
 						node.Add(new XAttribute("ID", dbr));
 						item.Add(node);
-						int num = i;
-						i = num + 1;
+						i++;
 						if (i % 500 == 0)
 						{
 							pb.Dispatcher.BeginInvoke((Action)delegate
@@ -190,8 +183,7 @@ namespace miderix
 					XElement arg = new XElement("Affix", new XAttribute("ID", akey));
 					arg.Add(new XAttribute("Level", levelRequirement));
 					item2.Add(arg);
-					int num = i;
-					i = num + 1;
+					i++;
 					if (i % 500 == 0)
 					{
 						pb.Dispatcher.BeginInvoke((Action)delegate
@@ -233,9 +225,9 @@ namespace miderix
 				});
 				Thread.Sleep(10);
 				int i = 0;
-				foreach (string item in Database.DB.Quests.Keys)
+				foreach (string questId in Database.DB.Quests.Keys)
 				{
-					Dictionary<string, string> q = Database.DB.Quests[item];
+					Dictionary<string, string> q = Database.DB.Quests[questId];
 					string uid = "";
 					if (q["dir"] == "GDAREAC" && q["file"].StartsWith("SQ_NECROS"))
 					{
@@ -282,7 +274,7 @@ namespace miderix
 						uid = "d";
 					}
 					string actNum = (Array.IndexOf(sActList, q["dir"]) + 1).ToString();
-					XElement arg = new XElement("Quest", new XAttribute("ID", item), new XAttribute("File", q["file"]), new XAttribute("Group", q["group"]), new XAttribute("Name", q["name"]));
+					XElement arg = new XElement("Quest", new XAttribute("ID", questId), new XAttribute("File", q["file"]), new XAttribute("Group", q["group"]), new XAttribute("Name", q["name"]));
 					if (!actDict.ContainsKey(q["dir"] + uid))
 					{
 						actDict[q["dir"] + uid] = new XElement("Act", new XAttribute("Index", actNum + uid), new XAttribute("Name", "Act " + actNum + uid));
@@ -290,17 +282,11 @@ namespace miderix
 					actDict[q["dir"] + uid].Add(arg);
 					pb.Dispatcher.BeginInvoke((Action)delegate
 					{
-						ProgressBar progressBar = pb;
-						double num = 10.0;
-						int count = Database.DB.Quests.Count;
-						int num2 = i;
-						i = num2 + 1;
-						progressBar.Value = num + 50.0 * num2 / count;
+						pb.Value = 10.0 + 50.0 * i++ / Database.DB.Quests.Count;
 					});
 					Thread.Sleep(10);
 				}
-				string[] array = sActList;
-				foreach (string act in array)
+				foreach (string act in sActList)
 				{
 					foreach (string actKey in actDict.Keys.ToList().Where((string x) => x.ToUpperInvariant().StartsWith(act.ToUpperInvariant())).OrderBy<string, string>((string x) => x)
 						.ToList())
@@ -357,12 +343,11 @@ namespace miderix
 						foreach (KeyValuePair<string, Variable> kvpVar in record.variables)
 						{
 							string curMainGroup = "other";
-							string[] array = sMainGroupList;
-							foreach (string isMain in array)
+							foreach (string mainGroup in sMainGroupList)
 							{
-								if (kvpVar.Key.StartsWith(isMain.ToUpperInvariant()))
+								if (kvpVar.Key.StartsWith(mainGroup.ToUpperInvariant()))
 								{
-									curMainGroup = isMain;
+									curMainGroup = mainGroup;
 								}
 							}
 							if (kvpVar.Key.EndsWith("Requirement".ToUpperInvariant()))
@@ -387,8 +372,7 @@ namespace miderix
 							}
 							attrGroupDict[kvpVar.Key] = new KeyValuePair<string, string>((desc != null) ? desc : "", curMainGroup);
 						}
-						int num = i;
-						i = num + 1;
+						i++;
 						if (i % 100 == 0)
 						{
 							pb.Dispatcher.BeginInvoke((Action)delegate
@@ -411,8 +395,7 @@ namespace miderix
 					});
 					Thread.Sleep(10);
 					i = 0;
-					string[] mainGroups = sMainGroupList;
-					foreach (string curMainGroup in mainGroups)
+					foreach (string curMainGroup in sMainGroupList)
 					{
 						XElement item = new XElement("Group", new XAttribute("Index", curMainGroup), new XAttribute("Name", curMainGroup));
 						m_xml_item.Add(item);
@@ -437,8 +420,7 @@ namespace miderix
 							{
 								XElement arg = new XElement("Item", new XAttribute("Index", it3.Key), new XAttribute("Name", it3.Key));
 								m_el.Add(arg);
-								int num = i;
-								i = num + 1;
+								i++;
 								if (i % 100 == 0)
 								{
 									pb.Dispatcher.BeginInvoke((Action)delegate

@@ -33,14 +33,14 @@ namespace miderix
 
             config.Path2GDDB = tbPath2GDDB.Text;
             config.Save();
-            string soundsFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string tempFolder = System.IO.Path.Combine(tbPath2GDSave.Text, "MIDERIX");
-            string filterFilenameSave = System.IO.Path.Combine(tempFolder, "GrabFilter.xml");
+            string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string miderixFolder = Path.Combine(tbPath2GDSave.Text, "MIDERIX");
+            string filterFilenameSave = Path.Combine(miderixFolder, "GrabFilter.xml");
 
             if (!File.Exists(filterFilenameSave))
-                File.Copy(System.IO.Path.Combine(soundsFolder, "GrabFilters", "GD-GrabFilter.xml"), filterFilenameSave, false);
+                File.Copy(Path.Combine(appFolder, "GrabFilters", "GD-GrabFilter.xml"), filterFilenameSave, false);
 
-            string mentorSettingsFilenameSave = System.IO.Path.Combine(tempFolder, "MentorSettings.xml");
+            string mentorSettingsFilenameSave = Path.Combine(miderixFolder, "MentorSettings.xml");
             if (!File.Exists(mentorSettingsFilenameSave))
             {
                 XDocument xdoc = new XDocument(new XDeclaration("1.0", "utf-8", "yes"), null);
@@ -151,10 +151,10 @@ namespace miderix
                 try
                 {
                     RegistryKey gameRK = RK.OpenSubKey(kvp.Key);
-                    object SubKey = gameRK.GetValue("WORKINGDIR", null);
-                    if (SubKey == null) return;
-                    string SubKeyValue = SubKey.ToString();
-                    AddPath2Combobox("GOG", SubKeyValue.Replace("\\\\", "\\"), kvp.Value == "TQ" ? tbPath2TQGame : tbPath2GDGame);
+                    object workingDirValue = gameRK.GetValue("WORKINGDIR", null);
+                    if (workingDirValue == null) return;
+                    string workingDir = workingDirValue.ToString();
+                    AddPath2Combobox("GOG", workingDir.Replace("\\\\", "\\"), kvp.Value == "TQ" ? tbPath2TQGame : tbPath2GDGame);
                 }
                 catch
                 { }
@@ -169,8 +169,7 @@ namespace miderix
         {
             if (tbPath2GDDB.Text.StartsWith(@"\\") || tbPath2GDDB.Text.StartsWith("http://"))
             {
-                string roamingDB = System.IO.Path.Combine(tbPath2GDSave.Text, "MIDERIX", "miderixGD.db");
-                tbPath2GDDB.Text = roamingDB;
+                tbPath2GDDB.Text = Path.Combine(tbPath2GDSave.Text, "MIDERIX", "miderixGD.db");
                 CheckGamesInitialization(true);
                 return;
             }
@@ -217,11 +216,11 @@ namespace miderix
         private bool CheckPath2D2Save(bool logging)
         {
             string check;
-            check = System.IO.Path.Combine(tbPath2D2Save.Text, "_LOD_SharedStashSave.sss");
+            check = Path.Combine(tbPath2D2Save.Text, "_LOD_SharedStashSave.sss");
 
             if (!File.Exists(check))
             {
-                check = System.IO.Path.Combine(tbPath2D2Save.Text, "SharedStashSoftCoreV2.d2i");
+                check = Path.Combine(tbPath2D2Save.Text, "SharedStashSoftCoreV2.d2i");
             }
 
             bool chk = File.Exists(check);
@@ -240,14 +239,14 @@ namespace miderix
         private bool CheckPath2D2Game(bool logging)
         {
             string check;
-            check = System.IO.Path.Combine(tbPath2D2Game.Text, "Storm.dll");
+            check = Path.Combine(tbPath2D2Game.Text, "Storm.dll");
             if (!File.Exists(check))
             {
-                check = System.IO.Path.Combine(tbPath2D2Game.Text, "d2r.exe");
+                check = Path.Combine(tbPath2D2Game.Text, "d2r.exe");
             }
             if (!File.Exists(check))
             {
-                check = System.IO.Path.Combine(tbPath2D2Game.Text, "modinfo.json");
+                check = Path.Combine(tbPath2D2Game.Text, "modinfo.json");
             }
             bool chk = File.Exists(check);
             if (!chk && logging)
@@ -260,14 +259,14 @@ namespace miderix
         }
         private bool CheckLocalD2DBPath()
         {
-            string newLocation = System.IO.Path.Combine(tbPath2D2Save.Text, "MIDERIX", "miderixD2.db");
+            string newLocation = Path.Combine(tbPath2D2Save.Text, "MIDERIX", "miderixD2.db");
             if (!File.Exists(newLocation))
             {
                 tbPath2D2DB.Text = translation.TextBoxTQDBFileNotFoundText;
                 butCreateD2DBFolder.IsEnabled = true;
                 butCreateD2DBFolder_Click(null, null);
             }
-            System.IO.Directory.CreateDirectory(Path.Combine(tbPath2D2Save.Text, "MIDERIX", "Backup", "Characters"));
+            Directory.CreateDirectory(Path.Combine(tbPath2D2Save.Text, "MIDERIX", "Backup", "Characters"));
             tbPath2D2DB.Text = newLocation;
             return true;
         }
@@ -285,11 +284,11 @@ namespace miderix
 
             config.Path2D2DB = tbPath2D2DB.Text;
             config.Save();
-            string soundsFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string tempFolder = System.IO.Path.Combine(tbPath2D2Save.Text, "MIDERIX");
-            string filterFilenameSave = System.IO.Path.Combine(tempFolder, "GrabFilter.xml");
+            string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string miderixFolder = Path.Combine(tbPath2D2Save.Text, "MIDERIX");
+            string filterFilenameSave = Path.Combine(miderixFolder, "GrabFilter.xml");
             if (!File.Exists(filterFilenameSave))
-                File.Copy(System.IO.Path.Combine(soundsFolder, "GrabFilters", "D2-GrabFilter.xml"), filterFilenameSave, false);
+                File.Copy(Path.Combine(appFolder, "GrabFilters", "D2-GrabFilter.xml"), filterFilenameSave, false);
 
             if (NTQVGameData != null && tbPath2D2DB.Text != NTQVGameData.GetDBFileName())
             {
@@ -335,13 +334,13 @@ namespace miderix
         private void butCreateD2DBFolder_Click(object sender, RoutedEventArgs e)
         {
             string newLocation;
-            newLocation = System.IO.Path.Combine(tbPath2D2Save.Text, "MIDERIX");
-            System.IO.Directory.CreateDirectory(newLocation);
-            newLocation = System.IO.Path.Combine(newLocation, "miderixD2.db");
-            string soundsFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            newLocation = Path.Combine(tbPath2D2Save.Text, "MIDERIX");
+            Directory.CreateDirectory(newLocation);
+            newLocation = Path.Combine(newLocation, "miderixD2.db");
+            string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             try
             {
-                File.Copy(System.IO.Path.Combine(soundsFolder, "miderix.db"), newLocation, false);
+                File.Copy(Path.Combine(appFolder, "miderix.db"), newLocation, false);
             }
             catch (Exception ex)
             {
@@ -444,8 +443,7 @@ namespace miderix
         {
             if (tbPath2D2DB.Text.StartsWith(@"\\") || tbPath2D2DB.Text.StartsWith("http://"))
             {
-                string roamingDB = System.IO.Path.Combine(tbPath2D2Save.Text, "MIDERIX", "miderixD2.db");
-                tbPath2D2DB.Text = roamingDB;
+                tbPath2D2DB.Text = Path.Combine(tbPath2D2Save.Text, "MIDERIX", "miderixD2.db");
                 CheckGamesInitialization(true);
                 return;
             }
@@ -503,8 +501,7 @@ namespace miderix
 
                             if (matchedFilePaths.Count == 1)
                             {
-                                string directory = matchedFilePaths[0].Replace(@"\D2R.exe", "");
-                                installLocation = directory;
+                                installLocation = matchedFilePaths[0].Replace(@"\D2R.exe", "");
                             }
 
                             if (matchedFilePaths.Count >= 2)
@@ -515,7 +512,7 @@ namespace miderix
             }
             // Mainly to get mods for D2 saves
 
-            string modPath = System.IO.Path.Combine(installLocation, "Mods");
+            string modPath = Path.Combine(installLocation, "Mods");
             string[] folderPaths = Directory.Exists(modPath) ? Directory.GetDirectories(modPath) : new string[0];
             string addedPath = "";
             tbPath2D2Game.Items.Clear();
@@ -528,9 +525,9 @@ namespace miderix
                 if (!folderPath.Contains("Backup") &&
                     !folderPath.Contains("docs"))
                 {
-                    string expectedFilePath = System.IO.Path.GetFileName(folderPath) + ".mpq";
-                    addedPath = System.IO.Path.GetFileName(folderPath);
-                    AddPath2Combobox(addedPath, System.IO.Path.Combine(folderPath, (expectedFilePath)), tbPath2D2Game);
+                    string expectedFilePath = Path.GetFileName(folderPath) + ".mpq";
+                    addedPath = Path.GetFileName(folderPath);
+                    AddPath2Combobox(addedPath, Path.Combine(folderPath, (expectedFilePath)), tbPath2D2Game);
                 }
                 
             }
@@ -546,10 +543,10 @@ namespace miderix
         public void ReadTranslationFiles()
         {
             dpLanguage.Children.Clear();
-            foreach (string tl in System.IO.Directory.GetFiles("Localization"))
+            foreach (string tl in Directory.GetFiles("Localization"))
             {
                 RadioButton rb = new RadioButton();
-                rb.Content = System.IO.Path.GetFileNameWithoutExtension(tl);
+                rb.Content = Path.GetFileNameWithoutExtension(tl);
                 rb.HorizontalAlignment = HorizontalAlignment.Left;
                 rb.Padding = new Thickness(8, -2, 8, -2);
                 rb.Height = 24;

@@ -260,7 +260,7 @@ namespace miderix
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("Не могу скопировать файл пустой БД в папку с сохранениями.\n" + ex.Message, null, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Не могу скопировать файл пустой БД в папку с сохранениями.\n" + ex.Message, null, MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
 
@@ -306,7 +306,7 @@ namespace miderix
             }
             else
             {
-                System.Windows.MessageBox.Show("В указанной в настройках папке не обнаружены файлы игры + [" + Path.Combine(tbPath2TQGame.Text, "Database", "database.arz") + "].", null, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("В указанной в настройках папке не обнаружены файлы игры + [" + Path.Combine(tbPath2TQGame.Text, "Database", "database.arz") + "].", null, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
         }
@@ -322,12 +322,12 @@ namespace miderix
             }
             else
             {
-                System.Windows.MessageBox.Show("В указанной в настройках папке не обнаружены файлы сохранений [" + Path.Combine(tbPath2TQSave.Text, "Sys", "winsys.dxb") + "].", null, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("В указанной в настройках папке не обнаружены файлы сохранений [" + Path.Combine(tbPath2TQSave.Text, "Sys", "winsys.dxb") + "].", null, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
         }
 
-        void tbPath2TQSave_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        void tbPath2TQSave_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             e.Handled = true;
         }
