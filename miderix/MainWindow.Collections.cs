@@ -56,8 +56,7 @@ namespace miderix
                     DBRecordCollection SetRec = Database.DB.GetRecordFromFile(id, false);
 
                     var name = new Label();
-                    var numItemsCollected = 0;
-                    numItemsCollected = dbHelper.CollectionItemData(tabtag, "", group.Key, "Count");
+                    var numItemsCollected = dbHelper.CollectionItemData(tabtag, "", group.Key, "Count");
                     name.Content = NTQVGameData.SetNames[id].Order.ToString() + ". " + NTQVGameData.SetNames[id].Name;
                     name.SetValue(Label.ForegroundProperty, NTQVGameData.SetNames[id].Color);
                     name.Effect = dropShadowEffect;
@@ -222,8 +221,7 @@ namespace miderix
                     exp.Name = tab.Name.Replace("CollectionTabItem", "exp");
                     exp.SetValue(Expander.ForegroundProperty, new SolidColorBrush(Colors.White));
 
-                    var numItemsColleced = 0;
-                    numItemsColleced = dbHelper.CollectionItemData(tab.Tag.ToString(), group.Value, "", "Count");
+                    var numItemsColleced = dbHelper.CollectionItemData(tab.Tag.ToString(), group.Value, "", "Count");
 
                     var name = new Label();
 
@@ -359,11 +357,11 @@ namespace miderix
             DP.Margin = new Thickness(0, 0, 0, 0);
             DP.Tag = "CollectionItem";
 
-            GeometryDrawing bgGDBG = new GeometryDrawing(new SolidColorBrush(System.Windows.Media.Colors.Black), new System.Windows.Media.Pen(new SolidColorBrush(System.Windows.Media.Colors.DarkGray), 0), new RectangleGeometry(new System.Windows.Rect(0, 0, cellSize - 1, cellSize - 1)));
+            GeometryDrawing bgGDBG = new GeometryDrawing(new SolidColorBrush(Colors.Black), new Pen(new SolidColorBrush(Colors.DarkGray), 0), new RectangleGeometry(new Rect(0, 0, cellSize - 1, cellSize - 1)));
 
             DrawingBrush bg = new DrawingBrush(bgGDBG);
             bg.TileMode = TileMode.Tile;
-            bg.Viewport = new System.Windows.Rect(0, 0, 1, 1);
+            bg.Viewport = new Rect(0, 0, 1, 1);
             DP.Background = bg;
             DP.MouseUp += new MouseButtonEventHandler(CollectionItem_MouseClick);
 
@@ -374,7 +372,7 @@ namespace miderix
             numLabel.SetValue(Label.ForegroundProperty, FindResource("LabelBG"));
             numLabel.Padding = new Thickness(5, 2, 5, 2);
             numLabel.Width = 47;
-            numLabel.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right;
+            numLabel.HorizontalContentAlignment = HorizontalAlignment.Right;
             var cornerSet = new Label();
             var hasBluePrint = dbHelper.CollectionItemStringData(type, cls, index, "Blueprint");
             if (hasBluePrint != null)
@@ -382,7 +380,7 @@ namespace miderix
                 var bp = new Image();
                 bp.Source = blueprintPic;
                 cornerSet.Content = bp;
-                cornerSet.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+                cornerSet.HorizontalContentAlignment = HorizontalAlignment.Left;
             }
 
             DockPanel cornerStats = new DockPanel();
@@ -395,7 +393,7 @@ namespace miderix
             cornerStats.Children.Add(cornerSet);
 
             var cornerLV = new Label();
-            cornerLV.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+            cornerLV.HorizontalContentAlignment = HorizontalAlignment.Left;
             cornerLV.SetValue(DockPanel.DockProperty, Dock.Left);
             cornerLV.SetValue(Label.ForegroundProperty, FindResource("NegativeButtonBrush"));
             cornerLV.Padding = new Thickness(5, 2, 5, 2);
@@ -445,7 +443,7 @@ namespace miderix
             var frameColor = Colors.Black;
             if (numFind > 0) {
                 cornerLV.SetValue(Label.ForegroundProperty, FindResource("PositiveButtonBrush"));
-                frameColor = (FindResource("PositiveButtonBrush") as System.Windows.Media.SolidColorBrush).Color;
+                frameColor = (FindResource("PositiveButtonBrush") as SolidColorBrush).Color;
             }
 
             var bgLGBColl = new GradientStopCollection();
@@ -453,7 +451,7 @@ namespace miderix
             bgLGBColl.Add(new GradientStop(Colors.Black, 0.8));
             bgLGBColl.Add(new GradientStop(curItem.DBGridItemColor, 1.0));
 
-            var bgLGB = new LinearGradientBrush(bgLGBColl, new System.Windows.Point(0,0), new System.Windows.Point(1,1));
+            var bgLGB = new LinearGradientBrush(bgLGBColl, new Point(0,0), new Point(1,1));
             outlinebd.Background = bgLGB;
 
             DP.Children.Add(cornerStats);
@@ -481,7 +479,7 @@ namespace miderix
             cornerLvl.Opacity = 0.5;
             cornerLvl.Padding = new Thickness(5, 2, 10, 2);
             cornerLvl.Width = 47;
-            cornerLvl.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right;
+            cornerLvl.HorizontalContentAlignment = HorizontalAlignment.Right;
             cornerHigh.Children.Add(cornerLvl);
 
             return outlinebd;

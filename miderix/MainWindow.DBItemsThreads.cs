@@ -45,9 +45,9 @@ namespace miderix
             var g = GameConst.gameContents[gameType];
             dialog.InitialDirectory = string.Format("{0}\\Save", g.EnableModInstallPath);
 
-            var c = g.ModName;
+            var modName = g.ModName;
             var d2istash = g.StashFileMask;
-            dialog.Filter = string.Format(c + " file ({0})|{0}|" + c + " stash ({1})|{1}|All files|*.*", d2istash.Replace(".d2x", ".*"), d2istash);
+            dialog.Filter = string.Format(modName + " file ({0})|{0}|" + modName + " stash ({1})|{1}|All files|*.*", d2istash.Replace(".d2x", ".*"), d2istash);
             dialog.Multiselect = multiselect;
             CD2IFile d2i;
             if (dialog.ShowDialog().Value)
@@ -141,7 +141,7 @@ namespace miderix
 
                     ret = TQVaultData.Database.DB.GetFriendlyName(this.NameTag, gender);
                 }
-                if (GameName == "D2") ret = D2Data.D2Database.DB.GetFriendlyName(int.Parse(this.NameTag));
+                if (GameName == "D2") ret = D2Database.DB.GetFriendlyName(int.Parse(this.NameTag));
                 return ret != null ? ret : "tagNotFound in game";
             }
         }
@@ -176,7 +176,7 @@ internal class FilterDBItemsThread
 
         private TQVaultData.NTQVIRequirements reqs;
 
-        private System.Threading.Thread thread = null;
+        private Thread thread = null;
 
         private EventWaitHandle _wh;
         
@@ -222,7 +222,7 @@ internal class FilterDBItemsThread
             this.rarities = rarities;
             this.translation = translation;
             this._butWait = butWait;
-            thread = new System.Threading.Thread(func);
+            thread = new Thread(func);
             thread.IsBackground = true;
             thread.Name = "FilterDBItemsThread";
             thread.Start(itemsList);
@@ -257,7 +257,7 @@ internal class FilterDBItemsThread
 
     internal class ShowDBItemsThread
     {
-        private System.Windows.Controls.ItemsControl _itemsControl;
+        private ItemsControl _itemsControl;
         private Thread _thread = null;
         private EventWaitHandle _wh;
         private int _count;
@@ -267,7 +267,7 @@ internal class FilterDBItemsThread
         private TextBox _tbShown;
         private Button _butWait;
     
-        public ShowDBItemsThread(System.Windows.Controls.ItemsControl itemsControl, ref List<DBModel.TItem> itemsList, int count, int page, EventWaitHandle waitHandle, TextBox tbShown, Button butWait)
+        public ShowDBItemsThread(ItemsControl itemsControl, ref List<DBModel.TItem> itemsList, int count, int page, EventWaitHandle waitHandle, TextBox tbShown, Button butWait)
         {
             this._itemsControl = itemsControl;
             this._count = count;
@@ -275,7 +275,7 @@ internal class FilterDBItemsThread
             this._tbShown = tbShown;
             this._butWait = butWait;
             this._wh = waitHandle;
-            this._thread = new System.Threading.Thread(func);
+            this._thread = new Thread(func);
             this._thread.IsBackground = true;
             this._thread.Name = "ShowDBItemsThread";
             this._thread.Start(itemsList);

@@ -89,21 +89,21 @@ namespace miderix {
                     if (FoundCount >= 0)
                         fc.Content = "(" + FoundCount.ToString() + "/" + ColTotalCount.ToString() + ")";
 
-                    fc.SetValue(Expander.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Colors.White));
+                    fc.SetValue(Expander.ForegroundProperty, new SolidColorBrush(Colors.White));
 
                     Image imgCheck = new Image();
                     imgCheck.Source = FoundCount == ColTotalCount ? imageCheckIn : imageCheckNone;
                     imgCheck.Height = 20;
                     Label LblCheck = new Label();
-                    LblCheck.SetValue(Label.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Colors.Transparent));
-                    LblCheck.SetValue(Label.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Colors.White));
+                    LblCheck.SetValue(Label.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
+                    LblCheck.SetValue(Label.ForegroundProperty, new SolidColorBrush(Colors.White));
                     LblCheck.Content = imgCheck;
 
                     Label LoadingLabel = new Label();
                     LoadingLabel.SetValue(DockPanel.DockProperty, Dock.Right);
                     LoadingLabel.Content = "-Loading-";
-                    LoadingLabel.SetValue(Label.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Colors.White));
-                    LoadingLabel.SetValue(Label.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Colors.Transparent));
+                    LoadingLabel.SetValue(Label.ForegroundProperty, new SolidColorBrush(Colors.White));
+                    LoadingLabel.SetValue(Label.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
                     LoadingLabel.Visibility = Visibility.Hidden;
 
                     StackPanel expHeaderPanel = new StackPanel();
@@ -169,18 +169,18 @@ namespace miderix {
         }
 
         private Border DrawFormulaItemBorder(string formulaId, Dictionary<string, string> formulaDesc) {
-            string item = formulaDesc["itemId"];
-            NLogger.Debug("DrawItemBorder() item=" + item);
-            if (item == "") return null;
+            string itemId = formulaDesc["itemId"];
+            NLogger.Debug("DrawItemBorder() item=" + itemId);
+            if (itemId == "") return null;
 
             CollectionItemPath cItemPath = null;
             string iType = "", iClass = "";            
             if(formulaDesc["rarity"].ToUpperInvariant() == "EPIC" || formulaDesc["rarity"].ToUpperInvariant() == "LEGENDARY") {
                 if(formulaDesc["classId"] != "ItemEnchantment") {
-                    cItemPath = new CollectionItemPath(item, NTQVGameData.GameName);
+                    cItemPath = new CollectionItemPath(itemId, NTQVGameData.GameName);
                     iType = cItemPath.iType;
                     iClass = cItemPath.iClass;
-                    item = cItemPath.iIndex;
+                    itemId = cItemPath.iIndex;
                 }
             }
 
@@ -201,7 +201,7 @@ namespace miderix {
             Label itemLoaded = new Label();
             {
                 itemLoaded.VerticalAlignment = VerticalAlignment.Bottom;
-                itemLoaded.Content = "Lv. " + (cItemPath != null ? dbHelper.CollectionItemData(iType, iClass, item, "Total").ToString() : formulaDesc["Lvl"]);
+                itemLoaded.Content = "Lv. " + (cItemPath != null ? dbHelper.CollectionItemData(iType, iClass, itemId, "Total").ToString() : formulaDesc["Lvl"]);
                 itemLoaded.SetValue(DockPanel.DockProperty, Dock.Right);
                 itemLoaded.SetValue(Label.ForegroundProperty, FindResource("LabelBG"));
                 itemLoaded.Padding = new Thickness(0, 2, 5, 2);
@@ -209,7 +209,7 @@ namespace miderix {
             }
 
             Label BlueprintLabel = new Label();
-            string bluenameS = cItemPath != null ? dbHelper.CollectionItemStringData(iType, iClass, item, "Blueprint") : "";
+            string bluenameS = cItemPath != null ? dbHelper.CollectionItemStringData(iType, iClass, itemId, "Blueprint") : "";
             if(bluenameS != null) {
                 Image BPLabel = new Image();
                 BPLabel.Source = formulaDesc["Found"] == "0" ? blueprintPic : blueprintPic1;
@@ -221,7 +221,7 @@ namespace miderix {
 
             Grid ItemInfoG = new Grid();
             {
-                ItemInfoG.SetValue(System.Windows.Controls.Panel.ZIndexProperty, 10);
+                ItemInfoG.SetValue(Panel.ZIndexProperty, 10);
                 ItemInfoG.Height = 24;
                 ItemInfoG.VerticalAlignment = VerticalAlignment.Bottom;
                 ItemInfoG.Children.Add(itemLoaded);
@@ -239,7 +239,7 @@ namespace miderix {
                         itemCount.Padding = new Thickness(5, 2, 5, 2);
                         itemCount.Width = 30;
                         itemCount.Content = "∞";
-                        cAmount = cItemPath != null ? dbHelper.CollectionItemData(iType, iClass, item, "Count") : -7;
+                        cAmount = cItemPath != null ? dbHelper.CollectionItemData(iType, iClass, itemId, "Count") : -7;
                         if(cAmount >= 0)
                             itemCount.Content = cAmount == 0 ? "-" : cAmount.ToString();
                     }
@@ -247,7 +247,7 @@ namespace miderix {
                     {
                         itemLabel = new DockPanel();
                         itemLabel.LastChildFill = true;
-                        itemLabel.SetValue(System.Windows.Controls.Panel.ZIndexProperty, 10);
+                        itemLabel.SetValue(Panel.ZIndexProperty, 10);
                         itemLabel.Height = 24;
                         itemLabel.VerticalAlignment = VerticalAlignment.Top;
                         itemLabel.Children.Add(itemCount);
@@ -265,23 +265,23 @@ namespace miderix {
                 {
                     bItem.Height = 130;
                     bItem.Width = 90;
-                    bItem.BorderBrush = new SolidColorBrush(System.Windows.Media.Colors.Gray);
+                    bItem.BorderBrush = new SolidColorBrush(Colors.Gray);
                     bItem.BorderThickness = new Thickness(1);
                     bItem.Padding = new Thickness(0);
                     bItem.Margin = new Thickness(5, 5, 5, 5);
-                    bItem.Tag = item;
+                    bItem.Tag = itemId;
                     bItem.Child = itemInfo;
 
-                    var i = TQVaultData.Item.MakeDummyFromGameDB(item);
-                    string SearchIndex = item;
-                    if(i.D2_ItemStyle == D2Data.D2_ItemQuality.SetItem) SearchIndex = "SI_" + item;
-                    if(i.D2_ItemStyle == D2Data.D2_ItemQuality.Unique) SearchIndex = "UI_" + item;
+                    var curItem = TQVaultData.Item.MakeDummyFromGameDB(itemId);
+                    string SearchIndex = itemId;
+                    if(curItem.D2_ItemStyle == D2Data.D2_ItemQuality.SetItem) SearchIndex = "SI_" + itemId;
+                    if(curItem.D2_ItemStyle == D2Data.D2_ItemQuality.Unique) SearchIndex = "UI_" + itemId;
                     if(!_itemUICountLabels.ContainsKey(SearchIndex) || _itemUICountLabels[SearchIndex] == null)
                         _itemUICountLabels[SearchIndex] = new List<UIElement>();
                     _itemUICountLabels[SearchIndex].Add(bItem);
 
-                    Canvas pic = CreatePicture(i, (Grid)itemGrid, 1.0);
-                    pic.Resources["Item"] = i;
+                    Canvas pic = CreatePicture(curItem, itemGrid, 1.0);
+                    pic.Resources["Item"] = curItem;
 
                     Color opColor = Colors.Black;
                     if(cAmount > 0) {
@@ -291,8 +291,8 @@ namespace miderix {
                     GradientStopCollection myGradientStopCollection = new GradientStopCollection();
                     myGradientStopCollection.Add(new GradientStop(opColor, 0.0));
                     myGradientStopCollection.Add(new GradientStop(Colors.Black, 0.8));
-                    myGradientStopCollection.Add(new GradientStop(i.DBGridItemColor, 1.0));
-                    LinearGradientBrush linearGradientBrush = new LinearGradientBrush(myGradientStopCollection, new System.Windows.Point(0.0,0.0), new System.Windows.Point(1.0,1.0));
+                    myGradientStopCollection.Add(new GradientStop(curItem.DBGridItemColor, 1.0));
+                    LinearGradientBrush linearGradientBrush = new LinearGradientBrush(myGradientStopCollection, new Point(0.0,0.0), new Point(1.0,1.0));
                     bItem.Background = linearGradientBrush;
 
                     itemGrid.Children.Add(ItemInfoG);
@@ -301,7 +301,7 @@ namespace miderix {
                             itemGrid.Children.Add(itemLabel);
                         Label masteryLabel = new Label();
                         {
-                            string dlcLabel = TQVaultData.Database.DB.GetItemDLCTag(item);
+                            string dlcLabel = TQVaultData.Database.DB.GetItemDLCTag(itemId);
                             var dlcTag = new Run(dlcLabel != null ? dlcLabel : "-");
                             dlcTag.Typography.Capitals = FontCapitals.Normal;
                             masteryLabel.Content = dlcTag;

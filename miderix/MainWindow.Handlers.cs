@@ -66,26 +66,26 @@ namespace miderix {
         }
 
         private void butShowDBItemsNextPage_Click(object sender, RoutedEventArgs e) {
-            int a = Int32.Parse(tbDBItemsCount.Tag.ToString());
+            int page = Int32.Parse(tbDBItemsCount.Tag.ToString());
             if (tbDBItemsCount.Text != "0") {
-                if (++a > FilteredItems.Count / 100) return;
+                if (++page > FilteredItems.Count / 100) return;
                 ClearSelection();
                 drawDBItemsThread.Stop();
-                drawDBItemsThread = new ShowDBItemsThread(DBItemList, ref FilteredItems, 100, a, filteringWaitHandle, tbDBItemsCount, butFilterDBWait);
+                drawDBItemsThread = new ShowDBItemsThread(DBItemList, ref FilteredItems, 100, page, filteringWaitHandle, tbDBItemsCount, butFilterDBWait);
                 filteringWaitHandle.Set();
-                tbDBItemsCount.Tag = a;
+                tbDBItemsCount.Tag = page;
             }
         }
 
         private void butShowDBItemsPrevPage_Click(object sender, RoutedEventArgs e) {
-            int a = Int32.Parse(tbDBItemsCount.Tag.ToString());
+            int page = Int32.Parse(tbDBItemsCount.Tag.ToString());
             if (tbDBItemsCount.Text != "0") {
-                if (--a < 0) return;
+                if (--page < 0) return;
                 ClearSelection();
                 drawDBItemsThread.Stop();
-                drawDBItemsThread = new ShowDBItemsThread(DBItemList, ref FilteredItems, 100, a, filteringWaitHandle, tbDBItemsCount, butFilterDBWait);
+                drawDBItemsThread = new ShowDBItemsThread(DBItemList, ref FilteredItems, 100, page, filteringWaitHandle, tbDBItemsCount, butFilterDBWait);
                 filteringWaitHandle.Set();
-                tbDBItemsCount.Tag = a;
+                tbDBItemsCount.Tag = page;
             }
         }
 
@@ -121,7 +121,7 @@ namespace miderix {
         private void butConnectTQRemoteDB_Click(object sender, RoutedEventArgs e) {
             if (this.tbPath2TQDB.Text.StartsWith(@"\\") || this.tbPath2TQDB.Text.StartsWith("http://")) {
                 //remote file share or shared DB: back to the local file, auto-search
-                string newPath2TQDB = System.IO.Path.Combine(this.tbPath2TQSave.Text, "MIDERIX", "ntqvTQ.db");
+                string newPath2TQDB = Path.Combine(this.tbPath2TQSave.Text, "MIDERIX", "ntqvTQ.db");
                 this.tbPath2TQDB.Text = newPath2TQDB;
                 CheckGamesInitialization(true);
             } else {
@@ -216,7 +216,7 @@ namespace miderix {
             ModalDialog.Visibility = Visibility.Hidden;
         }
 
-        private void ModalDialog_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
+        private void ModalDialog_MouseMove(object sender, MouseEventArgs e) {
             this.butModalDialogClose.Visibility = Visibility.Collapsed;
             if (Keyboard.IsKeyDown(Key.LeftCtrl) && Keyboard.IsKeyDown(Key.LeftAlt)) {
                 this.butModalDialogClose.Visibility = Visibility.Visible;
@@ -236,11 +236,11 @@ namespace miderix {
 
         // ------ MainWindow
 
-        private void Window_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
+        private void Window_MouseMove(object sender, MouseEventArgs e) {
 
         }
 
-        private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+        private void Window_KeyDown(object sender, KeyEventArgs e) {
 
             if (e.Key == Key.LeftCtrl && !f_ctrlPressed) {
                 f_ctrlPressed = true;
@@ -332,7 +332,7 @@ namespace miderix {
         }
 
         private void ButOpenBackupFolder_Click(object sender, RoutedEventArgs e) {
-            Process.Start(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "Backup"));
+            Process.Start(Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "Backup"));
         }
 
         private void butRestartRecalc_Click(object sender, RoutedEventArgs e) {

@@ -152,22 +152,22 @@ namespace miderix
             {
                 if ((Item)canvas.Resources["Item"] == item) return canvas;
             }
-            return (Canvas)null;
+            return null;
         }
 
         private List<Canvas> TestSelectedItemCanPlace(int c, int r)
         {
             List<Canvas> list = new List<Canvas>();
             Item linkedNtqItem = this.GetLinkedNTQItem(this.SelectedItem);
-            Rect rect1 = new Rect((double)c, (double)r, (double)(linkedNtqItem.Width - 1U), (double)(linkedNtqItem.Height - 1U));
-            Rect rect2 = new Rect(0.0, 0.0, (double)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0.0 ? (double)(this.NTQVGameData.transferStash.Width - 1U) : (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width - 1), (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? this.NTQVGameData.transferStash.Height - 1 : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height - 1));
-            if (rect1.Left < rect2.Left || rect1.Right > rect2.Right || rect1.Top < rect2.Top || rect1.Bottom > rect2.Bottom) return (List<Canvas>)null;
-            foreach (Item ntqi in this.ActiveTransferStashGrid.Children.OfType<Canvas>().Select<Canvas, Item>((Func<Canvas, Item>)(i => (Item)i.Resources["Item"])))
+            Rect itemRect = new Rect(c, r, linkedNtqItem.Width - 1U, linkedNtqItem.Height - 1U);
+            Rect stashRect = new Rect(0.0, 0.0, (double)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0.0 ? (double)(this.NTQVGameData.transferStash.Width - 1U) : (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width - 1), (double)(this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? this.NTQVGameData.transferStash.Height - 1 : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height - 1));
+            if (itemRect.Left < stashRect.Left || itemRect.Right > stashRect.Right || itemRect.Top < stashRect.Top || itemRect.Bottom > stashRect.Bottom) return null;
+            foreach (Item ntqi in this.ActiveTransferStashGrid.Children.OfType<Canvas>().Select<Canvas, Item>(i => (Item)i.Resources["Item"]))
             {
                 if (ntqi != this.GetLinkedNTQItem(this.SelectedItem))
                 {
-                    Rect rect3 = new Rect((double)ntqi.PositionX, (double)ntqi.PositionY, (double)(ntqi.Width - 1U), (double)(ntqi.Height - 1U));
-                    if (Rect.Intersect(rect1, rect3) != Rect.Empty)
+                    Rect otherRect = new Rect(ntqi.PositionX, ntqi.PositionY, ntqi.Width - 1U, ntqi.Height - 1U);
+                    if (Rect.Intersect(itemRect, otherRect) != Rect.Empty)
                         list.Add(this.FindCanvasBySSVItem(ntqi));
                 }
             }
@@ -190,9 +190,9 @@ namespace miderix
             string requirements = ntqi.GetRequirements();
 
             string tReq = Database.MakeSafeForHtml("?Requirements?");
-            tReq = string.Format("<font size=+2 color={0}>{1}</font><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Red)), (object)tReq);
-            string hr1 = string.Format("<hr color={0}>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Runeword)));
-            string hr2 = string.Format("<hr color={0}><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
+            tReq = string.Format("<font size=+2 color={0}>{1}</font><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Red)), tReq);
+            string hr1 = string.Format("<hr color={0}>", Database.HtmlColor(Item.GetColor(ItemStyle.Runeword)));
+            string hr2 = string.Format("<hr color={0}><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
 
 
             s = s + attr + hr1;
@@ -215,32 +215,32 @@ namespace miderix
         
         private string GetToolTip(Canvas canvas = null)
         {
-            string str1 = "<head><meta http-equiv='Content-Type' content='text/html;charset=UTF-8'><style>body { font-size: 10px; background-color:red; }</style></head>";
+            string tooltip = "<head><meta http-equiv='Content-Type' content='text/html;charset=UTF-8'><style>body { font-size: 10px; background-color:red; }</style></head>";
             Item ntqi = this.GetLinkedNTQItem(canvas == null ? this.SelectedItem : canvas);
             
             string attr = ntqi.GetAttributes(true, true);
-            string str2 = ntqi.GetItemSetString();
-            string str3 = ntqi.GetRequirements();
-            if (str3.Length < 1)
+            string itemSet = ntqi.GetItemSetString();
+            string requirements = ntqi.GetRequirements();
+            if (requirements.Length < 1)
             {
-                str1 = attr;
+                tooltip = attr;
             }
-            else if (str2.Length < 1)
+            else if (itemSet.Length < 1)
             {
                 string tReq = Database.MakeSafeForHtml("?Requirements?");
-                string str9 = string.Format("<font size=+2 color={0}>{1}</font><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Red)), (object)tReq);
-                string hr1 = string.Format("<hr color={0}><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
-                str1 = attr + hr1 + str3;
+                string reqHeader = string.Format("<font size=+2 color={0}>{1}</font><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Red)), tReq);
+                string hr1 = string.Format("<hr color={0}><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
+                tooltip = attr + hr1 + requirements;
             }
             else
             {
                 string tReq = Database.MakeSafeForHtml("?Requirements?");
-                string str9 = string.Format("<font size=+2 color={0}>{1}</font><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Red)), (object)tReq);
-                string hr1 = string.Format("<hr color={0}>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
-                string hr2 = string.Format("<hr color={0}><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
-                str1 = attr + hr1 + str2 + hr2 + str3;
+                string reqHeader = string.Format("<font size=+2 color={0}>{1}</font><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Red)), tReq);
+                string hr1 = string.Format("<hr color={0}>", Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
+                string hr2 = string.Format("<hr color={0}><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Normal)));
+                tooltip = attr + hr1 + itemSet + hr2 + requirements;
             }
-            str1 = "<div>" + str1 + "</div>";
+            tooltip = "<div>" + tooltip + "</div>";
 
             string dlcDiv = "";
             if (ntqi.DLC != "")
@@ -250,65 +250,65 @@ namespace miderix
                 "<style>b {font-size:14pt;}</style></head>" +
                 "<body style='font-size:12pt;' bgcolor=#2e291f text=white>";
 
-            str1 = html + dlcDiv + str1 + "</body>";
+            tooltip = html + dlcDiv + tooltip + "</body>";
 
             string itemCollection = dbHelper.CollectionItemStringData(ntqi.BaseItemId, "Blueprint");
             if (itemCollection != null)
             {
-                str1 += "<hr />";
+                tooltip += "<hr />";
                 string[] strArray = itemCollection.Split(new char[1] { ';' });
 
                 foreach (string id in strArray)
                 {
                     DBRecordCollection item = Database.DB.GetRecordFromFile(id, true);
                     
-                    str1 += string.Format("<font color={0}>{1}</font><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Runeword)), (object)Database.DB.GetFriendlyName(item.GetString("description"), "[ms]"));
+                    tooltip += string.Format("<font color={0}>{1}</font><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Runeword)), Database.DB.GetFriendlyName(item.GetString("description"), "[ms]"));
                 }
             }
 
-            str1 += "<hr />";
-            str1 += string.Format("<font color={0}>{1}</font><br>", (object)Database.HtmlColor(Item.GetColor(ItemStyle.Artifact)), (object)ntqi.BaseItemId);
-            return str1;
+            tooltip += "<hr />";
+            tooltip += string.Format("<font color={0}>{1}</font><br>", Database.HtmlColor(Item.GetColor(ItemStyle.Artifact)), ntqi.BaseItemId);
+            return tooltip;
         }
         
 
         private Point FindEnoughPlaceInStash(Item ntqi)
         {
-            int num1 = (int)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0 ? (int)this.NTQVGameData.transferStash.Width : (int)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width;
-            int num2 = (int)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? (int)this.NTQVGameData.transferStash.Height : (int)this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height;
-            int[] numArray1 = new int[(int)ntqi.Width * (int)ntqi.Height];
+            int stashWidth = this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width == 0 ? this.NTQVGameData.transferStash.Width : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Width;
+            int stashHeight = this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height == 0 ? this.NTQVGameData.transferStash.Height : this.NTQVGameData.transferStash.Sack[int.Parse(this.ActiveTransferStashGrid.Tag.ToString())].Height;
+            int[] itemCellOffsets = new int[ntqi.Width * ntqi.Height];
 
             for (uint index1 = 0; (long)index1 < (long)ntqi.Width; ++index1)
             {
                 for (uint index2 = 0; (long)index2 < (long)ntqi.Height; ++index2)
-                    numArray1[(int)index2 * (int)ntqi.Width + (int)index1] = (int)((long)index2 * ((long)num1 + ((long)ntqi.Width - 1L)) + (long)index1);
+                    itemCellOffsets[(int)index2 * ntqi.Width + (int)index1] = (int)((long)index2 * ((long)stashWidth + ((long)ntqi.Width - 1L)) + (long)index1);
             }
-            int[] numArray2 = new int[((int)num1 + ((int)ntqi.Width - 1)) * num2];
-            foreach (Item ntqi1 in this.ActiveTransferStashGrid.Children.OfType<Canvas>().Select<Canvas, Item>((Func<Canvas, Item>)(i => (Item)i.Resources["Item"])))
+            int[] occupiedCells = new int[(stashWidth + (ntqi.Width - 1)) * stashHeight];
+            foreach (Item stashItem in this.ActiveTransferStashGrid.Children.OfType<Canvas>().Select<Canvas, Item>(i => (Item)i.Resources["Item"]))
             {
-                for (uint index1 = 0; (long)index1 < (long)ntqi1.Width; ++index1)
+                for (uint index1 = 0; (long)index1 < (long)stashItem.Width; ++index1)
                 {
-                    for (uint index2 = 0; (long)index2 < (long)ntqi1.Height; ++index2)
-                        numArray2[((int)ntqi1.PositionY + (int)index2) * ((int)num1 + ((int)ntqi.Width - 1)) + ((int)ntqi1.PositionX + (int)index1)] = (int)byte.MaxValue;
+                    for (uint index2 = 0; (long)index2 < (long)stashItem.Height; ++index2)
+                        occupiedCells[(stashItem.PositionY + (int)index2) * (stashWidth + (ntqi.Width - 1)) + (stashItem.PositionX + (int)index1)] = byte.MaxValue;
                 }
             }
-            for (int index = 0; (long)index < (long)num2; ++index)
-                for (int pad = 1; (long)pad < (long)ntqi.Width; ++pad)
-                    numArray2[((long)index + 1L) * ((long)num1 + ((long)ntqi.Width - 1L)) - (long)pad] = (int)byte.MaxValue;
-            bool flag = true;
-            for (uint index1 = 0; (long)index1 < ((long)num1 + ((long)ntqi.Width - 1L)) * (long)num2 - (long)numArray1[numArray1.Length - 1]; ++index1)
+            for (int index = 0; index < stashHeight; ++index)
+                for (int pad = 1; pad < ntqi.Width; ++pad)
+                    occupiedCells[((long)index + 1L) * ((long)stashWidth + ((long)ntqi.Width - 1L)) - (long)pad] = byte.MaxValue;
+            bool fits = true;
+            for (uint index1 = 0; (long)index1 < ((long)stashWidth + ((long)ntqi.Width - 1L)) * (long)stashHeight - (long)itemCellOffsets[itemCellOffsets.Length - 1]; ++index1)
             {
-                flag = true;
-                for (uint index2 = 0; (long)index2 < (long)numArray1.Length; ++index2)
+                fits = true;
+                for (uint index2 = 0; (long)index2 < (long)itemCellOffsets.Length; ++index2)
                 {
-                    if ((long)index1 + (long)numArray1[(int)index2] < 999L && numArray2[(int)((long)index1 + (long)numArray1[(int)index2])] == (int)byte.MaxValue)
+                    if ((long)index1 + (long)itemCellOffsets[(int)index2] < 999L && occupiedCells[(int)((long)index1 + (long)itemCellOffsets[(int)index2])] == byte.MaxValue)
                     {
-                        flag = false;
+                        fits = false;
                         break;
                     }
                 }
-                if (flag)
-                    return new Point((double)((long)index1 % ((long)num1 + ((long)ntqi.Width - 1L))), (double)((long)index1 / ((long)num1 + ((long)ntqi.Width - 1L))));
+                if (fits)
+                    return new Point((double)((long)index1 % ((long)stashWidth + ((long)ntqi.Width - 1L))), (double)((long)index1 / ((long)stashWidth + ((long)ntqi.Width - 1L))));
             }
             return new Point(-1.0, -1.0);
         }
@@ -328,9 +328,9 @@ namespace miderix
         {
             if (depObj != null)
             {
-                for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(depObj); i++)
+                for (int i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
                 {
-                    System.Windows.DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(depObj, i);
+                    DependencyObject child = VisualTreeHelper.GetChild(depObj, i);
                     if (child != null && child is T)
                     {
                         yield return (T)child;
@@ -348,12 +348,12 @@ namespace miderix
                     }
                     if (child is ScrollViewer)
                     {
-                        ScrollViewer gb = child as ScrollViewer;
-                        object gpchild = gb.Content;
-                        if (gpchild is T)
+                        ScrollViewer sv = child as ScrollViewer;
+                        object svchild = sv.Content;
+                        if (svchild is T)
                         {
-                            yield return (T)gpchild;
-                            child = gpchild as T;
+                            yield return (T)svchild;
+                            child = svchild as T;
                         }
                     }
                     foreach (T childOfChild in FindVisualChildren<T>(child))

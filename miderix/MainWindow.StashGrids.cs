@@ -271,58 +271,58 @@ namespace miderix
         private void DrawColorCorner(Canvas parent, System.Windows.Media.Color color, int tier = 2)
         {
             Polygon p = new Polygon();
-            p.Stroke = System.Windows.Media.Brushes.Black;
-            p.Fill = new System.Windows.Media.SolidColorBrush(color);
+            p.Stroke = Brushes.Black;
+            p.Fill = new SolidColorBrush(color);
             p.StrokeThickness = 2;
-            p.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            p.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
+            p.HorizontalAlignment = HorizontalAlignment.Right;
+            p.VerticalAlignment = VerticalAlignment.Bottom;
 
             PointCollection sharpPoints = new PointCollection();
 
             if (tier == 0)
             {
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 12, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 12, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 12));
             }
 
             if (tier == 1)
             {
                 p.StrokeThickness = 1;
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 1));
             }
 
             if (tier == 2)
             {
                 p.StrokeThickness = 1;
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 6, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 6, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 10, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 10, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 6, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 6, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 10, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 10, parent.Height - 1));
             }
             if (tier == 3)
             {
                 p.StrokeThickness = 1;
 
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 1, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 4, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 4, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 5, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 8, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 8, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 9, parent.Height - 1));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 9, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 12, parent.Height - 12));
-                sharpPoints.Add(new System.Windows.Point(parent.Width - 12, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 1, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 4, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 4, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 5, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 8, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 8, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 9, parent.Height - 1));
+                sharpPoints.Add(new Point(parent.Width - 9, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 12, parent.Height - 12));
+                sharpPoints.Add(new Point(parent.Width - 12, parent.Height - 1));
             }
 
             p.Points = sharpPoints;
@@ -332,16 +332,16 @@ namespace miderix
 
             Polygon trueColorsCorner = new Polygon();
             {
-                trueColorsCorner.Stroke = new System.Windows.Media.SolidColorBrush(color);
-                trueColorsCorner.Fill = System.Windows.Media.Brushes.Transparent;
+                trueColorsCorner.Stroke = new SolidColorBrush(color);
+                trueColorsCorner.Fill = Brushes.Transparent;
                 trueColorsCorner.StrokeThickness = 0.5;
-                trueColorsCorner.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-                trueColorsCorner.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
+                trueColorsCorner.HorizontalAlignment = HorizontalAlignment.Right;
+                trueColorsCorner.VerticalAlignment = VerticalAlignment.Bottom;
 
-                System.Windows.Point topLeft = new System.Windows.Point(1, 1);
-                System.Windows.Point topRight = new System.Windows.Point(parent.Width - 1, 1);
-                System.Windows.Point bottomRight = new System.Windows.Point(parent.Width - 1, parent.Height - 1);
-                System.Windows.Point bottomLeft = new System.Windows.Point(1, parent.Height - 1);
+                Point topLeft = new Point(1, 1);
+                Point topRight = new Point(parent.Width - 1, 1);
+                Point bottomRight = new Point(parent.Width - 1, parent.Height - 1);
+                Point bottomLeft = new Point(1, parent.Height - 1);
 
                 PointCollection points = new PointCollection();
                 points.Add(topLeft);
@@ -358,7 +358,7 @@ namespace miderix
                 blackBack.SetValue(Canvas.LeftProperty, (double)5);
                 blackBack.SetValue(Canvas.TopProperty, (double)2);
                 blackBack.SetValue(StyleProperty, FindResource("ShadowedText1"));
-                blackBack.SetValue(ForegroundProperty, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black));
+                blackBack.SetValue(ForegroundProperty, new SolidColorBrush(Colors.Black));
                 blackBack.FontWeight = FontWeights.Bold;
                 blackBack.Text = item.StackSize.ToString();
                 parent.Children.Add(blackBack);
@@ -367,7 +367,7 @@ namespace miderix
                 blackBack.SetValue(Canvas.LeftProperty, (double)1);
                 blackBack.SetValue(Canvas.TopProperty, (double)0);
                 blackBack.SetValue(StyleProperty, FindResource("ShadowedText1"));
-                blackBack.SetValue(ForegroundProperty, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black));
+                blackBack.SetValue(ForegroundProperty, new SolidColorBrush(Colors.Black));
                 blackBack.FontWeight = FontWeights.Bold;
                 blackBack.Text = item.StackSize.ToString();
                 parent.Children.Add(blackBack);
@@ -376,7 +376,7 @@ namespace miderix
                 blackBack.SetValue(Canvas.LeftProperty, (double)3);
                 blackBack.SetValue(Canvas.TopProperty, (double)1);
                 blackBack.SetValue(StyleProperty, FindResource("ShadowedText1"));
-                blackBack.SetValue(ForegroundProperty, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White));
+                blackBack.SetValue(ForegroundProperty, new SolidColorBrush(Colors.White));
                 blackBack.Text = item.StackSize.ToString();
                 parent.Children.Add(blackBack);
             }
@@ -458,7 +458,7 @@ namespace miderix
                     sp.Orientation = Orientation.Horizontal;
                     sp.Children.Add(new TextBlock(new Run($"Tab {tabItem.Tag} ")));
                     var tb = new TextBlock(new Run($"[{stash.Sack[i].Count}]"));
-                    tb.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                    tb.Foreground = new SolidColorBrush(Colors.Red);
                     sp.Children.Add(tb);
                     tabItem.Header = sp;
                 }
