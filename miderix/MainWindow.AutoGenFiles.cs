@@ -29,55 +29,54 @@ namespace miderix
         {
             if (!tbPath2D2Game.Text.Contains("ReMoDDeD"))
             {
-                string text = tbPath2D2Game.Text + "/data/global/excel/";
-                string text2 = tbPath2D2Game.Text + "/data/local/lng/strings/";
+                string excelFolder = tbPath2D2Game.Text + "/data/global/excel/";
+                string stringsFolder = tbPath2D2Game.Text + "/data/local/lng/strings/";
                 if (Directory.Exists("TempGen"))
                 {
                     Directory.Delete("TempGen", true);
                 }
                 Directory.CreateDirectory("TempGen");
-                (string, bool)[] array = new (string, bool)[10]
+                (string, bool)[] sourceFiles = new (string, bool)[10]
                 {
-                    (text + "armor.txt", false),
-                    (text + "itemtypes.txt", false),
-                    (text + "itemstatcost.txt", false),
-                    (text2 + "item-modifiers.json", true),
-                    (text2 + "item-names.json", true),
-                    (text + "misc.txt", false),
-                    (text + "sets.txt", false),
-                    (text + "setitems.txt", false),
-                    (text + "uniqueitems.txt", false),
-                    (text + "weapons.txt", false)
+                    (excelFolder + "armor.txt", false),
+                    (excelFolder + "itemtypes.txt", false),
+                    (excelFolder + "itemstatcost.txt", false),
+                    (stringsFolder + "item-modifiers.json", true),
+                    (stringsFolder + "item-names.json", true),
+                    (excelFolder + "misc.txt", false),
+                    (excelFolder + "sets.txt", false),
+                    (excelFolder + "setitems.txt", false),
+                    (excelFolder + "uniqueitems.txt", false),
+                    (excelFolder + "weapons.txt", false)
                 };
-                List<string> list = new List<string>();
-                (string, bool)[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                List<string> missingFiles = new List<string>();
+                for (int i = 0; i < sourceFiles.Length; i++)
                 {
-                    (string, bool) tuple = array2[i];
-                    string item = tuple.Item1;
-                    bool item2 = tuple.Item2;
-                    if (!File.Exists(item))
+                    (string, bool) tuple = sourceFiles[i];
+                    string filePath = tuple.Item1;
+                    bool isJson = tuple.Item2;
+                    if (!File.Exists(filePath))
                     {
-                        list.Add(Path.GetFileName(item));
-                        if (item2)
+                        missingFiles.Add(Path.GetFileName(filePath));
+                        if (isJson)
                         {
-                            File.WriteAllBytes("TempGen/" + Path.GetFileName(item), (byte[])Properties.Resources.ResourceManager.GetObject("retail_" + Path.GetFileNameWithoutExtension(item).Replace("-", "_")));
+                            File.WriteAllBytes("TempGen/" + Path.GetFileName(filePath), (byte[])Properties.Resources.ResourceManager.GetObject("retail_" + Path.GetFileNameWithoutExtension(filePath).Replace("-", "_")));
                         }
                         else
                         {
-                            File.WriteAllText("TempGen/" + Path.GetFileName(item), (string)Properties.Resources.ResourceManager.GetObject("retail_" + Path.GetFileNameWithoutExtension(item)));
+                            File.WriteAllText("TempGen/" + Path.GetFileName(filePath), (string)Properties.Resources.ResourceManager.GetObject("retail_" + Path.GetFileNameWithoutExtension(filePath)));
                         }
                     }
                     else
                     {
-                        File.Copy(item, "TempGen/" + Path.GetFileName(item), true);
+                        File.Copy(filePath, "TempGen/" + Path.GetFileName(filePath), true);
                     }
                 }
-                if (list.Count > 0)
+                if (missingFiles.Count > 0)
                 {
-                    string text3 = "Unable to locate the following file(s) needed to complete tagging:\n\n";
-                    text3 = text3 + string.Join("\n", list) + "\n\nRetail copies of these files will now be generated for you so the tagging process can finish";
-                    MessageBox.Show(text3, "Missing Files");
+                    string message = "Unable to locate the following file(s) needed to complete tagging:\n\n";
+                    message = message + string.Join("\n", missingFiles) + "\n\nRetail copies of these files will now be generated for you so the tagging process can finish";
+                    MessageBox.Show(message, "Missing Files");
                 }
             }
             ReadAutoGenFiles();
@@ -99,57 +98,52 @@ namespace miderix
         private void GenerateXML_ReadStart()
         {
             CreateRMDTXT();
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+            Dictionary<string, string> codeToTypeDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> codeToItemClassDictionary = new Dictionary<string, string>();
             Dictionary<string, string> UniqueGameName = new Dictionary<string, string>();
-            ParseCodeToTypeMappings(armorLines, dictionary);
-            ParseCodeToTypeMappings(miscLines, dictionary);
-            ParseCodeToTypeMappings(weaponsLines, dictionary);
-            PopulateCodeToItemClass(dictionary2, "TempGen/armor.txt", "Armor");
-            PopulateCodeToItemClass(dictionary2, "TempGen/misc.txt", "Misc");
-            PopulateCodeToItemClass(dictionary2, "TempGen/weapons.txt", "Weapon");
-            Dictionary<string, int> dictionary3 = new Dictionary<string, int>();
-            Dictionary<string, string> dictionary4 = new Dictionary<string, string>();
+            ParseCodeToTypeMappings(armorLines, codeToTypeDictionary);
+            ParseCodeToTypeMappings(miscLines, codeToTypeDictionary);
+            ParseCodeToTypeMappings(weaponsLines, codeToTypeDictionary);
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/armor.txt", "Armor");
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/misc.txt", "Misc");
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/weapons.txt", "Weapon");
+            Dictionary<string, int> itemIdDictionary = new Dictionary<string, int>();
+            Dictionary<string, string> itemCodeDictionary = new Dictionary<string, string>();
             Dictionary<string, int> levelRequirementDictionary = new Dictionary<string, int>();
-            Dictionary<string, string> dictionary5 = new Dictionary<string, string>();
+            Dictionary<string, string> indexDictionary = new Dictionary<string, string>();
             Dictionary<string, string> itemTypeDictionary = new Dictionary<string, string>();
             Dictionary<string, string> itemClassDictionary = new Dictionary<string, string>();
-            string[] array = File.ReadAllLines(uniqueItemsFilePath);
-            if (array.Length != 0)
+            string[] lines = File.ReadAllLines(uniqueItemsFilePath);
+            if (lines.Length != 0)
             {
-                string[] array2 = array[0].Split('\t');
-                int num = Array.IndexOf(array2, "enabled");
-                int num2 = Array.IndexOf(array2, "code");
-                int num3 = Array.IndexOf(array2, "lvl req");
-                int num4 = Array.IndexOf(array2, "index");
-                if (num != -1 && num2 != -1 && num3 != -1 && num4 != -1)
+                string[] headers = lines[0].Split('\t');
+                int enabledColumnIndex = Array.IndexOf(headers, "enabled");
+                int codeColumnIndex = Array.IndexOf(headers, "code");
+                int lvlReqColumnIndex = Array.IndexOf(headers, "lvl req");
+                int indexColumnIndex = Array.IndexOf(headers, "index");
+                if (enabledColumnIndex != -1 && codeColumnIndex != -1 && lvlReqColumnIndex != -1 && indexColumnIndex != -1)
                 {
-                    for (int i = 1; i < array.Length; i++)
+                    for (int i = 1; i < lines.Length; i++)
                     {
-                        string[] array3 = array[i].Split('\t');
-                        if (array3.Length > num && array3[num] == "1")
+                        string[] columns = lines[i].Split('\t');
+                        if (columns.Length > enabledColumnIndex && columns[enabledColumnIndex] == "1")
                         {
-                            int num5 = 0;
-                            string key = array3[num5];
-                            int value = int.Parse(array3[num5 + 1]);
-                            dictionary3[key] = value;
-                            string value2 = array3[num2];
-                            dictionary4[key] = value2;
-                            int value3 = int.Parse(array3[num3]);
-                            levelRequirementDictionary[key] = value3;
-                            string value4 = array3[num4];
-                            dictionary5[key] = value4;
-                            string value5 = (dictionary.ContainsKey(value2) ? dictionary[value2] : "N/A");
-                            itemTypeDictionary[key] = value5;
-                            string value6 = (dictionary2.ContainsKey(value2) ? dictionary2[value2] : "N/A");
-                            itemClassDictionary[key] = value6;
+                            int keyColumnIndex = 0;
+                            string key = columns[keyColumnIndex];
+                            itemIdDictionary[key] = int.Parse(columns[keyColumnIndex + 1]);
+                            string code = columns[codeColumnIndex];
+                            itemCodeDictionary[key] = code;
+                            levelRequirementDictionary[key] = int.Parse(columns[lvlReqColumnIndex]);
+                            indexDictionary[key] = columns[indexColumnIndex];
+                            itemTypeDictionary[key] = (codeToTypeDictionary.ContainsKey(code) ? codeToTypeDictionary[code] : "N/A");
+                            itemClassDictionary[key] = (codeToItemClassDictionary.ContainsKey(code) ? codeToItemClassDictionary[code] : "N/A");
                         }
                     }
                 }
             }
-            string[] array4 = File.ReadAllLines(itemNamesFilePath);
-            List<string> list = new List<string>();
-            List<string> list2 = new List<string>
+            string[] itemNamesLines = File.ReadAllLines(itemNamesFilePath);
+            List<string> unnamedKeys = new List<string>();
+            List<string> questItemKeys = new List<string>
             {
                 "Amulet of the Viper",
                 "Staff of Kings",
@@ -158,44 +152,43 @@ namespace miderix
                 "KhalimFlail",
                 "SuperKhalimFlail"
             };
-            foreach (KeyValuePair<string, int> item in dictionary3)
+            foreach (KeyValuePair<string, int> item in itemIdDictionary)
             {
                 string key2 = item.Key;
                 int value7 = item.Value;
-                string text = string.Empty;
-                if (list2.Contains(key2))
+                string enUSLine = string.Empty;
+                if (questItemKeys.Contains(key2))
                 {
                     continue;
                 }
-                string[] array5 = array4;
-                foreach (string text2 in array5)
+                foreach (string line in itemNamesLines)
                 {
-                    if (text2.Contains("\"" + key2 + "\""))
+                    if (line.Contains("\"" + key2 + "\""))
                     {
-                        int num6 = Array.IndexOf(array4, text2);
-                        for (int k = num6 + 1; k < array4.Length; k++)
+                        int lineIndex = Array.IndexOf(itemNamesLines, line);
+                        for (int k = lineIndex + 1; k < itemNamesLines.Length; k++)
                         {
-                            if (array4[k].Contains("enUS"))
+                            if (itemNamesLines[k].Contains("enUS"))
                             {
-                                text = array4[k];
+                                enUSLine = itemNamesLines[k];
                                 break;
                             }
                         }
                         break;
                     }
                 }
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(enUSLine))
                 {
-                    int num7 = text.IndexOf("\"enUS\":\"") + "\"enUS\":\"".Length + 6;
-                    int num8 = text.IndexOf("\",", num7);
-                    if (num8 != -1)
+                    int nameStart = enUSLine.IndexOf("\"enUS\":\"") + "\"enUS\":\"".Length + 6;
+                    int nameEnd = enUSLine.IndexOf("\",", nameStart);
+                    if (nameEnd != -1)
                     {
-                        string text3 = text.Substring(num7, num8 - num7);
-                        if (text3.StartsWith("ÿc") && text3.Length >= 3)
+                        string gameName = enUSLine.Substring(nameStart, nameEnd - nameStart);
+                        if (gameName.StartsWith("ÿc") && gameName.Length >= 3)
                         {
-                            text3 = text3.Substring(3);
+                            gameName = gameName.Substring(3);
                         }
-                        UniqueGameName[key2] = text3;
+                        UniqueGameName[key2] = gameName;
                     }
                     else
                     {
@@ -208,21 +201,21 @@ namespace miderix
                 }
                 if (UniqueGameName[key2] == "N/A")
                 {
-                    list.Add(key2);
+                    unnamedKeys.Add(key2);
                 }
             }
-            foreach (string item2 in list)
+            foreach (string unnamedKey in unnamedKeys)
             {
-                dictionary3.Remove(item2);
-                dictionary4.Remove(item2);
-                levelRequirementDictionary.Remove(item2);
-                dictionary5.Remove(item2);
-                itemTypeDictionary.Remove(item2);
-                itemClassDictionary.Remove(item2);
-                UniqueGameName.Remove(item2);
-                list2.Remove(item2);
+                itemIdDictionary.Remove(unnamedKey);
+                itemCodeDictionary.Remove(unnamedKey);
+                levelRequirementDictionary.Remove(unnamedKey);
+                indexDictionary.Remove(unnamedKey);
+                itemTypeDictionary.Remove(unnamedKey);
+                itemClassDictionary.Remove(unnamedKey);
+                UniqueGameName.Remove(unnamedKey);
+                questItemKeys.Remove(unnamedKey);
             }
-            var list3 = (from kvp in dictionary3
+            var itemGroups = (from kvp in itemIdDictionary
                          where UniqueGameName.ContainsKey(kvp.Key)
                          orderby GetItemClassOrder(itemClassDictionary[kvp.Key]), itemTypeDictionary[kvp.Key], levelRequirementDictionary[kvp.Key]
                          group kvp by itemClassDictionary[kvp.Key] + "-Unique" into classGroup
@@ -247,15 +240,15 @@ namespace miderix
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
             stringBuilder.AppendLine("<Group Name=\"Все предметы\">");
-            foreach (var item3 in list3)
+            foreach (var classEntry in itemGroups)
             {
-                stringBuilder.AppendLine("  <Group Name=\"" + item3.ItemClass + "\">");
-                foreach (var itemType in item3.ItemTypes)
+                stringBuilder.AppendLine("  <Group Name=\"" + classEntry.ItemClass + "\">");
+                foreach (var itemType in classEntry.ItemTypes)
                 {
                     stringBuilder.AppendLine("    <Group Index=\"" + itemType.ItemType + "\" Name=\"\">");
-                    foreach (var item4 in itemType.Items)
+                    foreach (var itemEntry in itemType.Items)
                     {
-                        stringBuilder.AppendLine($"      <Item Index=\"{item4.ItemIndex}\" Name=\"{item4.InGameName}\" Lvl=\"{item4.LevelRequirement}\" />");
+                        stringBuilder.AppendLine($"      <Item Index=\"{itemEntry.ItemIndex}\" Name=\"{itemEntry.InGameName}\" Lvl=\"{itemEntry.LevelRequirement}\" />");
                     }
                     stringBuilder.AppendLine("    </Group>");
                 }
@@ -266,94 +259,88 @@ namespace miderix
         }
         private void GenerateXML_ReadStartSet()
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+            Dictionary<string, string> codeToTypeDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> codeToItemClassDictionary = new Dictionary<string, string>();
             Dictionary<string, string> UniqueGameName = new Dictionary<string, string>();
-            ParseCodeToTypeMappings(armorLines, dictionary);
-            ParseCodeToTypeMappings(miscLines, dictionary);
-            ParseCodeToTypeMappings(weaponsLines, dictionary);
-            PopulateCodeToItemClass(dictionary2, "TempGen/armor.txt", "Armor");
-            PopulateCodeToItemClass(dictionary2, "TempGen/misc.txt", "Misc");
-            PopulateCodeToItemClass(dictionary2, "TempGen/weapons.txt", "Weapon");
-            Dictionary<string, int> dictionary3 = new Dictionary<string, int>();
-            Dictionary<string, string> dictionary4 = new Dictionary<string, string>();
+            ParseCodeToTypeMappings(armorLines, codeToTypeDictionary);
+            ParseCodeToTypeMappings(miscLines, codeToTypeDictionary);
+            ParseCodeToTypeMappings(weaponsLines, codeToTypeDictionary);
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/armor.txt", "Armor");
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/misc.txt", "Misc");
+            PopulateCodeToItemClass(codeToItemClassDictionary, "TempGen/weapons.txt", "Weapon");
+            Dictionary<string, int> itemIdDictionary = new Dictionary<string, int>();
+            Dictionary<string, string> itemCodeDictionary = new Dictionary<string, string>();
             Dictionary<string, int> levelRequirementDictionary = new Dictionary<string, int>();
-            Dictionary<string, string> dictionary5 = new Dictionary<string, string>();
+            Dictionary<string, string> indexDictionary = new Dictionary<string, string>();
             Dictionary<string, string> itemTypeDictionary = new Dictionary<string, string>();
             Dictionary<string, string> itemClassDictionary = new Dictionary<string, string>();
-            string[] array = File.ReadAllLines(setItemsFilePath);
-            if (array.Length != 0)
+            string[] lines = File.ReadAllLines(setItemsFilePath);
+            if (lines.Length != 0)
             {
-                string[] array2 = array[0].Split('\t');
-                int num = Array.IndexOf(array2, "item");
-                int num2 = Array.IndexOf(array2, "lvl req");
-                int num3 = Array.IndexOf(array2, "index");
-                if (num != -1 && num2 != -1 && num3 != -1)
+                string[] headers = lines[0].Split('\t');
+                int itemColumnIndex = Array.IndexOf(headers, "item");
+                int lvlReqColumnIndex = Array.IndexOf(headers, "lvl req");
+                int indexColumnIndex = Array.IndexOf(headers, "index");
+                if (itemColumnIndex != -1 && lvlReqColumnIndex != -1 && indexColumnIndex != -1)
                 {
-                    for (int i = 1; i < array.Length; i++)
+                    for (int i = 1; i < lines.Length; i++)
                     {
-                        string[] array3 = array[i].Split('\t');
-                        if (array3.Length != 0)
+                        string[] columns = lines[i].Split('\t');
+                        if (columns.Length != 0)
                         {
-                            string text = array3[num3];
-                            if (!(text == "Expansion"))
+                            string indexValue = columns[indexColumnIndex];
+                            if (!(indexValue == "Expansion"))
                             {
-                                int num4 = 0;
-                                string key = array3[num4];
-                                int value = int.Parse(array3[num4 + 1]);
-                                dictionary3[key] = value;
-                                string value2 = array3[num];
-                                dictionary4[key] = value2;
-                                int value3 = int.Parse(array3[num2]);
-                                levelRequirementDictionary[key] = value3;
-                                string value4 = array3[num3];
-                                dictionary5[key] = value4;
-                                string value5 = (dictionary.ContainsKey(value2) ? dictionary[value2] : "N/A");
-                                itemTypeDictionary[key] = value5;
-                                string value6 = (dictionary2.ContainsKey(value2) ? dictionary2[value2] : "N/A");
-                                itemClassDictionary[key] = value6;
-                                Console.WriteLine(value2);
+                                int keyColumnIndex = 0;
+                                string key = columns[keyColumnIndex];
+                                itemIdDictionary[key] = int.Parse(columns[keyColumnIndex + 1]);
+                                string code = columns[itemColumnIndex];
+                                itemCodeDictionary[key] = code;
+                                levelRequirementDictionary[key] = int.Parse(columns[lvlReqColumnIndex]);
+                                indexDictionary[key] = columns[indexColumnIndex];
+                                itemTypeDictionary[key] = (codeToTypeDictionary.ContainsKey(code) ? codeToTypeDictionary[code] : "N/A");
+                                itemClassDictionary[key] = (codeToItemClassDictionary.ContainsKey(code) ? codeToItemClassDictionary[code] : "N/A");
+                                Console.WriteLine(code);
                             }
                         }
                     }
                 }
             }
-            string[] array4 = File.ReadAllLines(itemNamesFilePath);
-            List<string> list = new List<string>();
-            foreach (KeyValuePair<string, int> item in dictionary3)
+            string[] itemNamesLines = File.ReadAllLines(itemNamesFilePath);
+            List<string> unnamedKeys = new List<string>();
+            foreach (KeyValuePair<string, int> item in itemIdDictionary)
             {
                 string key2 = item.Key;
                 int value7 = item.Value;
-                string text2 = string.Empty;
-                string[] array5 = array4;
-                foreach (string text3 in array5)
+                string enUSLine = string.Empty;
+                foreach (string line in itemNamesLines)
                 {
-                    if (text3.Contains("\"" + key2 + "\""))
+                    if (line.Contains("\"" + key2 + "\""))
                     {
-                        int num5 = Array.IndexOf(array4, text3);
-                        for (int k = num5 + 1; k < array4.Length; k++)
+                        int lineIndex = Array.IndexOf(itemNamesLines, line);
+                        for (int k = lineIndex + 1; k < itemNamesLines.Length; k++)
                         {
-                            if (array4[k].Contains("enUS"))
+                            if (itemNamesLines[k].Contains("enUS"))
                             {
-                                text2 = array4[k];
+                                enUSLine = itemNamesLines[k];
                                 break;
                             }
                         }
                         break;
                     }
                 }
-                if (!string.IsNullOrWhiteSpace(text2))
+                if (!string.IsNullOrWhiteSpace(enUSLine))
                 {
-                    int num6 = text2.IndexOf("\"enUS\":\"") + "\"enUS\":\"".Length + 6;
-                    int num7 = text2.IndexOf("\",", num6);
-                    if (num7 != -1)
+                    int nameStart = enUSLine.IndexOf("\"enUS\":\"") + "\"enUS\":\"".Length + 6;
+                    int nameEnd = enUSLine.IndexOf("\",", nameStart);
+                    if (nameEnd != -1)
                     {
-                        string text4 = text2.Substring(num6, num7 - num6);
-                        if (text4.StartsWith("ÿc") && text4.Length >= 3)
+                        string gameName = enUSLine.Substring(nameStart, nameEnd - nameStart);
+                        if (gameName.StartsWith("ÿc") && gameName.Length >= 3)
                         {
-                            text4 = text4.Substring(3);
+                            gameName = gameName.Substring(3);
                         }
-                        UniqueGameName[key2] = text4;
+                        UniqueGameName[key2] = gameName;
                     }
                     else
                     {
@@ -366,20 +353,20 @@ namespace miderix
                 }
                 if (UniqueGameName[key2] == "N/A")
                 {
-                    list.Add(key2);
+                    unnamedKeys.Add(key2);
                 }
             }
-            foreach (string item2 in list)
+            foreach (string unnamedKey in unnamedKeys)
             {
-                dictionary3.Remove(item2);
-                dictionary4.Remove(item2);
-                levelRequirementDictionary.Remove(item2);
-                dictionary5.Remove(item2);
-                itemTypeDictionary.Remove(item2);
-                itemClassDictionary.Remove(item2);
-                UniqueGameName.Remove(item2);
+                itemIdDictionary.Remove(unnamedKey);
+                itemCodeDictionary.Remove(unnamedKey);
+                levelRequirementDictionary.Remove(unnamedKey);
+                indexDictionary.Remove(unnamedKey);
+                itemTypeDictionary.Remove(unnamedKey);
+                itemClassDictionary.Remove(unnamedKey);
+                UniqueGameName.Remove(unnamedKey);
             }
-            var list2 = (from kvp in dictionary3
+            var itemGroups = (from kvp in itemIdDictionary
                          orderby GetItemClassOrderSet(itemClassDictionary[kvp.Key]), itemTypeDictionary[kvp.Key], levelRequirementDictionary[kvp.Key]
                          group kvp by itemClassDictionary[kvp.Key] + "-SetItem" into classGroup
                          select new
@@ -400,15 +387,15 @@ namespace miderix
                                           }).ToList()
                          }).ToList();
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (var item3 in list2)
+            foreach (var classEntry in itemGroups)
             {
-                stringBuilder.AppendLine("  <Group Name=\"" + item3.ItemClass + "\">");
-                foreach (var itemType in item3.ItemTypes)
+                stringBuilder.AppendLine("  <Group Name=\"" + classEntry.ItemClass + "\">");
+                foreach (var itemType in classEntry.ItemTypes)
                 {
                     stringBuilder.AppendLine("    <Group Index=\"" + itemType.ItemType + "\" Name=\"\">");
-                    foreach (var item4 in itemType.Items)
+                    foreach (var itemEntry in itemType.Items)
                     {
-                        stringBuilder.AppendLine($"      <Item Index=\"{item4.ItemIndex}\" Name=\"{item4.InGameName}\" Lvl=\"{item4.LevelRequirement}\" />");
+                        stringBuilder.AppendLine($"      <Item Index=\"{itemEntry.ItemIndex}\" Name=\"{itemEntry.InGameName}\" Lvl=\"{itemEntry.LevelRequirement}\" />");
                     }
                     stringBuilder.AppendLine("    </Group>");
                 }
@@ -424,66 +411,65 @@ namespace miderix
         private void GenerateXML_SetGroups()
         {
             string filePath = "Filters/D2Sets.xml";
-            Dictionary<string, int> dictionary = new Dictionary<string, int>();
-            string[] array = File.ReadAllLines(setsFilePath);
-            string[] array2 = File.ReadAllLines(setItemsFilePath);
-            string[] array3 = array[0].Split('\t');
-            string[] array4 = array2[0].Split('\t');
-            int num = Array.IndexOf(array3, "index");
-            int num2 = Array.IndexOf(array4, "lvl req");
-            if (num == -1)
+            Dictionary<string, int> setRowNumbers = new Dictionary<string, int>();
+            string[] setsLines = File.ReadAllLines(setsFilePath);
+            string[] setItemsLines = File.ReadAllLines(setItemsFilePath);
+            string[] setsHeaders = setsLines[0].Split('\t');
+            string[] setItemsHeaders = setItemsLines[0].Split('\t');
+            int indexColumnIndex = Array.IndexOf(setsHeaders, "index");
+            int lvlReqColumnIndex = Array.IndexOf(setItemsHeaders, "lvl req");
+            if (indexColumnIndex == -1)
             {
                 Console.WriteLine("Header 'index' not found in the sets file.");
                 return;
             }
-            if (num2 == -1)
+            if (lvlReqColumnIndex == -1)
             {
                 Console.WriteLine("Header 'lvl req' not found in the setitems file.");
                 return;
             }
-            Dictionary<string, int> dictionary2 = LoadItemNamesFromJson(itemNamesFilePath);
-            for (int i = 1; i < array.Length; i++)
+            Dictionary<string, int> itemNameIds = LoadItemNamesFromJson(itemNamesFilePath);
+            for (int i = 1; i < setsLines.Length; i++)
             {
-                string[] array5 = array[i].Split('\t');
-                if (num < array5.Length)
+                string[] columns = setsLines[i].Split('\t');
+                if (indexColumnIndex < columns.Length)
                 {
-                    string text = array5[num];
-                    if (!string.IsNullOrWhiteSpace(text) && !dictionary.ContainsKey(text) && !text.Equals("Expansion"))
+                    string setName = columns[indexColumnIndex];
+                    if (!string.IsNullOrWhiteSpace(setName) && !setRowNumbers.ContainsKey(setName) && !setName.Equals("Expansion"))
                     {
-                        dictionary[text] = i;
+                        setRowNumbers[setName] = i;
                     }
                 }
             }
-            var enumerable = from x in dictionary
+            var sortedSets = from x in setRowNumbers
                              orderby x.Key
                              select x;
             XmlDocument xmlDocument = new XmlDocument();
-            XmlDeclaration newChild = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
-            xmlDocument.AppendChild(newChild);
-            XmlElement xmlElement = xmlDocument.CreateElement("Group");
-            xmlDocument.AppendChild(xmlElement);
-            xmlElement.SetAttribute("Name", "Все наборы");
-            foreach (KeyValuePair<string, int> item in enumerable)
+            xmlDocument.AppendChild(xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null));
+            XmlElement rootElement = xmlDocument.CreateElement("Group");
+            xmlDocument.AppendChild(rootElement);
+            rootElement.SetAttribute("Name", "Все наборы");
+            foreach (KeyValuePair<string, int> item in sortedSets)
             {
-                int num3 = CountTargetStringInSetHeader(setItemsFilePath, item.Key);
-                string levelRequirement = GetLevelRequirement(setItemsFilePath, item.Key, num2);
-                string attributeValue = (dictionary2.ContainsKey(item.Key) ? dictionary2[item.Key].ToString() : "N/A");
-                XmlElement xmlElement2 = xmlDocument.CreateElement("Item");
+                int setItemCount = CountTargetStringInSetHeader(setItemsFilePath, item.Key);
+                string levelRequirement = GetLevelRequirement(setItemsFilePath, item.Key, lvlReqColumnIndex);
+                string nameTag = (itemNameIds.ContainsKey(item.Key) ? itemNameIds[item.Key].ToString() : "N/A");
+                XmlElement itemElement = xmlDocument.CreateElement("Item");
                 if (item.Value >= 17)
                 {
-                    xmlElement2.SetAttribute("Index", (item.Value - 2).ToString());
+                    itemElement.SetAttribute("Index", (item.Value - 2).ToString());
                 }
                 else
                 {
-                    xmlElement2.SetAttribute("Index", (item.Value - 1).ToString());
+                    itemElement.SetAttribute("Index", (item.Value - 1).ToString());
                 }
-                xmlElement2.SetAttribute("NameTag", attributeValue);
-                xmlElement2.SetAttribute("Name", item.Key.ToString());
-                xmlElement2.SetAttribute("Rarity", "SetItem");
-                xmlElement2.SetAttribute("MinLvl", levelRequirement);
-                xmlElement2.SetAttribute("MaxLvl", levelRequirement);
-                xmlElement2.SetAttribute("Count", num3.ToString());
-                xmlElement.AppendChild(xmlElement2);
+                itemElement.SetAttribute("NameTag", nameTag);
+                itemElement.SetAttribute("Name", item.Key);
+                itemElement.SetAttribute("Rarity", "SetItem");
+                itemElement.SetAttribute("MinLvl", levelRequirement);
+                itemElement.SetAttribute("MaxLvl", levelRequirement);
+                itemElement.SetAttribute("Count", setItemCount.ToString());
+                rootElement.AppendChild(itemElement);
             }
             xmlDocument.Save(filePath);
             GenerateItemTags();
@@ -493,14 +479,13 @@ namespace miderix
             Dictionary<string, int> dictionary = new Dictionary<string, int>();
             try
             {
-                string value = File.ReadAllText(filePath);
-                Newtonsoft.Json.Linq.JArray jArray = Newtonsoft.Json.Linq.JArray.Parse(value);
+                Newtonsoft.Json.Linq.JArray jArray = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(filePath));
                 foreach (Newtonsoft.Json.Linq.JToken item in jArray)
                 {
                     Newtonsoft.Json.Linq.JObject val = (Newtonsoft.Json.Linq.JObject)item;
-                    string text = ((object)val["Key"]).ToString();
-                    int num = int.Parse(((object)val["id"]).ToString());
-                    dictionary[text] = num;
+                    string key = val["Key"].ToString();
+                    int id = int.Parse(val["id"].ToString());
+                    dictionary[key] = id;
                 }
             }
             catch (Exception ex)
@@ -513,18 +498,18 @@ namespace miderix
         {
             try
             {
-                string[] array = File.ReadAllLines(filePath);
-                for (int i = 1; i < array.Length; i++)
+                string[] lines = File.ReadAllLines(filePath);
+                for (int i = 1; i < lines.Length; i++)
                 {
-                    string[] array2 = array[i].Split('\t');
-                    if (array2.Length <= lvlReqColumnIndex)
+                    string[] columns = lines[i].Split('\t');
+                    if (columns.Length <= lvlReqColumnIndex)
                     {
                         continue;
                     }
-                    string text = array2[Array.IndexOf(array[0].Split('\t'), "set")];
-                    if (!string.IsNullOrWhiteSpace(text) && text.Equals(targetString))
+                    string setName = columns[Array.IndexOf(lines[0].Split('\t'), "set")];
+                    if (!string.IsNullOrWhiteSpace(setName) && setName.Equals(targetString))
                     {
-                        return array2[lvlReqColumnIndex];
+                        return columns[lvlReqColumnIndex];
                     }
                 }
                 return "N/A";
@@ -539,28 +524,28 @@ namespace miderix
         {
             try
             {
-                string[] array = File.ReadAllLines(filePath);
-                int num = Array.IndexOf(array[0].Split('\t'), "set");
-                if (num == -1)
+                string[] lines = File.ReadAllLines(filePath);
+                int setColumnIndex = Array.IndexOf(lines[0].Split('\t'), "set");
+                if (setColumnIndex == -1)
                 {
                     Console.WriteLine("Header 'set' not found in the file.");
                     return 0;
                 }
-                int num2 = 0;
-                for (int i = 1; i < array.Length; i++)
+                int count = 0;
+                for (int i = 1; i < lines.Length; i++)
                 {
-                    string[] array2 = array[i].Split('\t');
-                    if (array2.Length <= num)
+                    string[] columns = lines[i].Split('\t');
+                    if (columns.Length <= setColumnIndex)
                     {
                         continue;
                     }
-                    string text = array2[num];
-                    if (!string.IsNullOrWhiteSpace(text) && text.Equals(targetString))
+                    string setName = columns[setColumnIndex];
+                    if (!string.IsNullOrWhiteSpace(setName) && setName.Equals(targetString))
                     {
-                        num2++;
+                        count++;
                     }
                 }
-                return num2;
+                return count;
             }
             catch (Exception ex)
             {
@@ -613,8 +598,7 @@ namespace miderix
             {
                 item.Value.Sort((ItemData item1, ItemData item2) => item1.LevelRequirement.CompareTo(item2.LevelRequirement));
             }
-            Dictionary<string, List<ItemData>> dictionary2 = dictionary;
-            return dictionary2;
+            return dictionary;
         }
     }
 }

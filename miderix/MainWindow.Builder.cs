@@ -246,7 +246,7 @@ namespace miderix
 
             var backgroundbrush = new System.Windows.Media.ImageBrush(ConvertBitmap2ImageSource1(background));
             backgroundbrush.TileMode = System.Windows.Media.TileMode.Tile;
-            backgroundbrush.Viewport = new System.Windows.Rect(0, 0, background.Width, background.Height);
+            backgroundbrush.Viewport = new Rect(0, 0, background.Width, background.Height);
             backgroundbrush.ViewportUnits = System.Windows.Media.BrushMappingMode.Absolute;
 
             this.cBuilder_SkillsDevotions.Background = backgroundbrush;
@@ -408,7 +408,7 @@ namespace miderix
 
             img.Source = bitmapImage;
 
-            var btn = new System.Windows.Controls.Button();
+            var btn = new Button();
             btn.Content = img;
             btn.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
 
@@ -533,7 +533,7 @@ namespace miderix
             hyperlink.Tag = tagPrefix + "#" + index + "#" + mlvl.ToString();
 
             //paragraph
-            var tb = new System.Windows.Controls.TextBlock();
+            var tb = new TextBlock();
             tb.Inlines.Add(hyperlink);
             tb.Margin = new Thickness(5, 0, 5, 0);
 

@@ -464,7 +464,7 @@ namespace miderix
 			spBuilder_Factions33.Children.Clear();
 			spBuilder_Factions34.Children.Clear();
 			spBuilder_Factions35.Children.Clear();
-			foreach (var i in gdc.FactionsList.FactionsData)
+			foreach (var faction in gdc.FactionsList.FactionsData)
 			{
 				TextBox cb = new TextBox();
 				cb.Text = "";
@@ -472,23 +472,23 @@ namespace miderix
 
 
 				cb = new TextBox();
-				cb.Text = i.modified.ToString();
+				cb.Text = faction.modified.ToString();
 				spBuilder_Factions31.Children.Add(cb);
 
 				cb = new TextBox();
-				cb.Text = i.unlocked.ToString();
+				cb.Text = faction.unlocked.ToString();
 				spBuilder_Factions32.Children.Add(cb);
 
 				cb = new TextBox();
-				cb.Text = i.value.ToString();
+				cb.Text = faction.value.ToString();
 				spBuilder_Factions33.Children.Add(cb);
 
 				cb = new TextBox();
-				cb.Text = i.positiveBoost.ToString();
+				cb.Text = faction.positiveBoost.ToString();
 				spBuilder_Factions34.Children.Add(cb);
 			
 				cb = new TextBox();
-				cb.Text = i.negativeBoost.ToString();
+				cb.Text = faction.negativeBoost.ToString();
 				spBuilder_Factions35.Children.Add(cb);
 			}
 		}

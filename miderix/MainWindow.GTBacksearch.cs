@@ -65,10 +65,10 @@ namespace miderix
 								{
 									sortedList[node.Name] = "";
 								}
-								int num = 1;
+								int buttonNumber = 1;
 								foreach (string nodeKey in sortedList.Keys)
 								{
-									skills[nodeKey] = TQVaultData.Database.DB.GetRecordFromFile(constellationRecord.GetString("devotionButton" + num++, 0), true).GetString("skillName", 0);
+									skills[nodeKey] = TQVaultData.Database.DB.GetRecordFromFile(constellationRecord.GetString("devotionButton" + buttonNumber++, 0), true).GetString("skillName", 0);
 								}
 							}
 						}

@@ -35,7 +35,7 @@ namespace miderix {
 	/// <summary>
 	/// Логика взаимодействия для MainWindow.xaml
 	/// </summary>
-	public partial class MainWindow : System.Windows.Window {
+	public partial class MainWindow : Window {
 		private static readonly Regex _regexDigitOnly = new Regex("[^0-9.-]+");  // regex that matches (!) disallowed text
 		// create logger
 		private static Logger NLogger = NLog.LogManager.GetCurrentClassLogger();
@@ -186,7 +186,7 @@ namespace miderix {
 										DBRec.Write(tmpFolder2Write, null);
 										pb.Dispatcher.BeginInvoke(new Action(() => pb.Value = (100d / fileNameList.Length) * fileCount++), new object[] { });
 										Thread.Sleep(0);
-									} catch (System.OutOfMemoryException) {
+									} catch (OutOfMemoryException) {
 										GC.Collect();
 										continue;
 									}

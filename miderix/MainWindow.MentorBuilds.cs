@@ -27,21 +27,21 @@ namespace miderix
 		private void MentorSaveBuilds()
 		{
 			string cname = (cbMentorSelectCharacter.SelectedItem as CharacterDescInfo).Name;
-			XDocument doc = XDocument.Load(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "MentorSettings.xml"));
+			XDocument doc = XDocument.Load(Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "MentorSettings.xml"));
 			XElement el0 = doc.Element("Group");
-			XElement el1 = CreateXMLNode(el0, a1 => (a1.Attribute("Name").Value.ToString() == cname), "Character", new string[1] { "Name=" + cname });
+			XElement el1 = CreateXMLNode(el0, a1 => (a1.Attribute("Name").Value == cname), "Character", new string[1] { "Name=" + cname });
 			XElement el2 = CreateXMLNode(el1, a1 => (a1 == a1), "Builds");
 			el2.Elements().Remove();
 
 			foreach (var cdi in (lvMentorBuilds.Items as IEnumerable))
 			{
 				var kvp = (KeyValuePair<int, KeyValuePair<string, string>>)cdi;
-				XElement el3 = CreateXMLNode(el2, a1 => (a1.Attribute("URL").Value.ToString() == kvp.Value.Key), "Build", new string[3]
+				XElement el3 = CreateXMLNode(el2, a1 => (a1.Attribute("URL").Value == kvp.Value.Key), "Build", new string[3]
 				{
 					"Level=" + kvp.Key.ToString(), "URL="+kvp.Value.Key, "Description="+kvp.Value.Value
 				});
 			}
-			doc.Save(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "MentorSettings.xml"));
+			doc.Save(Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "MentorSettings.xml"));
 		}
 
 		private XElement CreateXMLNode(XElement parentNode, Func<XElement, bool> condition, string newNodeName, params string[] nparams)

@@ -64,7 +64,7 @@ namespace miderix
                 spActHeader.Children.Add(lblClickCount);
 
                 tviAct.Header = spActHeader;
-                tviAct.Tag = xeAct.Attribute("Index").Value.ToString();
+                tviAct.Tag = xeAct.Attribute("Index").Value;
                 tviAct.IsExpanded = true;
 
                 tvShrines.Items.Add(tviAct);
@@ -190,11 +190,11 @@ namespace miderix
 
             foreach (TreeViewItem tviAct in tvShrines.Items)
             {
-                var question = (tviAct.Header as StackPanel).Children.OfType<Label>().ElementAt(1);
+                var lblActProgress = (tviAct.Header as StackPanel).Children.OfType<Label>().ElementAt(1);
 
-                string total = question.Content.ToString();
+                string total = lblActProgress.Content.ToString();
                 total = total.Substring(total.IndexOf("/") + 1);
-                question.Content = "(" + shrinesProgress[tviAct.Tag.ToString()] + "/" + total;
+                lblActProgress.Content = "(" + shrinesProgress[tviAct.Tag.ToString()] + "/" + total;
             }
 
         }
@@ -247,7 +247,7 @@ namespace miderix
                 spActHeader.Children.Add(lblClickCount);
 
                 tviAct.Header = spActHeader;
-                tviAct.Tag = xeAct.Attribute("Index").Value.ToString();
+                tviAct.Tag = xeAct.Attribute("Index").Value;
                 tviAct.IsExpanded = true;
 
                 tvQuests.Items.Add(tviAct);
@@ -275,7 +275,7 @@ namespace miderix
                     };
                     lblName.SetValue(Control.ForegroundProperty, brushQuestName);
 
-                    string questName = xeQst.Attribute("File").Value.ToString();
+                    string questName = xeQst.Attribute("File").Value;
                     lblName.Content = TQVaultData.Database.DB.Quests[xeQst.Attribute("ID").Value.ToUpperInvariant()]["name"];
                     dpQst.Children.Add(lblName);
 
@@ -293,9 +293,9 @@ namespace miderix
         private void MentorBuildSList_EditDesc_Click(object sender, RoutedEventArgs e)
         {
             KeyValuePair<int, KeyValuePair< string, string>> selected = (KeyValuePair<int, KeyValuePair<string, string>>)lvMentorBuilds.SelectedItem;
-            var dlg = Microsoft.VisualBasic.Interaction.InputBox("Enter description", "Edit BUILD description", selected.Value.Value);
-            if (string.IsNullOrEmpty(dlg)) return; // Cancel: InputBox returns ""
-            KeyValuePair<string, string> changed = new KeyValuePair<string, string>(selected.Value.Key, dlg);
+            var description = Microsoft.VisualBasic.Interaction.InputBox("Enter description", "Edit BUILD description", selected.Value.Value);
+            if (string.IsNullOrEmpty(description)) return; // Cancel: InputBox returns ""
+            KeyValuePair<string, string> changed = new KeyValuePair<string, string>(selected.Value.Key, description);
 
             KeyValuePair<int, KeyValuePair<string, string>> edited = new KeyValuePair<int, KeyValuePair<string, string>>(selected.Key, changed);
             lvMentorBuilds.Items[lvMentorBuilds.SelectedIndex] = edited;
