@@ -62,7 +62,7 @@ namespace miderix
 			tbD2LootCalc_PlayersBonus.Content = Math.Floor((double)minPlayers + (double)((cbD2LootCalc_PlayersX.SelectedIndex +1  - minPlayers) / 2));
 		}
 
-		private Paragraph FormParagraph2(System.Windows.Media.Color color, int coloredEl, int tab, params String[] strings)
+		private Paragraph FormParagraph2(Color color, int coloredEl, int tab, params String[] strings)
 		{
 			var paragraph = new Paragraph();
 			paragraph.Margin = new Thickness(0);
@@ -80,7 +80,7 @@ namespace miderix
 
 		private void hlD2PrintLootTable4monster_Click(object sender, RoutedEventArgs e)
 		{
-			var ps = ((sender as System.Windows.Documents.Hyperlink).Tag.ToString()).Split('#');
+			var ps = ((sender as Hyperlink).Tag.ToString()).Split('#');
 			var _Q = ps[0];
 			var _ID = ps[1];
 			var _mLvl = ps[2];
@@ -95,9 +95,9 @@ namespace miderix
 				{"m", "Minion"}
 			};
 			rtbD2PrintLootTableTreeOutput.Blocks.Clear();
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 1, 32, "Name", D2Data.D2Database.DB.GetFriendlyName(Int32.Parse(D2Data.D2Database.DB.GetRow("MONSTATS", _ID)["NameStr"]))));
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 1, 32, "Quality", _QMap[_Q]));
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 1, 32, "Level", _mLvl));
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 1, 32, "Name", D2Data.D2Database.DB.GetFriendlyName(Int32.Parse(D2Data.D2Database.DB.GetRow("MONSTATS", _ID)["NameStr"]))));
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 1, 32, "Quality", _QMap[_Q]));
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 1, 32, "Level", _mLvl));
 			rtbD2PrintLootTableTreeOutput.Blocks.Add(new Paragraph(new Run("-----------------------------------------------")));
 
 			var _cummulativeKey = "1";
@@ -112,11 +112,11 @@ namespace miderix
 				return;
 			}
 
-			var _iMLvl = Int32.Parse(_monsterLastBaseTC);
-			_iMLvl -= 161;
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Black, 1, 32, "baseTC (from monstats.bin)", D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iMLvl)["treasure class"]));
-			var _TCGroup = D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iMLvl)["group"];
-			var _TCUpgradeName = D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iMLvl)["treasure class"];
+			var _iBaseTC = Int32.Parse(_monsterLastBaseTC);
+			_iBaseTC -= 161;
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Black, 1, 32, "baseTC (from monstats.bin)", D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iBaseTC)["treasure class"]));
+			var _TCGroup = D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iBaseTC)["group"];
+			var _TCUpgradeName = D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iBaseTC)["treasure class"];
 			var _monsterLevel = Int32.Parse(_mLvl);
 
 			if (_TCGroup != "0")
@@ -124,7 +124,7 @@ namespace miderix
 				var _minLvlDif = 99;
 				var _curLvLDif = 0;
 				var _curTCLevel = 0;
-				if (_monsterLevel > Int32.Parse(D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iMLvl)["level"]))
+				if (_monsterLevel > Int32.Parse(D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _iBaseTC)["level"]))
 				{
 					foreach (var _tgRow in D2Data.D2Database.DB.GetList("TREASURECLASSEX", row => row.Value["group"] == _TCGroup))
 					{
@@ -136,8 +136,8 @@ namespace miderix
 				}
 			}
 
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 1, 32, "upgradedTC", D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _TCUpgradeName)["treasure class"]));
-			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 1, 32, "playersBonus", tbD2LootCalc_PlayersBonus.Content.ToString()));
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 1, 32, "upgradedTC", D2Data.D2Database.DB.GetRow("TREASURECLASSEX", _TCUpgradeName)["treasure class"]));
+			rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 1, 32, "playersBonus", tbD2LootCalc_PlayersBonus.Content.ToString()));
 			rtbD2PrintLootTableTreeOutput.Blocks.Add(new Paragraph(new Run("-----------------------------------------------")));
 
 			Dictionary<string, double> probs = new Dictionary<string, double>();
@@ -180,7 +180,7 @@ namespace miderix
 			if (chbD2LootCalc_ShowItems_Normal.IsChecked == true)
 			{
 				var _SortedProbs = probs.Where(x => !D2Data.D2Database.DB.IsType(x.Key, "Rune")).OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
-				foreach (var k in _SortedProbs.Keys) rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Black, 0, 64, D2Data.D2Database.DB.GetFriendlyName(k, "[ms]"), Math.Round(probs[k] * 100, 5).ToString()));
+				foreach (var k in _SortedProbs.Keys) rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Black, 0, 64, D2Data.D2Database.DB.GetFriendlyName(k, "[ms]"), Math.Round(probs[k] * 100, 5).ToString()));
 			}
 
 			if (chbD2LootCalc_ShowItems_Unique.IsChecked == true)
@@ -198,7 +198,7 @@ namespace miderix
 			if (chbD2LootCalc_ShowItems_Rune.IsChecked == true)
 			{
 				var _SortedProbs = probs.Where(x => D2Data.D2Database.DB.IsType(x.Key, "Rune")).OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
-				foreach (var k in _SortedProbs.Keys) rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(System.Windows.Media.Colors.Purple, 0, 64, D2Data.D2Database.DB.GetFriendlyName(k, "[ms]"), Math.Round(probs[k] * 100, 5).ToString()));
+				foreach (var k in _SortedProbs.Keys) rtbD2PrintLootTableTreeOutput.Blocks.Add(FormParagraph2(Colors.Purple, 0, 64, D2Data.D2Database.DB.GetFriendlyName(k, "[ms]"), Math.Round(probs[k] * 100, 5).ToString()));
 			}
 
 		}
@@ -214,22 +214,22 @@ namespace miderix
 			var _Row = D2Data.D2Database.DB.GetRow("TREASURECLASSEX", TCName);
 
 			int picks = totalpicks;
-			double noDropChance = System.Int32.Parse(_Row["NoDrop"]);
-			int i_picks = System.Math.Abs(System.Int32.Parse(_Row["picks"]));
+			double noDropChance = Int32.Parse(_Row["NoDrop"]);
+			int i_picks = Math.Abs(Int32.Parse(_Row["picks"]));
 			double total = noDropChance;
 			for (int i = 1; i < 51; i++)
 			{
 				if (!_Row.ContainsKey("Prob" + i)) continue;
-				total += System.Int32.Parse(_Row["Prob" + i]);
+				total += Int32.Parse(_Row["Prob" + i]);
 			}
-			var playerBonus = System.Int32.Parse(tbD2LootCalc_PlayersBonus.Content.ToString());
+			var playerBonus = Int32.Parse(tbD2LootCalc_PlayersBonus.Content.ToString());
 
 			if ((i_picks == 7) && (playerBonus > 1)) i_picks = 6;
 
-			chanceModificators["unique"] = Math.Max(System.Int32.Parse(_Row["Unique"]), chanceModificators["unique"]);
-			chanceModificators["set"] = Math.Max(System.Int32.Parse(_Row["Set"]), chanceModificators["set"]);
-			chanceModificators["rare"] = Math.Max(System.Int32.Parse(_Row["Rare"]), chanceModificators["rare"]);
-			chanceModificators["magic"] = Math.Max(System.Int32.Parse(_Row["Magic"]), chanceModificators["magic"]);
+			chanceModificators["unique"] = Math.Max(Int32.Parse(_Row["Unique"]), chanceModificators["unique"]);
+			chanceModificators["set"] = Math.Max(Int32.Parse(_Row["Set"]), chanceModificators["set"]);
+			chanceModificators["rare"] = Math.Max(Int32.Parse(_Row["Rare"]), chanceModificators["rare"]);
+			chanceModificators["magic"] = Math.Max(Int32.Parse(_Row["Magic"]), chanceModificators["magic"]);
 			// If there are no probabilities assigned, then this treasure class will never be used, so return		
 
 			if (total == 0)
@@ -251,7 +251,7 @@ namespace miderix
 			chance_nodrop += chance * noDropChance / total;
 
 			// If we're re-using the tree this many times, add that to the totalpicks
-			if (System.Int32.Parse(_Row["picks"]) >= 0)
+			if (Int32.Parse(_Row["picks"]) >= 0)
 			{
 				totalpicks *= i_picks;
 				for (int i = 1; i < 51; i++)
@@ -261,7 +261,7 @@ namespace miderix
 					if (item == "") continue;
 					item = item.Split(',')[0].Replace("\"", "");
 
-					var item_chance = System.Int32.Parse(_Row["Prob" + i]) / total * chance;
+					var item_chance = Int32.Parse(_Row["Prob" + i]) / total * chance;
 					if (D2Data.D2Database.DB.TableHasKey("AMW", item))
 					{
 						if (!probs.ContainsKey(item)) probs[item] = (double)0;
@@ -280,7 +280,7 @@ namespace miderix
 					if (item == "") continue;
 					item = item.Split(',')[0].Replace("\"", "");
 
-					int subPicks = System.Int32.Parse(_Row["Prob" + i]);
+					int subPicks = Int32.Parse(_Row["Prob" + i]);
 					if (subPicks > i_picks) subPicks = i_picks;
 					i_picks -= subPicks;
 
@@ -316,7 +316,7 @@ namespace miderix
 			var isMagic = D2Data.D2Database.DB.GetRow("ITEMTYPES", typeIndex)["Magic"] == "1";
 			var isRare = D2Data.D2Database.DB.GetRow("ITEMTYPES", typeIndex)["Rare"] == "1";
 			// If there are no unique items that spawn for this item type, default to magic
-			if ((isMagic) && (!isRare) && (D2Data.D2Database.DB.GetList("UNIQUEITEMS", row => (row.Value["code"] == iIndex) && (System.Int32.Parse(row.Value["lvl"]) < mLvl)).Count() == 0))
+			if ((isMagic) && (!isRare) && (D2Data.D2Database.DB.GetList("UNIQUEITEMS", row => (row.Value["code"] == iIndex) && (Int32.Parse(row.Value["lvl"]) < mLvl)).Count() == 0))
 			{ 
 				colorFab["magic"] = 1;
 				return colorFab;
@@ -335,7 +335,7 @@ namespace miderix
 
 		private void ApplyMF(string iIndex, int mLvl, Dictionary<string, double> chances, Dictionary<string, double> chanceModificators)
 		{
-			var iLvl = System.Int32.Parse(D2Data.D2Database.DB.GetRow("AMW", iIndex)["level"]);
+			var iLvl = Int32.Parse(D2Data.D2Database.DB.GetRow("AMW", iIndex)["level"]);
 			string Versions = D2Data.D2Database.DB.GetRow("AMW", iIndex)["code"] != D2Data.D2Database.DB.GetRow("AMW", iIndex)["normcode"] ? "1" : "0";
 			string typeIndex = D2Data.D2Database.DB.GetRow("AMW", iIndex)["typeIndex"];
 			string bitmask1 = D2Data.D2Database.DB.GetRow("ITEMTYPES", typeIndex)["class"] != "255" ? "1" : "0";
@@ -358,7 +358,7 @@ namespace miderix
 			var divUnique = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["UniqueDivisor"]);
 			var minUnique = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["UniqueMin"]);
 			var muniqueBase = 128 * (mUnique - Math.Floor((double)(mLvl - iLvl) / divUnique));
-			double uChanceBase = Math.Floor((double)muniqueBase * 100d / (100d + mfLeveledUnique));
+			double uChanceBase = Math.Floor(muniqueBase * 100d / (100d + mfLeveledUnique));
 			if (uChanceBase < minUnique) uChanceBase = minUnique;
 			uChanceBase -= Math.Floor(uChanceBase * chanceModificators["unique"] / 1024);
 
@@ -379,7 +379,7 @@ namespace miderix
 			var divSetBase = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["SetDivisor"]);
 			var msetBase = 128 * (mSetBase - Math.Floor((double)(mLvl - iLvl) / divSetBase));
 			var minSet = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["SetMin"]);
-			double sChanceBase = Math.Floor((double)msetBase * 100d / (100d + mfLeveledSet));
+			double sChanceBase = Math.Floor(msetBase * 100d / (100d + mfLeveledSet));
 			
 
 			if (sChanceBase < minSet) sChanceBase = minSet;
@@ -402,7 +402,7 @@ namespace miderix
 			var divRareBase = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["RareDivisor"]);
 			var minRare = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["RareMin"]);
 			var mRareModified = 128 * (mRareBase - Math.Floor((double)(mLvl - iLvl) / divRareBase));
-			double rChanceBase = Math.Floor((double)mRareModified * 100d / (100d + mfLeveledRare));
+			double rChanceBase = Math.Floor(mRareModified * 100d / (100d + mfLeveledRare));
 
 			if (rChanceBase < minRare) rChanceBase = minRare;
 			rChanceBase -= Math.Floor(rChanceBase * chanceModificators["rare"] / 1024);
@@ -422,7 +422,7 @@ namespace miderix
 			var divMagicBase = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["MagicDivisor"]);
 			var minMagic = Int32.Parse(D2Data.D2Database.DB.GetRow("ITEMRATIO", tierflag)["MagicMin"]);
 			var mMagicModified = 128 * (mMagicBase - Math.Floor((double)(mLvl - iLvl) / divMagicBase));
-			double mChanceBase = Math.Floor((double)mMagicModified * 100d / (100d + mfLeveledMagic));
+			double mChanceBase = Math.Floor(mMagicModified * 100d / (100d + mfLeveledMagic));
 			if (mChanceBase < minMagic) mChanceBase = minMagic;
 			mChanceBase -= Math.Floor(mChanceBase * chanceModificators["magic"] / 1024);
 
@@ -491,7 +491,7 @@ namespace miderix
 					if (__r.Key.ToUpperInvariant().StartsWith("LOOTMISC"))
 						_miscStr[__r.Key] = __r.Key;
 			}
-			rtbPrintLootTableTreeOutput.AppendText(String.Join(System.Environment.NewLine, _miscStr));
+			rtbPrintLootTableTreeOutput.AppendText(String.Join(Environment.NewLine, _miscStr));
 			var _maxSeq = 0;
 			var _maxEl = 0;
 			foreach (var __kv in _miscStr)

@@ -261,10 +261,10 @@ namespace miderix {
 		}
 
 		private void CheckBox_Checked(object sender, RoutedEventArgs e) {
-			bool flag = chbFilterDamageClass_Damage.IsChecked == true || chbFilterDamageClass_Resistance.IsChecked == true || chbFilterDamageClass_Retaliation.IsChecked == true, flag1 = chbFilterDamage_Flat.IsChecked == true || chbFilterDamage_Percentage.IsChecked == true || chbFilterDamage_MaxResist.IsChecked == true;
-			spFilterDamageElements.IsEnabled = flag && flag1;
-			spFilterDamageSpecialty.IsEnabled = flag && flag1;
-			spFilterDamageCrowdControl.IsEnabled = flag && flag1;
+			bool damageClassChecked = chbFilterDamageClass_Damage.IsChecked == true || chbFilterDamageClass_Resistance.IsChecked == true || chbFilterDamageClass_Retaliation.IsChecked == true, damageKindChecked = chbFilterDamage_Flat.IsChecked == true || chbFilterDamage_Percentage.IsChecked == true || chbFilterDamage_MaxResist.IsChecked == true;
+			spFilterDamageElements.IsEnabled = damageClassChecked && damageKindChecked;
+			spFilterDamageSpecialty.IsEnabled = damageClassChecked && damageKindChecked;
+			spFilterDamageCrowdControl.IsEnabled = damageClassChecked && damageKindChecked;
 		}
 
 		private void butGDSFilterSearch_Click(object sender, RoutedEventArgs e) {
@@ -336,7 +336,7 @@ namespace miderix {
 			}
 
 			if (tmpString2.Count > 0) {
-				GDSFilterDialog.Visibility = System.Windows.Visibility.Collapsed;
+				GDSFilterDialog.Visibility = Visibility.Collapsed;
 				butFilterApply_Click(null, null);
 			}
 			else
@@ -349,7 +349,7 @@ namespace miderix {
 
 		private void butGDSFilterClose_Click(object sender, RoutedEventArgs e) {
 			Window_KeyUp(null, new System.Windows.Input.KeyEventArgs(Keyboard.PrimaryDevice, Keyboard.PrimaryDevice.ActiveSource, DateTime.Now.Millisecond, Key.LeftCtrl));
-			GDSFilterDialog.Visibility = System.Windows.Visibility.Collapsed;
+			GDSFilterDialog.Visibility = Visibility.Collapsed;
 		}
 
 		private void TobGDSFilterANDOR_Checked(object sender, RoutedEventArgs e) {
@@ -373,7 +373,7 @@ namespace miderix {
 		}
 
 		private void butCorrectItemNames_Click(object sender, RoutedEventArgs e) {
-			ModalDialog.Visibility = System.Windows.Visibility.Visible;
+			ModalDialog.Visibility = Visibility.Visible;
 			lModalMessage.Content = "Обновление записей БД";
 			dbHelper.UtilCorrectNamesforGerera(lModalProgressMessage, pbModalProgress, ModalDialog);
 		}
@@ -421,12 +421,12 @@ namespace miderix {
 
 		private void butSelectGDStashFolder_Click(object sender, RoutedEventArgs e) {
 			var dialog = new System.Windows.Forms.OpenFileDialog();
-			dialog.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+			dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 			dialog.Filter = "*.gds|*.gds";
 			System.Windows.Forms.DialogResult result = dialog.ShowDialog();
 			if (result == System.Windows.Forms.DialogResult.OK) {
 				fdImportFromGDSLog.Blocks.Clear();
-				if (!(System.IO.File.Exists(dialog.FileName))) {
+				if (!(File.Exists(dialog.FileName))) {
 					fdImportFromGDSLog.Blocks.Add(new Paragraph(new Run("Файл не существует")));
 					return;
 				}
@@ -439,8 +439,8 @@ namespace miderix {
 					int part = 0;
 					double vProgr = 0;
 					dbHelper.ShowLog = false;
-					foreach (DBModel.TItem Item in items) {
-						TQVaultData.Item item = TQVaultData.Item.MakeFromDBItem(Item);
+					foreach (DBModel.TItem dbItem in items) {
+						TQVaultData.Item item = TQVaultData.Item.MakeFromDBItem(dbItem);
 						dbHelper.AddItem(NTQVGameData.CreateDBItemFromSSItem(item));
 
 
@@ -471,7 +471,7 @@ namespace miderix {
 		private void Export2GDStash(List<DBModel.TItem> items, string fileName = null) {
 			var dialog = new System.Windows.Forms.SaveFileDialog();
 			if (fileName == null) {
-				var fileNameDefault = System.DateTime.Now.ToString("s");
+				var fileNameDefault = DateTime.Now.ToString("s");
 				fileNameDefault = fileNameDefault.Replace(':', '-');
 				fileName = "miderix3_EXPORT_" + fileNameDefault;
 			}
@@ -501,7 +501,7 @@ namespace miderix {
 
 		private void butSelectD2IFolder_Click(object sender, RoutedEventArgs e) {
 			var dialog = new System.Windows.Forms.OpenFileDialog();
-			dialog.InitialDirectory = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Personal), "My Games");
+			dialog.InitialDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "My Games");
 			dialog.Filter = "d2i|*.d2i";
 			dialog.Multiselect = true;
 			System.Windows.Forms.DialogResult result = dialog.ShowDialog();

@@ -45,7 +45,7 @@ namespace miderix
             if (rtbCIDesc.Tag == null)
                 return;
 
-            string SearchTerm = "https://www.grimtools.com/db/search?query={0}&in_description=0&exact_match=0";
+            string SearchUrl = "https://www.grimtools.com/db/search?query={0}&in_description=0&exact_match=0";
 
             string ItemName = (rtbCIDesc.Tag as Item).Name;
 
@@ -58,7 +58,7 @@ namespace miderix
                     ItemName = ItemName.Substring(0, i);
             }
 
-            Process.Start(String.Format(SearchTerm, Uri.EscapeDataString(ItemName)));
+            Process.Start(String.Format(SearchUrl, Uri.EscapeDataString(ItemName)));
         }
 
         private void cbCollectionFilterCrafted_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -95,15 +95,15 @@ namespace miderix
                         if (UI_item == null)
                             continue;
 
-                        foreach (Border Item in Borders)
+                        foreach (Border itemBorder in Borders)
                         {
                             bool ItemVisibility = true;
 
 
-                            Item item = ((Item as Border).Child as DockPanel).Children[0] is Grid itemGrid ? itemGrid.Children.OfType<Canvas>().First().Resources["Item"] as Item : null;
+                            Item item = (itemBorder.Child as DockPanel).Children[0] is Grid itemGrid ? itemGrid.Children.OfType<Canvas>().First().Resources["Item"] as Item : null;
 
 
-                            String IsCrafted = this.dbHelper.CollectionItemStringData(TypeTitle, GrandTag, Item.Tag as string, "Blueprint");
+                            String IsCrafted = this.dbHelper.CollectionItemStringData(TypeTitle, GrandTag, itemBorder.Tag as string, "Blueprint");
 
                             if (cbCollectionFilterCrafted.SelectedIndex == 1)
                                 ItemVisibility = (IsCrafted == null);
@@ -117,7 +117,7 @@ namespace miderix
                                 ItemVisibility &= (item.Name.ToUpperInvariant().IndexOf(tbCollectionFilter.Text.ToUpperInvariant()) >= 0);
                             }
 
-                            Item.Visibility = (ItemVisibility) ? Visibility.Visible : Visibility.Collapsed;
+                            itemBorder.Visibility = (ItemVisibility) ? Visibility.Visible : Visibility.Collapsed;
                             if (ItemVisibility) TotItemVisible++;
 
                         }
@@ -237,8 +237,7 @@ namespace miderix
                 return;
             }
 
-            var FilterWindow = CreateFilterAttributePanel();
-            FilterPanelAttributes.Children.Add(FilterWindow);
+            FilterPanelAttributes.Children.Add(CreateFilterAttributePanel());
         }
 
         private DockPanel CreateFilterAttributePanel()
@@ -385,7 +384,7 @@ namespace miderix
                 {
                     string TagName = "";
 
-                    if (TQVaultData.TQData.IsDiablo2) 
+                    if (TQData.IsDiablo2) 
                     {
                        D2Data.D2_ItemStatInfo item = new D2Data.D2_ItemStatInfo() {
                             id = int.Parse(ell),  
@@ -406,10 +405,10 @@ namespace miderix
                     }
                     else
                     {
-                        var Attrib = TQVaultData.ItemAttributes.AttributeDictionary.Where(el => el.Value.Effect == ell).Select(p => new { p.Key, p.Value }).FirstOrDefault();
+                        var Attrib = ItemAttributes.AttributeDictionary.Where(el => el.Value.Effect == ell).Select(p => new { p.Key, p.Value }).FirstOrDefault();
                         if (Attrib != null)
                         {
-                            string k1 = TQVaultData.Database.DB.GetItemAttributeFriendlyText(Attrib.Key, false);
+                            string k1 = Database.DB.GetItemAttributeFriendlyText(Attrib.Key, false);
                             if (k1 != null)
                             {
                                 k1 = Regex.Replace(k1, @"\{(.*?)\}", "");
@@ -463,7 +462,7 @@ namespace miderix
 
 
                     DockPanel CombinePanel = dpNewFilter.Children.OfType<DockPanel>().First();
-                    Button expandbut = ((Grid)dpNewFilter.Children.OfType<Grid>().First()).Children.OfType<Button>().First();
+                    Button expandbut = dpNewFilter.Children.OfType<Grid>().First().Children.OfType<Button>().First();
                     expandbut.Visibility = Visibility.Visible;
                     CombinePanel.Visibility = Visibility.Hidden;
 

@@ -63,7 +63,7 @@ namespace miderix
             var levelList = new List<LevelData>();
             for (var playerLevel = minLvl; playerLevel < maxLvl+1; playerLevel++)
             {
-                var levelData = new LevelData((int)playerLevel);
+                var levelData = new LevelData(playerLevel);
 
                 var equMin = dbr.GetString("MINITEMLEVELEQUATION");
                 equMin = equMin.Replace("parentLevel", playerLevel.ToString());

@@ -54,8 +54,7 @@ namespace miderix
                         // set subtype by artifacts type
                         if (itemClass.ToUpperInvariant() == ("ItemArtifact").ToUpperInvariant())
                         {
-                            string artifactClassification = dataRecord.GetString("artifactClassification");
-                            itemClass = artifactClassification;
+                            itemClass = dataRecord.GetString("artifactClassification");
                             rarity = "Legendary";
                         };
                         // set type for set items
@@ -146,21 +145,20 @@ namespace miderix
 
                 if (gamedata.GameName == "D2")
                 {
-                    string[] structGt = new string[] { "Unique", "SetItem" };
-                    string[] structGe = new string[] { "Weapon", "Armor", "Misc" };
-                    foreach (var typeGelement in structGt)
+                    string[] rarityGroups = new string[] { "Unique", "SetItem" };
+                    string[] typeGroups = new string[] { "Weapon", "Armor", "Misc" };
+                    foreach (var rarityGroup in rarityGroups)
                     {
-                        var treferTablename = typeGelement == "Unique" ? "UNIQUEITEMS" : "SETITEMS";
-                        foreach (string typeGe in structGe)
+                        var treferTablename = rarityGroup == "Unique" ? "UNIQUEITEMS" : "SETITEMS";
+                        foreach (string typeGroup in typeGroups)
                         {
-                            XElement xeTypeGroup = new XElement("Group", new XAttribute("Name", typeGe + "-" + typeGelement));
+                            XElement xeTypeGroup = new XElement("Group", new XAttribute("Name", typeGroup + "-" + rarityGroup));
                             root.Add(xeTypeGroup);
 
-                            foreach (var e in xdTypeLevel.Root.Elements("Group").Where(e => e.Attribute("Index").Value == typeGe).Elements("Item"))
+                            foreach (var e in xdTypeLevel.Root.Elements("Group").Where(e => e.Attribute("Index").Value == typeGroup).Elements("Item"))
                             {
-                                string typeGer = e.Attribute("Index").Value.ToString();
-                                string typeGe9 = typeGer;
-                                XElement xeItemGroup = new XElement("Group", new XAttribute("Index", typeGe9), new XAttribute("Name", typeGe9));
+                                string itemType = e.Attribute("Index").Value;
+                                XElement xeItemGroup = new XElement("Group", new XAttribute("Index", itemType), new XAttribute("Name", itemType));
                                 pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = 50), new object[0]);
                                 Thread.Sleep(10);
                                 int itemsCount = 0;
@@ -168,8 +166,8 @@ namespace miderix
                                 foreach (string itemTypeRow in itemTypeIndexList)
                                 {
                                     var itemData = D2Database.DB.GetRow(treferTablename, itemTypeRow);
-                                    if (typeGelement == "Unique" && itemData["enabled"] == "0") continue;
-                                    if (D2Database.DB.ItemType(itemData["code"]) != typeGer) continue;
+                                    if (rarityGroup == "Unique" && itemData["enabled"] == "0") continue;
+                                    if (D2Database.DB.ItemType(itemData["code"]) != itemType) continue;
                                     var xaItemAttrs = new XAttribute[]{
                                                 new XAttribute("Index", itemTypeRow),
                                                 new XAttribute("Name", itemData["name"]),
@@ -342,8 +340,8 @@ namespace miderix
                         DBRecordCollection dataRecord = Database.DB.GetRecordFromFile(key, true);
                         string rarity = dataRecord.GetString("itemClassification");
                         if (rarity == "") rarity = "N/A";
-                        string bog = Database.DB.GetFriendlyName(Item.GetItemRarityDescTag(rarity), "[ms]");
-                        AllRarities[rarity] = bog != null ? bog : rarity;
+                        string rarityName = Database.DB.GetFriendlyName(Item.GetItemRarityDescTag(rarity), "[ms]");
+                        AllRarities[rarity] = rarityName != null ? rarityName : rarity;
                     }
                     pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = 40), new object[0]);
                     Thread.Sleep(10);

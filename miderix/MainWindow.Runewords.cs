@@ -107,7 +107,7 @@ namespace miderix
                     gb.SetValue(MarginProperty, new Thickness(10));
                     gb.VerticalAlignment = VerticalAlignment.Top;
                     WrapPanel wp = new WrapPanel();
-                    wp.Orientation = System.Windows.Controls.Orientation.Horizontal;
+                    wp.Orientation = Orientation.Horizontal;
                     wp.VerticalAlignment = VerticalAlignment.Top;
                     wp.SetValue(DockPanel.DockProperty, Dock.Top);
                     wp.SetValue(MarginProperty, new Thickness(10));
@@ -118,10 +118,9 @@ namespace miderix
                         //Build item
                         Border brd_rw = new Border();
                         brd_rw.VerticalAlignment = VerticalAlignment.Top;
-                        System.Windows.Media.Color bgCol1 = Colors.Black;
                         LinearGradientBrush myBrush = new LinearGradientBrush(new GradientStopCollection()
                         {
-                            new GradientStop(bgCol1, 0.0),
+                            new GradientStop(Colors.Black, 0.0),
                             new GradientStop(Colors.Black, 0.25),
                             new GradientStop(Colors.Black, 1.0)
                         },
@@ -140,7 +139,7 @@ namespace miderix
                         exp.SetValue(MarginProperty, new Thickness(10, 10, 10, 10));
                         // magic props
                         StackPanel spInfo = new StackPanel();
-                        spInfo.Orientation = System.Windows.Controls.Orientation.Vertical;
+                        spInfo.Orientation = Orientation.Vertical;
                         spInfo.SetValue(Control.BackgroundProperty, new SolidColorBrush(Colors.Black));
                         spInfo.Margin = new Thickness(-10, 10, -10, -10);
                         spInfo.Children.Add(new TextBlock(new Run("")));
@@ -234,34 +233,34 @@ namespace miderix
                         lhdr.SetValue(Control.ForegroundProperty, new SolidColorBrush(Item.GetColor2Rarity("Unique", false)));
                         lhdr.SetValue(Control.FontFamilyProperty, FindResource("D2Font"));
                         lhdr.SetValue(Control.PaddingProperty, new Thickness(0));
-                        StackPanel textBlockRuneCode = new StackPanel();
-                        textBlockRuneCode.Orientation = System.Windows.Controls.Orientation.Horizontal;
-                        textBlockRuneCode.Children.Add(new TextBlock(new Run("'")));
-                        StackPanel textBlockRuneNames = new StackPanel();
-                        textBlockRuneNames.Orientation = System.Windows.Controls.Orientation.Horizontal;
-                        textBlockRuneNames.SetValue(Control.ForegroundProperty, new SolidColorBrush(Colors.White));
-                        textBlockRuneNames.Children.Add(new TextBlock(new Run("(")));
+                        StackPanel runeNamesPanel = new StackPanel();
+                        runeNamesPanel.Orientation = Orientation.Horizontal;
+                        runeNamesPanel.Children.Add(new TextBlock(new Run("'")));
+                        StackPanel runeCodesPanel = new StackPanel();
+                        runeCodesPanel.Orientation = Orientation.Horizontal;
+                        runeCodesPanel.SetValue(Control.ForegroundProperty, new SolidColorBrush(Colors.White));
+                        runeCodesPanel.Children.Add(new TextBlock(new Run("(")));
                         for (uint j = 1; j < 7; j++)
                         {
                             if (D2Database.DB.GetRow("RUNES", rw)["Rune" + j + "Index"] != "-1")
                             {
-                                textBlockRuneNames.Children.Add(new TextBlock(new Run(D2Database.DB.GetRow("RUNES", rw)["rune" + j])));
-                                textBlockRuneNames.Children.Add(new TextBlock(new Run(" + ")));
-                                textBlockRuneCode.Children.Add(new TextBlock(new Run(D2Database.DB.GetFriendlyName(D2Database.DB.GetRow("RUNES", rw)["rune" + j] + "L", "[ms]"))));
+                                runeCodesPanel.Children.Add(new TextBlock(new Run(D2Database.DB.GetRow("RUNES", rw)["rune" + j])));
+                                runeCodesPanel.Children.Add(new TextBlock(new Run(" + ")));
+                                runeNamesPanel.Children.Add(new TextBlock(new Run(D2Database.DB.GetFriendlyName(D2Database.DB.GetRow("RUNES", rw)["rune" + j] + "L", "[ms]"))));
                             }
                         }
-                        textBlockRuneNames.Children.RemoveAt(textBlockRuneNames.Children.Count - 1);
-                        textBlockRuneNames.Children.Add(new TextBlock(new Run(")")));
-                        textBlockRuneCode.Children.Add(new TextBlock(new Run("'")));
-                        textBlockRuneNames.SetValue(DockPanel.DockProperty, Dock.Bottom);
-                        textBlockRuneNames.SetValue(Control.PaddingProperty, new Thickness(0));
-                        textBlockRuneCode.SetValue(Typography.CapitalsProperty, FontCapitals.Normal);
-                        textBlockRuneCode.SetValue(DockPanel.DockProperty, Dock.Bottom);
-                        textBlockRuneCode.SetValue(Control.ForegroundProperty, new SolidColorBrush(Item.GetColor2Rarity("Unique", false)));
-                        textBlockRuneCode.SetValue(Control.PaddingProperty, new Thickness(0));
+                        runeCodesPanel.Children.RemoveAt(runeCodesPanel.Children.Count - 1);
+                        runeCodesPanel.Children.Add(new TextBlock(new Run(")")));
+                        runeNamesPanel.Children.Add(new TextBlock(new Run("'")));
+                        runeCodesPanel.SetValue(DockPanel.DockProperty, Dock.Bottom);
+                        runeCodesPanel.SetValue(Control.PaddingProperty, new Thickness(0));
+                        runeNamesPanel.SetValue(Typography.CapitalsProperty, FontCapitals.Normal);
+                        runeNamesPanel.SetValue(DockPanel.DockProperty, Dock.Bottom);
+                        runeNamesPanel.SetValue(Control.ForegroundProperty, new SolidColorBrush(Item.GetColor2Rarity("Unique", false)));
+                        runeNamesPanel.SetValue(Control.PaddingProperty, new Thickness(0));
                         hdr_dp.Children.Add(lhdr);
-                        hdr_dp.Children.Add(textBlockRuneNames);
-                        hdr_dp.Children.Add(textBlockRuneCode);
+                        hdr_dp.Children.Add(runeCodesPanel);
+                        hdr_dp.Children.Add(runeNamesPanel);
                         exp.Header = hdr_dp;
                         exp.Width = 400;
                         // add expander
@@ -289,9 +288,9 @@ namespace miderix
         private static Panel BuildPropertiesStackPanel(List<D2_ItemStatInfo> rwProperties)
         {
             StackPanel stackPanel = new StackPanel();
-            stackPanel.Orientation = System.Windows.Controls.Orientation.Vertical;
+            stackPanel.Orientation = Orientation.Vertical;
             List<String> sagreg = new List<String>();
-            Item.D2_PrintProperties(sagreg, rwProperties, Database.HtmlColor(Item.GetColor(TQVaultData.TQColor.Magic)), false, null, new List<D2_ItemStatInfo>());
+            Item.D2_PrintProperties(sagreg, rwProperties, Database.HtmlColor(Item.GetColor(TQColor.Magic)), false, null, new List<D2_ItemStatInfo>());
             sagreg[0] = Regex.Replace(sagreg[0], "<font(.*?)>", "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             sagreg[0] = Regex.Replace(sagreg[0], "<\\/font>", "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             sagreg[0] = Regex.Replace(sagreg[0], "<li(.*?)>", "<li>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
@@ -329,13 +328,13 @@ namespace miderix
             {
                 DockPanel dp = new DockPanel();
                 dp.SetValue(MarginProperty, new Thickness(10));
-                dp.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+                dp.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
                 //
-                Button img = new Button();
-                img.SetValue(DockPanel.DockProperty, Dock.Top);
-                img.SetValue(Control.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
-                img.SetValue(Control.BorderThicknessProperty, new Thickness(0));
-                img.SetValue(MarginProperty, new Thickness(0, 0, 0, 5));
+                Button runeButton = new Button();
+                runeButton.SetValue(DockPanel.DockProperty, Dock.Top);
+                runeButton.SetValue(Control.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
+                runeButton.SetValue(Control.BorderThicknessProperty, new Thickness(0));
+                runeButton.SetValue(MarginProperty, new Thickness(0, 0, 0, 5));
                 System.Windows.Controls.Image img2 = new System.Windows.Controls.Image();
                 
                 img2.Width = 32;
@@ -344,10 +343,9 @@ namespace miderix
                 bmp.MakeTransparent(System.Drawing.Color.FromArgb(0xFF, 0x00, 0x00, 0x00));
                 bmp.MakeTransparent(System.Drawing.Color.FromArgb(0xFF, 0x08, 0x04, 0x04));
 
-                System.Windows.Media.ImageSource iSource = ToBitmapSource(bmp);
-                img2.Source = iSource;
+                img2.Source = ToBitmapSource(bmp);
 
-                img.Content = img2;
+                runeButton.Content = img2;
 
                 _runeTooltips[r_code] = new StackPanel();
                 DockPanel runedp = new DockPanel() ;
@@ -377,11 +375,11 @@ namespace miderix
                 tb.PreviewTextInput += TextBoxRuneCount_PreviewTextInput;
                 tb.TextChanged += TextBoxRuneCount_TextChanged;
                 tb.Text = _runeUsedInRWTotal[rune].ToString();
-                tb.SetValue(HorizontalContentAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+                tb.SetValue(HorizontalContentAlignmentProperty, HorizontalAlignment.Center);
                 dp2.Children.Add(tb);
                 _runeCountTextBoxes[r_code] = tb;
                 //
-                dp.Children.Add(img);
+                dp.Children.Add(runeButton);
                 dp.Children.Add(dp2);
                 dpRuneTable.Children.Add(dp);
             }
