@@ -1,6 +1,6 @@
 namespace TQVaultData
 {
-    // only `using static TQVaultData.D2DBMPQ;` names it (MainWindow.3.xaml.cs)
+    // only `using static TQVaultData.D2DBMPQ;` names it (MainWindow.FilterTreeAndTools.cs)
     public static class D2DBMPQ
     {
     }

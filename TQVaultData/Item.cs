@@ -105,11 +105,11 @@ namespace TQVaultData
 
         #region создание
 
-        public static Item MakeDummyFromGameDB(string itemId, bool researchPossible = false, string prefixId = "", string suffixId = "", string petPerm = "")
+        public static Item MakeDummyFromGameDB(string itemId, bool researchPossible = false, string prefixId = "", string suffixId = "", string pageTag = "")
         {
             var item = new Item { BaseItemId = itemId, PrefixID = prefixId ?? "", SuffixID = suffixId ?? "" };
             if (TQData.IsDiablo2)
-                item.MakeDummyD2(petPerm);
+                item.MakeDummyD2(pageTag);
             else
                 item.GetDBData();
             return item;

@@ -46,7 +46,7 @@ namespace miderix
 
         private void CreateMentorItemsTreeViewItem2(TreeViewItem parent, string itemId, string prefixId, string suffixId)
         {
-            Item dummyItemFromBase = Item.MakeDummyFromGameDB(itemId, researchPossible: true, prefixId, suffixId, petPerm: string.Empty);
+            Item dummyItemFromBase = Item.MakeDummyFromGameDB(itemId, researchPossible: true, prefixId, suffixId, pageTag: string.Empty);
 
             System.Drawing.Color itemColor = Item.GetColor(dummyItemFromBase.ItemStyle, itemIsSetBonus: false);
             Brush colorBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(itemColor.A, itemColor.R, itemColor.G, itemColor.B));
@@ -70,7 +70,7 @@ namespace miderix
                 mentorSuffixLabel.SetValue(ForegroundProperty, colorBrushGray);
             }
 
-            List<DBModel.TItem> itemsListFromBase = dbHelper.Items(i => i.BaseItemId.ToUpperInvariant() == itemId.ToUpperInvariant() &&
+            List<TItem> itemsListFromBase = dbHelper.Items(i => i.BaseItemId.ToUpperInvariant() == itemId.ToUpperInvariant() &&
                                                                         i.PrefixId.ToUpperInvariant() == prefixId.ToUpperInvariant() &&
                                                                         i.SuffixId.ToUpperInvariant() == suffixId.ToUpperInvariant());
 
@@ -150,7 +150,7 @@ namespace miderix
         public bool CheckGrabFilterExist2(string fType, string[] keys, string[] values)
         {
             XDocument autograbSettings = XDocument.Load(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "GrabFilter.xml"));
-            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToString().ToUpperInvariant() == fType.ToUpperInvariant());
+            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToUpperInvariant() == fType.ToUpperInvariant());
 
             foreach (XElement filterG in filterGList)
             {
@@ -160,11 +160,11 @@ namespace miderix
                 {
                     if (values[i] == "") continue;
 
-                    XElement xasAttribute = filterG.Elements().FirstOrDefault(e => e.Attribute("Key").Value.ToString().ToUpperInvariant() == keys[i].ToUpperInvariant());
+                    XElement xasAttribute = filterG.Elements().FirstOrDefault(e => e.Attribute("Key").Value.ToUpperInvariant() == keys[i].ToUpperInvariant());
 
                     if (xasAttribute != null)
                     {
-                        if (xasAttribute.Attribute("Value").Value.ToString().ToUpperInvariant() != values[i].ToUpperInvariant())
+                        if (xasAttribute.Attribute("Value").Value.ToUpperInvariant() != values[i].ToUpperInvariant())
                         {
                             isSameFilterG = false;
                             break;
@@ -201,7 +201,7 @@ namespace miderix
         private void DeleteAutoGrabFilter2(string fType, string[] keys, string[] values)
         {
             XDocument autograbSettings = XDocument.Load(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "GrabFilter.xml"));
-            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToString().ToUpperInvariant() == fType.ToUpperInvariant());
+            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToUpperInvariant() == fType.ToUpperInvariant());
 
             foreach (XElement filterG in filterGList)
             {                
@@ -211,11 +211,11 @@ namespace miderix
                 {
                     if (values[i] == "") continue;
 
-                    XElement xasAttribute = filterG.Elements().FirstOrDefault(e => e.Attribute("Key").Value.ToString().ToUpperInvariant() == keys[i].ToUpperInvariant());
+                    XElement xasAttribute = filterG.Elements().FirstOrDefault(e => e.Attribute("Key").Value.ToUpperInvariant() == keys[i].ToUpperInvariant());
 
                     if (xasAttribute != null)
                     {
-                        if (xasAttribute.Attribute("Value").Value.ToString().ToUpperInvariant() != values[i].ToUpperInvariant())
+                        if (xasAttribute.Attribute("Value").Value.ToUpperInvariant() != values[i].ToUpperInvariant())
                         {
                             isSameFilterG = false;
                             break;
