@@ -26,7 +26,6 @@ using System.Windows.Media.TextFormatting;
 using Newtonsoft.Json;
 using System.Drawing;
 using System.Windows.Forms;
-using static TQVaultData.D2DBMPQ;
 using TQVaultData;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
