@@ -459,13 +459,13 @@ namespace miderix
 
         private void butBuilderSaveChar_Click(object sender, RoutedEventArgs e)
         {
-            string curName = BUILEDR_LoadedGDC.File.Name.Replace("testGDC", "");
-            BUILEDR_LoadedGDC.File.Name = "testGDC" + curName;
+            string curName = BUILDER_LoadedGDC.File.Name.Replace("testGDC", "");
+            BUILDER_LoadedGDC.File.Name = "testGDC" + curName;
 
-            string dirPath = Path.Combine(NTQVGameData.Path2Save, "main", "_" + BUILEDR_LoadedGDC.File.Name);
+            string dirPath = Path.Combine(NTQVGameData.Path2Save, "main", "_" + BUILDER_LoadedGDC.File.Name);
             Directory.CreateDirectory(dirPath);
 
-            BUILEDR_LoadedGDC.File.Write(Path.Combine(dirPath, "player.gdc"), 0);
+            BUILDER_LoadedGDC.File.Write(Path.Combine(dirPath, "player.gdc"), 0);
         }
 
         private void PrepareD2LootCalcSources()

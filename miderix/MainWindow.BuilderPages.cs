@@ -33,8 +33,8 @@ namespace miderix
 			var charInfo = cbBuilderLocalCharacters.SelectedItem as CharacterDescInfo;
 			var gdc = new CGDCFile(charInfo.File);
 			gdc.Read();
-			this.BUILEDR_LoadedGDC.File = gdc;
-			this.dpBuilderCharacterData.DataContext = BUILEDR_LoadedGDC;
+			this.BUILDER_LoadedGDC.File = gdc;
+			this.dpBuilderCharacterData.DataContext = BUILDER_LoadedGDC;
 
 			// unknown bytes
 			var lb = new StringBuilder(gdc.CharacterInfo._RemainderRAWBytes.Length * 2);

@@ -69,7 +69,7 @@ namespace miderix
         private Dictionary<string, StackPanel> _runeTooltips = new Dictionary<string, StackPanel>();
         private long _selectedSuitDBID = -1;
     #region BUILDER
-        public BUILDERGDC BUILEDR_LoadedGDC { get; set; } = new BUILDERGDC();
+        public BUILDERGDC BUILDER_LoadedGDC { get; set; } = new BUILDERGDC();
         private BitmapImage blueprintPic = new BitmapImage(new Uri("pack://application:,,,/miderix;component/Images/blueprint.png", UriKind.RelativeOrAbsolute));
         private BitmapImage blueprintPic1 = new BitmapImage(new Uri("pack://application:,,,/miderix;component/Images/blueprint1.png", UriKind.RelativeOrAbsolute));
 
