@@ -1229,7 +1229,7 @@ namespace D2Data
             string val = DB.GetFriendlyName(tblindex);
             return ReformattedString(val);
         }
-        public static string DecsString(string descTemplate, int func, int val, D2_ItemStatInfo prop, bool isGroup = false, bool onlyTemplate = false)
+        public static string DescString(string descTemplate, int func, int val, D2_ItemStatInfo prop, bool isGroup = false, bool onlyTemplate = false)
         {
             string retDecString = "";
 

@@ -34,7 +34,7 @@ namespace D2Data
         {
             var row = D2Database.DB.GetRow("ITEMSTATCOST", id.ToString());
             string template = D2Database.DB.GetFriendlyName(int.Parse(row[Min < 0 ? "descstrneg" : "descstrpos"]));
-            return D2Database.DecsString(template, int.Parse(row["descfunc"]), int.Parse(row["descval"]), this, isGroup, onlyTemplate);
+            return D2Database.DescString(template, int.Parse(row["descfunc"]), int.Parse(row["descval"]), this, isGroup, onlyTemplate);
         }
     }
 
