@@ -95,7 +95,7 @@ namespace D2Data
 			Name = d2rdr.read_str(16);
 			string str_status = Convert.ToString(d2rdr.read_byte(), 2).PadLeft(8, '0');
 			IsHardcore = (str_status[5] == '1');
-			bool IsDead = (str_status[4] == '1');
+			IsDied = (str_status[4] == '1');
 			IsExpansion = (str_status[2] == '1');
 			IsLadder = (str_status[1] == '1');
 			byte progress = d2rdr.read_byte();

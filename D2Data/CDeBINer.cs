@@ -34,7 +34,7 @@ namespace D2Data
             int count = reader.ReadInt32();
             for (var page = 0; page < count; page++) {
                 _xlsData[xlsName][page.ToString()] = new Dictionary<string, string>(_comparer);
-                _xlsData[xlsName][page.ToString()]["name"] = new string(reader.ReadChars(4));
+                _xlsData[xlsName][page.ToString()]["name"] = ParseString(reader.ReadChars(4));
                 Console.WriteLine("STOREPAGE[" + page.ToString() + "]----" + _xlsData[xlsName][page.ToString()]["name"]);
             }
             _xlsData[xlsName]["255"] = new Dictionary<string, string>(_comparer);

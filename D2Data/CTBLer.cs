@@ -22,11 +22,9 @@ namespace D2Data {
         /// <param name="fName">the .tbl file parameter</param>
         /// <param name="codePageFileName">codepage file name</param>
         public CTBLer(string fName, string codePageFileName = "") {
-            FileStream fs = new FileStream(fName, FileMode.Open, FileAccess.Read);
-            BinaryReader reader = new BinaryReader(fs);
-            LoadFromBinaryReader(fName, reader, 0);
-            reader.Close();
-            fs.Close();
+            using (FileStream fs = new FileStream(fName, FileMode.Open, FileAccess.Read))
+            using (BinaryReader reader = new BinaryReader(fs))
+                LoadFromBinaryReader(fName, reader, 0);
         }
 
         /// <summary>
@@ -45,11 +43,9 @@ namespace D2Data {
         /// <param name="fName">string table file name</param>
         /// <param name="startIndex">the start index to be merged with</param>
         public void Merge(string fName, int startIndex) {
-            FileStream fs = new FileStream(fName, FileMode.Open, FileAccess.Read);
-            BinaryReader reader = new BinaryReader(fs);
-            LoadFromBinaryReader(fName, reader, startIndex);
-            reader.Close();
-            fs.Close();
+            using (FileStream fs = new FileStream(fName, FileMode.Open, FileAccess.Read))
+            using (BinaryReader reader = new BinaryReader(fs))
+                LoadFromBinaryReader(fName, reader, startIndex);
         }
 
         /// <summary>

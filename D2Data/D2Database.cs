@@ -143,7 +143,10 @@ namespace D2Data
                         MpqArchive mpq = new MpqArchive(Path.Combine(GamePath, _mpqs[mpqNum]), FileAccess.Read);
 
                         if (!mpq.HasFile(fileName))
-                            return LoadFile(fileName, ++mpqNum, true);
+                        {
+                            mpq.Dispose();
+                            return LoadFile(fileName, ++mpqNum, cashIt);
+                        }
                         MpqFileStream fileStream = mpq.OpenFile(fileName);
                         BinaryReader br = new BinaryReader(fileStream);
                         if (br == null)
