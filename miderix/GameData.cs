@@ -26,6 +26,7 @@ namespace miderix
                     if (_translationFile != null) return _translationFile;
 
                     string languageFile = FindGDGameLanguage();
+                    if (languageFile == null) return null;
                     string tmpFile =  Path.Combine(Path.GetTempPath(), Path.GetFileName(languageFile));
                     File.Copy(languageFile, tmpFile, true);
                     _translationFile = tmpFile;
@@ -118,7 +119,7 @@ namespace miderix
             var rLocalizations = Directory.GetFiles(rLocaleFolder);
             foreach (var localizationFile in rLocalizations)
             {
-                var zipFile = ZipFile.OpenRead(localizationFile);
+                using var zipFile = ZipFile.OpenRead(localizationFile);
                 var zipEntry = zipFile.GetEntry("language.def");
                 if(zipEntry!=null)
                 {

@@ -358,7 +358,7 @@ namespace miderix
                 this.spBuilder_Skills21.Children.Add(t);
 
                 t = new TextBox();
-                t.Text = skill.autoCastController;
+                t.Text = skill.autoCastSkill;
                 this.spBuilder_Skills22.Children.Add(t);
 
                 t = new TextBox();

@@ -94,7 +94,7 @@ namespace miderix
                     numItemsMax.Content = "(∞/" + maxItems.ToString() + ")";
 
                     if (numItemsCollected >= 0)
-                        numItemsMax.Content = "(" + numItemsCollected.ToString() + "/" + SetRec.GetAllStrings("setMembers").Count().ToString() + ")";
+                        numItemsMax.Content = "(" + numItemsCollected.ToString() + "/" + maxItems.ToString() + ")";
 
                     var SetNumFound = dbHelper.CollectionItemData("SETS", "", "", "Count");
                     var SetNumTotal = dbHelper.CollectionItemData("SETS", "", "", "Total");

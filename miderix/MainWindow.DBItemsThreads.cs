@@ -107,15 +107,17 @@ namespace miderix
                             catch (UnauthorizedAccessException ex)
                             {
                                 Console.WriteLine(ex.Message);
+                                fdImportFromD2ILog.Dispatcher.BeginInvoke((Action)(() => this.fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run("ERROR: " + f + " - " + ex.Message)))));
                             }
                             catch (PathTooLongException ex)
                             {
                                 Console.WriteLine(ex.Message);
+                                fdImportFromD2ILog.Dispatcher.BeginInvoke((Action)(() => this.fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run("ERROR: " + f + " - " + ex.Message)))));
                             }
                         }
 
                         lImportFromD2I.Dispatcher.BeginInvoke((Action)(() => this.lImportFromD2I.Content = lcount.ToString() + "/" + lcount.ToString()));
-                        pbImportFromD2I.Dispatcher.BeginInvoke((Action)(() => this.pbImportFromD2I.Value = value));
+                        pbImportFromD2I.Dispatcher.BeginInvoke((Action)(() => this.pbImportFromD2I.Value = 100));
                         fdImportFromD2ILog.Dispatcher.BeginInvoke((Action)(() => this.fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run("Импортировано " + (dbHelper.Items().Count - total).ToString() + " предметов")))));
                         dbHelper.ShowLog = true;
                         Console.WriteLine("{0} files found.", dialog.FileNames.Count().ToString());

@@ -446,7 +446,8 @@ namespace miderix {
 						if (part > slice) {
 							part = 0;
 							vProgr = (100 / (double)lcount) * count;
-							lImportFromGDS.Dispatcher.BeginInvoke(new Action(() => lImportFromGDS.Content = count.ToString() + "/" + lcount.ToString()));
+							string progress = count.ToString() + "/" + lcount.ToString();
+							lImportFromGDS.Dispatcher.BeginInvoke(new Action(() => lImportFromGDS.Content = progress));
 							pbImportFromGDS.Dispatcher.BeginInvoke(new Action(() => pbImportFromGDS.Value = vProgr));
 							Thread.Sleep(50);
 						}
@@ -513,7 +514,8 @@ namespace miderix {
 				Thread thread = new Thread(delegate () {
 					int count = 1, lcount = list.Count;
 					foreach (string fname in list) {
-						fdImportFromD2ILog.Dispatcher.BeginInvoke(new Action(() => fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run(count.ToString() + "/" + lcount.ToString() + ": " + fname.Substring(fname.LastIndexOf('\\') + 2))))));
+						string line = count.ToString() + "/" + lcount.ToString() + ": " + fname.Substring(fname.LastIndexOf('\\') + 1);
+						fdImportFromD2ILog.Dispatcher.BeginInvoke(new Action(() => fdImportFromD2ILog.Blocks.Add(new Paragraph(new Run(line)))));
 						NTQVGameData.AddItems(fname, asTQ);
 						count++;
 					}

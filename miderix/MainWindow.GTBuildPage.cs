@@ -38,7 +38,8 @@ namespace miderix
                             new System.Collections.Generic.KeyValuePair<string, string>(tbGTUrl.Text, "")
                             );
                 lvMentorBuilds.Items.Add(_lvlBuild);
-                lvMentorBuilds.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("lvtbLvl", System.ComponentModel.ListSortDirection.Ascending));
+                lvMentorBuilds.Items.SortDescriptions.Clear();
+                lvMentorBuilds.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Key", System.ComponentModel.ListSortDirection.Ascending));
 
                 lbGTItems.Items.Clear();
                 foreach (var _code in _codes)

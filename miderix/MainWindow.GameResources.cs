@@ -158,7 +158,7 @@ namespace miderix {
 							Directory.CreateDirectory(tmpFolder2Write);
 							tb.Dispatcher.BeginInvoke(new Action(() => tb.AppendText("--" + Path.GetFileName(file) + Environment.NewLine)), new object[] { });
 							if (file.EndsWith(".zip")) {
-								ZipArchive archive = ZipFile.OpenRead(file);
+								using ZipArchive archive = ZipFile.OpenRead(file);
 								fileCount = 0;
 								int entryCount = archive.Entries.Count;
 								string zipBasePath = Path.GetFullPath(tmpFolder2Write).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;

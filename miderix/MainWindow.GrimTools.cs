@@ -201,7 +201,7 @@ namespace miderix
         private void DeleteAutoGrabFilter2(string fType, string[] keys, string[] values)
         {
             XDocument autograbSettings = XDocument.Load(System.IO.Path.Combine(NTQVGameData.Path2Save, "MIDERIX", "GrabFilter.xml"));
-            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToUpperInvariant() == fType.ToUpperInvariant());
+            IEnumerable<XElement> filterGList = autograbSettings.Root.Elements("Filter").Where(e => e.Attribute("Type").Value.ToUpperInvariant() == fType.ToUpperInvariant()).ToList();
 
             foreach (XElement filterG in filterGList)
             {                

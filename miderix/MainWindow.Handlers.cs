@@ -68,7 +68,7 @@ namespace miderix {
         private void butShowDBItemsNextPage_Click(object sender, RoutedEventArgs e) {
             int page = Int32.Parse(tbDBItemsCount.Tag.ToString());
             if (tbDBItemsCount.Text != "0") {
-                if (++page > FilteredItems.Count / 100) return;
+                if (++page > (FilteredItems.Count - 1) / 100) return;
                 ClearSelection();
                 drawDBItemsThread.Stop();
                 drawDBItemsThread = new ShowDBItemsThread(DBItemList, ref FilteredItems, 100, page, filteringWaitHandle, tbDBItemsCount, butFilterDBWait);
@@ -165,7 +165,7 @@ namespace miderix {
             ClearSelection();
             if (this.ActiveTransferStashGrid != null) this.butReloadTransferStash_Click(sender, null);
             ToggleVaultArchiveOff();
-            RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStash));
+            if (this.ActiveTransferStashGrid != null) RefreshStashItems(ActiveTransferStashGrid, StashSack(NTQVGameData.transferStash));
             ToggleItemActionBlocks();
         }
 

@@ -49,7 +49,11 @@ namespace miderix
                 {
                     DB_UpdateVersion(src);
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("updateDB error:\n" + ex.Message, null, MessageBoxButton.OK, MessageBoxImage.Error);
+                    return null;
+                }
             }
             return src;
         }

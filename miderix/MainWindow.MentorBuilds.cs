@@ -49,7 +49,7 @@ namespace miderix
 			List<XAttribute> attrbutes = new List<XAttribute>();
 			foreach (var param in nparams)
 			{
-				var pp = param.Split('=');
+				var pp = param.Split(new[] { '=' }, 2);
 				attrbutes.Add(new XAttribute(pp[0], pp[1]));
 
 			}

@@ -80,10 +80,11 @@ namespace miderix
                                     itemTooltip != null ? itemTooltip : "",
                                     lvlreq,
                                     arzfile);
+                        itemsCount++;
                         if (itemsCount % 100 == 0)
                         {
                             tb.Dispatcher.BeginInvoke((Action)(() => tb.Text = itemsCount.ToString()), new object[0]);
-                            pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = (40 / Database.DB.ArzFileCollection.GetKeyDict("ITEMS").Count) * itemsCount++), new object[0]);
+                            pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = (40.0 / Database.DB.ArzFileCollection.GetKeyDict("ITEMS").Count) * itemsCount), new object[0]);
                             Thread.Sleep(10);
                         }
                     }
@@ -135,7 +136,8 @@ namespace miderix
                                         itemElem.Add(new XAttribute("Blueprint", gamedata.Blueprints[item.Key]));
                                     }
                                     xeItemGroup.Add(itemElem);
-                                    pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = 50 + ((50 / items.Count) * itemsCount++)), new object[0]);
+                                    double progress = 50 + ((50.0 / items.Count) * itemsCount++);
+                                    pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = progress), new object[0]);
                                     Thread.Sleep(10);
                                 }
                             }

@@ -188,7 +188,7 @@ namespace miderix
 					{
 						pb.Dispatcher.BeginInvoke((Action)delegate
 						{
-							pb.Value = 50.0 + 50.0 * i / Database.DB.ArzFileCollection.GetKeyDict("ITEMS").Count;
+							pb.Value = 50.0 + 50.0 * i / Database.DB.ArzFileCollection.GetKeyList("AFFIXES").Count;
 						});
 						Thread.Sleep(10);
 					}

@@ -251,7 +251,7 @@ namespace miderix
             // создадим папку miderix в сохранениях
             Directory.CreateDirectory(path);
             // скопируем в папку с сохранениями базу из дирректории программы
-            path = Path.Combine(path, "miderixTQ.db");
+            path = Path.Combine(path, "ntqvTQ.db");
 
             var appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             try
@@ -479,6 +479,8 @@ namespace miderix
                         jw = new JsonTextWriter(new StringWriter(sb));
 
                         ParseVDF2JSON(file, jw);
+                        jw.Close();
+                        file.Close();
 
                         str = "{" + sb + "}";
                         dynamic o2 = JsonConvert.DeserializeObject(str);

@@ -32,7 +32,7 @@ namespace miderix
             if (fn.IndexOf("Sets") >=0) fn = Path.Combine("Filters", fn);
             else if (fn.IndexOf("Collection") >=0) fn = Path.Combine("Collections", fn);
             else if (fn.IndexOf("backsearch") >=0 || fn.IndexOf("MQuests") >=0) fn = Path.Combine("Mentor", fn);
-            var sw = new StreamWriter(fn);
+            using var sw = new StreamWriter(fn);
             sw.WriteLine(tbAttrExport.Text);
             sw.Close();
         }
