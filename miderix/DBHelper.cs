@@ -1172,7 +1172,7 @@ namespace miderix
 		public string CollectionItemStringData(string item, string idata)
 		{
 			CollectionItemPath cip = new CollectionItemPath(item , _gameName);
-			return CollectionItemStringData(cip.iType, cip.iClass, cip.iIndex, "Blueprint");
+			return CollectionItemStringData(cip.iType, cip.iClass, cip.iIndex, idata);
 		}
 		public List<DBModel.TSuit> Suits(Func<DBModel.TSuit, bool> predicate = null)
 		{

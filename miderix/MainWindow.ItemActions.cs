@@ -61,7 +61,7 @@ namespace miderix
         private bool DB_Create(string dbFile)
         {
             Uri iUri = new Uri("pack://application:,,,/miderix;component/InitiateDB.sql", UriKind.Absolute);
-            var reader = new StreamReader(Application.GetResourceStream(iUri).Stream);
+            using var reader = new StreamReader(Application.GetResourceStream(iUri).Stream);
 
             string connectionString = "Data Source = " + dbFile;
             string queries = reader.ReadToEnd();
@@ -138,7 +138,8 @@ namespace miderix
             using (SQLiteCommand objCommand = objConnection.CreateCommand())
             {
                 objCommand.CommandText = sql;
-                return (objCommand.ExecuteReader().HasRows);
+                using (SQLiteDataReader reader = objCommand.ExecuteReader())
+                    return (reader.HasRows);
             }
         }
         private bool CheckIfColumnExists(SQLiteConnection objConnection, string tableName, string columnName)
@@ -146,7 +147,7 @@ namespace miderix
             using (SQLiteCommand objCommand = objConnection.CreateCommand())
             {
                 objCommand.CommandText = string.Format("PRAGMA table_info({0})", tableName);
-                SQLiteDataReader reader = objCommand.ExecuteReader();
+                using SQLiteDataReader reader = objCommand.ExecuteReader();
                 int columnNameIndex = reader.GetOrdinal("Name");
                 while (reader.Read())
                 {

@@ -387,6 +387,7 @@ namespace miderix
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred: " + ex.Message);
+                MessageBox.Show("An error occurred: " + ex.Message);
             }
         }
 
@@ -696,7 +697,7 @@ namespace miderix
             if (targetWebBrowser == null) targetWebBrowser = rtbDesc;
             desc = TQVaultData.TQData.IsDiablo2 ? GetToolTipD2(item, chbDescDebug.IsChecked == true) : GetToolTip(item);            
 
-            foreach (TQVaultData.NTQVIBonus bonus in LinkedNTQItem.Bonuses) if (bonus.Name != "") AddLogRowFunc(lbLOG, 0, bonus.Name + ": " + bonus.Value, true);
+            foreach (TQVaultData.NTQVIBonus bonus in LinkedNTQItem.Bonuses) if (printInLog && bonus.Name != "") AddLogRowFunc(lbLOG, 0, bonus.Name + ": " + bonus.Value, true);
             if (item.DataContext != null && item.DataContext.GetType() == typeof(TQVaultData.Item))
                 if (LinkedNTQItem.PickerName != null) { desc += "<hr />"; desc += string.Format("<font color={0}>FOUND: {1} ({2})</font><br>", TQVaultData.Database.HtmlColor(TQVaultData.Item.GetColor(TQVaultData.ItemStyle.Artifact, false)), LinkedNTQItem.PickerName, LinkedNTQItem.PickTime); }
 

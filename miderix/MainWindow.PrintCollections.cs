@@ -229,7 +229,7 @@ namespace miderix
                         itemsCount++;
                         if (itemsCount % 100 == 0)
                         {
-                            pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = 10 + (90 / Database.DB.ArzFileCollection.GetKeyDict("ITEMS").Count) * itemsCount), new object[0]);
+                            pb.Dispatcher.BeginInvoke((Action)(() => pb.Value = 10 + (90.0 / Database.DB.ArzFileCollection.GetKeyDict("ITEMS").Count) * itemsCount), new object[0]);
                             Thread.Sleep(10);
                         }
                     }

@@ -152,7 +152,7 @@ namespace miderix
                 {
                     RegistryKey gameRK = RK.OpenSubKey(kvp.Key);
                     object workingDirValue = gameRK.GetValue("WORKINGDIR", null);
-                    if (workingDirValue == null) return;
+                    if (workingDirValue == null) continue;
                     string workingDir = workingDirValue.ToString();
                     AddPath2Combobox("GOG", workingDir.Replace("\\\\", "\\"), kvp.Value == "TQ" ? tbPath2TQGame : tbPath2GDGame);
                 }
@@ -229,6 +229,7 @@ namespace miderix
                 ListBoxItem lbi = new ListBoxItem();
                 lbi.Foreground = new SolidColorBrush(Colors.DarkOrange);
                 lbi.Content = "!!!ОШИБКА!!! Папка с файлами сохранения DIABLO II не найдена по сохраненному в настройках пути: [" + tbPath2D2Save.Text + "]";
+                this.AddLogRow(this.lbLOG, -1, lbi.Content.ToString(), true);
             }
 
             if (chk)
@@ -254,6 +255,7 @@ namespace miderix
                 ListBoxItem lbi = new ListBoxItem();
                 lbi.Foreground = new SolidColorBrush(Colors.DarkOrange);
                 lbi.Content = "!!!ОШИБКА!!! Папка с файлами игры DIABLO II не найдена по сохраненному в настройках пути:" + check + "]";
+                this.AddLogRow(this.lbLOG, -1, lbi.Content.ToString(), true);
             }
             return chk;
         }
@@ -416,7 +418,7 @@ namespace miderix
             Properties.Settings.Default.Save();
             if (!tbPath2D2Game.Text.Contains("ReMoDDeD"))
             {
-                File.Create("References/playing_vnp.txt");
+                File.Create("References/playing_vnp.txt").Dispose();
             }
             else
             {

@@ -378,7 +378,7 @@ namespace miderix
             {
                 var regValue = regk.OpenSubKey(sGameVersion).GetValue("install location", null);
                 if (regValue == null)
-                    return;
+                    continue;
 
                 var s = regValue.ToString();
 
@@ -528,6 +528,7 @@ namespace miderix
                     lbi6.Foreground = new SolidColorBrush(Colors.DarkOrange);
                     lbi6.Content = "!!!ОШИБКА!!! Папка с файлами сохранения GRIM DAWN не найдена по сохраненному в настройках пути: [" +
                                    tbPath2GDSave.Text + "]";
+                    this.AddLogRow(this.lbLOG, -1, lbi6.Content.ToString(), true);
                 }
                 return false;
             }
@@ -546,6 +547,7 @@ namespace miderix
                     ListBoxItem lbi6 = new ListBoxItem();
                     lbi6.Foreground = new SolidColorBrush(Colors.DarkOrange);
                     lbi6.Content = "!!!ОШИБКА!!! Папка с файлами игры GRIM DAWN не найдена по сохраненному в настройках пути:" + dbFile + "]";
+                    this.AddLogRow(this.lbLOG, -1, lbi6.Content.ToString(), true);
                 }
                 return false;
             }

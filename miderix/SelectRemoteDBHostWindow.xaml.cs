@@ -48,11 +48,12 @@ namespace miderix
         private void FindCompleted(object sender, FindCompletedEventArgs e)
         {
             pb.Visibility = Visibility.Collapsed;
+            (sender as DiscoveryClient)?.Close();
         }
 
         private void butAddServer_Click(object sender, RoutedEventArgs e)
         {
-            DBHelperServiceClient client;
+            DBHelperServiceClient client = null;
             /// Trying to connect manually
             try
             {
@@ -60,10 +61,12 @@ namespace miderix
                 BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
                 client = new DBHelperServiceClient(basicHttpBinding, new EndpointAddress(client_endpoint));
                 client.HeartBeat();
+                client.Close();
                 HostsList.Items.Insert(0, tbcustomServerName.Text);
             }
             catch
             {
+                client?.Abort();
                 MessageBox.Show("Служба NTQV2/SharedDBН на указанном сервере не доступна.");
             }
         }
