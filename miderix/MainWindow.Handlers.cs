@@ -121,7 +121,7 @@ namespace miderix {
         private void butConnectTQRemoteDB_Click(object sender, RoutedEventArgs e) {
             if (this.tbPath2TQDB.Text.StartsWith(@"\\") || this.tbPath2TQDB.Text.StartsWith("http://")) {
                 //remote file share or shared DB: back to the local file, auto-search
-                string newPath2TQDB = Path.Combine(this.tbPath2TQSave.Text, "MIDERIX", "ntqvTQ.db");
+                string newPath2TQDB = Path.Combine(this.tbPath2TQSave.Text, "MIDERIX", "miderixTQ.db");
                 this.tbPath2TQDB.Text = newPath2TQDB;
                 CheckGamesInitialization(true);
             } else {

@@ -197,7 +197,7 @@ namespace miderix
         {
             // проверим, что существует база нашей программы в папке игръ, если нет то предложим создать
             // сначала имя нашей базы зависит от пути к сохранениям
-            var _DB = Path.Combine(tbPath2TQSave.Text, "MIDERIX", "ntqvTQ.db");
+            var _DB = Path.Combine(tbPath2TQSave.Text, "MIDERIX", "miderixTQ.db");
             if (!File.Exists(_DB))
             {
                 tbPath2TQDB.Text = translation.TextBoxTQDBFileNotFoundText;
@@ -251,7 +251,7 @@ namespace miderix
             // создадим папку miderix в сохранениях
             Directory.CreateDirectory(path);
             // скопируем в папку с сохранениями базу из дирректории программы
-            path = Path.Combine(path, "ntqvTQ.db");
+            path = Path.Combine(path, "miderixTQ.db");
 
             var appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             try
